@@ -1,0 +1,9 @@
+namespace LorraVia
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal class Class1
+    {
+    }
+}

@@ -1,0 +1,443 @@
+using CommonAPI;
+using LocalOprations;
+using MOCommunicator;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+namespace LorraVia
+{
+    /// <summary>
+    /// Runs a contact backup job one user at a time. Each user's status is set to Progress before
+    /// the work starts and to Completed or Stopped when it ends.
+    /// </summary>
+    public class MigationContact
+    {
+        TokkenHandler? m_objTokenHandler = null;
+        CommonAPI.LogGenerator? m_objLogger = null;
+        CExecutionHandlerForBackend m_CExeHandler = null;
+        /// <summary>
+        /// This allows up to three holders. The loop waits on each user's task before it starts the
+        /// next one, so only one is held at a time.
+        /// </summary>
+        private Semaphore m_SemaphoreForUsersControl = new Semaphore(3, 3);
+        private Credentials m_SrcCred = new Credentials();
+        CExecutionHandlerForBackend m_objExecutionHandler;
+        private XmlUserMappingService objMappingService = new XmlUserMappingService();
+        private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
+        private bool Selective;
+        bool m_demo = false;
+        public string m_jonid;
+        private string startDate = string.Empty;
+        private string enddate = string.Empty;
+
+        public MigationContact(bool is_Demo)
+        {
+            m_demo = is_Demo;
+
+        }
+
+        /// <summary>
+        /// This is async void, so callers cannot await it or catch its exceptions. The method
+        /// returns without doing anything when the users list is null or empty.
+        /// </summary>
+        public async void startBackup(CommonAPI.Job objJob, LogGenerator logger)
+        {
+            m_jonid = objJob.Id;
+            m_SrcCred = new Credentials
+            {
+                TenantId = objJob.SourceCredential.TenantId,
+                ClientId = objJob.SourceCredential.ClientId,
+                ClientSecret = objJob.SourceCredential.ClientSecret,
+            };
+
+            LogGenerator logg = logger;
+            // m_SrcCred was just assigned a new object, so this check never fires. A missing
+            // source credential would have thrown earlier, when its fields were read.
+            if (m_SrcCred == null)
+            {
+
+                logger.WriteLog($"Fraud aadmi tere key nhi hai ", 68, nameof(startBackup));
+                return;
+            }
+            if (objJob.MailBoxUsersList == null || objJob.MailBoxUsersList.Count == 0)
+            {
+                return;
+            }
+            Console.WriteLine($"in Contact");
+            var fileE = objJob.BackupFormat;
+            if (string.IsNullOrEmpty(fileE))
+            {
+                // An empty BackupFormat falls back to PST. Any other value must match ".pst",
+                // ".msg", ".eml" or ".pdf" exactly, leading dot included, or UserDrive writes
+                // nothing.
+                fileE = ".pst";
+            }
+
+            // The folder name uses the local date when the job starts. Two jobs on the same day
+            // write into the same folder.
+            string destinationFolder = $"Office365_backup_{DateTime.Now:yyyy-MM-dd}";
+            String FolderPath = Path.Combine(Path.Combine(objJob.DestinationPath, destinationFolder), "mailbox");
+            if (!Directory.Exists(FolderPath))
+            {
+                Directory.CreateDirectory(FolderPath);
+            }
+            List<Items> FindMail = objJob.MailBoxSelect.Where(x => x.ExchangeType == CommonAPI.Type.EXCHANGE).ToList();
+            // Selective is only ever set to true here and never reset. Once a job has turned it
+            // on, it stays on for every later job run by this instance.
+            if (objJob.MailselectiveBackup)
+
+            {
+                Selective = true;
+
+            }
+            string DAte = objJob.dateFilterMail;
+            startDate = string.Empty;
+            enddate = string.Empty;
+            // The range is split on "to ", so "2024-01-01 to 2024-02-01" gives "2024-01-01 " and
+            // "2024-02-01". The start keeps its trailing space. Any other number of parts leaves
+            // both dates empty, meaning no filter.
+            if (!string.IsNullOrEmpty(DAte) && DAte.Contains("to"))
+            {
+                var parts = DAte.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 2)
+                {
+                    startDate = parts[0];
+                    enddate = parts[1];
+                }
+            }
+            String distinationNewFolder = FolderPath;
+            if (FolderPath == null)
+            {
+                logger.WriteLog($"bhai path de de nhi call mt kar ", 143, nameof(startBackup));
+                return;
+            }
+            for (int i = 0; i < objJob.MailBoxUsersList.Count; i++)
+            {
+                var user = objJob.MailBoxUsersList[i];
+
+                // A null entry ends the whole job, not just that user. Users after it are never
+                // processed.
+                if (user == null)
+                    return;
+
+                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
+                // JobId is set to the user's id, not to the job id.
+                var initialStatus = new FileProgressStatus
+                {
+                    JobId = user.Id,
+                    UserId = user.Id,
+                    FileId = "", // optional
+                    FileName = "", // or actual filename if available
+                    SourcePath = "Contact: " + user.Id,
+                    DestinationPath = objJob.DestinationPath,
+                    Status = "Running",
+                    LastUpdated = DateTime.UtcNow,
+                    Type = "M - Con"
+                };
+
+                // In demo mode, the first user processed is stored. Any other user is then marked
+                // Completed with a message and skipped, so only one user's data is ever backed up.
+                if (m_demo)
+                {
+                    var stored = DemoUserTrack.DemoUserIdMailRetrive();
+                    if (string.IsNullOrEmpty(stored) || stored == "Empty")
+                    {
+                        DemoUserTrack.DemoUserIDMailSave(user.Id);
+
+                    }
+                    else if (user.Id != stored)
+                    {
+                        logg.WriteLog("Only 1 User allowed in demo", 181, nameof(startBackup));
+                        string message = $"Only 1 User allowed in demo";
+                        objMappingService.UpdateStatus(objJob.Id, user.Id, TypeEnum.Contact, StatusEnum.Completed, message);
+                        continue;
+                    }
+
+                }
+
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jonid, objJob.SessionId, TypeEnum.Mail, "");
+                // Wait() blocks the loop until this user finishes. Users therefore run one after
+                // another, in list order.
+                Task.Run(async () =>
+                {
+
+                    try
+                    {
+                        m_SemaphoreForUsersControl.WaitOne();
+                        var users = new User
+                        {
+                            UserId = user.Id,
+                            Onedesinationpath = distinationNewFolder,
+                            UserName = user.Name,
+                            fileExtention = fileE
+
+                        };
+                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective, FindMail);
+
+                        // m_objExecutionHandler is never assigned in this class. This call throws
+                        // and lands in the catch below.
+                        if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Paused)
+                        {
+                            objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.WriteLog(ex.ToString(), 221, nameof(startBackup));
+
+                    }
+                    finally
+                    {
+                        // The finally block always writes the progress record and releases the
+                        // semaphore, whether the backup succeeded or failed. That release keeps
+                        // the semaphore from running out of slots across users.
+                        fileProgressStatusService.Write(initialStatus, true);
+                        try
+                        {
+                            // This status check can throw for the same reason as above, so it is
+                            // wrapped in its own try. An exception here leaves the user at
+                            // Progress rather than Completed.
+                            if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Paused)
+                            {
+                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+
+                            }
+                            else
+                            {
+                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Completed, "");
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+
+                        }
+                        m_SemaphoreForUsersControl.Release();
+                    }
+                }).Wait();
+            }
+        }
+
+        /// <summary>
+        /// Picks the writer for the format and passes the date range only when a start date was
+        /// parsed. An extension that matches none of the four branches does nothing. Failures are
+        /// logged and not rethrown.
+        /// </summary>
+        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        {
+            try
+            {
+                var fileExtentionValue = UserID.fileExtention;
+
+                if (fileExtentionValue == ".pst")
+                {
+                    if (startDate == string.Empty)
+                    {
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        // SaveMessage is not awaited here. Whatever it does runs before this
+                        // method returns.
+                        gStreampst.SaveMessage(UserID, logger);
+                    }
+                    else
+                    {
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        gStreampst.SaveMessage(UserID, logger);
+                    }
+
+
+                }
+
+                if (fileExtentionValue == ".msg")
+                {
+                    if (startDate == string.Empty)
+                    {
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        cmsg.SaveMessage(UserID, logger);
+                    }
+                    else
+                    {
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        cmsg.SaveMessage(UserID, logger);
+                    }
+
+
+
+                }
+                if (fileExtentionValue == ".eml")
+                {
+                    if (startDate == string.Empty)
+                    {
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        gmime.SaveMessage(UserID, logger);
+                    }
+                    else
+                    {
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        gmime.SaveMessage(UserID, logger);
+                    }
+
+
+                }
+
+                if (fileExtentionValue == ".pdf")
+                {
+                    if (startDate == string.Empty)
+                    {
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        cemlpdf.SaveMessage(UserID, logger);
+                    }
+                    else
+                    {
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        cemlpdf.SaveMessage(UserID, logger);
+                    }
+
+                }
+
+            }
+            catch (Exception ex)
+            {
+                logger.WriteLog("[EXCEPTION] UserDrive failed: " + ex.Message, 370, nameof(UserDrive));
+            }
+        }
+
+        /// <summary>
+        /// Always writes a single ContactBackup.pst inside SaveFolder, whatever fileEx says. Each
+        /// top-level Graph folder becomes a subfolder directly under the PST root.
+        /// </summary>
+        public async Task ProcessDriveItems(List<GraphContactFolder> folders, string token, string user, string SaveFolder, string fileEx, LogGenerator logger)
+        {
+            if (!Directory.Exists(SaveFolder))
+            {
+                Directory.CreateDirectory(SaveFolder);
+            }
+
+            string pstPath = Path.Combine(SaveFolder, $"ContactBackup.pst");
+
+            using (var pst = Aspose.Email.Storage.Pst.PersonalStorage.Create(
+                pstPath,
+                Aspose.Email.Storage.Pst.FileFormatVersion.Unicode))
+            {
+                // Create a Contact folder inside PST
+                var contactFolderInfo = pst.RootFolder.AddSubFolder("Contacts", "IPF.Contact");
+
+                foreach (var folder in folders)
+                {
+                    await ProcessFolderRecursive(folder, pst.RootFolder, user, logger);
+                }
+            }
+
+            logger.WriteLog("[SUCCESS] PST created at " + pstPath, 401, nameof(ProcessDriveItems));
+        }
+        private async Task ProcessFolderRecursive(GraphContactFolder folder, Aspose.Email.Storage.Pst.FolderInfo pstParentFolder, string user, CommonAPI.LogGenerator logger)
+        {
+            try
+            {
+                // m_objTokenHandler and m_CExeHandler are never assigned in this class, so the
+                // operations object is built with nulls.
+                var contactPresenters = new MOCommunicator.ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                // PST folder for this Graph folder
+                var contactFolderInfo = pstParentFolder.AddSubFolder(folder.displayName ?? "Contacts", "IPF.Contact");
+
+                // Get contacts in this folder
+                string apiError = "";
+                // apiError from this call is not checked. A failed fetch is only noticed through
+                // contacts, or through the later folder call reusing the same string.
+                var contacts = contactPresenters.GetContactItemsList(ref apiError, user, folder.id);
+
+                foreach (var c in contacts)
+                {
+                    // Build a MAPI contact and add it to the PST folder of this Graph folder
+                    try
+                    {
+                        // Only the given name and surname are passed; the middle name is empty. A
+                        // failure on one contact is logged and skipped without stopping the
+                        // folder.
+                        var mapiContact = new Aspose.Email.Mapi.MapiContact(c.givenName, c.surname, "");
+                        // Emails
+                        if (!string.IsNullOrEmpty(c.primaryEmailAddress?.Address))
+                            mapiContact.ElectronicAddresses.Email1 = new Aspose.Email.Mapi.MapiContactElectronicAddress(c.primaryEmailAddress.Address);
+
+                        if (!string.IsNullOrEmpty(c.secondaryEmailAddress?.Address))
+                            mapiContact.ElectronicAddresses.Email2 = new Aspose.Email.Mapi.MapiContactElectronicAddress(c.secondaryEmailAddress.Address);
+
+                        if (!string.IsNullOrEmpty(c.tertiaryEmailAddress?.Address))
+                            mapiContact.ElectronicAddresses.Email3 = new Aspose.Email.Mapi.MapiContactElectronicAddress(c.tertiaryEmailAddress.Address);
+
+                        // Phones
+                        if (!string.IsNullOrEmpty(c.mobilePhone))
+                            mapiContact.Telephones.MobileTelephoneNumber = c.mobilePhone;
+
+                        // Only the first business phone is kept; any others are dropped.
+                        if (c.businessPhones != null && c.businessPhones.Any())
+                        {
+                            var businessPhone = c.businessPhones.FirstOrDefault();
+                            if (!string.IsNullOrEmpty(businessPhone))
+                                mapiContact.Telephones.BusinessTelephoneNumber = businessPhone;
+                        }
+
+                        // Address (only first physical address in list)
+                        var address = new Aspose.Email.Mapi.MapiContactPhysicalAddress();
+                        // Only the first postal address is used, and it is always stored as the
+                        // home address, whatever its original kind.
+                        if (!string.IsNullOrEmpty(c.postalAddresses?.FirstOrDefault()?.street))
+                            address.Street = c.postalAddresses.First().street;
+
+                        if (!string.IsNullOrEmpty(c.postalAddresses?.FirstOrDefault()?.city))
+                            address.City = c.postalAddresses.First().city;
+
+                        if (!string.IsNullOrEmpty(c.postalAddresses?.FirstOrDefault()?.state))
+                            address.StateOrProvince = c.postalAddresses.First().state;
+
+                        if (!string.IsNullOrEmpty(c.postalAddresses?.FirstOrDefault()?.postalCode))
+                            address.PostalCode = c.postalAddresses.First().postalCode;
+
+                        if (!string.IsNullOrEmpty(c.postalAddresses?.FirstOrDefault()?.countryOrRegion))
+                            address.Country = c.postalAddresses.First().countryOrRegion;
+
+                        if (mapiContact != null && mapiContact.PhysicalAddresses != null)
+                        {
+                            mapiContact.PhysicalAddresses.HomeAddress = address;
+                        }
+
+                        contactFolderInfo.AddMapiMessageItem(mapiContact);
+                    }
+                    catch (Exception exItem)
+                    {
+                        logger.WriteLog("[ERROR] Writing contact " + c.displayName + ": " + exItem.Message, 508, nameof(ProcessFolderRecursive));
+                    }
+                }
+
+                // Recurse: child folders attached under contactFolderInfo
+                var childFolders = contactPresenters.GetContactFolders(ref apiError, user, folder.id);
+                // An error fetching child folders stops recursion below this folder. The contacts
+                // already written to it are kept.
+                if (!string.IsNullOrEmpty(apiError))
+                {
+                    logger.WriteLog("[API ERROR] Fetching child folders for " + folder.displayName + ": " + apiError, 516, nameof(ProcessFolderRecursive));
+                }
+                else if (childFolders != null && childFolders.Count > 0)
+                {
+                    foreach (var child in childFolders)
+                    {
+                        await ProcessFolderRecursive(child, contactFolderInfo, user, logger);
+                    }
+                }
+
+                contactFolderInfo = null;
+            }
+            catch (Exception ex)
+            {
+                // A failure anywhere in this folder is logged, and that folder's subtree is
+                // skipped. Sibling folders still run.
+                logger.WriteLog("[EXCEPTION] Processing folder " + folder.displayName + ": " + ex.Message, 528, nameof(ProcessFolderRecursive));
+            }
+        }
+
+
+    }
+}

@@ -1,0 +1,309 @@
+using Aspose.Email;
+using CommonAPI;
+using LocalOprations;
+using MOCommunicator;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using static System.Net.Mime.MediaTypeNames;
+using static System.Runtime.InteropServices.JavaScript.JSType;
+
+
+namespace LorraVia
+{
+    /// <summary>
+    /// Carries one user's id, name, destination folder and target extension to the format writers.
+    /// </summary>
+    public class User
+    {
+        public string UserId { get; set; }
+        public string Onedesinationpath { get; set; }
+        public string paths { get; set; }
+        public string folderID { get; set; }
+        public string UserName { get; set; }
+        public string fileExtention { get; set; }
+    }
+    /// <summary>
+    /// Runs a mailbox backup job user by user and hands each user to the writer for the chosen file
+    /// format.
+    /// </summary>
+    public class MigrationTask
+    {
+        private TokkenHandler m_objTokenHandler;
+        private readonly LogGenerator m_objLogger;
+        private readonly CExecutionHandlerForBackend m_CExeHandler;
+        private CExecutionHandlerForBackend m_objExecutionHandler;
+        private XmlUserMappingService objMappingService = new XmlUserMappingService();
+        private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
+        private readonly Semaphore m_SemaphoreForUsersControl = new(3, 3);
+        private readonly bool m_demo;
+        private bool Selective;
+        Credential m_sred = new Credential();
+        string JobId = string.Empty;
+        string startDate = string.Empty;
+        string enddate = string.Empty;
+        public MigrationTask(bool demo)
+        {
+            m_demo = demo;
+        }
+
+
+        public void startBackup(Job objJob, LogGenerator objLogger)
+        {
+            var backup_task = new List<Task>();
+
+            // Returns before any folder is created or any status is written when there are no
+            // users.
+            if (objJob.MailBoxUsersList == null || objJob.MailBoxUsersList.Count == 0)
+
+                return;
+
+
+            JobId = objJob.Id;
+            m_sred = new Credential
+            {
+                TenantId = objJob.SourceCredential.TenantId,
+                ClientId = objJob.SourceCredential.ClientId,
+                ClientSecret = objJob.SourceCredential.ClientSecret,
+            };
+
+            if (string.IsNullOrEmpty(JobId))
+               return;
+
+            if (m_sred == null)
+               return;
+
+            var dateq = objJob.dateFilterMail;
+            startDate = string.Empty;
+            enddate = string.Empty;
+
+
+            if (!string.IsNullOrEmpty(dateq) && dateq.Contains("to"))
+            {
+                // The split is on "to " with a trailing space, so "A to B" gives "A " and "B", and
+                // the start keeps its trailing space. Any other piece count leaves both dates
+                // empty, so no date filter is applied.
+                string[] dates = dateq.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+
+                if (dates.Length == 2)
+                {
+                    startDate = dates[0];
+                    enddate = dates[1];
+                }
+            }
+            // With no format chosen, mail is backed up as PST.
+            string fileEx = objJob.BackupFormat;
+            if (string.IsNullOrEmpty(fileEx))
+            {
+                fileEx = ".pst";
+            }
+            // The folder name uses the local date, so runs on different days write to separate
+            // folders and runs on the same day share one.
+            string foldername = $"Office365_backup_{DateTime.Now:yyyy-MM-dd}";
+            string baseFolder = Path.Combine(objJob.DestinationPath, foldername);
+            string distinationNewFolder = Path.Combine(baseFolder, "mailbox");
+
+            if (!Directory.Exists(distinationNewFolder))
+            {
+                Directory.CreateDirectory(distinationNewFolder);
+            }
+
+            // Only selections of the mail and calendar type are passed on to the writers as the
+            // mailbox list.
+            var FindMail = ((from x in objJob.MailBoxSelect
+                             where x.ExchangeType == CommonAPI.Type.MailCalanders
+                             select x).ToList());
+
+
+            // Selective is only ever set to true here; it is never cleared by this class.
+            if (objJob.MailselectiveBackup)
+            {
+                Selective = true;
+            }
+
+            for (int n = 0; n < objJob.MailBoxUsersList.Count; n++)
+            {
+                var user = objJob.MailBoxUsersList[n];
+                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mailbox, StatusEnum.WatingForJob);
+                XmlExecutionStatusService statusService = new XmlExecutionStatusService();
+                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, user.Id);
+                // The stop request is checked before each user, so stopping ends the loop before
+                // any further users are started.
+                if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
+                {
+                    objLogger.WriteLog("Process Stopped by User");
+                    return;
+                }
+                // One progress record per user. It is shared with the writer and written again
+                // when that user's backup ends.
+                var initialStatus = new FileProgressStatus
+                {
+                    JobId = objJob.Id,
+                    UserId = user.Id,
+                    FileId = "",
+                    FileName = "",
+                    SourcePath = "Calender: " + user.Id,
+                    DestinationPath = distinationNewFolder,
+                    Status = "Running",
+                    LastUpdated = DateTime.UtcNow,
+                    Type = "M - Caldener"
+                };
+                // In demo mode the first user backed up is remembered. Any later job that names a
+                // different user marks that user Skipped, and only the remembered user is
+                // processed.
+                if (m_demo == true)
+                {
+                    string admin_id = DemoUserTrack.DemoUserIdMailRetrive();
+
+                    // Both an empty value and the literal "Empty" mean no demo user has been
+                    // recorded yet.
+                    if (string.IsNullOrEmpty(admin_id) || admin_id == "Empty")
+                    {
+                        DemoUserTrack.DemoUserIDMailSave(user.Id);
+                    }
+                    else
+                    {
+                        if (user.Id != admin_id)
+                        {
+                            objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mailbox, StatusEnum.Skipped, "You Used Different User in Demo");
+                            continue;
+                        }
+                    }
+                }
+
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(JobId, objJob.SessionId, CommonAPI.TypeEnum.OneDrive);
+
+                // The Wait below blocks until this user's backup has finished, so the next user's
+                // status and progress records are only created after it.
+                Task.Run(async () =>
+                {
+
+                    try
+                    {
+                        // The semaphore admits at most three holders at once. It is released in
+                        // the finally block, after that user's final status has been written.
+                        m_SemaphoreForUsersControl.WaitOne();
+
+                        User mapping = new()
+                        {
+                            UserId = user.Id,
+                            Onedesinationpath = distinationNewFolder,
+                            UserName = user.Name,
+                            fileExtention = fileEx
+
+
+                        };
+
+                        await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective, FindMail);
+                        if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
+                        {
+                            objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Skipped, "stopped by user");
+                        }
+
+                        objMappingService.UpdateStatus(JobId, mapping.UserId, TypeEnum.OneDrive, StatusEnum.Success, null);
+                        fileProgressStatusService.Write(initialStatus, false);
+
+                    }
+                    finally
+                    {
+                        try
+                        {
+                            // This runs even when UserDrive throws, so every user gets a closing
+                            // progress record and a final Stopped or Completed state.
+                            fileProgressStatusService.Write(initialStatus, true);
+                            if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
+                            {
+                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Skipped, "stopped by user");
+                            }
+                            else
+                            {
+                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Completed);
+                            }
+                            m_SemaphoreForUsersControl.Release();
+                        }
+                        catch (Exception ex)
+                        {
+                            objLogger.WriteLog("eror is" + ex);
+                        }
+                    }
+
+                }).Wait();
+            }
+        }
+
+        /// <summary>
+        /// Chooses the writer for the user's file extension. The match is exact and case-sensitive
+        /// and includes the leading dot, so any other value writes nothing.
+        /// </summary>
+        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        {
+            if (UserID.fileExtention == ".pst")
+            {
+                // The end date is only set together with the start date, so an empty start date
+                // means no date range is used.
+                if (startDate == string.Empty)
+                {
+                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+                else
+                {
+                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+            }
+            if (UserID.fileExtention == ".msg")
+            {
+                if (startDate == string.Empty)
+                {
+                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+                else
+                {
+                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+            }
+
+            if (UserID.fileExtention == ".eml")
+            {
+                if (startDate == string.Empty)
+                {
+                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+                else
+                {
+                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    fileExtention.SaveMessage(UserID, logger);
+                }
+            }
+
+            if (UserID.fileExtention == ".pdf")
+            {
+                if (startDate == string.Empty)
+                {
+                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    fileExtention.SaveMessage(UserID, logger);
+
+                }
+                else
+                {
+                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    fileExtention.SaveMessage(UserID, logger);
+                }
+            }
+        }
+    }
+}

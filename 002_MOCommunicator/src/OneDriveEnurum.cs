@@ -1,0 +1,287 @@
+using CommonAPI;
+using LocalOprations;
+using MOCommunicator;
+using RestSharp.Serializers.Json;
+using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using static MOCommunicator.OneDriveOperations;
+
+public partial class OneDriveEnurum
+{
+    MOCommunicator.TokkenHandler m_objTokenHandler = null;
+
+    CommonAPI.LogGenerator m_objLogger = null;
+
+    LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
+
+    LocalOprations.CExecutionHandlerForBackend m_objExecutionHandler = null;
+    Semaphore m_SemaphoreForUsersControl = new Semaphore(3, 3);
+
+    Credentials m_SrcCred = new Credentials();
+
+    public OneDriveEnurum( TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, CExecutionHandlerForBackend exeHandler)
+    {
+        m_objTokenHandler = tokenHandler;
+        m_objLogger = logger;
+        m_CExeHandler = exeHandler;
+    }
+    public async Task startBackup(CommonAPI.Job objJob, CommonAPI.LogGenerator objLogger)
+    {
+
+        List<Task> LiSiteList = new List<Task>();
+
+        if (!objJob.isDriveSelected)
+        {
+            objLogger.WriteLog("Drive was not selected", 43, nameof(startBackup));
+            return;
+        }
+        
+        
+        
+        m_SrcCred = new Credentials
+        {
+            TenantId = objJob.SourceCredential.TenantId,
+            ClientId = objJob.SourceCredential.ClientId,
+            ClientSecret = objJob.SourceCredential.ClientSecret
+        };
+
+        if(m_SrcCred == null)
+        {
+            return;
+        }
+
+        //Destination creds
+        string desitnationPath = objJob.DestinationPath;
+
+        if(desitnationPath == null)
+        {
+            return;
+        }
+
+
+
+        for (int i=0; i < objJob.OneDriveUsersList.Count; i++)
+        {
+
+            Items userID = objJob.OneDriveUsersList[i];
+
+
+            CommonAPI.StatusEnum CurrentJobStatus = m_CExeHandler.GetCurrentJobStatus();
+
+            if (CurrentJobStatus == CommonAPI.StatusEnum.Stopping)
+            {
+                objLogger.WriteLog("Process Stopped by User", 79, nameof(startBackup));
+
+                break;
+            }
+            m_SemaphoreForUsersControl.WaitOne();
+
+            Task UserWork = Task.Run(async () =>
+            {
+                try
+                {
+                    User mapping = new User
+                    {
+                        UserId = userID.Id,
+                        destination = desitnationPath
+                    };
+
+
+                    await UserDrive(mapping, objLogger);
+
+                }
+                finally
+                {
+                    m_SemaphoreForUsersControl.Release();
+                }
+            });
+
+
+            UserWork.Wait();
+        }
+
+
+
+
+
+    }
+
+
+    public async Task UserDrive(CommonAPI.User UserID, LogGenerator logger)
+    {
+        string error = "";
+        try
+        {
+            string user = UserID.UserId;
+
+            // 1. Initial Authentication (Admin/App Token)
+            logger = new CommonAPI.LogGenerator("UserID", "");
+            TokkenHandler srcToken = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
+            m_objTokenHandler = srcToken;
+            string token = srcToken.GetToken(ref error);
+
+            if (!string.IsNullOrEmpty(error))
+            {
+                logger.WriteLog($"[Error]: {error}", 135, nameof(UserDrive));
+                return;
+            }
+
+            // 2. Prepare Local Path
+            string basePath = UserID.Name;
+            string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+
+            // 3. Start Recursive Fetching
+            OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
+
+            List<ItemDetails> result = objMo.GetItems("",user,ref error);
+
+            if (!string.IsNullOrEmpty(error))
+            {
+                logger.WriteLog($"[API Error]: {error}", 153, nameof(UserDrive));
+                return;
+            }
+
+            await ProcessDriveItems(result, token, user, SaveFolder, logger);
+        }
+        catch (Exception ex)
+        {
+            logger.WriteLog($"[Exception]: {ex.Message}", 168, nameof(UserDrive));
+        }
+    }
+
+
+    public async Task ProcessDriveItems(List<ItemDetails> items, string token, string user, string localPath, LogGenerator logger)
+    {
+        try
+        {
+            foreach (var item in items)
+            {
+                try
+                {
+                    if (!item.isFile)
+                    {
+                        string newFolderPath = Path.Combine(localPath, item.Name);
+                        if (!Directory.Exists(newFolderPath)) Directory.CreateDirectory(newFolderPath);
+                        logger.WriteLog($" Folder: {item.Name}", 194, nameof(ProcessDriveItems));
+                        string error = "";
+
+                        OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
+
+                        List<ItemDetails> childItems = objMo.GetItems(item.Id,user,ref error);
+
+                        if (!string.IsNullOrEmpty(error))
+                        {
+                            logger.WriteLog($"[child API Error]" + error, 206, nameof(ProcessDriveItems));
+                        }
+
+                        await ProcessDriveItems(childItems, token, user, newFolderPath, logger);
+                    }
+                    else
+                    {
+                        string filePath = Path.Combine(localPath, item.Name);
+                        logger.WriteLog($" File: {item.Name}", 224, nameof(ProcessDriveItems));
+
+                        logger.WriteLog($" File: {item.Size}", 226, nameof(ProcessDriveItems));
+
+                        // ✅ Use Size and chunked download
+                        long size= item.Size;
+                        await DownloadLargeFileInChunks(token, user, item.Id, filePath, size);
+
+                    }
+                }
+                catch (Exception exItem)
+                {
+                    logger.WriteLog($"Item Error ({item.Name}): {exItem.Message}", 241, nameof(ProcessDriveItems));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            logger.WriteLog($"[Process Error]: {ex.Message}", 247, nameof(ProcessDriveItems));
+        }
+
+
+
+
+
+
+
+
+    }
+
+
+    public async Task DownloadLargeFileInChunks(string token, string userId, string fileId, string savePath, long fileSize)
+    {
+        long chunkSize = 1024 * 1024 * 10; // 10MB
+        long start = 0;
+        string error = "";
+        string dir = System.IO.Path.GetDirectoryName(savePath);
+        if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
+
+        byte[] buffer = ArrayPool<byte>.Shared.Rent((int)chunkSize);
+
+        try
+        {
+            // ✅ FileStream with Async IO support
+            using (FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
+            {
+                OneDriveOperations getObj = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
+                while (start < fileSize)
+                {
+                    long end = Math.Min(start + chunkSize - 1, fileSize - 1);
+
+                    byte[] data = getObj.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
+
+                    if (data == null || data.Length == 0)
+                        throw new Exception("Download failed: " + error);
+
+                    await fs.WriteAsync(data, 0, data.Length);
+
+                    start = end + 1;
+                }
+                if (fs.Length != fileSize)
+                    throw new Exception($"Incomplete download! Expected: {fileSize}, Got: {fs.Length}");
+            }
+        }
+        finally
+        {
+            // ✅ Always return the buffer to the pool
+            ArrayPool<byte>.Shared.Return(buffer);
+        }
+    }
+
+
+
+
+    internal class Credentials
+    {
+        public string TenantId { get; set; }
+        public string ClientId { get; set; }
+        public string ClientSecret { get; set; }
+    }
+
+
+    public class User
+    {
+        public string UserId { get; set; }
+
+        public string Name { get; set; }
+
+        public bool isDrive { get; set; }
+
+        public bool isMail { get; set; }
+
+        public string destination { get; set; }
+
+
+    }
+
+    
+}

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Solrevo.Office365Backup
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using LocalOprations;
+using CommonAPI;
+
+namespace Backend
+{
+    class Program
+    {
+        /// <summary>
+        /// Expects the job id as the first argument and ignores any further ones.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("JobId argument is missing.");
+                return;
+            }
+            // This is passed to LogGenerator as its destination path.
+            string logDestinationPath = "main_TempLog";
+
+            string JobId = args[0];
+            XmlJobCredentialStorageService objReadCredentialStorage = new XmlJobCredentialStorageService();
+            XmlUserMappingService userMappingServiceObj = new XmlUserMappingService();
+
+
+            // Credentials are read by job id and set on the new job object below.
+            Credential sourceCred = objReadCredentialStorage.GetCredentials(JobId);
+           
+
+
+
+            XmlUserMappingService objMappingService = new XmlUserMappingService();
+            var data = userMappingServiceObj.Read(JobId);
+
+            List<Items> OneDriveUsersListObj = new List<Items>();
+            List<Items> MailBoxUsersListObj = new List<Items>();
+            List<Items> SitesListObj = new List<Items>();
+
+            // The sorting here matches the sorting in Migration.StartMigration, so both sides keep
+            // the same kind for each list.
+            for (int i = 0; i < data.Count; i++)
+            {
+                try
+                {
+                    if (data[i].Type == TypeEnum.SharePoint.ToString())
+                        SitesListObj.Add(data[i]);
+                    else if (data[i].Type == TypeEnum.OneDrive.ToString())
+                        MailBoxUsersListObj.Add(data[i]);
+                    else if (data[i].Type == TypeEnum.Mail.ToString())
+                        OneDriveUsersListObj.Add(data[i]);
+                }
+                catch (Exception) { }
+            }
+            XmlUserSelectiveMapping objSelectiveUserMapping = new XmlUserSelectiveMapping();
+            var dataSelective = objSelectiveUserMapping.Read(JobId);
+
+            List<Items> siteListSelect = new List<Items>();
+            List<Items> onedriveSelect = new List<Items>();
+            List<Items> mailBoxSelect = new List<Items>();
+
+            // Selective items come from two sources, this file and the drive file below, and both
+            // are added to the same three lists.
+            for (int i = 0; i < dataSelective.Count; i++)
+            {
+                try
+                {
+                    if (dataSelective[i].Type == TypeEnum.SharePoint.ToString())
+                        mailBoxSelect.Add(dataSelective[i]);
+                    else if (dataSelective[i].Type == TypeEnum.OneDrive.ToString())
+                        onedriveSelect.Add(dataSelective[i]);
+                    else if (dataSelective[i].Type == TypeEnum.Mail.ToString())
+                        siteListSelect.Add(dataSelective[i]);
+                }
+                catch (Exception) { }
+            }
+            XmlUserSelectiveforOneDrive objOnedrive = new XmlUserSelectiveforOneDrive();
+            var dataOnedrive = objOnedrive.Read(JobId);
+
+
+            for (int i = 0; i < dataOnedrive.Count; i++)
+            {
+                try
+                {
+                    if (dataOnedrive[i].Type == TypeEnum.SharePoint.ToString())
+                        mailBoxSelect.Add(dataOnedrive[i]);
+                    else if (dataOnedrive[i].Type == TypeEnum.OneDrive.ToString())
+                        onedriveSelect.Add(dataOnedrive[i]);
+                    else if (dataOnedrive[i].Type == TypeEnum.Mail.ToString())
+                        siteListSelect.Add(dataOnedrive[i]);
+                }
+                catch (Exception) { }
+            }
+
+            // Every mapped item is marked Failed at start-up. StartMigration marks the same items
+            // again, with a reason added.
+            foreach (var item in OneDriveUsersListObj)
+            {
+                var id = item.Id;
+                objMappingService.UpdateStatus(JobId, id, TypeEnum.Mail, StatusEnum.Failed);
+            }
+            foreach (var item in MailBoxUsersListObj)
+            {
+                var id = item.Id;
+                objMappingService.UpdateStatus(JobId, id, TypeEnum.OneDrive, StatusEnum.Failed);
+            }
+            foreach (var item in SitesListObj)
+            {
+                var id = item.Id;
+                objMappingService.UpdateStatus(JobId, id, TypeEnum.SharePoint, StatusEnum.Failed);
+            }
+
+            Console.WriteLine("JobId received: " + JobId);
+
+            XmlJobStorageService objJob = new XmlJobStorageService();
+            Job job = objJob.GetJob(JobId);
+
+            // A new job object is built from the stored job so it can also carry the credentials
+            // and the item lists sorted above.
+            Job job1 = new Job();
+            job1.Id = JobId;
+            job1.Name = job.Name;
+            job1.SourceCredential = sourceCred;
+            
+
+            // Each list goes into the job property that the backup classes read, so keep both
+            // sides in step if you rename a list.
+            job1.SitesList = OneDriveUsersListObj;
+            job1.MailBoxUsersList = SitesListObj;
+            job1.OneDriveUsersList = MailBoxUsersListObj;
+            job1.SharePointBool = job.SharePointBool;
+            job1.MailselectiveBackup = job.MailselectiveBackup;
+            job1.OneDriveBackupBool = job.OneDriveBackupBool;
+            job1.DestinationPath = job.DestinationPath;
+            job1.OneDriveSelect = onedriveSelect;
+            job1.SiteListSelect = siteListSelect;
+            job1.MailBoxSelect = mailBoxSelect;
+            job1.Hir = job.Hir;
+            job1.incrementalSharePoint = job.incrementalSharePoint;
+            job1.incrementalOndrive = job.incrementalOndrive;
+            job1.incrementalMigration = job.incrementalMigration;
+            job1.isDriveSelected = job.isDriveSelected;
+            job1.isSitesSelected = job.isSitesSelected;
+            job1.isMailBoxSelected = job.isMailBoxSelected;
+            job1.isEmailSelected = job.isEmailSelected;
+            job1.dateFilterMail = job.dateFilterMail;
+            job1.dateFilterOneDrive = job.dateFilterOneDrive;
+            job1.dateFilterSharepoint = job.dateFilterSharepoint;
+            job1.isContactsSelected = job.isContactsSelected;
+            job1.isCalendarSelected = job.isCalendarSelected;
+            job1.isTasksSelected = job.isTasksSelected;
+            job1.BackupFormat = job.BackupFormat;
+
+            // The logger is created last and handed to every backup, so all of them write to the
+            // same log.
+            LogGenerator objLogger = new LogGenerator(logDestinationPath, JobId);
+
+
+            Migration migration = new Migration(job1);
+            // The returned task is not awaited. This works only because StartMigration finishes
+            // its work before it returns.
+            migration.StartMigration(objLogger);
+        }
+    }
+}

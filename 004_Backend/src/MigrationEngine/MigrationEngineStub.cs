@@ -1,0 +1,9 @@
+namespace MigrationEngine
+{
+    /// <summary>
+    /// Empty placeholder type with no members.
+    /// </summary>
+    public class MigrationEngineStub
+    {
+    }
+}
