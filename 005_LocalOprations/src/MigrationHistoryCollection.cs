@@ -28,7 +28,7 @@ namespace LocalOprations
         /// </summary>
         private const long MaxFileSize = 10 * 1024 * 1024;
 
-        public MigrationHistoryService(string jobId, string sessionId, TypeEnum type, string userId)
+        public MigrationHistoryService(string jobId, string sessionId, TypeEnum type, string userId = "")
         {
             _directory = PathHelper.GetMigrationDetailsDirectoryPath(jobId, sessionId, type, userId);
             // The mutex name is derived from the directory, so every process handling the same

@@ -47,7 +47,7 @@ namespace LocalOprations
         // ========================
         // WRITE / ADD / UPDATE
         // ========================
-        public  string Write(FileProgressStatus status, bool isCompleted)
+        public  string Write(FileProgressStatus status, bool isCompleted = false)
         {
             try
             {

@@ -118,7 +118,7 @@ namespace LocalOprations
         /// <param name="type"></param>
         /// <param name="newStatus"></param>
         /// <param name="Remark"></param>
-        public void UpdateStatus(string jobId, string sourceUserId, CommonAPI.TypeEnum type, CommonAPI.StatusEnum newStatus, string Remark)
+        public void UpdateStatus(string jobId, string sourceUserId, CommonAPI.TypeEnum type, CommonAPI.StatusEnum newStatus, string Remark = null)
         {
             try
             {
