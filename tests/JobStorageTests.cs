@@ -29,7 +29,7 @@ namespace Tests
 
             Assert.Equal(("Nightly", "/backup", ".eml", true), (saved.Name, saved.DestinationPath, saved.BackupFormat, saved.isMailBoxSelected));
             Assert.Equal(("tenant", "client", "secret"), (read.TenantId, read.ClientId, read.ClientSecret));
-            Assert.Equal("u1", Assert.Single(mapping.Where(x => x.Type == TypeEnum.Mail.ToString())).Id);
+            Assert.Equal("u1", Assert.Single(mapping, x => x.Type == TypeEnum.Mail.ToString()).Id);
         }
 
         [Fact]

@@ -114,7 +114,7 @@ public partial class OneDriveEnurum
     }
 
 
-    public async Task UserDrive(CommonAPI.User UserID, LogGenerator logger)
+    public async Task UserDrive(User UserID, LogGenerator logger)
     {
         string error = "";
         try

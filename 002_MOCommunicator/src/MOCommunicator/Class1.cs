@@ -37,7 +37,7 @@ namespace MOCommunicator
                     return result;
                 }
 
-                var client = new RestClient($"https://graph.microsoft.com/v1.0");
+                var client = new RestClient(GraphEndpoints.Graph + $"/v1.0");
                 var request = new RestRequest($"/users/{userId}/calendars?$top=999", Method.Get);
                 request.AddHeader("Authorization", $"Bearer {token}");
                 request.AddHeader("Accept", "application/json");
@@ -87,7 +87,7 @@ namespace MOCommunicator
                     loger?.WriteLog($"getSubFolders: Access token is null. Error: {error}", 105, "getSubFolders");
                     return result;
                 }
-                var client = new RestClient($"https://graph.microsoft.com/v1.0");
+                var client = new RestClient(GraphEndpoints.Graph + $"/v1.0");
 
 
                 var request = new RestRequest($"/users/{userId}/mailFolders/{folderId}/childFolders");
@@ -141,7 +141,7 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"GetEventsByCalendarId: Token not found for user {userId}", 167, "GetEventsByCalendarId");
                     return events;
                 }
-                var client = new RestClient($"https://graph.microsoft.com/v1.0");
+                var client = new RestClient(GraphEndpoints.Graph + $"/v1.0");
 
                 // Endpoint: /users/{userId}/calendars/{calendarId}/events
                 string nextLink = $"/users/{userId}/calendars/{calendarId}/events?$top=200&$expand=attachments";

@@ -83,7 +83,7 @@ namespace MOCommunicator
             try
             {
                 var response = _httpClient
-                    .GetAsync("https://clients3.google.com/generate_204")
+                    .GetAsync(GraphEndpoints.Probe)
                     .GetAwaiter()
                     .GetResult();
 

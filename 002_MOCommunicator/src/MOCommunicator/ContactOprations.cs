@@ -20,7 +20,7 @@ namespace MOCommunicator
     public class ContactOprations
     {
         // Base URL for Microsoft Graph
-        private const string BaseUrl = "https://graph.microsoft.com/beta";
+        private static readonly string BaseUrl = GraphEndpoints.Graph + "/beta";
         private CommonAPI.LogGenerator m_objLogger = null;
         LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
         private TokkenHandler m_objTokenHandler = null;
@@ -58,7 +58,7 @@ namespace MOCommunicator
                 if (string.IsNullOrEmpty(folderId))
                 {
                     // Root-level contact folders
-                    url = "https://graph.microsoft.com/v1.0/users/" + userId + "/contactFolders?$top=50";
+                    url = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/contactFolders?$top=50";
 
                     m_objLogger?.WriteLog(
                         "[INFO] Fetching root contact folders.");
@@ -66,7 +66,7 @@ namespace MOCommunicator
                 else
                 {
                     // Child folders
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
+                    url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/contactFolders/{folderId}/childFolders?$top=999";
 
                     m_objLogger?.WriteLog(
                         "[INFO] Fetching child folders for folderId=" + folderId);
@@ -84,7 +84,7 @@ namespace MOCommunicator
                     string lamdaError = string.Empty;
 
                     RestResponse response =
-                            RetryHelper.ExecuteWithRetry<RestResponse>(() =>
+                            RetryHelper.ExecuteWithRetry(() =>
                             {
                                 // The token is fetched inside the retried delegate so every
                                 // attempt, including retries, gets a fresh token rather than
@@ -236,7 +236,7 @@ namespace MOCommunicator
                     string lamdaError = string.Empty;
 
                     RestResponse response =
-                            RetryHelper.ExecuteWithRetry<RestResponse>(() =>
+                            RetryHelper.ExecuteWithRetry(() =>
                             {
                                 var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
                                 if (!string.IsNullOrEmpty(lamdaError))
@@ -340,7 +340,7 @@ namespace MOCommunicator
                 if (string.IsNullOrEmpty(folderId))
                 {
                     // Default Contacts folder
-                    url = "https://graph.microsoft.com/v1.0/users/" + userId + "/contacts?" + selectProps;
+                    url = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/contacts?" + selectProps;
 
                     m_objLogger?.WriteLog(
                         "[INFO] Fetching contacts from root folder.");
@@ -348,7 +348,7 @@ namespace MOCommunicator
                 else
                 {
                     // Specific folder
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/contactFolders/{folderId}/contacts?{selectProps}";
+                    url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/contactFolders/{folderId}/contacts?{selectProps}";
 
                     m_objLogger?.WriteLog(
                         "[INFO] Fetching contacts from folderId=" + folderId);
@@ -366,7 +366,7 @@ namespace MOCommunicator
                     string lamdaError = string.Empty;
 
                     RestResponse response =
-                            RetryHelper.ExecuteWithRetry<RestResponse>(() =>
+                            RetryHelper.ExecuteWithRetry(() =>
                             {
                                 var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
                                 if (!string.IsNullOrEmpty(lamdaError))
@@ -602,7 +602,7 @@ namespace MOCommunicator
                     string lamdaError = string.Empty;
 
                     RestResponse response =
-                        RetryHelper.ExecuteWithRetry<RestResponse>(() =>
+                        RetryHelper.ExecuteWithRetry(() =>
                         {
                             var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
 
@@ -809,7 +809,7 @@ namespace MOCommunicator
                 string lamdaError = string.Empty;
 
                 RestResponse response =
-                        RetryHelper.ExecuteWithRetry<RestResponse>(() =>
+                        RetryHelper.ExecuteWithRetry(() =>
                         {
                             var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
                             if (!string.IsNullOrEmpty(lamdaError))

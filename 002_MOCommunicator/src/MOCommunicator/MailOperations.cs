@@ -200,7 +200,7 @@ namespace MOCommunicator
         {
             try
             {
-                var Restclient = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
+                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
                 var client = new RestClient(Restclient);
                 string lamdaError = string.Empty;
 
@@ -277,7 +277,7 @@ namespace MOCommunicator
             {
                 m_objLogger?.WriteLog($"[INFO] GetMimeContent started. userId={UserId}, messageId={MessageId}");
 
-                string endpoint = $"https://graph.microsoft.com/v1.0/users/{UserId}/messages/{MessageId}/$value";
+                string endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/messages/{MessageId}/$value";
                 var client = new RestClient(endpoint);
                 string lamdaError = string.Empty;
 
@@ -348,7 +348,7 @@ namespace MOCommunicator
 
             try
             {
-                var Restclient = $"https://graph.microsoft.com/v1.0/{UserId}/mailfolders/{ParentFolderId}/messages";
+                var Restclient = GraphEndpoints.Graph + $"/v1.0/{UserId}/mailfolders/{ParentFolderId}/messages";
                 Restclient = HttpUtility.UrlEncode(Restclient);
                 int attempt = 0;
 
@@ -501,7 +501,7 @@ namespace MOCommunicator
                             continue;
                         }
 
-                        var client = new RestClient($"https://graph.microsoft.com");
+                        var client = new RestClient(GraphEndpoints.Graph + $"");
                         var request = new RestRequest(url, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddHeader("Content-Type", "application/json");
@@ -578,7 +578,7 @@ namespace MOCommunicator
             return folderId;
         }
 
-        public List<GraphMailFolder> GetMailFolders(ref string error, string userId, string folderId)
+        public List<GraphMailFolder> GetMailFolders(ref string error, string userId, string folderId = null)
         {
             error = string.Empty;
             List<GraphMailFolder> allFolders = new List<GraphMailFolder>();
@@ -588,12 +588,12 @@ namespace MOCommunicator
             {
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    nextUrl = "https://graph.microsoft.com/v1.0/users/" + userId + "/mailFolders?$top=50";
+                    nextUrl = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/mailFolders?$top=50";
                     m_objLogger?.WriteLog("[INFO] Fetching root mail folders.");
                 }
                 else
                 {
-                    nextUrl = $"https://graph.microsoft.com/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=50";
+                    nextUrl = GraphEndpoints.Graph + $"/v1.0/users/{userId}/mailFolders/{folderId}/childFolders?$top=50";
                     m_objLogger?.WriteLog($"[INFO] Fetching child folders for folderId={folderId}");
                 }
 
@@ -683,7 +683,7 @@ namespace MOCommunicator
             MessageOperationResult result = new MessageOperationResult();
             List<MailMessageInfo> list = new List<MailMessageInfo>();
             error = String.Empty;
-            string apiUrl = $"https://graph.microsoft.com/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$select=id,createdDateTime";
+            string apiUrl = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{FolderId}/messages?$select=id,createdDateTime";
 
             try
             {
@@ -696,7 +696,7 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                     string lamdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
@@ -712,7 +712,7 @@ namespace MOCommunicator
                             };
                         }
 
-                        var request = new RestRequest(nextUrl.Replace("https://graph.microsoft.com/v1.0", ""), Method.Get);
+                        var request = new RestRequest(nextUrl.Replace(GraphEndpoints.Graph + "/v1.0", ""), Method.Get);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
                         request.AddHeader("Accept", "application/json");
 
@@ -807,7 +807,7 @@ namespace MOCommunicator
             MessageOperationResult result = new MessageOperationResult();
             List<MailMessageInfo> list = new List<MailMessageInfo>();
             error = String.Empty;
-            string apiUrl = $"https://graph.microsoft.com/v1.0/users/{Path}/messages?$select=id,createdDateTime";
+            string apiUrl = GraphEndpoints.Graph + $"/v1.0/users/{Path}/messages?$select=id,createdDateTime";
 
             try
             {
@@ -819,7 +819,7 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                     string lamdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
@@ -837,7 +837,7 @@ namespace MOCommunicator
 
                         // The client holds the base address, so it is stripped from the absolute
                         // nextLink before the request is built.
-                        var request = new RestRequest(nextUrl.Replace("https://graph.microsoft.com/v1.0", ""), Method.Get);
+                        var request = new RestRequest(nextUrl.Replace(GraphEndpoints.Graph + "/v1.0", ""), Method.Get);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
                         request.AddHeader("Accept", "application/json");
 
@@ -950,7 +950,7 @@ namespace MOCommunicator
                             };
                         }
 
-                        var client = new RestClient("https://graph.microsoft.com/v1.0");
+                        var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                         var request = new RestRequest(nextUrl, Method.Get);
                         request.AddHeader("Authorization", $"Bearer {accessToken}");
                         request.AddHeader("Accept", "application/json");
@@ -1014,7 +1014,7 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog($"[DEBUG] Moving to next mail page.");
                         // The nextLink is made relative here, which is the form the request
                         // expects on the next loop.
-                        nextUrl = nextUrl.Replace("https://graph.microsoft.com/v1.0", "");
+                        nextUrl = nextUrl.Replace(GraphEndpoints.Graph + "/v1.0", "");
                     }
                     else
                     {

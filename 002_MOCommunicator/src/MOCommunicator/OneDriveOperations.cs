@@ -49,11 +49,11 @@ namespace MOCommunicator
                 // or '#' stay part of the path segment.
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    UploadURL = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/content";
+                    UploadURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/content";
                 }
                 else
                 {
-                    UploadURL = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/content";
+                    UploadURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/content";
                 }
 
 
@@ -310,11 +310,11 @@ namespace MOCommunicator
                 string encodedFileName = Uri.EscapeDataString(FileName);
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
+                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
                 }
                 else
                 {
-                    googleURL = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
+                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
                 }
 
 
@@ -428,11 +428,11 @@ namespace MOCommunicator
                 string googleURL = "";
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = "https://graph.microsoft.com/v1.0/users/" + UserId + "/drive/root/children";
+                    googleURL = GraphEndpoints.Graph + "/v1.0/users/" + UserId + "/drive/root/children";
                 }
                 else
                 {
-                    googleURL = $"https://graph.microsoft.com/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
+                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
                 }
 
 
@@ -544,7 +544,7 @@ namespace MOCommunicator
 
                 RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    var client = new RestClient("https://graph.microsoft.com/v1.0");
+                    var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                     string lamdaError = "";
                     string Token = m_objTokenHandler.GetToken(ref lamdaError);
 
@@ -608,11 +608,11 @@ namespace MOCommunicator
                 string url = "";
                 if (string.IsNullOrEmpty(folderId))
                 {
-                    url = "https://graph.microsoft.com/v1.0/users/" + userId + "/drive/root/children";
+                    url = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/drive/root/children";
                 }
                 else
                 {
-                    url = $"https://graph.microsoft.com/v1.0/users/{userId}/drive/items/{folderId}/children";
+                    url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/drive/items/{folderId}/children";
                 }
                 // The client has no base URL because each URL, including every nextLink, is
                 // absolute.
@@ -733,7 +733,7 @@ namespace MOCommunicator
                     return objList;
                 }
 
-                string url = "https://graph.microsoft.com/v1.0/users/" + paths;
+                string url = GraphEndpoints.Graph + "/v1.0/users/" + paths;
                 var client = new RestClient();
 
                 while (!string.IsNullOrEmpty(url))
@@ -858,7 +858,7 @@ namespace MOCommunicator
         {
             try
             {
-                string url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{fileId}/permissions";
+                string url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{fileId}/permissions";
                 var client = new RestClient(url);
                 string lamdaError = string.Empty;
 
@@ -931,7 +931,7 @@ namespace MOCommunicator
         {
             try
             {
-                var url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{itemId}/invite";
+                var url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{itemId}/invite";
                 var client = new RestClient(url);
                 string lambdaError = string.Empty;
 
@@ -992,7 +992,7 @@ namespace MOCommunicator
         {
             try
             {
-                var url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
+                var url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
                 var client = new RestClient(url);
                 string lambdaError = string.Empty;
 
@@ -1038,7 +1038,7 @@ namespace MOCommunicator
         {
             try
             {
-                var url = $"https://graph.microsoft.com/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
+                var url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{itemId}/permissions/{permissionId}";
                 var client = new RestClient(url);
                 string lambdaError = string.Empty;
 

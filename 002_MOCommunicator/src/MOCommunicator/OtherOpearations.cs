@@ -24,7 +24,7 @@ namespace MOCommunicator
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(GraphEndpoints.Graph);
 
                 var request = new RestRequest("/v1.0/domains");
                 request.AddHeader("Authorization", "Bearer " + Token);

@@ -99,7 +99,7 @@ namespace MOCommunicator
         /// Retries a REST call; returns the last response on giving up, or an empty RestResponse
         /// when the job is stopping or every attempt threw.
         /// </summary>
-        public static RestResponse ExecuteWithRetry(Func<RestResponse> action, ref String error, LogGenerator logger, CExecutionHandlerForBackend cExecutionStatus = null, int maxRetries = 3, int defaultDelayMilliseconds = 10000)
+        public static RestResponse ExecuteWithRetry(Func<RestResponse> action, ref String error, LogGenerator logger, CExecutionHandlerForBackend cExecutionStatus = null, int maxRetries = 3, int delayMs = 10000)
         {
             // Only the first attempt counts as an auth failure, so shouldRetry forces one extra
             // try after a first-attempt failure.
@@ -173,7 +173,7 @@ namespace MOCommunicator
 
                     if (isThrottle)
                     {
-                        int delayMs = defaultDelayMilliseconds;
+                        int throttleDelayMs = delayMs;
 
                         // Retry-After is honoured only as whole seconds, so "5" waits 5000 ms; any
                         // other form keeps the default delay.
@@ -182,7 +182,7 @@ namespace MOCommunicator
                             var retryAfter = response.Headers.First(h => h.Name.Equals("Retry-After", StringComparison.OrdinalIgnoreCase));
                             if (int.TryParse(retryAfter.Value?.ToString(), out int delaySeconds))
                             {
-                                delayMs = delaySeconds * 1000; 
+                                throttleDelayMs = delaySeconds * 1000; 
                             }
                         }
                         logger.WriteLog($"[Error] throttle  attempt {attempt} retry after {attempt}s ");
@@ -191,7 +191,7 @@ namespace MOCommunicator
                         // through to be returned.
                         if (attempt < maxRetries)
                         {
-                            Thread.Sleep(delayMs);
+                            Thread.Sleep(throttleDelayMs);
                             continue;
                         }
                     }
@@ -200,7 +200,7 @@ namespace MOCommunicator
                     if (shouldRetry && attempt < maxRetries)
                     {                        
                         logger.WriteLog($"[Error] Something went wrong ( RETRY ACTIVE) Error attempt {attempt} retry after {attempt}s ");
-                        Thread.Sleep(defaultDelayMilliseconds);
+                        Thread.Sleep(delayMs);
                         continue;
                     }
 
@@ -224,8 +224,8 @@ namespace MOCommunicator
                     {
                         error += " - Max retry attempts reached.";
                     }
-                    Thread.Sleep(defaultDelayMilliseconds);
-                    logger.WriteLog($" sleeped for {defaultDelayMilliseconds} mile seconds ");
+                    Thread.Sleep(delayMs);
+                    logger.WriteLog($" sleeped for {delayMs} mile seconds ");
                     continue;
                 }
             }

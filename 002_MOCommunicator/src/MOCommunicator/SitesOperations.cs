@@ -46,7 +46,7 @@ namespace MOCommunicator
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(GraphEndpoints.Graph);
                 string error = "";
                 string url = "/v1.0/sites?search=*&$top=300";
 
@@ -204,7 +204,7 @@ namespace MOCommunicator
             error = string.Empty;
             try
             {
-                var client = new RestSharp.RestClient("https://graph.microsoft.com");
+                var client = new RestSharp.RestClient(GraphEndpoints.Graph);
                 var url = "/v1.0/sites/" + siteid + "/sites";
                 var request = new RestSharp.RestRequest(url);
                 request.AddHeader("Authorization", "Bearer " + token);
@@ -250,7 +250,7 @@ namespace MOCommunicator
             var result = new List<ItemDetails>();
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(GraphEndpoints.Graph);
                 string url = $"/v1.0/sites/{siteId}/drives/{driveId}/root/children";
 
                 var request = new RestRequest(url);
@@ -288,7 +288,7 @@ namespace MOCommunicator
         public async Task<List<string>> GetFilesFromSiteAsync(string token, string siteid, string siteName)
         {
             var resultList = new List<string>();
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
             resultList.Add($"SiteId: {siteid}");
 
             string sharepointPath = siteName + "_backup";
@@ -402,7 +402,7 @@ namespace MOCommunicator
         public async Task<List<PageDetail>> GetPageDetail(string token, string siteid)
         {
             var result = new List<PageDetail>();
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
             var request = new RestRequest("/v1.0/sites/" + siteid + "/pages");
             request.AddHeader("Authorization", "Bearer " + token);
 
@@ -447,7 +447,7 @@ namespace MOCommunicator
         /// </summary>
         public async Task<(long Size, string DownloadUrl, string FileName)> GetFileDetailsAsync(string token, string driveId, string fileId)
         {
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
             var request = new RestRequest($"/v1.0/drives/{driveId}/items/{fileId}");
             request.AddHeader("Authorization", "Bearer " + token);
 
@@ -735,7 +735,7 @@ namespace MOCommunicator
 
                             // The base address already ends in /v1.0, so the resource path below
                             // is relative and has no leading slash.
-                            var client = new RestClient("https://graph.microsoft.com/v1.0");
+                            var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                             var request = new RestRequest($"drives/{driveId}/items/{fileId}/content");
                             request.AddHeader("Authorization", "Bearer " + acctoken);
                             request.AddHeader("Range", $"bytes={startOffset}-{endOffset}");
@@ -827,7 +827,7 @@ namespace MOCommunicator
             try
             {
                 
-                var client = new RestClient("https://graph.microsoft.com/v1.0");
+                var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                 
                 string path;
 
@@ -900,7 +900,7 @@ namespace MOCommunicator
         {
             var result = new List<ItemDetails>();
 
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
 
             try
             {
@@ -1027,7 +1027,7 @@ namespace MOCommunicator
         {
             var result = new List<ItemDetails>();
 
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
             try
             {
                 logger = new LogGenerator("d", "2323");
@@ -1158,7 +1158,7 @@ namespace MOCommunicator
         {
             var result = new List<ItemDetails>();
 
-            var client = new RestClient("https://graph.microsoft.com");
+            var client = new RestClient(GraphEndpoints.Graph);
             logger = new LogGenerator("d", "2323");
             try
             {
@@ -1234,7 +1234,7 @@ namespace MOCommunicator
 
             try
             {
-                var client = new RestClient("https://graph.microsoft.com");
+                var client = new RestClient(GraphEndpoints.Graph);
 
                 // ---------------------------------------------------
                 // 1️⃣ Get Site ID

@@ -68,7 +68,7 @@ namespace MOCommunicator
                         new AuthenticationHeaderValue("Bearer", token);
 
                     // Create at root of To Do
-                    string url = $"https://graph.microsoft.com/v1.0/users/{userSmtp}/todo/lists";
+                    string url = GraphEndpoints.Graph + $"/v1.0/users/{userSmtp}/todo/lists";
 
                     var payload = new { displayName = displayName };
                     string json = JsonConvert.SerializeObject(payload);
@@ -124,7 +124,7 @@ namespace MOCommunicator
 
                     // "defaultTaskList" is used as a list segment in place of a real list id.
                     string listSegment = string.IsNullOrEmpty(listId) ? "defaultTaskList" : listId;
-                    string url = $"https://graph.microsoft.com/v1.0/users/{userSmtp}/todo/lists/{listSegment}/tasks/{taskId}";
+                    string url = GraphEndpoints.Graph + $"/v1.0/users/{userSmtp}/todo/lists/{listSegment}/tasks/{taskId}";
 
                     HttpResponseMessage response = httpClient.GetAsync(url).Result;
                     string responseContent = response.Content.ReadAsStringAsync().Result;
@@ -177,12 +177,12 @@ namespace MOCommunicator
                     if (parentFolder)
                     {
                         // Root-level folders
-                        url = "https://graph.microsoft.com/v1.0/users/" + userId + "/todo/lists";
+                        url = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/todo/lists";
                     }
                     else
                     {
                         // Items of the given list
-                        url = $"https://graph.microsoft.com/v1.0/users/{userId}/todo/lists/{parentFolderId}/tasks";
+                        url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/todo/lists/{parentFolderId}/tasks";
                     }
 
                     HttpResponseMessage response = httpClient.GetAsync(url).Result;
@@ -259,7 +259,7 @@ namespace MOCommunicator
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                     string listId = string.IsNullOrEmpty(taskFolderId) ? "defaultTaskList" : taskFolderId;
-                    string url = $"https://graph.microsoft.com/v1.0/users/{userId}/todo/lists/{listId}/tasks";
+                    string url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/todo/lists/{listId}/tasks";
 
                     // Pagination handling
                     while (!string.IsNullOrEmpty(url))

@@ -68,7 +68,7 @@ namespace MOCommunicator
 
                 m_objLogger.WriteLog("Fetching new EWS token...", 64, "GetEWSToken");
 
-                string tokenEndpoint = $"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token";
+                string tokenEndpoint = GraphEndpoints.Login + $"/{m_StrTenantID}/oauth2/v2.0/token";
                 RestClient client = new RestClient(tokenEndpoint);
                 RestRequest request = new RestRequest("", Method.Post);
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
@@ -137,7 +137,7 @@ namespace MOCommunicator
 
                 string WebAPIScope = "https://graph.microsoft.com/.default";
 
-                RestClient oClient = new RestClient($"https://login.microsoftonline.com/{m_StrTenantID}/oauth2/v2.0/token");
+                RestClient oClient = new RestClient(GraphEndpoints.Login + $"/{m_StrTenantID}/oauth2/v2.0/token");
                 RestRequest oRequest = new RestRequest("", Method.Post);
                 oRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 oRequest.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);

@@ -19,7 +19,7 @@ namespace MOCommunicator
     public class UserOperations
     {
         LogGenerator m_objLogger = null;
-        private readonly string _baseUrl = "https://graph.microsoft.com/v1.0";
+        private readonly string _baseUrl = GraphEndpoints.Graph + "/v1.0";
         private CExecutionHandlerForBackend m_CExeHandler = null;
         public UserOperations()
         {
@@ -133,7 +133,7 @@ namespace MOCommunicator
                         // nextLink is absolute, so the base is stripped to make a path relative to
                         // the client's base URL. Its query string, including the skip token, is
                         // kept.
-                        url = nextLink.Replace("https://graph.microsoft.com/v1.0", "");
+                        url = nextLink.Replace(GraphEndpoints.Graph + "/v1.0", "");
                     }
                     else
                     {
