@@ -68,7 +68,7 @@ namespace LorraVia
         /// async void: callers cannot await completion or observe exceptions, so the work runs to
         /// the end on its own and reports only through the log and progress files.
         /// </summary>
-        public async void SaveMessage(CommonAPI.User UserID, LogGenerator logger)
+        public async void SaveMessage(User UserID, LogGenerator logger)
         {
             var user = "";
             user = UserID.UserId;
@@ -362,7 +362,7 @@ namespace LorraVia
         /// Handles only entries of selectivelist whose Id is this user, with a non-empty Paths and
         /// isSelected true.
         /// </summary>
-        public async Task selectiveMailBoxPst(CommonAPI.User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
         {
             try
             {

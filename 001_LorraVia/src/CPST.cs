@@ -5,6 +5,7 @@ using CommonAPI;
 using LicenseApi;
 using LocalOprations;
 using MOCommunicator;
+using FolderInfo = Aspose.Email.Storage.Pst.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.IO;

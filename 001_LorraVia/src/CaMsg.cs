@@ -4,6 +4,7 @@ using LicenseApi;
 using LocalOprations;
 using MOCommunicator;
 using static MOCommunicator.calendraOpBrameToAPI;
+using FolderInfo = MOCommunicator.calendraOpBrameToAPI.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

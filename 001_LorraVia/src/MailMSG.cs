@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices.JavaScript;
 using System.Threading.Tasks;
-using User = MOCommunicator.User;
 
 namespace LorraVia
 {
@@ -87,7 +86,7 @@ namespace LorraVia
 
         }
         
-        public async void SaveMessage(MOCommunicator.User UserID, LogGenerator logger)
+        public async void SaveMessage(User UserID, LogGenerator logger)
         {
             try
             {
@@ -126,7 +125,7 @@ namespace LorraVia
             }
         }
 
-        public async Task selectiveMailBoxPst(MOCommunicator.User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
         {
             var user = UserID.UserId;
             var error = "";
@@ -139,9 +138,9 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: true);
+                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
                 m_fileprogresssataus.FileId = file.Name;
-                fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
 
                 var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
                 string senderFolder = Path.Combine(SaveFolder, SanitizeFolderName(file.Name));
@@ -202,14 +201,14 @@ namespace LorraVia
                             if (m_demo && maiseaded > 100)
                             {
                                 m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
                            
                                 break;
                             }
 
                             m_fileprogresssataus.FileSize = msgRes.Data.Count().ToString();
                             m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                            fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
 
                             var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
 
@@ -238,7 +237,7 @@ namespace LorraVia
                 }
 
                 m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
 
              
 
@@ -269,14 +268,14 @@ namespace LorraVia
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
-                fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: true);
+                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
 
                 foreach (var folder in folders)
                 {
                     try
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: true);
+                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
 
                         m_fileprogresssataus.FileId = folder.displayName;
                         m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
@@ -344,12 +343,12 @@ namespace LorraVia
                                     if(m_demo && maiseaded > 100)
                                     {
                                         m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
                                         break;
                                     }
 
                                     m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
 
                                     var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
                                     if (mimeRes?.IsSuccess == true && mimeRes.MimeBytes != null)
@@ -374,7 +373,7 @@ namespace LorraVia
                         }
 
                         m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, isFullScan: false);
+                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
 
                         var _status = new FileProgressStatus
                         {

@@ -11,6 +11,7 @@ using CommonAPI;
 using System.Globalization;
 using LocalOprations;
 using System.Data.SQLite;
+using FolderInfo = Aspose.Email.Storage.Pst.FolderInfo;
 
 namespace LorraVia
 {

@@ -23,7 +23,7 @@ namespace LorraVia
         /// next one, so only one is held at a time.
         /// </summary>
         private Semaphore m_SemaphoreForUsersControl = new Semaphore(3, 3);
-        private Credentials m_SrcCred = new Credentials();
+        private CommonAPI.Credential m_SrcCred = new CommonAPI.Credential();
         CExecutionHandlerForBackend m_objExecutionHandler;
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
@@ -46,7 +46,7 @@ namespace LorraVia
         public async void startBackup(CommonAPI.Job objJob, LogGenerator logger)
         {
             m_jonid = objJob.Id;
-            m_SrcCred = new Credentials
+            m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
                 ClientId = objJob.SourceCredential.ClientId,

@@ -2,6 +2,7 @@ using CommonAPI;
 using LocalOprations;
 using MOCommunicator;
 using static MOCommunicator.calendraOpBrameToAPI;
+using FolderInfo = MOCommunicator.calendraOpBrameToAPI.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -49,7 +50,7 @@ public class MigrationCalenderJob
     XmlUserMappingService objMappingService = new XmlUserMappingService();
     XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
     
-    Credentials m_SrcCred = new Credentials();
+    CommonAPI.Credential m_SrcCred = new CommonAPI.Credential();
 
     private bool m_demo = false;
     private bool Selective = false;
@@ -70,7 +71,7 @@ public class MigrationCalenderJob
     {
         m_jobId = objJob.Id;
 
-        m_SrcCred = new Credentials()
+        m_SrcCred = new CommonAPI.Credential()
         {
             TenantId = objJob.SourceCredential.TenantId,
             ClientId = objJob.SourceCredential.ClientId,

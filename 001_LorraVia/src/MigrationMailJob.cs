@@ -9,6 +9,7 @@ namespace LorraVia
     using LicenseApi;
     using LocalOprations;
     using MOCommunicator;
+    using FolderInfo = Aspose.Email.Storage.Pst.FolderInfo;
     using Solrevo.Office365Backup.Models;
 
     public class MigrationMailJob
@@ -24,8 +25,8 @@ namespace LorraVia
         /// </summary>
         private Semaphore m_SemaphoreForUsersControl = new Semaphore(3, 3);
         private ToolVersion m_ToolVersion = ToolVersion.Trial;
-        private Credentials m_SrcCred = new Credentials();
-        private Credentials m_DesCred = new Credentials();
+        private CommonAPI.Credential m_SrcCred = new CommonAPI.Credential();
+        private CommonAPI.Credential m_DesCred = new CommonAPI.Credential();
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         private TokkenHandler? m_objTokenHandler;
@@ -63,7 +64,7 @@ namespace LorraVia
             {
                 FileEx = ".pst";
             }
-            m_SrcCred = new Credentials { TenantId = objJob.SourceCredential.TenantId, ClientId = objJob.SourceCredential.ClientId, ClientSecret = objJob.SourceCredential.ClientSecret };
+            m_SrcCred = new CommonAPI.Credential { TenantId = objJob.SourceCredential.TenantId, ClientId = objJob.SourceCredential.ClientId, ClientSecret = objJob.SourceCredential.ClientSecret };
             if (m_SrcCred != null && objJob.DestinationPath != null)
             {
 

@@ -41,7 +41,7 @@ namespace LorraVia
         private readonly Semaphore m_SemaphoreForUsersControl = new(3, 3);
         private readonly bool m_demo;
         private bool Selective;
-        Credential m_sred = new Credential();
+        CommonAPI.Credential m_sred = new CommonAPI.Credential();
         string JobId = string.Empty;
         string startDate = string.Empty;
         string enddate = string.Empty;
@@ -63,7 +63,7 @@ namespace LorraVia
 
 
             JobId = objJob.Id;
-            m_sred = new Credential
+            m_sred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
                 ClientId = objJob.SourceCredential.ClientId,

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Aspose.Email.Mapi;
 using CommonAPI;
 using LocalOprations;
-using MigrationBackup.Views;
 using MOCommunicator;
 
 namespace LorraVia

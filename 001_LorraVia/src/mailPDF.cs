@@ -579,7 +579,7 @@ namespace LorraVia
                     logger.WriteLog("Stopped by user", 530, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.User, StatusEnum.Stopped, "stopped by user");
                     m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, isFullwrite: false);
+                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
                     return true;
                 }
             }
