@@ -35,6 +35,8 @@ namespace Tests
 
             _server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, DataFolder, "--urls", "http://127.0.0.1:0" }, RedirectStandardOutput = true });
             string first = _server.StandardOutput.ReadLine() ?? "";
+            if (!first.StartsWith("GraphStandIn listening on "))
+                throw new InvalidOperationException("The Graph stand-in did not start: " + first);
             Environment.SetEnvironmentVariable("M365_ENDPOINT", first.Substring(first.LastIndexOf(' ') + 1));
             _server.StandardOutput.ReadToEndAsync();
         }
