@@ -13,6 +13,8 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using static MOCommunicator.OneDriveOperations;
 
+namespace EnumOneDrive;
+
 public partial class OneDriveEnurum
 {
     MOCommunicator.TokkenHandler m_objTokenHandler = null;
@@ -32,10 +34,19 @@ public partial class OneDriveEnurum
         m_objLogger = logger;
         m_CExeHandler = exeHandler;
     }
+
+    /// <summary>
+    /// For the backend: startBackup takes the credentials, logger and stop handler from the job.
+    /// </summary>
+    public OneDriveEnurum()
+    {
+    }
     public async Task startBackup(CommonAPI.Job objJob, CommonAPI.LogGenerator objLogger)
     {
 
         List<Task> LiSiteList = new List<Task>();
+        m_objLogger = objLogger;
+        m_CExeHandler ??= new CExecutionHandlerForBackend(new XmlExecutionStatusService(), objJob.Id);
 
         if (!objJob.isDriveSelected)
         {
@@ -90,6 +101,7 @@ public partial class OneDriveEnurum
                     User mapping = new User
                     {
                         UserId = userID.Id,
+                        Name = userID.Name,
                         destination = desitnationPath
                     };
 
@@ -122,7 +134,6 @@ public partial class OneDriveEnurum
             string user = UserID.UserId;
 
             // 1. Initial Authentication (Admin/App Token)
-            logger = new CommonAPI.LogGenerator("UserID", "");
             TokkenHandler srcToken = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
             m_objTokenHandler = srcToken;
             string token = srcToken.GetToken(ref error);
@@ -134,7 +145,7 @@ public partial class OneDriveEnurum
             }
 
             // 2. Prepare Local Path
-            string basePath = UserID.Name;
+            string basePath = Path.Combine(UserID.destination, UserID.Name);
             string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
 
             // 3. Start Recursive Fetching

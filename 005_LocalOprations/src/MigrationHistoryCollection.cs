@@ -32,9 +32,9 @@ namespace LocalOprations
         {
             _directory = PathHelper.GetMigrationDetailsDirectoryPath(jobId, sessionId, type, userId);
             // The mutex name is derived from the directory, so every process handling the same
-            // job, session, type and user shares one lock; backslashes are replaced because they
-            // are not allowed after the Global\ prefix.
-            string mutexName = $@"Global\MigrationHistory_{_directory.Replace("\\", "_")}";
+            // job, session, type and user shares one lock; path separators are replaced because
+            // they are not allowed after the Global\ prefix.
+            string mutexName = $@"Global\MigrationHistory_{_directory.Replace("\\", "_").Replace("/", "_")}";
             _mutex = new Mutex(false, mutexName);
         }
             

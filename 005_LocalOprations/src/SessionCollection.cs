@@ -36,10 +36,10 @@ namespace LocalOprations
             try
             {
                 _filePath = PathHelper.GetSessionsListFilePath(jobId);
-                // Backslashes and the drive colon are stripped so the file path can become part of
-                // a Global\ mutex name; processes working on the same sessions file then share one
-                // lock.
-                string mutexName = @"Global\XmlSession_" + _filePath.Replace("\\", "_").Replace(":", "");
+                // Path separators and the drive colon are stripped so the file path can become
+                // part of a Global\ mutex name; processes working on the same sessions file then
+                // share one lock.
+                string mutexName = @"Global\XmlSession_" + _filePath.Replace("\\", "_").Replace("/", "_").Replace(":", "");
                 _mutex = new Mutex(false, mutexName);
             }
             catch (Exception Ex)

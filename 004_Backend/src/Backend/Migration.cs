@@ -211,7 +211,7 @@ namespace Backend
             try
             {
                 LorraVia.MigrationMailJob objMigrationMailJob = new LorraVia.MigrationMailJob();
-                objMigrationMailJob.startBackup(m_JobObj, objLogger);
+                objMigrationMailJob.startBackup(m_JobObj, objLogger).Wait();
             }
             catch (Exception)
             {
@@ -224,7 +224,7 @@ namespace Backend
             try
             {
                 EnumSharePoint.MigrationSharePoint objMigrationSharePoint = new EnumSharePoint.MigrationSharePoint(); ;
-                objMigrationSharePoint.startBackup(m_JobObj, objLogger);
+                objMigrationSharePoint.startBackup(m_JobObj, objLogger).Wait();
             }
             catch (Exception)
             {
@@ -236,7 +236,7 @@ namespace Backend
             try
             {
                 EnumOneDrive.OneDriveEnurum oneDriveEnurum = new EnumOneDrive.OneDriveEnurum();
-                oneDriveEnurum.startBackup(m_JobObj, objLogger);
+                oneDriveEnurum.startBackup(m_JobObj, objLogger).Wait();
 
             }
             catch (Exception)

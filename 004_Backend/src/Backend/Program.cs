@@ -115,6 +115,11 @@ namespace Backend
 
             XmlJobStorageService objJob = new XmlJobStorageService();
             Job job = objJob.GetJob(JobId);
+            if (job == null)
+            {
+                Console.WriteLine("No saved job has the id " + JobId + ".");
+                return;
+            }
 
             // A new job object is built from the stored job so it can also carry the credentials
             // and the item lists sorted above.
@@ -126,16 +131,16 @@ namespace Backend
 
             // Each list goes into the job property that the backup classes read, so keep both
             // sides in step if you rename a list.
-            job1.SitesList = OneDriveUsersListObj;
-            job1.MailBoxUsersList = SitesListObj;
+            job1.SitesList = SitesListObj;
+            job1.MailBoxUsersList = OneDriveUsersListObj;
             job1.OneDriveUsersList = MailBoxUsersListObj;
             job1.SharePointBool = job.SharePointBool;
             job1.MailselectiveBackup = job.MailselectiveBackup;
             job1.OneDriveBackupBool = job.OneDriveBackupBool;
             job1.DestinationPath = job.DestinationPath;
             job1.OneDriveSelect = onedriveSelect;
-            job1.SiteListSelect = siteListSelect;
-            job1.MailBoxSelect = mailBoxSelect;
+            job1.SiteListSelect = mailBoxSelect;
+            job1.MailBoxSelect = siteListSelect;
             job1.Hir = job.Hir;
             job1.incrementalSharePoint = job.incrementalSharePoint;
             job1.incrementalOndrive = job.incrementalOndrive;
