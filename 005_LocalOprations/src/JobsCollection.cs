@@ -68,6 +68,7 @@ namespace LocalOprations
                     SharePointBool = jobObj.SharePointBool,
                     OneDriveBackupBool = jobObj.OneDriveBackupBool,
                     isDriveSelected = jobObj.isDriveSelected,
+                    isSitesSelected = jobObj.isSitesSelected,
                     isMailBoxSelected = jobObj.isMailBoxSelected,
                     isCalendarSelected = jobObj.isCalendarSelected,
                     MailselectiveBackup = jobObj.MailselectiveBackup,

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
-using System.Data.SQLite;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
@@ -450,6 +449,8 @@ namespace Solrevo.Office365Backup.ViewModels
 
 
             m_objMainJob = CJobConfig.jobDetails;
+            // ".pst", ".eml", ".msg" or ".pdf", as Job.BackupFormat is read by the backend.
+            m_objMainJob.BackupFormat = MailboxFormats.Where(f => f.IsSelected).Select(f => "." + f.Title.ToLowerInvariant()).FirstOrDefault();
 
             CreateJob(jobTrigger, maxTime);
 
@@ -495,7 +496,7 @@ namespace Solrevo.Office365Backup.ViewModels
                      .OrderBy(p => p.IsFile)
                      .ToList();
 
-                        if (m_objMainJob.isOneDriveSelected)
+                        if (m_objMainJob.isDriveSelected)
                         {
                             for (int i = 0; i < oneDriveUsers.Count; i++)
                             {
@@ -519,7 +520,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     .OrderBy(p => p.IsFile)
                     .ToList();
 
-                        if (m_objMainJob.isOneDriveSelected)
+                        if (m_objMainJob.isDriveSelected)
                         {
                             for (int i = 0; i < oneDriveUsers.Count; i++)
                             {
@@ -830,14 +831,6 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
                     var taskDefinition = ts.NewTask();
                     taskDefinition.RegistrationInfo.Description = "Solrevo Backup Job";
-                    // A fixed daily 09:00 trigger is always added, in addition to the trigger
-                    // built from the user's schedule.
-                    taskDefinition.Triggers.Add(new DailyTrigger
-                    {
-                        StartBoundary = DateTime.Today + TimeSpan.FromHours(9),
-                        DaysInterval = 1
-
-                    });
 
                     string exePath = PathHelper.GetBackendExePath();
                     taskDefinition.Actions.Add(new ExecAction(exePath, m_objMainJob.Id, null));

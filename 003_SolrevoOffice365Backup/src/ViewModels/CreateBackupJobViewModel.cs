@@ -142,12 +142,12 @@ namespace Solrevo.Office365Backup.ViewModels
                             "Back up all available data from the selected source.",
                             "Recommended for first-time or full backup.",
                             "/Images/COMPLETE BACKUP.png",
-                            false),
+                            true),
                         new("Selective Backup",
                             "Choose specific folders, files, sites, or items to back up.",
                             "You will select the data in the next step.",
                             "/Images/SELECTIVE BACKUP.png",
-                            true)
+                            false)
                     };
 
                     BackupSelection = new BackupSelectionStepViewModel(source => SelectedBackupSource = source);
@@ -263,10 +263,11 @@ namespace Solrevo.Office365Backup.ViewModels
 
 
         /// <summary>
-        /// Setting the step refreshes the button texts and the step markers. The value itself is
-        /// not range checked; NextStep and BackOrCancel keep it within 1 to 5.
+        /// Setting the step refreshes the button texts, the validation message and the step
+        /// markers. The value itself is not range checked; NextStep and BackOrCancel keep it
+        /// within 1 to 5.
         /// </summary>
-        public int CurrentStepNumber { get => currentStepNumber; set { currentStepNumber = value; OnPropertyChanged(nameof(CurrentStepNumber)); OnPropertyChanged(nameof(BackButtonText)); OnPropertyChanged(nameof(NextButtonText)); RefreshSteps(); } }
+        public int CurrentStepNumber { get => currentStepNumber; set { currentStepNumber = value; OnPropertyChanged(nameof(CurrentStepNumber)); OnPropertyChanged(nameof(BackButtonText)); OnPropertyChanged(nameof(NextButtonText)); OnPropertyChanged(nameof(ValidationMessage)); RefreshSteps(); } }
         public string BackButtonText => CurrentStepNumber == 1 ? "Cancel" : "Back";
         public string SelectedBackupSource
         {
@@ -395,9 +396,13 @@ namespace Solrevo.Office365Backup.ViewModels
             {
                 if (CurrentStepNumber == 5)
                 {
-                    BackupOptions.triger();
+                    // CreateJob validates and gives the job its id; a refused job is neither saved
+                    // nor scheduled, and the wizard stays on step 5 with its selections.
                     CreateJob();
-                    // The flag is cleared right after CreateJob, so each Create press on step 5
+                    if (!isJobCreated)
+                        return;
+                    BackupOptions.triger();
+                    // The flag is cleared right after saving, so each Create press on step 5
                     // goes through the validation check again.
                     isJobCreated = false;
                     IsJobCreatedPopupVisible = true;
@@ -538,6 +543,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 }
                 else
                 {
+                    IsConnectionVerified = true;
                     System.Windows.MessageBox.Show(
                      "You are verified successfully.",
                      "Solrevo Office 365 Backup",

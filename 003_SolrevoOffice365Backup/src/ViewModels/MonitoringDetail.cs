@@ -1,6 +1,7 @@
 using CommonAPI;
 using LocalOprations;
 using Microsoft.Win32.TaskScheduler;
+using Action = System.Action;
 using Solrevo.Office365Backup.Views;
 using System.Collections.ObjectModel;
 using System.Windows;
@@ -35,10 +36,9 @@ namespace Solrevo.Office365Backup.ViewModels
         }
 
         /// <summary>
-        /// Static, so the paused flag is shared by every detail screen and stays set after
-        /// navigating away. The constructor derives IsJobRunning from it.
+        /// The paused flag of this job's monitor. The constructor derives IsJobRunning from it.
         /// </summary>
-        private static bool _isPaused;
+        private bool _isPaused;
 
         public TaskState StatusC { get; set; }
 

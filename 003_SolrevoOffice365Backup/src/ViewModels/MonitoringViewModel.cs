@@ -1,6 +1,7 @@
 using CommonAPI;
 using LocalOprations;
 using Microsoft.Win32.TaskScheduler;
+using Action = System.Action;
 using Solrevo.Office365Backup.Views;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -61,8 +62,8 @@ namespace Solrevo.Office365Backup.ViewModels
         {
 
 
-            // The stored job is removed first. Then the scheduler folder with the job id as its
-            // name is deleted, subfolders included.
+            // The stored job is removed first. Then the scheduled task named after the job id is
+            // deleted.
             new XmlJobStorageService().Remove(Jobid);
 
             using (TaskService ts = new TaskService())
@@ -70,7 +71,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 var task = ts.FindTask(Jobid, true);
                 if (task != null)
                 {
-                    task.Folder.DeleteFolder(Jobid, true);
+                    task.Folder.DeleteTask(task.Name, false);
 
                 }
             }

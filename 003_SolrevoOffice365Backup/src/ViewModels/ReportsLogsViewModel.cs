@@ -1,6 +1,7 @@
 using CommonAPI;
 using LocalOprations;
 using Microsoft.Win32.TaskScheduler;
+using Action = System.Action;
 using Solrevo.Office365Backup.Models;
 using Solrevo.Office365Backup.Views;
 using System;

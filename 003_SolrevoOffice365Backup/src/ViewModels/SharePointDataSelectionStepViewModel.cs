@@ -114,31 +114,12 @@ namespace Solrevo.Office365Backup.ViewModels
         private ObservableCollection<SelectedItemMetadata> selectedItemsRegistry = new();
 
         /// <summary>
-        /// A fixed list chosen by site name. Any name other than the two matched ones falls back to
-        /// the last list.
+        /// The picked entries of the job's site list: a whole site by its name, a drive, folder or
+        /// file by its path.
         /// </summary>
         public ObservableCollection<string> SelectedPaths
         {
-            get => SelectedSite?.Name switch
-            {
-                "Project Hub" => new() {
-                    "Project Hub > Shared Files > Roadmap",
-                    "Project Hub > Shared Files > Specs",
-                    "Project Hub > Documents > Architecture",
-                    "Project Hub > Documents > Releases"
-                },
-                "Finance Site" => new() {
-                    "Finance Site > Documents > Budgets",
-                    "Finance Site > Documents > Invoices",
-                    "Finance Site > Reports"
-                },
-                _ => new() {
-                    "Marketing Site > Documents > Campaign Assets",
-                    "Marketing Site > Documents > Brand Guidelines",
-                    "Marketing Site > Documents > Proposals",
-                    "Marketing Site > Shared Files > Templates"
-                }
-            };
+            get => new(CJobConfig.jobDetails?.SitesList?.Select(x => x.Paths ?? x.Name) ?? Enumerable.Empty<string>());
         }
 
         private readonly Dictionary<string, SelectableFolderNode> siteNodeMap = new();
@@ -839,11 +820,14 @@ namespace Solrevo.Office365Backup.ViewModels
         /// </summary>
         private void UpdateSummary()
         {
+            Application.Current.Dispatcher.Invoke(() =>
+            {
             SummaryRows.Clear();
             SummaryRows.Add(new SelectionSummaryRow("Selected Source", "SharePoint", "\uE958"));
             SummaryRows.Add(new SelectionSummaryRow("Selected Sites", Sites.Count(x => x.IsSelected).ToString(), "\uE8F4"));
             SummaryRows.Add(new SelectionSummaryRow("Selected Folders", FolderNodes.Count.ToString(), "\uE8B7"));
             SummaryRows.Add(new SelectionSummaryRow("Root Folders Selected", FolderNodes.Count(x => x.IsChecked).ToString(), "\uE8B7"));
+            });
         }
 
         public void reset()
