@@ -5,8 +5,8 @@ using System.Threading;
 namespace LocalOprations
 {
     /// <summary>
-    /// Lets a running job poll its stored status and block in place while that status says Paused
-    /// or Stopped.
+    /// Lets a running job poll its stored status and block in place while that status says
+    /// Paused.
     /// </summary>
     public class CExecutionHandlerForBackend
     {
@@ -20,8 +20,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Returns Error when the read fails or throws. Both Stopped and Paused lead into the wait
-        /// loop, and the status is read again once it ends.
+        /// Returns Error when the read fails or throws. Paused leads into the wait loop, and the
+        /// status is read again once it ends; Stopped is returned, so the caller ends its work.
         /// </summary>
         public CommonAPI.StatusEnum GetCurrentJobStatus() {
 
@@ -32,7 +32,7 @@ namespace LocalOprations
                 ObjSatus = m_ExeServiceobj.Read(m_JobId).Status;
 
                 // Handle Pause
-                if (ObjSatus == CommonAPI.StatusEnum.Stopped || ObjSatus == CommonAPI.StatusEnum.Paused)
+                if (ObjSatus == CommonAPI.StatusEnum.Paused)
                 {
                     HandlePause();
                     ObjSatus = m_ExeServiceobj.Read(m_JobId).Status;
@@ -43,11 +43,18 @@ namespace LocalOprations
             return ObjSatus;
         }
 
-        public void UpdateCurrentJobStatus(StatusEnum objStatusEnum) { }
+        /// <summary>
+        /// Stores the status of the job, e.g. at the start of a run, so that an earlier stop or
+        /// pause does not hold the new run.
+        /// </summary>
+        public void UpdateCurrentJobStatus(StatusEnum objStatusEnum)
+        {
+            m_ExeServiceobj.Update(m_JobId, new CommonAPI.ExecutionStatus { JobId = m_JobId, Status = objStatusEnum });
+        }
 
         /// <summary>
         /// Rewrites Paused every five seconds and returns once the stored status is anything other
-        /// than Paused or Stopped. A null read throws and ends the wait silently.
+        /// than Paused. A null read throws and ends the wait silently.
         /// </summary>
         private void HandlePause()
         {
@@ -67,7 +74,7 @@ namespace LocalOprations
                     Thread.Sleep(5000); // check every five seconds
                     ObjStatus = m_ExeServiceobj.Read(m_JobId).Status;
                 }
-                while (ObjStatus == CommonAPI.StatusEnum.Stopped || ObjStatus == CommonAPI.StatusEnum.Paused);
+                while (ObjStatus == CommonAPI.StatusEnum.Paused);
             }
             catch (Exception) { }
         }

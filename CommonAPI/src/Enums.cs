@@ -2,7 +2,8 @@ namespace CommonAPI
 {
     /// <summary>
     /// States of jobs and items. Names that stand for one state share its value, so a state
-    /// written under one name equals the state tested under another; XML keeps the first name.
+    /// written under one name equals the state tested under another (every name of a stop
+    /// request is Stopped); XML keeps the first name.
     /// </summary>
     public enum StatusEnum
     {
@@ -13,7 +14,6 @@ namespace CommonAPI
         Resuming,
         Paused,
         PausedByApp,
-        Stopping,
         Stopped,
         JobStopped,
         Cancelled,
@@ -25,8 +25,9 @@ namespace CommonAPI
 
         Progress = InProgress,
         paused = Paused,
-        stopping = Stopping,
-        JobStopping = Stopping,
+        Stopping = Stopped,
+        stopping = Stopped,
+        JobStopping = Stopped,
         stopped = Stopped,
         Stop = Stopped,
         Processstop = Stopped,

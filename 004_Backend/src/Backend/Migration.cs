@@ -47,6 +47,8 @@ namespace Backend
 
                 CExecutionHandlerForBackend objExecutionHandler =
                                      new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_JobObj.Id);
+                // A stop or pause left from an earlier run does not hold this one.
+                objExecutionHandler.UpdateCurrentJobStatus(StatusEnum.InProgress);
 
                 XmlSessionService objSessionService = new XmlSessionService(m_JobObj.Id);
                 // The session id is stored on the job before the backups start, because each
