@@ -2,7 +2,9 @@ using CommonAPI;
 using LocalOprations;
 using MOCommunicator;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace EnumSharePoint
@@ -16,6 +18,8 @@ namespace EnumSharePoint
         private SitesOperations m_objSites;
         private CExecutionHandlerForBackend m_CExeHandler;
         private readonly XmlUserMappingService m_objMappingService = new XmlUserMappingService();
+        private string m_DateFilter;
+        private string m_FileError;
 
         public async Task startBackup(Job objJob, LogGenerator objLogger)
         {
@@ -34,14 +38,17 @@ namespace EnumSharePoint
 
             m_CExeHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), objJob.Id);
             m_objSites = new SitesOperations(cred.TenantId, cred.ClientId, cred.ClientSecret, objLogger);
-            string backupFolder = Path.Combine(objJob.DestinationPath, "SharePoint_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            m_DateFilter = objJob.dateFilterSharepoint;
+            // An incremental job writes into the same dateless folder on every run, as the mail job does.
+            string backupFolder = Path.Combine(objJob.DestinationPath, "SharePoint_Backup" + (objJob.incrementalSharePoint ? "" : DateTime.Now.ToString("yyyyMMdd_HHmmss")));
 
             foreach (Items site in objJob.SitesList)
             {
                 if (m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                 {
                     objLogger.WriteLog("Process Stopped by User");
-                    break;
+                    m_objMappingService.UpdateStatus(objJob.Id, site.Id, TypeEnum.SharePoint, StatusEnum.Stopped, "Stopped By User");
+                    continue;
                 }
 
                 try
@@ -55,15 +62,33 @@ namespace EnumSharePoint
                         continue;
                     }
 
+                    // In a selective job a site with picked folders or files gets only those; a site
+                    // without any is backed up whole.
+                    List<Items> picks = objJob.SharePointBool && objJob.SiteListSelect != null
+                        ? objJob.SiteListSelect.Where(x => x.Id == site.Id && x.isSelected && x.Paths != null && x.Paths != "//").ToList()
+                        : new List<Items>();
+                    m_FileError = null;
                     string sitePath = Path.Combine(backupFolder, site.Name ?? site.Id);
                     foreach (var drive in await m_objSites.GetDrivesAsync(token, site.Id, objLogger, m_CExeHandler))
                     {
-                        await SaveFolder(token, objJob.Id, site.Id, drive.Id, "root", Path.Combine(sitePath, drive.Name), objLogger);
+                        string drivePath = Path.Combine(sitePath, drive.Name);
+                        if (picks.Count == 0)
+                            await SaveFolder(token, objJob.Id, site.Id, drive.Id, "root", drivePath, objLogger);
+
+                        foreach (Items pick in picks.Where(x => x.driveId == drive.Id))
+                        {
+                            string pickPath = Path.Combine(drivePath, pick.folderPaths ?? "", pick.Name);
+                            if (pick.folderId != null)
+                                await SaveFolder(token, objJob.Id, site.Id, drive.Id, pick.folderId, pickPath, objLogger);
+                            else
+                                await SaveFile(token, objJob.Id, site.Id, drive.Id, pick.fileId, pick.Name,
+                                    (await m_objSites.GetFileDetailsAsync(token, drive.Id, pick.fileId)).Size, pickPath, objLogger);
+                        }
                     }
 
                     bool stopped = m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopped;
                     m_objMappingService.UpdateStatus(objJob.Id, site.Id, TypeEnum.SharePoint,
-                        stopped ? StatusEnum.Stopped : StatusEnum.Success, stopped ? "Stopped By User" : null);
+                        stopped ? StatusEnum.Stopped : m_FileError != null ? StatusEnum.Failed : StatusEnum.Success, stopped ? "Stopped By User" : m_FileError);
                 }
                 catch (Exception ex)
                 {
@@ -92,20 +117,31 @@ namespace EnumSharePoint
                     continue;
                 }
 
-                var progress = new FileProgressStatus
-                {
-                    JobId = jobId,
-                    UserId = siteId,
-                    FileId = item.Id,
-                    FileName = item.Name,
-                    SourcePath = siteId,
-                    DestinationPath = itemPath,
-                    Status = "Running",
-                    Type = "SharePoint",
-                    UploadedBytes = "0",
-                };
-                await m_objSites.DownloadLargeFileInChunks(token, driveId, item.Id, itemPath, item.Size, progress, jobId, logger);
+                if (EnumOneDrive.OneDriveEnurum.IsInDateRange(m_DateFilter, item.LastdateTime))
+                    await SaveFile(token, jobId, siteId, driveId, item.Id, item.Name, item.Size, itemPath, logger);
             }
+        }
+
+        /// <summary>
+        /// Saves one library file in chunks, with its progress under the job.
+        /// </summary>
+        private async Task SaveFile(string token, string jobId, string siteId, string driveId, string fileId, string name, long size, string itemPath, LogGenerator logger)
+        {
+            var progress = new FileProgressStatus
+            {
+                JobId = jobId,
+                UserId = siteId,
+                FileId = fileId,
+                FileName = name,
+                SourcePath = siteId,
+                DestinationPath = itemPath,
+                Status = "Running",
+                Type = "SharePoint",
+                UploadedBytes = "0",
+            };
+            await m_objSites.DownloadLargeFileInChunks(token, driveId, fileId, itemPath, size, progress, jobId, logger);
+            if (!string.IsNullOrEmpty(progress.Remark))
+                m_FileError = progress.Remark;
         }
     }
 }

@@ -5,6 +5,7 @@ using RestSharp.Serializers.Json;
 using System;
 using System.Buffers;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -28,6 +29,18 @@ public partial class OneDriveEnurum
 
     Credentials m_SrcCred = new Credentials();
 
+    LocalOprations.XmlUserMappingService m_objMappingService = new LocalOprations.XmlUserMappingService();
+
+    LocalOprations.XmlFileProgressService m_objProgressService = new LocalOprations.XmlFileProgressService();
+
+    string m_JobId = "";
+
+    string m_ItemError = null;
+
+    string m_DateFilter = null;
+
+    bool m_Incremental = false;
+
     public OneDriveEnurum( TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, CExecutionHandlerForBackend exeHandler)
     {
         m_objTokenHandler = tokenHandler;
@@ -46,6 +59,9 @@ public partial class OneDriveEnurum
 
         List<Task> LiSiteList = new List<Task>();
         m_objLogger = objLogger;
+        m_JobId = objJob.Id;
+        m_DateFilter = objJob.dateFilterOneDrive;
+        m_Incremental = objJob.incrementalOndrive;
         m_CExeHandler ??= new CExecutionHandlerForBackend(new XmlExecutionStatusService(), objJob.Id);
 
         if (!objJob.isDriveSelected)
@@ -89,8 +105,8 @@ public partial class OneDriveEnurum
             if (CurrentJobStatus == CommonAPI.StatusEnum.Stopping)
             {
                 objLogger.WriteLog("Process Stopped by User", 79, nameof(startBackup));
-
-                break;
+                m_objMappingService.UpdateStatus(m_JobId, userID.Id, TypeEnum.OneDrive, StatusEnum.Stopped, "Stopped By User");
+                continue;
             }
             m_SemaphoreForUsersControl.WaitOne();
 
@@ -106,7 +122,12 @@ public partial class OneDriveEnurum
                     };
 
 
-                    await UserDrive(mapping, objLogger);
+                    // In a selective job a user with picked folders gets only those; a user without
+                    // any is backed up whole.
+                    List<Items> picks = objJob.OneDriveBackupBool && objJob.OneDriveSelect != null
+                        ? objJob.OneDriveSelect.Where(x => x.Id == userID.Id && x.isSelected && x.Paths != null && x.Paths != "//").ToList()
+                        : new List<Items>();
+                    await UserDrive(mapping, objLogger, picks);
 
                 }
                 finally
@@ -126,12 +147,13 @@ public partial class OneDriveEnurum
     }
 
 
-    public async Task UserDrive(User UserID, LogGenerator logger)
+    public async Task UserDrive(User UserID, LogGenerator logger, List<Items> picks = null)
     {
         string error = "";
+        string user = UserID.UserId;
+        m_ItemError = null;
         try
         {
-            string user = UserID.UserId;
 
             // 1. Initial Authentication (Admin/App Token)
             TokkenHandler srcToken = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
@@ -141,29 +163,46 @@ public partial class OneDriveEnurum
             if (!string.IsNullOrEmpty(error))
             {
                 logger.WriteLog($"[Error]: {error}", 135, nameof(UserDrive));
+                m_objMappingService.UpdateStatus(m_JobId, user, TypeEnum.OneDrive, StatusEnum.Failed, error);
                 return;
             }
 
             // 2. Prepare Local Path
             string basePath = Path.Combine(UserID.destination, UserID.Name);
-            string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
+            // An incremental job writes into the same dateless folder on every run, as the mail job does.
+            string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + (m_Incremental ? "" : DateTime.Now.ToString("yyyyMMdd_HHmmss")));
 
             // 3. Start Recursive Fetching
             OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
 
-            List<ItemDetails> result = objMo.GetItems("",user,ref error);
+            picks ??= new List<Items>();
+            List<ItemDetails> result = picks.Count > 0 ? new List<ItemDetails>() : objMo.GetItems("",user,ref error);
 
             if (!string.IsNullOrEmpty(error))
             {
                 logger.WriteLog($"[API Error]: {error}", 153, nameof(UserDrive));
+                m_objMappingService.UpdateStatus(m_JobId, user, TypeEnum.OneDrive, StatusEnum.Failed, error);
                 return;
             }
 
             await ProcessDriveItems(result, token, user, SaveFolder, logger);
+
+            // A pick is one drive item (folder or file), saved under its folder path.
+            foreach (Items pick in picks)
+            {
+                List<ItemDetails> picked = objMo.GetItems(user + "/drive/items/" + (pick.folderId ?? pick.fileId), ref error);
+                m_ItemError = string.IsNullOrEmpty(error) ? m_ItemError : error;
+                await ProcessDriveItems(picked, token, user, Path.Combine(SaveFolder, pick.folderPaths ?? ""), logger);
+            }
+
+            bool stopped = m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopped;
+            m_objMappingService.UpdateStatus(m_JobId, user, TypeEnum.OneDrive,
+                stopped ? StatusEnum.Stopped : m_ItemError != null ? StatusEnum.Failed : StatusEnum.Success, stopped ? "Stopped By User" : m_ItemError);
         }
         catch (Exception ex)
         {
             logger.WriteLog($"[Exception]: {ex.Message}", 168, nameof(UserDrive));
+            m_objMappingService.UpdateStatus(m_JobId, user, TypeEnum.OneDrive, StatusEnum.Failed, ex.Message);
         }
     }
 
@@ -174,6 +213,10 @@ public partial class OneDriveEnurum
         {
             foreach (var item in items)
             {
+                // Checked before each item: a stop ends the walk, a pause holds it here.
+                if (m_CExeHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
+                    return;
+
                 try
                 {
                     if (!item.isFile)
@@ -190,6 +233,7 @@ public partial class OneDriveEnurum
                         if (!string.IsNullOrEmpty(error))
                         {
                             logger.WriteLog($"[child API Error]" + error, 206, nameof(ProcessDriveItems));
+                            m_ItemError = error;
                         }
 
                         await ProcessDriveItems(childItems, token, user, newFolderPath, logger);
@@ -203,13 +247,15 @@ public partial class OneDriveEnurum
 
                         // ✅ Use Size and chunked download
                         long size= item.Size;
-                        await DownloadLargeFileInChunks(token, user, item.Id, filePath, size);
+                        if (IsInDateRange(m_DateFilter, item.Lastupdatetime))
+                            await DownloadLargeFileInChunks(token, user, item.Id, filePath, size);
 
                     }
                 }
                 catch (Exception exItem)
                 {
                     logger.WriteLog($"Item Error ({item.Name}): {exItem.Message}", 241, nameof(ProcessDriveItems));
+                    m_ItemError = exItem.Message;
                 }
             }
         }
@@ -237,6 +283,19 @@ public partial class OneDriveEnurum
         if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
 
         byte[] buffer = ArrayPool<byte>.Shared.Rent((int)chunkSize);
+        FileProgressStatus progress = new FileProgressStatus
+        {
+            JobId = m_JobId,
+            UserId = userId,
+            FileId = fileId,
+            FileName = Path.GetFileName(savePath),
+            FileSize = fileSize.ToString(),
+            SourcePath = userId,
+            DestinationPath = savePath,
+            Status = "Running",
+            Type = "OneDrive",
+            UploadedBytes = "0",
+        };
 
         try
         {
@@ -247,6 +306,8 @@ public partial class OneDriveEnurum
                 while (start < fileSize)
                 {
                     long end = Math.Min(start + chunkSize - 1, fileSize - 1);
+                    progress.UploadedBytes = start.ToString();
+                    m_objProgressService.Write(progress, false);
 
                     byte[] data = getObj.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
 
@@ -265,11 +326,27 @@ public partial class OneDriveEnurum
         {
             // ✅ Always return the buffer to the pool
             ArrayPool<byte>.Shared.Return(buffer);
+            m_objProgressService.Write(progress, true);
         }
     }
 
 
 
+
+    /// <summary>
+    /// True when the date range ("dd-MM-yyyy to dd-MM-yyyy", read as the mail job reads its own,
+    /// both days included) is empty or holds the modified date. A file without a date is kept.
+    /// </summary>
+    public static bool IsInDateRange(string dateFilter, DateTime? modified)
+    {
+        var parts = (dateFilter ?? "").Split(new string[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length != 2 || modified == null)
+            return true;
+
+        DateTime start = DateTime.ParseExact(parts[0].Trim(), "dd-MM-yyyy", CultureInfo.InvariantCulture);
+        DateTime end = DateTime.ParseExact(parts[1].Trim(), "dd-MM-yyyy", CultureInfo.InvariantCulture).AddDays(1).AddTicks(-1);
+        return modified >= start && modified <= end;
+    }
 
     internal class Credentials
     {

@@ -662,7 +662,7 @@ namespace MOCommunicator
             }
             catch(Exception ex)
             {
-                
+                fi.Remark = ex.Message;
             }
             finally
             {
