@@ -71,11 +71,13 @@ namespace LorraVia
         }
 
         /// <summary>
-        /// Being async void, callers cannot await this or catch its exceptions; it returns at its
-        /// first await while the backup continues.
+        /// Being async void, callers cannot await this or catch its exceptions, so it catches and
+        /// logs its own.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator logger)
         {
+            try
+            {
             var errmessage = "";
             var user = UserID.UserId;
 
@@ -98,7 +100,8 @@ namespace LorraVia
             if (!m_selective)
             {
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
-                var drives = objContact.GetContactFolders(ref errmessage, user, "");
+                // The walk starts at the default Contacts folder; the other folders are its child folders.
+                var drives = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
                 if (!string.IsNullOrEmpty(errmessage))
                 {
                     logger.WriteLog("[API Error]: " + errmessage, 96, "SaveMessage");
@@ -111,6 +114,11 @@ namespace LorraVia
             {
                 await selectiveMailBoxPst(UserID, destinationpath, logger);
                 return;
+            }
+            }
+            catch (Exception ex)
+            {
+                logger.WriteLog("[EXCEPTION] SaveMessage failed: " + ex.Message, 117, "SaveMessage");
             }
         }
 

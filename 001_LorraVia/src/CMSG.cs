@@ -66,10 +66,13 @@ namespace LorraVia
 
         /// <summary>
         /// async void: callers cannot await completion or observe exceptions, so the work runs to
-        /// the end on its own and reports only through the log and progress files.
+        /// the end on its own, catches its own exceptions and reports only through the log and
+        /// progress files.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator logger)
         {
+            try
+            {
             var user = "";
             user = UserID.UserId;
             logger = new CommonAPI.LogGenerator("UserID", "");
@@ -104,7 +107,8 @@ namespace LorraVia
             // 🔹 2) FULL MAILBOX MIGRATION
             // ---------------------------------------------------------
             ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
-            List<GraphContactFolder> folders = objOper.GetContactFolders(ref error, user, "");
+            // The walk starts at the default Contacts folder; the other folders are its child folders.
+            List<GraphContactFolder> folders = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
 
             if (!string.IsNullOrEmpty(error))
             {
@@ -114,6 +118,11 @@ namespace LorraVia
 
             // format is passed on but not used when writing; files are always saved as .msg.
             await ProcessDriveItems(folders, token, user, copyFolderPath, format, logger);
+            }
+            catch (Exception ex)
+            {
+                logger.WriteLog("[EXCEPTION] SaveMessage failed: " + ex.Message, 117, "SaveMessage");
+            }
         }
         public async Task ProcessDriveItems(List<GraphContactFolder> folders, string token, string user, string SaveFolder, string fileEx, LogGenerator logger)
         {

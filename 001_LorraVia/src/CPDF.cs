@@ -61,6 +61,9 @@ namespace LorraVia
         // ✅ Save the user's contacts as PDF files
         public async void SaveMessage(User UserID, LogGenerator logger)
         {
+            // async void: callers cannot catch its exceptions, so it catches and logs its own.
+            try
+            {
             string xmlErrors = "";
             string user = UserID.UserId;
             // The logger passed in is replaced, so all logging for this run goes to a new
@@ -89,7 +92,8 @@ namespace LorraVia
                 return;
             }
             ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
-            List<GraphContactFolder> driveItems = Driveops.GetContactFolders(ref xmlErrors, user, "");
+            // The walk starts at the default Contacts folder; the other folders are its child folders.
+            List<GraphContactFolder> driveItems = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
             if (!string.IsNullOrEmpty(xmlErrors))
             {
                 logger.WriteLog($"[API Error]: {xmlErrors}", 93, "SaveMessage");
@@ -97,6 +101,11 @@ namespace LorraVia
             }
 
             await ProcessDriveItems(driveItems, token, user, SaveFolder, fileEx, logger);
+            }
+            catch (Exception ex)
+            {
+                logger.WriteLog("[EXCEPTION] SaveMessage failed: " + ex.Message, 100, "SaveMessage");
+            }
         }
 
         // ✅ Process each contact folder into the backup folder

@@ -40,12 +40,13 @@ namespace LorraVia
         }
 
         /// <summary>
-        /// This is async void, so callers cannot await it or catch its exceptions. The method
-        /// returns without doing anything when the users list is null or empty.
+        /// The caller awaits it and catches its exceptions. The method returns without doing
+        /// anything when the users list is null or empty.
         /// </summary>
-        public async void startBackup(CommonAPI.Job objJob, LogGenerator logger)
+        public async Task startBackup(CommonAPI.Job objJob, LogGenerator logger)
         {
             m_jonid = objJob.Id;
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jonid);
             m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
@@ -124,10 +125,9 @@ namespace LorraVia
                     return;
 
                 objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
-                // JobId is set to the user's id, not to the job id.
                 var initialStatus = new FileProgressStatus
                 {
-                    JobId = user.Id,
+                    JobId = m_jonid,
                     UserId = user.Id,
                     FileId = "", // optional
                     FileName = "", // or actual filename if available
@@ -152,13 +152,13 @@ namespace LorraVia
                     {
                         logg.WriteLog("Only 1 User allowed in demo", 181, nameof(startBackup));
                         string message = $"Only 1 User allowed in demo";
-                        objMappingService.UpdateStatus(objJob.Id, user.Id, TypeEnum.Contact, StatusEnum.Completed, message);
+                        objMappingService.UpdateStatus(objJob.Id, user.Id, TypeEnum.Mail, StatusEnum.Completed, message);
                         continue;
                     }
 
                 }
 
-                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jonid, objJob.SessionId, TypeEnum.Mail, "");
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jonid, objJob.SessionId, TypeEnum.Contact, "");
                 // Wait() blocks the loop until this user finishes. Users therefore run one after
                 // another, in list order.
                 Task.Run(async () =>
@@ -177,9 +177,7 @@ namespace LorraVia
                         };
                         await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective, FindMail);
 
-                        // m_objExecutionHandler is never assigned in this class. This call throws
-                        // and lands in the catch below.
-                        if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Paused)
+                        if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
                             objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 
@@ -199,10 +197,8 @@ namespace LorraVia
                         fileProgressStatusService.Write(initialStatus, true);
                         try
                         {
-                            // This status check can throw for the same reason as above, so it is
-                            // wrapped in its own try. An exception here leaves the user at
-                            // Progress rather than Completed.
-                            if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Paused)
+                            // An exception here leaves the user at Progress rather than Completed.
+                            if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                             {
                                 objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 

@@ -139,17 +139,18 @@ public class MigrationCalenderJob
             var userID = objJob.MailBoxUsersList[index];
 
             //user status
-            objMappingService.UpdateStatus(m_jobId, userID.Id, CommonAPI.TypeEnum.SwitchUserToUserMappingSkeleton, StatusEnum.Completed, "");
+            objMappingService.UpdateStatus(m_jobId, userID.Id, CommonAPI.TypeEnum.Mail, StatusEnum.Progress, "");
 
-            // A handler is built per user, so the stop status is read for that user's id.
+            // A handler is built per user; the stop status is read for the job's id.
             XmlExecutionStatusService executionService = new XmlExecutionStatusService();
-            m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, userID.Id);
+            m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, m_jobId);
 
             // Checked once per user before any work. Returning here leaves the remaining users in
             // the list untouched.
             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
             {
                 objLogger.WriteLog("Process Stopped by User", 167, nameof(startBackup));
+                objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
                 return;
             }
             FileProgressStatus initialStatus = new FileProgressStatus
@@ -180,7 +181,7 @@ public class MigrationCalenderJob
                 {
                     if (userID.Id != demoUser)
                     {
-                        objMappingService.UpdateStatus(m_jobId, userID.Id, CommonAPI.TypeEnum.SwitchUserToUserMappingSkeleton, CommonAPI.StatusEnum.Failed, "You Used Different User in Demo");
+                        objMappingService.UpdateStatus(m_jobId, userID.Id, CommonAPI.TypeEnum.Mail, CommonAPI.StatusEnum.Failed, "You Used Different User in Demo");
                         continue;
 
                     }
@@ -188,7 +189,7 @@ public class MigrationCalenderJob
 
             }
             // A new history record is created for each user, keyed by the job and session ids.
-            MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.OneDriveMigration, "");
+            MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Calendar, "");
 
             var curTask = Task.Run(async () =>
             {
@@ -210,9 +211,9 @@ public class MigrationCalenderJob
                     await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective, FindMail);
                     if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                     {
-                        objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.OneDriveMigration, StatusEnum.Failed, "stopped by user");
+                        objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Failed, "stopped by user");
                     }
-                    objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.OneDriveMigration, StatusEnum.Completed, null);
+                    objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Completed, null);
 
                     fileProgressStatusService.Write(initialStatus, false);//status logging
                 }
@@ -225,7 +226,7 @@ public class MigrationCalenderJob
                         fileProgressStatusService.Write(initialStatus, true);//status logging
                         if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
-                            objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.OneDriveMigration, StatusEnum.Failed, "stopped by user");
+                            objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Failed, "stopped by user");
                         }
                         m_SemaphoreForUsersControl.Release();
                     }
@@ -275,7 +276,7 @@ public class MigrationCalenderJob
             }
             else
             {
-                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
                 obj1.SaveMessage(UserID, logger);
             }
             
@@ -368,14 +369,14 @@ public class MigrationCalenderJob
                         try
                         {
                             string subject = ev.Subject ?? "No Subject";
-                            string location = ev.Location ?? "";
-                            string body = ev.Body ?? "";
+                            string location = ev.Location?.DisplayName ?? "";
+                            string body = ev.Body?.Content ?? "";
 
                             // A missing start falls back to the current local time, and a missing
                             // end to one hour after it. An event with neither is saved as a
                             // one-hour slot starting at export time.
-                            DateTime start = ev.Start?.DateTime ?? DateTime.Now;
-                            DateTime end = ev.End?.DateTime ?? DateTime.Now.AddHours(1);
+                            DateTime start = ev.Start?.DateTime != null ? DateTime.Parse(ev.Start.DateTime) : DateTime.Now;
+                            DateTime end = ev.End?.DateTime != null ? DateTime.Parse(ev.End.DateTime) : DateTime.Now.AddHours(1);
 
                             // Create event
                             var evObj = new Aspose.Email.Mapi.MapiCalendar(location, subject, body, start, end);

@@ -300,7 +300,7 @@ namespace LorraVia
 
 
         /// <summary>
-        /// Runs the contact, calendar and task exports one after another once the mail export has
+        /// Runs the selected contact, calendar and task exports one after another once the mail export has
         /// finished, then marks the whole job as Success. It does nothing if a stop was flagged or
         /// there are no users.
         /// </summary>
@@ -320,16 +320,26 @@ namespace LorraVia
                 return; // no user to back up
             }
 
-            MigationContact migrationOneContact = new MigationContact(m_demo); //Export Contacts
-            // This call is not awaited, unlike the calendar export below, so the task export and
-            // the Success status can be reached before contacts have finished.
-            migrationOneContact.startBackup(objJob, objLogger);
+            // Each export runs only when its kind is selected in the job. A failure is logged
+            // here, so it cannot end the backend.
+            try
+            {
+                MigationContact migrationOneContact = new MigationContact(m_demo); //Export Contacts
+                if (objJob.isContactsSelected)
+                    await migrationOneContact.startBackup(objJob, objLogger);
 
-            MigrationCalenderJob migrationOneCalender = new MigrationCalenderJob(m_demo); //Export Calender
-            await migrationOneCalender.startBackup(objJob, objLogger);
+                MigrationCalenderJob migrationOneCalender = new MigrationCalenderJob(m_demo); //Export Calender
+                if (objJob.isCalendarSelected)
+                    await migrationOneCalender.startBackup(objJob, objLogger);
 
-            MigrationTask migrationOneTask = new MigrationTask(m_demo); //Export Tasks
-            migrationOneTask.startBackup(objJob, objLogger);
+                MigrationTask migrationOneTask = new MigrationTask(m_demo); //Export Tasks
+                if (objJob.isTasksSelected)
+                    migrationOneTask.startBackup(objJob, objLogger);
+            }
+            catch (Exception ex)
+            {
+                objLogger.WriteLog("Contacts, calendar or tasks export failed: " + ex, 339, nameof(ExecuteFullBackup));
+            }
 
             objMappingService.UpdateStatus(m_jobId, objJob.Id, TypeEnum.Mail, StatusEnum.Success);
 

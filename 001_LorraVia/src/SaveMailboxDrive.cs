@@ -27,8 +27,8 @@ namespace LorraVia
         public string fileExtention { get; set; }
     }
     /// <summary>
-    /// Runs a mailbox backup job user by user and hands each user to the writer for the chosen file
-    /// format.
+    /// Runs a To Do tasks backup job user by user and hands each user to the writer for the chosen
+    /// file format.
     /// </summary>
     public class MigrationTask
     {
@@ -129,12 +129,13 @@ namespace LorraVia
                 var user = objJob.MailBoxUsersList[n];
                 objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mailbox, StatusEnum.WatingForJob);
                 XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, user.Id);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, JobId);
                 // The stop request is checked before each user, so stopping ends the loop before
                 // any further users are started.
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                 {
                     objLogger.WriteLog("Process Stopped by User");
+                    objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
                     return;
                 }
                 // One progress record per user. It is shared with the writer and written again
@@ -145,11 +146,11 @@ namespace LorraVia
                     UserId = user.Id,
                     FileId = "",
                     FileName = "",
-                    SourcePath = "Calender: " + user.Id,
+                    SourcePath = "Tasks: " + user.Id,
                     DestinationPath = distinationNewFolder,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
-                    Type = "M - Caldener"
+                    Type = "M - Tasks"
                 };
                 // In demo mode the first user backed up is remembered. Any later job that names a
                 // different user marks that user Skipped, and only the remembered user is
@@ -174,7 +175,7 @@ namespace LorraVia
                     }
                 }
 
-                MigrationHistoryService m_HistorySave = new MigrationHistoryService(JobId, objJob.SessionId, CommonAPI.TypeEnum.OneDrive);
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(JobId, objJob.SessionId, CommonAPI.TypeEnum.tasks);
 
                 // The Wait below blocks until this user's backup has finished, so the next user's
                 // status and progress records are only created after it.
@@ -200,10 +201,10 @@ namespace LorraVia
                         await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective, FindMail);
                         if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
-                            objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Skipped, "stopped by user");
+                            objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Skipped, "stopped by user");
                         }
 
-                        objMappingService.UpdateStatus(JobId, mapping.UserId, TypeEnum.OneDrive, StatusEnum.Success, null);
+                        objMappingService.UpdateStatus(JobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Success, null);
                         fileProgressStatusService.Write(initialStatus, false);
 
                     }
@@ -216,11 +217,11 @@ namespace LorraVia
                             fileProgressStatusService.Write(initialStatus, true);
                             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                             {
-                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Skipped, "stopped by user");
+                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Skipped, "stopped by user");
                             }
                             else
                             {
-                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.OneDrive, StatusEnum.Completed);
+                                objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Completed);
                             }
                             m_SemaphoreForUsersControl.Release();
                         }

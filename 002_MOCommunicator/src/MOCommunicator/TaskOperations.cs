@@ -150,9 +150,9 @@ namespace MOCommunicator
         }
 
         /// <summary>
-        /// With no parentFolderId this returns the user's top-level lists. With one, it returns the
-        /// tasks of that list, mapped into the same FolderInfo shape. Only the first page is read,
-        /// and on failure the list comes back partly filled or empty with error set.
+        /// With no parentFolderId this returns the user's top-level lists. With one, it returns no
+        /// folders, as To Do lists have no sub-lists. Only the first page is read, and on failure
+        /// the list comes back partly filled or empty with error set.
         /// </summary>
         public List<FolderInfo> GetTaskFolders(string userId, string parentFolderId, ref string error)
         {
@@ -181,8 +181,8 @@ namespace MOCommunicator
                     }
                     else
                     {
-                        // Items of the given list
-                        url = GraphEndpoints.Graph + $"/v1.0/users/{userId}/todo/lists/{parentFolderId}/tasks";
+                        // A To Do list holds tasks, never lists: it has no sub-folders.
+                        return folders;
                     }
 
                     HttpResponseMessage response = httpClient.GetAsync(url).Result;
@@ -192,9 +192,6 @@ namespace MOCommunicator
                     {
                         if (parentFolder)
                         {
-                            // Task JSON also has id and displayName-like fields, but tasks carry
-                            // title rather than displayName, so DisplayName stays null in the task
-                            // branch.
                             var folderResponse = JsonConvert.DeserializeObject<GraphTaskFolderResponse>(responseContent);
                             if (folderResponse?.value != null)
                             {

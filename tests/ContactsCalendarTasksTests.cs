@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.Json.Nodes;
+using CommonAPI;
+using LocalOprations;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Contacts, calendar and To Do tasks (001), exported after the mail of a mailbox as the
+    /// backend runs a saved job, against the stand-in.
+    /// </summary>
+    [Collection("Graph")]
+    public class ContactsCalendarTasksTests
+    {
+        private const string AnnaUpn = "anna@contoso.onmicrosoft.com";
+
+        private readonly GraphStandInFixture _tenant;
+
+        public ContactsCalendarTasksTests(GraphStandInFixture tenant)
+        {
+            _tenant = tenant;
+        }
+
+        /// <summary>A mailbox job for Anna with only the given kind of the three selected.</summary>
+        private static Job AnnaJob(string format, bool contacts, bool calendar, bool tasks) => new Job
+        {
+            Id = Guid.NewGuid().ToString(),
+            Name = "contacts calendar tasks",
+            SourceCredential = GraphStandInFixture.Credential(),
+            DestinationPath = GraphStandInFixture.NewDestination(),
+            BackupFormat = format,
+            isMailBoxSelected = true,
+            isEmailSelected = true,
+            isContactsSelected = contacts,
+            isCalendarSelected = calendar,
+            isTasksSelected = tasks,
+        };
+
+        /// <summary>Saves the job with Anna's mailbox in its mapping and runs "Backend jobId".</summary>
+        private static void SaveAndRun(Job job)
+        {
+            BackendProgramTests.Save(job, new List<Items>
+            {
+                new Items { Id = GraphStandInFixture.Anna, Name = "Anna Berg", isSelected = true, Type = TypeEnum.MailBox_Online.ToString() },
+            });
+            BackendProgramTests.RunBackend(job.Id);
+        }
+
+        /// <summary>The output folder of Anna's mailbox for a run today.</summary>
+        private static string AnnaFolder(Job job) =>
+            Path.Combine(job.DestinationPath, $"Office365_backup_{DateTime.Now:yyyy-MM-dd}", "mailbox", "Anna Berg");
+
+        /// <summary>The values of one field of every item in a stand-in JSON file, at any depth.</summary>
+        private List<string> Served(string file, string field, string skipList = null)
+        {
+            var values = new List<string>();
+            void Walk(JsonNode node)
+            {
+                if (node is JsonObject obj)
+                {
+                    if (skipList != null && (string)obj["displayName"] == skipList)
+                    {
+                        return;
+                    }
+                    if (obj[field] is JsonValue value)
+                    {
+                        values.Add((string)value);
+                    }
+                    foreach (var child in obj)
+                    {
+                        Walk(child.Value);
+                    }
+                }
+                else if (node is JsonArray array)
+                {
+                    foreach (JsonNode item in array)
+                    {
+                        Walk(item);
+                    }
+                }
+            }
+            Walk(JsonNode.Parse(File.ReadAllText(Path.Combine(_tenant.DataFolder, "users", AnnaUpn, file))));
+            return values.OrderBy(v => v).ToList();
+        }
+
+        /// <summary>The history records of one kind in the job's only session.</summary>
+        private static List<FileProgressStatus> History(Job job, TypeEnum kind)
+        {
+            string session = Assert.Single(new XmlSessionService(job.Id).GetAllSessions()).SessionId;
+            return new MigrationHistoryService(job.Id, session, kind).GetAll();
+        }
+
+        /// <summary>Anna's status in the job's mapping.</summary>
+        private static StatusEnum AnnaStatus(Job job) =>
+            new XmlUserMappingService().Read(job.Id).Single(x => x.Id == GraphStandInFixture.Anna).Status;
+
+        [Fact]
+        public void ContactsOnlyJobSavesEveryContactAsVCardAndNoCalendarOrTasks()
+        {
+            Job job = AnnaJob(".eml", contacts: true, calendar: false, tasks: false);
+
+            SaveAndRun(job);
+
+            var names = Directory.GetFiles(AnnaFolder(job), "*.vcf", SearchOption.AllDirectories)
+                .Select(f => File.ReadAllLines(f).Single(l => l.StartsWith("FN:")).Substring(3)).OrderBy(n => n).ToList();
+            Assert.Equal(Served("contacts.json", "displayName").Where(n => n != "Suppliers"), names);
+            Assert.False(Directory.Exists(Path.Combine(AnnaFolder(job), "CalendarBackup")));
+            Assert.False(Directory.Exists(Path.Combine(AnnaFolder(job), "TasksBackup")));
+            Assert.Contains(AnnaStatus(job), new[] { StatusEnum.Completed, StatusEnum.Success });
+            Assert.All(History(job, TypeEnum.Contact), h => Assert.Equal(job.Id, h.JobId));
+            Assert.NotEmpty(History(job, TypeEnum.Contact));
+        }
+
+        [Fact]
+        public void CalendarOnlyJobSavesEveryEventAsMsgAndNoContactsOrTasks()
+        {
+            Job job = AnnaJob(".msg", contacts: false, calendar: true, tasks: false);
+
+            SaveAndRun(job);
+
+            var subjects = Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "*.msg", SearchOption.AllDirectories)
+                .Select(f => Aspose.Email.MailMessage.Load(f).Subject).OrderBy(s => s).ToList();
+            Assert.Equal(Served("events.json", "subject"), subjects);
+            Assert.False(Directory.Exists(Path.Combine(AnnaFolder(job), "ContactBackup")));
+            Assert.False(Directory.Exists(Path.Combine(AnnaFolder(job), "TasksBackup")));
+            Assert.Contains(AnnaStatus(job), new[] { StatusEnum.Completed, StatusEnum.Success });
+            Assert.NotEmpty(History(job, TypeEnum.Calendar));
+        }
+
+        [Fact]
+        public void TasksOnlyJobSavesEveryTaskInThePstAndNoContactsOrCalendar()
+        {
+            Job job = AnnaJob(".pst", contacts: false, calendar: false, tasks: true);
+
+            SaveAndRun(job);
+
+            var titles = new List<string>();
+            using (ZipArchive pst = ZipFile.OpenRead(Path.Combine(AnnaFolder(job), "TaskBackup.pst")))
+            {
+                foreach (ZipArchiveEntry entry in pst.Entries.Where(e => e.FullName.EndsWith(".msg")))
+                {
+                    using (Stream item = entry.Open())
+                    {
+                        titles.Add(Aspose.Email.MailMessage.Load(item).Subject);
+                    }
+                }
+            }
+            // The "Flagged Emails" list holds flagged mail, which the tasks export leaves out.
+            Assert.Equal(Served("todo.json", "title", skipList: "Flagged Emails"), titles.OrderBy(t => t).ToList());
+            Assert.False(File.Exists(Path.Combine(AnnaFolder(job), "ContactBackup.pst")));
+            Assert.False(File.Exists(Path.Combine(AnnaFolder(job), "Calendarbackup.pst")));
+            Assert.Contains(AnnaStatus(job), new[] { StatusEnum.Completed, StatusEnum.Success });
+            Assert.All(History(job, TypeEnum.tasks), h => Assert.Equal("M - Tasks", h.Type));
+            Assert.NotEmpty(History(job, TypeEnum.tasks));
+        }
+
+        [Fact]
+        public void CalendarMsgJobWithDateRangeSavesOnlyEventsCreatedInTheRangeAsMsg()
+        {
+            Job job = AnnaJob(".msg", contacts: false, calendar: true, tasks: false);
+            job.dateFilterMail = "01-03-2024 to 30-09-2024";
+
+            SaveAndRun(job);
+
+            string saved = Assert.Single(Directory.GetFiles(AnnaFolder(job), "*", SearchOption.AllDirectories), f => f.Contains("CalendarBackup") || f.Contains("Calendarbackup"));
+            Assert.EndsWith(".msg", saved);
+            Assert.Equal("Company holiday", Aspose.Email.MailMessage.Load(saved).Subject);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task StoppedJobExportsNoContactsEventsOrTasksAndMarksTheUserStopped()
+        {
+            Job job = AnnaJob(".eml", contacts: true, calendar: true, tasks: true);
+            job.MailBoxUsersList = new List<Items> { new Items { Id = GraphStandInFixture.Anna, Name = "Anna Berg", isSelected = true, Type = TypeEnum.Mail.ToString() } };
+            job.MailBoxSelect = new List<Items>();
+            BackendProgramTests.Save(job, job.MailBoxUsersList);
+            new XmlExecutionStatusService().Update(job.Id, new ExecutionStatus { JobId = job.Id, Status = StatusEnum.Stopped });
+            var logger = new LogGenerator("tests", job.Id);
+
+            await new LorraVia.MigationContact(true).startBackup(job, logger);
+            Assert.Equal(StatusEnum.Stopped, AnnaStatus(job));
+            await new LorraVia.MigrationCalenderJob(true).startBackup(job, logger);
+            new LorraVia.MigrationTask(true).startBackup(job, logger);
+
+            Assert.Empty(Directory.GetFiles(job.DestinationPath, "*", SearchOption.AllDirectories));
+            Assert.Equal(StatusEnum.Stopped, AnnaStatus(job));
+        }
+
+        [Fact]
+        public void ContactsFolderThatCannotBeMadeIsLoggedAndTheCalendarStillSaved()
+        {
+            Job job = AnnaJob(".eml", contacts: true, calendar: true, tasks: false);
+            Directory.CreateDirectory(AnnaFolder(job));
+            File.WriteAllText(Path.Combine(AnnaFolder(job), "ContactBackup"), "a file where the folder goes");
+
+            SaveAndRun(job);
+
+            Assert.Equal("Completed", Assert.Single(new XmlSessionService(job.Id).GetAllSessions()).Status);
+            Assert.Equal(Served("events.json", "subject").Count,
+                Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "*.eml", SearchOption.AllDirectories).Length);
+        }
+    }
+}
