@@ -558,7 +558,9 @@ public class CPST : IFileExtention
             try
             {
                 // FileId takes the given name when it has text, else the surname, else "contact",
-                // so every history entry gets a non-null label.
+                // so every history entry gets a non-null label. The previous item's record is
+                // closed first, as CEML does, so no record is left running.
+                fileProgressStatusService.Write(m_fileprogresssataus, true);
                 m_fileprogresssataus.FileId = string.IsNullOrEmpty(item.givenName?.ToString()) ? item.surname ?? "contact" : item.givenName.ToString();
                 // Overwrites the running index set before the item with the folder total, so after
                 // each saved contact the progress reads as folder-complete until the next item
