@@ -68,7 +68,6 @@ namespace LorraVia
                 string error = "";
 
                 string user = UserID.UserId;
-                logger = new LogGenerator("UserID", "");
 
 
                 if (!string.IsNullOrEmpty(error))
@@ -140,7 +139,7 @@ namespace LorraVia
                     if (!Directory.Exists(folderpath))
                         Directory.CreateDirectory(folderpath);
 
-                    var messagesResult = mailOperations.GetMessages(user, folder.Id, ref apierror);      
+                    var messagesResult = mailOperations.GetMessages(user, folder.folderId, ref apierror);      
                     if (messagesResult != null && messagesResult.IsSuccess && messagesResult.Data != null
     && !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(enddate))
                     {
@@ -183,6 +182,10 @@ namespace LorraVia
                                 {
                                     return;
                                 }
+                                if (inrecemental && isEmailAlreayExitst(user, msg.MessageId))
+                                {
+                                    continue;
+                                }
                                 count++;
 
                                 if (m_demo && count > 100)
@@ -210,6 +213,8 @@ namespace LorraVia
                                             suffix++;
                                         }
                                         mail.Save(filePath, Aspose.Email.SaveOptions.DefaultEml);
+                                        string dbError = "";
+                                        MailPST.SaveEmailItemToDatabase(user, folder.folderId, msg.MessageId, mail.Subject, logger, ref dbError);
                                         logger.WriteLog($"Saved Email: {filePath}", 228, nameof(selectiveMailBoxPst));
                                     }
                                 }
@@ -232,7 +237,7 @@ namespace LorraVia
                         Remark = ""
                     };
                     _HistorySave.Add(historyItem);
-                    List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref apierror, user, folder.Id);
+                    List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref apierror, user, folder.folderId);
                     if (subFolders != null && subFolders.Count > 0)
                     {
                         await ProcessFoldersToEml(subFolders, folderpath, user, logger);
@@ -360,6 +365,7 @@ namespace LorraVia
                                             }
 
                                             mail.Save(checkPath, Aspose.Email.SaveOptions.DefaultEml);
+                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mail.Subject, logger, ref dbError);
                                             logger.WriteLog($"Saved Email EML: {checkPath}", 383, nameof(ProcessFoldersToEml));
                                         }
                                     }
@@ -436,7 +442,7 @@ namespace LorraVia
         }
         public static bool isEmailAlreayExitst(string userid, string messageID)
         {
-            string dbName = $"backupMetadata_{userid}.db";
+            string dbName = $"BackupMetadata_{userid}.db";
             string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dbName);
 
             if (!File.Exists(dbPath))
@@ -481,7 +487,7 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 504, nameof(CheckUserStopStatus));
 
-                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Backup, StatusEnum.Cancelled, "stopped by user");
+                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Cancelled, "stopped by user");
                     m_fileprogresssataus.Status = "User Stopped";
                     fileProgressStatusService.Write(m_fileprogresssataus, false);
                     return true;

@@ -94,7 +94,6 @@ namespace LorraVia
 
                 string user = UserID.UserId;
             
-                logger = new LogGenerator("UserID", "");
 
                 if (!string.IsNullOrEmpty(error))
                 {
@@ -148,7 +147,7 @@ namespace LorraVia
 
                 // Save folder metadata
                 string extError = "";
-                SaveFolderToDatabase(user, file.Name, file.Id, file.Name, logger, ref extError);
+                SaveFolderToDatabase(user, file.Name, file.folderId, file.Name, logger, ref extError);
 
 
                 var msgRes = mailops.GetMessages(user, file.folderId, ref error);
@@ -220,10 +219,13 @@ namespace LorraVia
                                 MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
                                 string filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? ""));
+                                for (int n = 1; File.Exists(filePath + ".msg"); n++)
+                                    filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n);
 
                                 string fullMsgPath = Path.GetFullPath(filePath + ".msg");
 
                                 msgOut.Save(fullMsgPath);
+                                MailPST.SaveEmailItemToDatabase(user, file.folderId, mail.MessageId, mailMsg.Subject, logger, ref extError);
 
                                 logger.WriteLog("Saved Email: " + filePath, 231, "selectiveMailBoxPst");
                             }
@@ -359,8 +361,11 @@ namespace LorraVia
                                         MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
                                         string filePath = Path.Combine(mailSenderFolder,SanitizeFileName(mailMsg.Subject ?? "") + ".msg");
+                                        for (int n = 1; File.Exists(filePath); n++)
+                                            filePath = Path.Combine(mailSenderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n + ".msg");
                                         string finalPath = filePath.StartsWith(@"\\?\") ? filePath : ("\\\\?\\" + Path.GetFullPath(filePath));
                                         msgOut.Save(finalPath);
+                                        MailPST.SaveEmailItemToDatabase(user, folder.id, mail.MessageId, mailMsg.Subject, logger, ref extError);
 
                                         logger.WriteLog("Saved Email: " + filePath, 378, "ProcessFoldersToMsg");
                                     }
@@ -440,7 +445,7 @@ namespace LorraVia
         public static bool isEmailAlreayExitst(string userid,string messageID)
         {
             string backupDir = AppDomain.CurrentDomain.BaseDirectory;
-            string dbPath = Path.Combine(backupDir, $"backupMetadata_{userid}.db");
+            string dbPath = Path.Combine(backupDir, $"BackupMetadata_{userid}.db");
 
             if (!File.Exists(dbPath))
             {
@@ -476,7 +481,7 @@ namespace LorraVia
                 {
                     m_stop = true;
                     logger.WriteLog("Stopped by user",499, "CheckUserStopStatus");
-                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.USER, CommonAPI.StatusEnum.StoppedbyUser, "stopped by user");
+                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, CommonAPI.StatusEnum.StoppedbyUser, "stopped by user");
                     m_fileprogresssataus.Status = "User Stopped";
                     fileProgressStatusService.Write(m_fileprogresssataus,false);
                     return true;

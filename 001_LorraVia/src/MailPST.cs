@@ -74,7 +74,6 @@ namespace LorraVia
             try
             {
                 string user = UserID.UserId;
-                logger = new LogGenerator("UserID", "");
                 // Stop is checked before any folder or file is touched, so a stopped job creates
                 // nothing for this user.
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -424,7 +423,7 @@ namespace LorraVia
         /// Unlike the folder insert, this is a plain INSERT. Any failure is caught, logged and
         /// returned through error, so the caller's loop carries on.
         /// </summary>
-        public void SaveEmailItemToDatabase(string userid,string folderId, string itemId, string subject,LogGenerator logger, ref string error)
+        public static void SaveEmailItemToDatabase(string userid,string folderId, string itemId, string subject,LogGenerator logger, ref string error)
         {
             string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
             string connectionString = "Data Source=" + folderPath;

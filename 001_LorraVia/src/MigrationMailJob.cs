@@ -44,6 +44,7 @@ namespace LorraVia
         private bool increemntalMail = false;
         List<Items> selectiveMail = new List<Items>();
         private bool m_DemoExperied = false;
+        private List<Items> m_BackedUpUsers = new List<Items>();
 
         public async Task startBackup(Job objJob, LogGenerator objLogger)
         {
@@ -64,7 +65,7 @@ namespace LorraVia
             {
                 FileEx = ".pst";
             }
-            m_SrcCred = new CommonAPI.Credential { TenantId = objJob.SourceCredential.TenantId, ClientId = objJob.SourceCredential.ClientId, ClientSecret = objJob.SourceCredential.ClientSecret };
+            m_SrcCred = objJob.SourceCredential == null ? null : new CommonAPI.Credential { TenantId = objJob.SourceCredential.TenantId, ClientId = objJob.SourceCredential.ClientId, ClientSecret = objJob.SourceCredential.ClientSecret };
             if (m_SrcCred != null && objJob.DestinationPath != null)
             {
 
@@ -128,6 +129,7 @@ namespace LorraVia
                     if (m_ToolVersion == ToolVersion.Demo)
                     {
                         objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Error, $"Demo Expired");
+                        m_DemoExperied = true;
                         return;
                     }
                     if (m_ToolVersion != ToolVersion.Trial)
@@ -144,6 +146,7 @@ namespace LorraVia
                         if (m_LicController?.GetModuleStatus(m_ModuleId, m_ModuleName) == ModuleStatus.Expired)
                         {
                             objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Error, $"Module Expired");
+                            m_DemoExperied = true;
                             return;
                         }
                         var msg = "";
@@ -166,7 +169,6 @@ namespace LorraVia
                         else if (userID.Id != DemoUxser)
                         {
                             objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Error, $"You Used Different User in Demo");
-                            m_DemoExperied = true;
                             continue;
                         }
 
@@ -185,7 +187,7 @@ namespace LorraVia
                     };
                     // A history service is made for each user so that each task records into its
                     // own instance.
-                    MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail);
+                    MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail, userID.Id);
 
                     // The loop variables userID, initialStatus and m_HistorySave are declared
                     // inside the loop body, so each task captures its own copies and not the last
@@ -204,7 +206,8 @@ namespace LorraVia
 
                                 fileExtention = FileEx,
                             };
-                            await UserDrive(m, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, FindMail);
+                            // A mailbox with no folder picked is backed up whole, in a selective job too.
+                            await UserDrive(m, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
                                 // History and the non-final progress record are written only after
                                 // the export call returns, so a user whose export throws gets no
                                 // history entry.
@@ -241,6 +244,7 @@ namespace LorraVia
                                 // task finishes last.
                                 m_Stop = false;
                                 fileProgressStatusService.Write(initialStatus, true);
+                                lock (m_BackedUpUsers) m_BackedUpUsers.Add(userID);
                             }
                             else
                             {
@@ -267,6 +271,11 @@ namespace LorraVia
                 }
                 //wait all the tasks end
                 Task.WhenAll(tasks).Wait();
+            }
+            else
+            {
+                foreach (var user in objJob.MailBoxUsersList)
+                    objMappingService.UpdateStatus(m_jobId, user.Id, TypeEnum.Mail, StatusEnum.Error, $"No credential or destination");
             }
             }
                 catch (Exception ex)
@@ -301,12 +310,12 @@ namespace LorraVia
 
         /// <summary>
         /// Runs the contact, calendar and task exports one after another once the mail export has
-        /// finished, then marks the whole job as Success. It does nothing if a stop was flagged or
-        /// there are no users.
+        /// finished, then marks each mailbox whose mail was backed up as Success. It does nothing if
+        /// a stop was flagged, the credential or destination is missing, or there are no users.
         /// </summary>
         public async Task ExecuteFullBackup(Job objJob, LogGenerator objLogger)
         {
-            if (m_Stop)
+            if (m_Stop || objJob.SourceCredential == null || objJob.DestinationPath == null)
                 return;
            
 
@@ -331,7 +340,8 @@ namespace LorraVia
             MigrationTask migrationOneTask = new MigrationTask(m_demo); //Export Tasks
             migrationOneTask.startBackup(objJob, objLogger);
 
-            objMappingService.UpdateStatus(m_jobId, objJob.Id, TypeEnum.Mail, StatusEnum.Success);
+            foreach (var user in m_BackedUpUsers)
+                objMappingService.UpdateStatus(m_jobId, user.Id, TypeEnum.Mail, StatusEnum.Success);
 
 
         }
@@ -555,7 +565,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".pst")
                 {
-                    if (startDate == string.Empty)
+                    if (startDate == string.Empty && !increemntalMail)
                     {
                         IFileExtention fileProcessor = new MailPST(new TokkenHandler(
                         m_SrcCred.TenantId,
@@ -577,7 +587,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".msg")
                 {
-                    if (startDate == string.Empty)
+                    if (startDate == string.Empty && !increemntalMail)
                     {
                         IFileExtention fileProcessor = new MailMSG(new TokkenHandler(
                             m_SrcCred.TenantId,
@@ -598,7 +608,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                 }
                 if (UserID.fileExtention == ".eml")
                 {
-                    if (startDate == string.Empty)
+                    if (startDate == string.Empty && !increemntalMail)
                     {
                         IFileExtention fileProcessor = new MailEml(new TokkenHandler(
                         m_SrcCred.TenantId,
@@ -620,7 +630,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".pdf")
                 {
-                    if (startDate == string.Empty)
+                    if (startDate == string.Empty && !increemntalMail)
                     {
                         IFileExtention fileProcessor = new mailPDF(new TokkenHandler(
                                       m_SrcCred.TenantId,

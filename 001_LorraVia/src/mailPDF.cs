@@ -102,7 +102,6 @@ namespace LorraVia
             try
             {
                 string userId = UserID.UserId;
-                logger = new LogGenerator("UserID", "");
 
                 if (!string.IsNullOrEmpty(error))
                 {
@@ -157,7 +156,7 @@ namespace LorraVia
                 string folderPath = Path.Combine(SaveFolder, SanitizeFolderName(item.Name));
                 if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
-                var result = mails_operations.GetMessages(user, item.Id, ref error);
+                var result = mails_operations.GetMessages(user, item.folderId, ref error);
 
 
 
@@ -269,6 +268,8 @@ namespace LorraVia
                                         doc.Save(outputPath, Aspose.Words.SaveFormat.Pdf);
                                     }
                                     logger.WriteLog($"Saved Email PDF: {outputPath}", 251, "selectiveMailBoxPst");
+                                    string dbError = "";
+                                    MailPST.SaveEmailItemToDatabase(user, item.folderId, msg.MessageId, mailMessage.Subject, logger, ref dbError);
                                 }
                             }
                         }
@@ -292,7 +293,7 @@ namespace LorraVia
                 // there as UploadedBytes.
                 _HistorySave.Add(destinationHistory);
 
-                var childFolders = mails_operations.GetMailFolders(ref error, user, item.Id);
+                var childFolders = mails_operations.GetMailFolders(ref error, user, item.folderId);
                 // Child folders are handled by the full-tree routine, so every subfolder under a
                 // selected item is backed up regardless of selection.
                 if (childFolders?.Count > 0)
@@ -446,6 +447,7 @@ namespace LorraVia
                                             }
 
                                             logger.WriteLog($"Saved Email PDF: {outputPath}", 409, "ProcessFoldersToEml");
+                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mailMessage.Subject, logger, ref s);
                                         }
                                     }
                                 }
@@ -525,14 +527,13 @@ namespace LorraVia
 
         /// <summary>
         /// Returns false when the user's metadata file does not exist yet, so a first incremental
-        /// run saves everything. The file name differs in case from the one used by
-        /// SaveFolderToDatabase, which matters on case-sensitive file systems. Exceptions from
-        /// opening or querying are not caught here; callers catch them per message.
+        /// run saves everything. Exceptions from opening or querying are not caught here; callers
+        /// catch them per message.
         /// </summary>
         public static bool isEmailAlreayExitst(string userid, string messageID)
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string dbPath = Path.Combine(baseDir, $"backupMetadata_{userid}.db");
+            string dbPath = Path.Combine(baseDir, $"BackupMetadata_{userid}.db");
             string connectionString = $"Data Source={dbPath}";
 
             if (!File.Exists(dbPath))
@@ -577,7 +578,7 @@ namespace LorraVia
                 {
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 530, "CheckUserStopStatus");
-                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.User, StatusEnum.Stopped, "stopped by user");
+                    objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
                     m_fileprogresssataus.Status = "User Stopped";
                     fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
                     return true;

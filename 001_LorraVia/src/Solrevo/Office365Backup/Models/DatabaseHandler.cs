@@ -18,7 +18,7 @@ namespace Solrevo.Office365Backup.Models
                 // Overwrites the shared static path and connection string, so every later use of
                 // connectionString points at this user's file; code that runs before this call
                 // uses the default backupMetadata.db instead.
-                dbpath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "backupMetadata_" + UserName + ".db");
+                dbpath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + UserName + ".db");
                 connectionString = $"Data Source={dbpath}";
 
                 // An existing file is left untouched, so earlier backup records survive a restart.
