@@ -81,9 +81,6 @@ namespace LorraVia
             var errmessage = "";
             var user = UserID.UserId;
 
-            // The logger passed in is always replaced here, so the caller's logger is never
-            // written to.
-            logger = new LogGenerator("UserID", "");
             // Must be set before any folder is processed, because CheckUserStopStatus reads the
             // job status through this handler.
             m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);

@@ -75,7 +75,6 @@ namespace LorraVia
             {
             var user = "";
             user = UserID.UserId;
-            logger = new CommonAPI.LogGenerator("UserID", "");
             // Must be created before any folder is processed, since CheckUserStopStatus reads the
             // job status through this handler.
             m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);

@@ -66,9 +66,6 @@ namespace LorraVia
             {
             string xmlErrors = "";
             string user = UserID.UserId;
-            // The logger passed in is replaced, so all logging for this run goes to a new
-            // LogGenerator.
-            logger = new LogGenerator("UserID", "");
 
             XmlExecutionStatusService xmlStatusService = new XmlExecutionStatusService();
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlStatusService, m_jobid);

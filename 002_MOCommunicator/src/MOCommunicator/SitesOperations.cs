@@ -34,6 +34,7 @@ namespace MOCommunicator
             _clientId = clientId;
             _TenantId = TenantId;
             _ClientSecret = ClientSecret;
+            this.logger = logger;
         }
 
         public List<SiteInfo> GetSites(
@@ -727,7 +728,7 @@ namespace MOCommunicator
             try
             {
                 string retryerror = "";
-                logger = new LogGenerator("migration", "wqw");
+                logger ??= new LogGenerator("migration", "wqw");
                 var response = RetryHelper.ExecuteWithRetry(
                         () =>
                         {
