@@ -6,12 +6,10 @@
 // this base with the same path and query.
 //
 // Command line:
-//   dotnet run --project stubs/GraphStandIn -- <dataFolder> [--urls http://127.0.0.1:PORT] [--page-max N] [--log]
+//   dotnet run --project stubs/GraphStandIn -- <dataFolder> [--urls http://127.0.0.1:PORT]
 //   dotnet GraphStandIn.dll <dataFolder> [...]
 // --urls      loopback addresses only (127.0.0.1, localhost, [::1]); port 0 picks a free port. The
 //             first line printed is "GraphStandIn listening on <url>".
-// --page-max  caps every page (on top of $top), so tests can make any listing span pages.
-// --log       prints one line per request.
 //
 // Data folder (re-read on every request; ids are hashes of names and paths, so they stay the same
 // across restarts and copies of the folder; dot files are ignored; JSON may hold comments):
@@ -57,15 +55,6 @@ for (int i = 0; i < args.Length; i++)
     {
         url = args[i].Substring("--urls=".Length);
     }
-    else if (args[i] == "--page-max" && i + 1 < args.Length && int.TryParse(args[i + 1], out int max))
-    {
-        GraphApi.PageMax = max;
-        i++;
-    }
-    else if (args[i] == "--log")
-    {
-        GraphApi.LogRequests = true;
-    }
     else if (!args[i].StartsWith("--", StringComparison.Ordinal) && dataFolder == null)
     {
         dataFolder = args[i];
@@ -79,7 +68,7 @@ for (int i = 0; i < args.Length; i++)
 
 if (dataFolder == null || !Directory.Exists(dataFolder))
 {
-    Console.Error.WriteLine("Usage: GraphStandIn <dataFolder> [--urls http://127.0.0.1:PORT] [--page-max N] [--log]");
+    Console.Error.WriteLine("Usage: GraphStandIn <dataFolder> [--urls http://127.0.0.1:PORT]");
     Console.Error.WriteLine("Serves the tenant in <dataFolder> as Microsoft Graph, the identity token endpoint and the");
     Console.Error.WriteLine("connectivity probe, on 127.0.0.1 only (default http://127.0.0.1:5080). See stubs/GraphStandIn/Program.cs.");
     if (dataFolder != null)
@@ -134,16 +123,6 @@ namespace GraphStandIn
         }
 
         /// <summary>
-        /// Caps every page when above zero (--page-max).
-        /// </summary>
-        public static int PageMax { get; set; }
-
-        /// <summary>
-        /// Prints one line per request when set (--log).
-        /// </summary>
-        public static bool LogRequests { get; set; }
-
-        /// <summary>
         /// The data folder reader.
         /// </summary>
         public TenantStore Store { get; }
@@ -161,11 +140,6 @@ namespace GraphStandIn
             {
                 Console.Error.WriteLine("GraphStandIn: " + ex.Message);
                 await ErrorAsync(ctx, 500, "generalException", ex.Message);
-            }
-
-            if (LogRequests)
-            {
-                Console.WriteLine($"{ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> {ctx.Response.StatusCode}");
             }
         }
 
@@ -1227,8 +1201,7 @@ namespace GraphStandIn
         }
 
         /// <summary>
-        /// Writes one page of a collection. $top (default per resource, at most 999, and at most
-        /// --page-max) sets the page size; $skip or $skiptoken the start. When more remain,
+        /// Writes one page of a collection. $top (default per resource, at most 999) sets the page size; $skip or $skiptoken the start. When more remain,
         /// @odata.nextLink is an absolute URL on the request's own scheme and host that keeps the
         /// other query options; Outlook-style resources page with $skip, the others with $skiptoken.
         /// </summary>
@@ -1236,10 +1209,6 @@ namespace GraphStandIn
         {
             int top = int.TryParse(Query(ctx, "$top"), out int t) ? t : defaultTop;
             top = Math.Clamp(top, 1, 999);
-            if (PageMax > 0)
-            {
-                top = Math.Min(top, PageMax);
-            }
 
             int skip = int.TryParse(Query(ctx, "$skip"), out int k) ? Math.Max(0, k) : 0;
             string token = Query(ctx, "$skiptoken");
