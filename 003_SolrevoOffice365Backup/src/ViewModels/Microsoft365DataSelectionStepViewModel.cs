@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using CommonAPI;
 using MOCommunicator;
@@ -11,7 +12,8 @@ namespace Solrevo.Office365Backup.ViewModels
     /// Microsoft 365 panel of step 2: lists the tenant's users and marks the checked ones for a
     /// mailbox backup, a OneDrive backup or both. The picks go to CJobConfig.jobDetails
     /// (MailBoxUsersList, OneDriveUsersList, isMailBoxSelected and the mailbox's kinds,
-    /// isDriveSelected), which Create saves.
+    /// isDriveSelected), which Create saves. In a selective backup each user is a tree root
+    /// whose mail folders load on expand; each checked folder is added beside its user's item.
     /// </summary>
     public sealed class Microsoft365DataSelectionStepViewModel : ViewModelBase
     {
@@ -23,6 +25,17 @@ namespace Solrevo.Office365Backup.ViewModels
 
         public ObservableCollection<Microsoft365UserOption> Users { get; } = new ObservableCollection<Microsoft365UserOption>();
 
+        /// <summary>
+        /// The users as roots of the mail folder tree that a selective backup shows.
+        /// </summary>
+        public ObservableCollection<SelectableFolderNodeMail> MailFolderNodes { get; } = new ObservableCollection<SelectableFolderNodeMail>();
+
+        public Microsoft365DataSelectionStepViewModel()
+        {
+            // A click on a node of the tree rewrites the job's mailbox picks.
+            SelectableFolderNodeMail.RefreshAllPathsAction = GetUsers;
+        }
+
         public bool IsSelectiveBackup
         {
             get => isSelectiveBackup;
@@ -31,6 +44,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 isSelectiveBackup = value;
                 OnPropertyChanged(nameof(IsSelectiveBackup));
                 OnPropertyChanged(nameof(BackupTypeLabel));
+                GetUsers();
             }
         }
 
@@ -108,6 +122,7 @@ namespace Solrevo.Office365Backup.ViewModels
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Users.Clear();
+                MailFolderNodes.Clear();
                 usersById.Clear();
                 foreach (var user in users.Where(u => !string.IsNullOrEmpty(u.Id)))
                 {
@@ -119,6 +134,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         SelectionChanged = (userId, isSelected, row) => GetUsers()
                     };
                     Users.Add(option);
+                    MailFolderNodes.Add(new SelectableFolderNodeMail(name, string.Empty, false, true, user.Id, user.Id) { folderChanged = LoadMailFolders });
                 }
                 LoadError = error;
                 GetUsers();
@@ -135,10 +151,15 @@ namespace Solrevo.Office365Backup.ViewModels
             if (job == null)
                 return;
 
-            var picked = Users.Where(u => u.IsSelected && u.UserId != null && usersById.ContainsKey(u.UserId))
-                .Select(u => usersById[u.UserId]).ToList();
+            // In a selective backup a user is picked by checking the user's root or a folder.
+            var picked = IsSelectiveBackup
+                ? MailFolderNodes.Where(n => n.IsChecked || LoadedFolders(n).Any(f => f.IsChecked)).Select(n => usersById[n.RootUserId]).ToList()
+                : Users.Where(u => u.IsSelected && u.UserId != null && usersById.ContainsKey(u.UserId))
+                    .Select(u => usersById[u.UserId]).ToList();
 
             job.MailBoxUsersList = IsMailboxSelected ? picked.Select(u => NewItem(u, TypeEnum.Mail)).ToList() : new List<Items>();
+            if (IsSelectiveBackup && IsMailboxSelected)
+                job.MailBoxUsersList.AddRange(MailFolderNodes.SelectMany(PickedFolders).Select(NewFolderItem));
             job.OneDriveUsersList = IsOneDriveSelected ? picked.Select(u => NewItem(u, TypeEnum.OneDrive)).ToList() : new List<Items>();
             job.isMailBoxSelected = job.MailBoxUsersList.Count > 0;
             // A mailbox pick takes its mail, contacts, calendar and tasks.
@@ -155,8 +176,90 @@ namespace Solrevo.Office365Backup.ViewModels
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Users.Clear();
+                MailFolderNodes.Clear();
                 usersById.Clear();
             });
+        }
+
+        /// <summary>
+        /// folderChanged of a tree node: loads the mail folders under a user's root, or the child
+        /// folders of a folder, in place of the placeholder.
+        /// </summary>
+        private void LoadMailFolders(bool isExpanded, bool isLoaded, bool isFolder, string folderId, SelectableFolderNodeMail node)
+        {
+            node.IsLoadingInProgress = true;
+            var credential = CJobConfig.jobDetails?.SourceCredential;
+            Task.Run(() =>
+            {
+                string error = "";
+                List<GraphMailFolder> folders = new List<GraphMailFolder>();
+                try
+                {
+                    var mail = new MailOperations(new TokkenHandler(credential.TenantId, credential.ClientId, credential.ClientSecret), null, null);
+                    folders = mail.GetMailFolders(ref error, node.RootUserId, node.IsRootUser ? null : folderId);
+                }
+                catch (System.Exception ex)
+                {
+                    error = ex.Message;
+                }
+
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    node.IsLoadingInProgress = false;
+                    if (!string.IsNullOrEmpty(error))
+                    {
+                        // The placeholder goes blank again, so the next expand tries again.
+                        node.Children[0].Title = string.Empty;
+                        LoadError = error;
+                        return;
+                    }
+                    node.Children.Clear();
+                    foreach (var folder in folders)
+                        node.Children.Add(new SelectableFolderNodeMail(folder.displayName, node.Indent + "  ", node.IsChecked, true, folder.id, node.RootUserId, node) { folderChanged = LoadMailFolders });
+                    node.IsLoaded = true;
+                });
+            });
+        }
+
+        /// <summary>
+        /// The loaded folders under a node, placeholders left out.
+        /// </summary>
+        private static IEnumerable<SelectableFolderNodeMail> LoadedFolders(SelectableFolderNodeMail node)
+        {
+            return node.Children.Where(c => !string.IsNullOrEmpty(c.FolderId)).SelectMany(c => LoadedFolders(c).Prepend(c));
+        }
+
+        /// <summary>
+        /// The checked folders of one user. A checked root with no loaded folder unchecked is the
+        /// whole mailbox, so it has none.
+        /// </summary>
+        private static IEnumerable<SelectableFolderNodeMail> PickedFolders(SelectableFolderNodeMail root)
+        {
+            var folders = LoadedFolders(root).ToList();
+            return root.IsChecked && folders.All(f => f.IsChecked) ? Enumerable.Empty<SelectableFolderNodeMail>() : folders.Where(f => f.IsChecked);
+        }
+
+        /// <summary>
+        /// One picked mail folder as Backend reads it from SelectiveMapping.xml: the user's id,
+        /// the folder's path from the root folder ("Inbox/Travel") and its id.
+        /// </summary>
+        private static Items NewFolderItem(SelectableFolderNodeMail folder)
+        {
+            string path = folder.Title;
+            for (var parent = folder.ParentNode; parent != null && !parent.IsRootUser; parent = parent.ParentNode)
+                path = parent.Title + "/" + path;
+
+            return new Items
+            {
+                Id = folder.RootUserId,
+                Name = folder.Title,
+                Type = TypeEnum.Mail.ToString(),
+                Paths = path,
+                folderId = folder.FolderId,
+                ExchangeType = CommonAPI.Type.Email,
+                isSelected = true,
+                Status = StatusEnum.Pending
+            };
         }
 
         private static Items NewItem(GraphUserModel user, TypeEnum type)
