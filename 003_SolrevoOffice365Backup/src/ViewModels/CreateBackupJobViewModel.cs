@@ -900,6 +900,9 @@ namespace Solrevo.Office365Backup.ViewModels
                     Draft.OutputFormats.Add(format);
                 }
                 Draft.BackupDestinationPath = Destination.BackupPath;
+                // Nothing reads sizes from Microsoft 365, so EstimatedBackupSize stays unset.
+                Draft.AvailableSpace = Destination.AvailableSpace;
+                Draft.StorageType = Destination.StorageType;
                 Draft.SelectedPaths.Clear();
 
                 if (SelectedBackupSource == "SharePoint")
