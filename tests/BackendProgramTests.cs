@@ -71,6 +71,8 @@ namespace Tests
             RunBackend(job.Id);
 
             Assert.Equal("Completed", Assert.Single(new XmlSessionService(job.Id).GetAllSessions()).Status);
+            // The dashboard's recent jobs list the run, ended.
+            Assert.Equal(("all kinds", "Inactive"), new RecentJobsOperations().GetJobData().Where(x => x.jobGuid == job.Id).Select(x => (x.JobName, x.Status)).Single());
             string[] files = Directory.GetFiles(job.DestinationPath, "*", SearchOption.AllDirectories);
             Assert.Contains(files, f => f.Contains(Path.Combine("Anna Berg", "Mailbackup", "Inbox")) && f.EndsWith(".eml"));
             string values = Assert.Single(files, f => f.EndsWith(Path.Combine("Alpha", "Data", "values.csv")));

@@ -66,6 +66,37 @@ namespace LocalOprations
             {
             }
         }
+
+        /// <summary>
+        /// The entries of every job that has run, the one updated last first; none when the file
+        /// is missing or cannot be read.
+        /// </summary>
+        public List<RecentJobData> GetJobData()
+        {
+            try
+            {
+                using (var mutex = new System.Threading.Mutex(false, @"Local\RecentJobs"))
+                {
+                    if (!mutex.WaitOne(TimeSpan.FromSeconds(10)))
+                        return new List<RecentJobData>();
+                    try
+                    {
+                        if (!File.Exists(FilePath))
+                            return new List<RecentJobData>();
+                        using (var stream = File.OpenRead(FilePath))
+                            return Enumerable.Reverse((List<RecentJobData>)new XmlSerializer(typeof(List<RecentJobData>)).Deserialize(stream)).ToList();
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                return new List<RecentJobData>();
+            }
+        }
     }
 
     /// <summary>

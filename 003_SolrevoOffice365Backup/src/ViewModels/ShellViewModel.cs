@@ -75,10 +75,18 @@ namespace Solrevo.Office365Backup.ViewModels
         /// </summary>
         public ObservableCollection<CreateBackupJobDraft> CreatedJobs { get; } = new ObservableCollection<CreateBackupJobDraft>();
 
+        /// <summary>
+        /// The jobs that the backend has run (RecentJobs.xml), read when the dashboard is shown.
+        /// </summary>
+        public ObservableCollection<RecentJobData> RecentJobs { get; } = new ObservableCollection<RecentJobData>();
+
         public void ShowDashboard()
         {
             JobCount = new XmlJobStorageService().GetJobs().Count;
             RunningJobCount = MonitoringViewModel.countRuningg;
+            RecentJobs.Clear();
+            foreach (var recent in new RecentJobsOperations().GetJobData())
+                RecentJobs.Add(recent);
             CurrentView = this;
         }
 
