@@ -27,44 +27,23 @@ namespace LocalOprations
         private static string FilePath =>
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "RecentJobs.xml");
 
+        private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(List<RecentJobData>));
+
         /// <summary>
         /// Replaces the entry of the job, or adds it. Failures are swallowed: the run goes on.
         /// </summary>
         public void UpdateJobData(RecentJobData data)
         {
-            try
+            UnderLock(list =>
             {
-                using (var mutex = new System.Threading.Mutex(false, @"Local\RecentJobs"))
-                {
-                    if (!mutex.WaitOne(TimeSpan.FromSeconds(10)))
-                        return;
-                    try
-                    {
-                        var serializer = new XmlSerializer(typeof(List<RecentJobData>));
-                        var list = new List<RecentJobData>();
+                list.RemoveAll(x => x.jobGuid == data.jobGuid);
+                list.Add(data);
 
-                        if (File.Exists(FilePath))
-                        {
-                            using (var stream = File.OpenRead(FilePath))
-                                list = (List<RecentJobData>)serializer.Deserialize(stream);
-                        }
-
-                        list.RemoveAll(x => x.jobGuid == data.jobGuid);
-                        list.Add(data);
-
-                        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                        using (var stream = new FileStream(FilePath, FileMode.Create))
-                            serializer.Serialize(stream, list);
-                    }
-                    finally
-                    {
-                        mutex.ReleaseMutex();
-                    }
-                }
-            }
-            catch (Exception)
-            {
-            }
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                using (var stream = new FileStream(FilePath, FileMode.Create))
+                    Serializer.Serialize(stream, list);
+                return true;
+            }, false);
         }
 
         /// <summary>
@@ -73,18 +52,30 @@ namespace LocalOprations
         /// </summary>
         public List<RecentJobData> GetJobData()
         {
+            return UnderLock(list => Enumerable.Reverse(list).ToList(), new List<RecentJobData>());
+        }
+
+        /// <summary>
+        /// Reads the entries under the machine-wide lock of the file and hands them to use; the
+        /// fallback when the lock is not had within 10 seconds or anything fails.
+        /// </summary>
+        private static T UnderLock<T>(Func<List<RecentJobData>, T> use, T fallback)
+        {
             try
             {
                 using (var mutex = new System.Threading.Mutex(false, @"Local\RecentJobs"))
                 {
                     if (!mutex.WaitOne(TimeSpan.FromSeconds(10)))
-                        return new List<RecentJobData>();
+                        return fallback;
                     try
                     {
-                        if (!File.Exists(FilePath))
-                            return new List<RecentJobData>();
-                        using (var stream = File.OpenRead(FilePath))
-                            return Enumerable.Reverse((List<RecentJobData>)new XmlSerializer(typeof(List<RecentJobData>)).Deserialize(stream)).ToList();
+                        var list = new List<RecentJobData>();
+                        if (File.Exists(FilePath))
+                        {
+                            using (var stream = File.OpenRead(FilePath))
+                                list = (List<RecentJobData>)Serializer.Deserialize(stream);
+                        }
+                        return use(list);
                     }
                     finally
                     {
@@ -94,7 +85,7 @@ namespace LocalOprations
             }
             catch (Exception)
             {
-                return new List<RecentJobData>();
+                return fallback;
             }
         }
     }
