@@ -348,8 +348,8 @@ namespace MOCommunicator
 
             try
             {
-                var Restclient = GraphEndpoints.Graph + $"/v1.0/{UserId}/mailfolders/{ParentFolderId}/messages";
-                Restclient = HttpUtility.UrlEncode(Restclient);
+                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
+                Restclient = HttpUtility.UrlPathEncode(Restclient);
                 int attempt = 0;
 
                 while (attempt < 3)
@@ -362,8 +362,9 @@ namespace MOCommunicator
                         // previous attempt comes on top of this.
                         Thread.Sleep(attempt * 10000);
                         var client = new RestClient(Restclient);
-                        // The token call shares Error with the rest of the method, so any text
-                        // already in Error at this point counts as a token failure.
+                        // The token call shares Error with the rest of the method, so the last
+                        // attempt's failure is cleared first and only a token failure is left in it.
+                        Error = "";
                         string accessToken = m_objTokenHandler.GetToken(ref Error);
                         if (!string.IsNullOrEmpty(Error))
                         {
@@ -374,6 +375,7 @@ namespace MOCommunicator
 
                         var request = new RestRequest(Restclient, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + accessToken);
+                        request.AddStringBody(ConvertMapiMsgToJson(mapi, ref Error), ContentType.Json);
 
                         m_objLogger?.WriteLog($"[INFO] Sending mail upload request.");
                         var response = client.Execute(request);
@@ -493,6 +495,7 @@ namespace MOCommunicator
                         if (attempt > 0)
                             Thread.Sleep(attempt * 10000);
 
+                        Error = "";
                         string accessToken = m_objTokenHandler.GetToken(ref Error);
                         if (!string.IsNullOrEmpty(Error))
                         {
