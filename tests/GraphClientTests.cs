@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net;
 using MOCommunicator;
@@ -25,6 +26,25 @@ namespace Tests
 
             // Twelve messages come in pages of ten.
             Assert.Equal(12, messages.Data.Select(m => m.MessageId).Distinct().Count());
+        }
+
+        [Fact]
+        public void ContactsOfTheV1ReaderAreReturned()
+        {
+            string error = "";
+            var token = new TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
+
+            var contacts = new ContactOprations(token, null, null).GetContactItemsListInResponse(ref error, GraphStandInFixture.Anna);
+
+            Assert.Equal(3, contacts.Count);
+        }
+
+        [Fact]
+        public void UnreadableCalendarIsAnErrorNotAnEmptyList()
+        {
+            var token = new TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
+
+            Assert.ThrowsAny<Exception>(() => new calendraOpBrameToAPI(token, null, null).GetEventsByCalendarId(GraphStandInFixture.Anna, "no-such-calendar"));
         }
 
         [Fact]

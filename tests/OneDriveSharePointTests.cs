@@ -120,6 +120,28 @@ namespace Tests
         }
 
         [Fact]
+        public void SiteWalkReadsEveryPageOfAFoldersChildren()
+        {
+            // One more file than a page of children (200) holds.
+            string many = Directory.CreateDirectory(Path.Combine(Library(), "Many")).FullName;
+            for (int i = 0; i < 201; i++)
+                File.WriteAllText(Path.Combine(many, i + ".txt"), "x");
+            try
+            {
+                string error = "";
+                string token = new TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret).GetToken(ref error);
+
+                List<string> walked = new SitesOperations().GetFilesFromSiteAsync(token, GraphStandInFixture.Marketing, "paging").Result;
+
+                Assert.Equal(201, walked.Count(l => l.StartsWith("File:") && l.Contains("Many")));
+            }
+            finally
+            {
+                Directory.Delete(many, true);
+            }
+        }
+
+        [Fact]
         public void SelectiveJobSavesOnlyThePickedFoldersAndWholeUsersWithoutPicks()
         {
             string error = "";

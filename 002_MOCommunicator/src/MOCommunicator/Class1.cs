@@ -160,7 +160,7 @@ namespace MOCommunicator
                     if (!response.IsSuccessful)
                     {
                         m_objLogger?.WriteLog($"GetEventsByCalendarId failed: {response.StatusCode} {response.Content}", 194, "GetEventsByCalendarId");
-                        break;
+                        throw new Exception($"GetEventsByCalendarId failed: {response.StatusCode}");
                     }
 
                     using var doc = JsonDocument.Parse(response.Content);
@@ -184,6 +184,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 m_objLogger?.WriteLog($"GetEventsByCalendarId Exception: {ex}", 229, "GetEventsByCalendarId");
+                throw;
             }
 
             return events;

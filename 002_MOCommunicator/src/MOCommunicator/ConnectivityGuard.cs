@@ -105,7 +105,7 @@ namespace MOCommunicator
                 newStatus = CommonAPI.StatusEnum.Stopped;
                 objMappingService.UpdateStatus(jobId, sourceUserId, type, newStatus, Remark);
 
-                WaitUntilInternetAvailable(logger);
+                WaitUntilInternetAvailable(logger, m_CExecution);
 
                 newStatus = CommonAPI.StatusEnum.InProgress;
 

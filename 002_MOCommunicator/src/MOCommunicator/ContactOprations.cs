@@ -314,8 +314,8 @@ namespace MOCommunicator
         }
 
         /// <summary>
-        /// Same paging as GetContactItemsList but against the v1.0 endpoint. It only logs page
-        /// counts and never adds contacts to the list, so the returned list is always empty.
+        /// Same paging as GetContactItemsList but against the v1.0 endpoint, logging the running
+        /// total after each page.
         /// </summary>
         public List<Contact> GetContactItemsListInResponse(
         ref string error,
@@ -404,6 +404,7 @@ namespace MOCommunicator
 
                     if (pageResult?.Value != null && pageResult.Value.Count > 0)
                     {
+                        allMapiContacts.AddRange(pageResult.Value);
                         m_objLogger?.WriteLog(
                                 $"[INFO] Fetched {pageResult.Value.Count} contacts. Total={allMapiContacts.Count}");
 
@@ -823,10 +824,9 @@ namespace MOCommunicator
                                 };
                             }
 
-                            // The request object is shared across retries, so each attempt adds
-                            // another Authorization header to it; a retry can therefore send more
-                            // than one bearer token.
-                            request.AddHeader("Authorization", "Bearer " + accessToken);
+                            // The request object is shared across retries, so each attempt
+                            // replaces its Authorization header with the fresh token.
+                            request.AddOrUpdateHeader("Authorization", "Bearer " + accessToken);
 
                             m_objLogger?.WriteLog(
                                 "[INFO] Sending request to Graph API for folder creation.");

@@ -950,7 +950,7 @@ namespace MOCommunicator
                         recipients = userEmails.Select(email => new { email = email })
                                                .ToArray(),
                         roles = roles,
-                        requireSignIn = false,
+                        requireSignIn = true,
                         sendInvitation = true
                     };
 

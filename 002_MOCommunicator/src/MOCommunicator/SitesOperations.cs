@@ -342,7 +342,7 @@ namespace MOCommunicator
 
         /// <summary>
         /// Depth-first download of one folder. The local directory is created first so both files
-        /// and subfolders have a place to go. Only the first page of children is read.
+        /// and subfolders have a place to go. Every page of children is read.
         /// </summary>
         private async Task TraverseFolder(string token, string driveId, string folderId, string localPath, List<string> resultList, RestClient client)
         {
@@ -355,6 +355,15 @@ namespace MOCommunicator
             var response = await client.ExecuteAsync(request);
             var json = JObject.Parse(response.Content);
             if (json["value"] == null) return;
+
+            // The children of the later pages are added to the first page's list before the walk.
+            for (var page = json; page["@odata.nextLink"] != null; )
+            {
+                var nextRequest = new RestRequest(page["@odata.nextLink"].ToString());
+                nextRequest.AddHeader("Authorization", "Bearer " + token);
+                page = JObject.Parse((await client.ExecuteAsync(nextRequest)).Content);
+                ((JArray)json["value"]).Merge(page["value"]);
+            }
 
             foreach (var item in json["value"])
             {

@@ -77,7 +77,7 @@ namespace MOCommunicator
             try
             {
                 var client = new RestClient(_baseUrl);
-                string url = "/users";
+                string url = "/users?$select=id,displayName,givenName,surname,userPrincipalName,mail,mobilePhone,jobTitle,department,officeLocation,accountEnabled";
                 while (!string.IsNullOrEmpty(url))
                 {
                     var request = new RestRequest(url, Method.Get);
