@@ -456,9 +456,8 @@ namespace Solrevo.Office365Backup.ViewModels
 
         }
         /// <summary>
-        /// Saves the job, its credentials and the selected items, then registers the task. Any
-        /// exception is swallowed, so a failure leaves earlier files written without telling the
-        /// user.
+        /// Saves the job, its credentials and the selected items, then registers the task. A
+        /// failure is shown in a message box; files written before it stay.
         /// </summary>
         private void CreateJob(Microsoft.Win32.TaskScheduler.Trigger jobTrigger, TimeSpan? maxTime)
         {
@@ -800,6 +799,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     }
                     catch (Exception ex)
                     {
+                        MessageBox.Show(ex.Message, "Solrevo Office 365 Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
 
@@ -814,7 +814,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
             catch (Exception ex)
             {
-
+                MessageBox.Show(ex.Message, "Solrevo Office 365 Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
         }
@@ -864,6 +864,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Solrevo Office 365 Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
         }

@@ -299,7 +299,11 @@ namespace Solrevo.Office365Backup.ViewModels
                 var tokenHandler = new TokkenHandler(m_objJob.SourceCredential.TenantId, m_objJob.SourceCredential.ClientId, m_objJob.SourceCredential.ClientSecret);
                 var token = await Task.Run(() => tokenHandler.GetToken(ref error));
 
-                if (!string.IsNullOrEmpty(error) || string.IsNullOrEmpty(token)) return;
+                if (!string.IsNullOrEmpty(error) || string.IsNullOrEmpty(token))
+                {
+                    MessageBox.Show($"Token Error: {error}", "Solrevo Office 365 Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
 
                 if (logger == null) logger = new LogGenerator("frontend", "frontend");
 
@@ -355,7 +359,10 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 UpdateSummary();
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Solrevo Office 365 Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private async Task FetchFoldersForSite(SharePointSiteOption site)
