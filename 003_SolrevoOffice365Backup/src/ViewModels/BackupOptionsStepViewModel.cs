@@ -206,7 +206,7 @@ namespace Solrevo.Office365Backup.ViewModels
             get
             {
                 var dt = DateTime.Today.Add(startTime);
-                return dt.ToString("hh:mm tt");
+                return dt.ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture);
             }
             set
             {

@@ -626,10 +626,10 @@ namespace Solrevo.Office365Backup.ViewModels
 
                     Accounts.Add(new TenantAccountOption(
                         Domain,
-                        ClientId,
-                        ClientSecret,
-                        TenantId,
-                        Domain,
+                        "0",
+                        "0",
+                        "0",
+                        "0",
                         System.DateTime.Now.ToString("dd MMM yyyy hh:mm tt"),
                         true));
                 }

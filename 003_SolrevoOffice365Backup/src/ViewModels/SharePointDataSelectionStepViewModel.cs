@@ -926,7 +926,7 @@ namespace Solrevo.Office365Backup.ViewModels
         private string GetInitials(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return "SP";
-            var split = name.Split(' ');
+            var split = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             return split.Length == 1 ? split[0][..1].ToUpper() : $"{split[0][0]}{split[1][0]}".ToUpper();
         }
 
