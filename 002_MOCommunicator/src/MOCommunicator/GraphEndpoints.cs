@@ -11,10 +11,10 @@ namespace MOCommunicator
     {
         private static readonly string Endpoint = Environment.GetEnvironmentVariable("M365_ENDPOINT")?.TrimEnd('/');
 
-        public static readonly string Graph = string.IsNullOrEmpty(Endpoint) ? GraphEndpoints.Graph : Endpoint;
+        public static readonly string Graph = string.IsNullOrEmpty(Endpoint) ? "https://graph.microsoft.com" : Endpoint;
 
         public static readonly string Login = string.IsNullOrEmpty(Endpoint) ? "https://login.microsoftonline.com" : Endpoint;
 
-        public static readonly string Probe = string.IsNullOrEmpty(Endpoint) ? GraphEndpoints.Probe : Endpoint + "/generate_204";
+        public static readonly string Probe = string.IsNullOrEmpty(Endpoint) ? "https://clients3.google.com/generate_204" : Endpoint + "/generate_204";
     }
 }
