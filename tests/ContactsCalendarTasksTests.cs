@@ -116,6 +116,40 @@ namespace Tests
             Assert.NotEmpty(History(job, TypeEnum.Contact));
         }
 
+        /// <summary>The number of contacts saved for Anna.</summary>
+        private static int SavedContacts(Job job)
+        {
+            if (job.BackupFormat != ".pst")
+                return Directory.GetFiles(Path.Combine(AnnaFolder(job), "ContactBackup"), "*", SearchOption.AllDirectories).Length;
+            using ZipArchive pst = ZipFile.OpenRead(Path.Combine(AnnaFolder(job), "ContactBackup.pst"));
+            return pst.Entries.Count(e => e.FullName.EndsWith(".msg"));
+        }
+
+        [Theory]
+        [InlineData(".eml", true)]
+        [InlineData(".msg", true)]
+        [InlineData(".pdf", true)]
+        [InlineData(".pst", true)]
+        [InlineData(".eml", false)]
+        public void SelectiveJobSavesEachContactOnceWithOrWithoutTheContactsFolderPicked(string format, bool pickContacts)
+        {
+            // Picked: the Contacts folder, or only a mail folder, which leaves the contacts whole.
+            Job job = AnnaJob(format, contacts: true, calendar: false, tasks: !pickContacts);
+            job.MailselectiveBackup = true;
+            new XmlUserSelectiveMapping().Write(job.Id, new List<Items>
+            {
+                new Items { Id = GraphStandInFixture.Anna, Name = pickContacts ? "Contacts" : "Inbox", Paths = pickContacts ? "Contacts" : "Inbox", folderId = pickContacts ? "contacts" : "inbox",
+                    ExchangeType = pickContacts ? CommonAPI.Type.EXCHANGE : CommonAPI.Type.Email, isSelected = true, Type = TypeEnum.Mail.ToString() },
+            });
+
+            SaveAndRun(job);
+
+            Assert.Equal(Served("contacts.json", "displayName").Count(n => n != "Suppliers"), SavedContacts(job));
+            if (!pickContacts)
+                Assert.Equal(Served("todo.json", "title", skipList: "Flagged Emails").Count,
+                    Directory.GetFiles(Path.Combine(AnnaFolder(job), "TasksBackup"), "*.eml", SearchOption.AllDirectories).Length);
+        }
+
         [Fact]
         public void CalendarOnlyJobSavesEveryEventAsMsgAndNoContactsOrTasks()
         {

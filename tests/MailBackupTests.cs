@@ -158,6 +158,22 @@ namespace Tests
             Assert.Equal(pickProjects ? Served(Path.Combine("Inbox", "Projects")) : Served(), Saved(job));
         }
 
+        [Fact]
+        public void SelectivePstWithAFolderPickedByPathAloneSavesThatFolderOnce()
+        {
+            Job job = NewJob(".pst");
+            job.MailselectiveBackup = true;
+            BackendProgramTests.Save(job, new List<Items> { Anna() });
+            Items pick = Mailbox(GraphStandInFixture.Anna, "Inbox");
+            pick.Paths = "Inbox";
+            pick.ExchangeType = CommonAPI.Type.Email;
+            new XmlUserSelectiveMapping().Write(job.Id, new List<Items> { pick });
+
+            BackendProgramTests.RunBackend(job.Id);
+
+            Assert.Equal(Served(), Saved(job));
+        }
+
         [Theory]
         [InlineData(".pst")]
         [InlineData(".eml")]

@@ -408,18 +408,8 @@ namespace LorraVia
                             id = item.folderId,
                             displayName = item.Name
                         };
-                        // The recursion already walks the children of the Contacts folder, so the
-                        // loop below processes them a second time under fileprogresspath.
+                        // The recursion also walks the children of the Contacts folder.
                         await ProcessFolderRecursiveForMsg(contactsFolder, msgPath, user, logger);
-                        var drive = objContact.GetContactFolders(ref errmessage, user, item.folderId);
-                        if (drive != null && drive.Count > 0)
-                        {
-                            foreach (var child in drive)
-                            {
-                                if (m_stop || CheckUserStopStatus(user, logger)) return;
-                                await ProcessFolderRecursiveForMsg(child, fileprogresspath,  user, logger);
-                            }
-                        }
                     }
                     else
                     {

@@ -407,9 +407,8 @@ namespace LorraVia
                     string folderPath = Path.Combine(msgPath, fname);
                     if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
-                    // "Contacts" is processed into msgPath/Contacts and its children are then
-                    // walked again under the same directory, so those children may be written
-                    // twice.
+                    // "Contacts" is processed into msgPath/Contacts; the recursion walks its
+                    // children under that directory.
                     if (props2.Name != null && props2.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
                         // 🔹 CASE 1: ROOT LEVEL "CONTACTS"
@@ -422,17 +421,6 @@ namespace LorraVia
                         // Passing msgPath as the parent makes ProcessFolderRecursiveForMsg create
                         // msgPath/<name>, the same directory as folderPath above.
                         await ProcessFolderRecursiveForMsg(rootFolder, msgPath, user, logger);
-
-                        // Also process the child folders of this folder
-                        List<GraphContactFolder> childFolders = objOper.GetContactFolders(ref error, user, props2.folderId);
-                        if (childFolders != null)
-                        {
-                            foreach (var folder in childFolders)
-                            {
-                                if (m_stop || CheckUserStopStatus(user, logger)) break;
-                                await ProcessFolderRecursiveForMsg(folder, folderPath, user, logger);
-                            }
-                        }
                     }
                     else
                     {

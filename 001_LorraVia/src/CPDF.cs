@@ -417,8 +417,8 @@ namespace LorraVia
                     if (!Directory.Exists(currentFolderPath))
                         Directory.CreateDirectory(currentFolderPath);
 
-                    // Only a selected folder named "Contacts", matched without regard to case,
-                    // also has its direct child folders processed into its own directory.
+                    // A selected folder named "Contacts", matched without regard to case, is
+                    // written under ContactBackup with its child folders, by the recursion.
                     if (folder.Name != null && folder.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
                         GraphContactFolder f = new GraphContactFolder
@@ -429,19 +429,8 @@ namespace LorraVia
 
                         // The selected folder itself is written under ContactBackup, using its
                         // display name sanitized by SanitizeFileName, while currentFolderPath
-                        // above uses SanitizeFolderName. The two names may differ, and the child
-                        // folders go under currentFolderPath.
+                        // above uses SanitizeFolderName. The two names may differ.
                         await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
-                        List<GraphContactFolder>  Folders =  Driveops.GetContactFolders(ref xmlErrors, user, folder.folderId);
-                        if(Folders!=null && Folders.Count > 0)
-                        {
-                            foreach(GraphContactFolder f1 in Folders)
-                            {
-                                if (m_stop || CheckUserStopStatus(user, logger))
-                                    return;
-                                await ProcessFolderRecursiveForMsg(f1, currentFolderPath, user,logger);
-                            }
-                        }
                     }
                     else
                     {

@@ -158,16 +158,9 @@ public class CPST : IFileExtention
                     // Check if this is the Contacts folder (root)
                     if (folder.Name != null && folder.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Get the contact folders under Contacts
-                        var contactFolders = _vmCMailOperations.GetContactFolders(ref errMsg, vm.user, folder.folderId);
-                        if (contactFolders != null && contactFolders.Count > 0)
-                        {
-                            foreach (var subFolder in contactFolders)
-                            {
-                                if (m_stop || CheckUserStopStatus(vm.user, logger)) return;
-                                await ProcessFolderRecursive(subFolder, rootPstFolder, vm.user, logger);
-                            }
-                        }
+                        // Under the PST root it resolves to the Contacts folder above, which gets
+                        // its own contacts and, through the recursion, its sub-folders.
+                        await ProcessFolderRecursive(new GraphContactFolder { id = folder.folderId, displayName = folder.Name }, vPST.RootFolder, vm.user, logger);
                     }
                     else
                     {

@@ -631,7 +631,7 @@ namespace LorraVia
                         }
 
                         // 1.B. Recursively Check for Child Folders
-                        var childFolders = mailOperations.GetMailFolders(ref error, user, folderItem.folderId);
+                        var childFolders = mailOperations.GetMailFolders(ref error, user, graphFolderId);
                         if (childFolders != null && childFolders.Count > 0)
                         {
                             // Child folders go through ProcessFolders, so they are backed up whole

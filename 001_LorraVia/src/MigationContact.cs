@@ -175,7 +175,8 @@ namespace LorraVia
                             fileExtention = fileE
 
                         };
-                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective, FindMail);
+                        // A mailbox with no contact folder picked is backed up whole, in a selective job too.
+                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
 
                         if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
@@ -233,14 +234,14 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
                         gStreampst.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gStreampst.SaveMessage(UserID, logger);
                     }
 
@@ -251,12 +252,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         cmsg.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cmsg.SaveMessage(UserID, logger);
                     }
 
@@ -267,12 +268,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         gmime.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gmime.SaveMessage(UserID, logger);
                     }
 
@@ -283,12 +284,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
 

@@ -198,7 +198,8 @@ namespace LorraVia
 
                         };
 
-                        await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective, FindMail);
+                        // A mailbox with no task list picked is backed up whole, in a selective job too.
+                        await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
                         if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
                             objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Skipped, "stopped by user");
