@@ -286,6 +286,18 @@ namespace Tests
         }
 
         [Fact]
+        public void BackupFolderThatCannotBeMadeIsLogged()
+        {
+            Job job = NewJob(".eml");
+            File.WriteAllText(Path.Combine(job.DestinationPath, $"Office365_backup_{DateTime.Now:yyyy-MM-dd}"), "a file where the folder goes");
+            BackendProgramTests.Save(job, new List<Items> { Anna() });
+
+            BackendProgramTests.RunBackend(job.Id);
+
+            Assert.Contains("Mail backup failed", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{job.Id}_{DateTime.Now:yyyyMMdd}.log")));
+        }
+
+        [Fact]
         public void JobWithoutCredentialMarksTheMailboxAndEnds()
         {
             Job job = NewJob(".eml");

@@ -53,6 +53,7 @@ namespace LorraVia
                 ClientId = objJob.SourceCredential.ClientId,
                 ClientSecret = objJob.SourceCredential.ClientSecret,
             };
+            m_objTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
 
             LogGenerator logg = logger;
             // m_SrcCred was just assigned a new object, so this check never fires. A missing
@@ -334,8 +335,8 @@ namespace LorraVia
         {
             try
             {
-                // m_objTokenHandler and m_CExeHandler are never assigned in this class, so the
-                // operations object is built with nulls.
+                // The token handler is the job's, set in startBackup; m_CExeHandler is never
+                // assigned, as in the format writers.
                 var contactPresenters = new MOCommunicator.ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // PST folder for this Graph folder
                 var contactFolderInfo = pstParentFolder.AddSubFolder(folder.displayName ?? "Contacts", "IPF.Contact");

@@ -280,6 +280,7 @@ namespace LorraVia
             }
                 catch (Exception ex)
                 {
+                    objLogger.WriteLog("Mail backup failed: " + ex, 282, nameof(startBackup));
                 }
             }
             finally

@@ -181,7 +181,7 @@ namespace LorraVia
                 // status and progress records are only created after it.
                 Task.Run(async () =>
                 {
-
+                    bool failed = false;
                     try
                     {
                         // The semaphore admits at most three holders at once. It is released in
@@ -209,18 +209,25 @@ namespace LorraVia
                         fileProgressStatusService.Write(initialStatus, false);
 
                     }
+                    catch (Exception ex)
+                    {
+                        // A failed user is logged and marked, and the loop goes on to the next one.
+                        failed = true;
+                        objLogger.WriteLog("Tasks backup failed for " + user.Id + ": " + ex);
+                        objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Error, ex.Message);
+                    }
                     finally
                     {
                         try
                         {
                             // This runs even when UserDrive throws, so every user gets a closing
-                            // progress record and a final Stopped or Completed state.
+                            // progress record and a final Stopped, Completed or Error state.
                             fileProgressStatusService.Write(initialStatus, true);
                             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                             {
                                 objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Skipped, "stopped by user");
                             }
-                            else
+                            else if (!failed)
                             {
                                 objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mail, StatusEnum.Completed);
                             }
