@@ -158,6 +158,22 @@ namespace Tests
             Assert.Equal(pickProjects ? Served(Path.Combine("Inbox", "Projects")) : Served(), Saved(job));
         }
 
+        [Fact]
+        public void SelectivePstWithAFolderPickedByPathAloneSavesThatFolderOnce()
+        {
+            Job job = NewJob(".pst");
+            job.MailselectiveBackup = true;
+            BackendProgramTests.Save(job, new List<Items> { Anna() });
+            Items pick = Mailbox(GraphStandInFixture.Anna, "Inbox");
+            pick.Paths = "Inbox";
+            pick.ExchangeType = CommonAPI.Type.Email;
+            new XmlUserSelectiveMapping().Write(job.Id, new List<Items> { pick });
+
+            BackendProgramTests.RunBackend(job.Id);
+
+            Assert.Equal(Served(), Saved(job));
+        }
+
         [Theory]
         [InlineData(".pst")]
         [InlineData(".eml")]
@@ -267,6 +283,18 @@ namespace Tests
             {
                 Directory.Delete(bulk, true);
             }
+        }
+
+        [Fact]
+        public void BackupFolderThatCannotBeMadeIsLogged()
+        {
+            Job job = NewJob(".eml");
+            File.WriteAllText(Path.Combine(job.DestinationPath, $"Office365_backup_{DateTime.Now:yyyy-MM-dd}"), "a file where the folder goes");
+            BackendProgramTests.Save(job, new List<Items> { Anna() });
+
+            BackendProgramTests.RunBackend(job.Id);
+
+            Assert.Contains("Mail backup failed", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{job.Id}_{DateTime.Now:yyyyMMdd}.log")));
         }
 
         [Fact]

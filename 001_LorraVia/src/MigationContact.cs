@@ -53,6 +53,7 @@ namespace LorraVia
                 ClientId = objJob.SourceCredential.ClientId,
                 ClientSecret = objJob.SourceCredential.ClientSecret,
             };
+            m_objTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
 
             LogGenerator logg = logger;
             // m_SrcCred was just assigned a new object, so this check never fires. A missing
@@ -175,7 +176,8 @@ namespace LorraVia
                             fileExtention = fileE
 
                         };
-                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective, FindMail);
+                        // A mailbox with no contact folder picked is backed up whole, in a selective job too.
+                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
 
                         if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
@@ -233,14 +235,14 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
                         gStreampst.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gStreampst.SaveMessage(UserID, logger);
                     }
 
@@ -251,12 +253,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         cmsg.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cmsg.SaveMessage(UserID, logger);
                     }
 
@@ -267,12 +269,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         gmime.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gmime.SaveMessage(UserID, logger);
                     }
 
@@ -283,12 +285,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
 
@@ -333,8 +335,8 @@ namespace LorraVia
         {
             try
             {
-                // m_objTokenHandler and m_CExeHandler are never assigned in this class, so the
-                // operations object is built with nulls.
+                // The token handler is the job's, set in startBackup; m_CExeHandler is never
+                // assigned, as in the format writers.
                 var contactPresenters = new MOCommunicator.ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // PST folder for this Graph folder
                 var contactFolderInfo = pstParentFolder.AddSubFolder(folder.displayName ?? "Contacts", "IPF.Contact");
