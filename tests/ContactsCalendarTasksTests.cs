@@ -204,5 +204,108 @@ namespace Tests
             Assert.Equal(Served("events.json", "subject").Count,
                 Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "*.eml", SearchOption.AllDirectories).Length);
         }
+
+        // ---- Calendar and tasks exporters: event times, selected lists, errors ----
+
+        /// <summary>
+        /// Runs a calendar and tasks job for Anna; a selective one has her "Calendar" calendar and
+        /// her To Do lists picked, as the backend reads them from SelectiveMapping.xml.
+        /// </summary>
+        private static Job RunCalendarAndTasks(string format, bool selective)
+        {
+            Job job = AnnaJob(format, contacts: false, calendar: true, tasks: true);
+            job.MailselectiveBackup = selective;
+            BackendProgramTests.Save(job, new List<Items>
+            {
+                new Items { Id = GraphStandInFixture.Anna, Name = "Anna Berg", isSelected = true, Type = TypeEnum.MailBox_Online.ToString() },
+            });
+            if (selective)
+            {
+                var tokens = new MOCommunicator.TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
+                string error = "";
+                Items Pick(string name, string folderId, CommonAPI.Type kind) => new Items
+                {
+                    Id = GraphStandInFixture.Anna, Name = name, Type = TypeEnum.Mail.ToString(), Paths = name, folderId = folderId, ExchangeType = kind, isSelected = true,
+                };
+                var calendar = new MOCommunicator.calendraOpBrameToAPI(tokens, null, null).getCalenderFolder(GraphStandInFixture.Anna, null, ref error).Single(c => c.DisplayName == "Calendar");
+                var picks = new MOCommunicator.TaskOperations(null, tokens, null).GetTaskFolders(GraphStandInFixture.Anna, "", ref error)
+                    .Select(list => Pick(list.DisplayName, list.Id, CommonAPI.Type.MailCalanders)).ToList();
+                picks.Add(Pick(calendar.DisplayName, calendar.Id, CommonAPI.Type.SharedMailBoxes));
+                new XmlUserSelectiveMapping().Write(job.Id, picks);
+            }
+            BackendProgramTests.RunBackend(job.Id);
+            return job;
+        }
+
+        /// <summary>The text of a saved item, as an .eml or as the words of a PDF.</summary>
+        private static string SavedText(string file)
+        {
+            if (file.EndsWith(".pdf"))
+            {
+                using var pdf = UglyToad.PdfPig.PdfDocument.Open(file);
+                return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+            }
+            using var mail = Aspose.Email.MailMessage.Load(file);
+            var eml = new MemoryStream();
+            mail.Save(eml, Aspose.Email.SaveOptions.DefaultEml);
+            return System.Text.Encoding.UTF8.GetString(eml.ToArray());
+        }
+
+        [Theory]
+        [InlineData(".pst", false)]
+        [InlineData(".pst", true)]
+        [InlineData(".eml", true)]
+        [InlineData(".msg", true)]
+        [InlineData(".pdf", true)]
+        public void EventsKeepTheServedTimeAndEverySelectedTaskListIsSaved(string format, bool selective)
+        {
+            Job job = RunCalendarAndTasks(format, selective);
+
+            // Graph serves "Quarterly planning" from 09:00 UTC.
+            int tasks;
+            if (format == ".pst")
+            {
+                var appointment = new MemoryStream();
+                using (ZipArchive pst = ZipFile.OpenRead(Directory.GetFiles(AnnaFolder(job), "Calen*backup.pst").Single()))
+                using (Stream item = pst.Entries.Single(e => e.Name == "Quarterly planning.msg").Open())
+                {
+                    item.CopyTo(appointment);
+                }
+                // The .msg keeps its start as a UTC file time.
+                byte[] start = BitConverter.GetBytes(new DateTime(2024, 3, 5, 9, 0, 0, DateTimeKind.Utc).ToFileTimeUtc());
+                Assert.True(appointment.ToArray().AsSpan().IndexOf(start) >= 0);
+                using (ZipArchive pst = ZipFile.OpenRead(Path.Combine(AnnaFolder(job), "TaskBackup.pst")))
+                {
+                    tasks = pst.Entries.Count(e => e.Name.EndsWith(".msg"));
+                }
+            }
+            else
+            {
+                string saved = Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "Quarterly planning" + format, SearchOption.AllDirectories).Single();
+                Assert.Contains("5 March 2024 09:00", SavedText(saved));
+                tasks = Directory.GetFiles(Path.Combine(AnnaFolder(job), "TasksBackup"), "*" + format, SearchOption.AllDirectories).Length;
+            }
+            Assert.Equal(Served("todo.json", "title", skipList: "Flagged Emails").Count, tasks);
+        }
+
+        [Theory]
+        [InlineData("CaMsg")]
+        public void CalendarExporterLogsTheErrorThatEndsAUsersBackup(string exporter)
+        {
+            string jobId = Guid.NewGuid().ToString();
+            var logger = new LogGenerator("tests", jobId);
+            var tokens = new MOCommunicator.TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
+            LorraVia.IFileExtention calendar = exporter switch
+            {
+                _ => new LorraVia.CaMsg(tokens, logger, false, new FileProgressStatus(), jobId, null, false, new List<Items>()),
+            };
+
+            // A user with no destination folder: the backup folder cannot be named.
+            calendar.SaveMessage(new LorraVia.User { UserId = GraphStandInFixture.Anna }, logger);
+
+            string log = Path.Combine(AppContext.BaseDirectory, "Logs", "tests", $"{jobId}_{DateTime.Now:yyyyMMdd}.log");
+            Assert.True(File.Exists(log));
+            Assert.Contains("[SaveMessage Fatal Error]", File.ReadAllText(log));
+        }
     }
 }

@@ -589,14 +589,12 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(eventItem.Start.DateTime, out DateTime sdtNoZone))
                                     {
-                                        // The parsed start is shifted back by 5.5 hours before
-                                        // export. For example, 14:00 becomes 08:30. The end time
-                                        // below gets the same shift, so the duration stays the
-                                        // same.
-                                        startDt = sdtNoZone.AddHours(-5.5);
+                                        // Graph gives the start as clock text in UTC, as no time
+                                        // zone is asked for, and it is kept as given, as the full
+                                        // export does. The end time below is taken the same way.
+                                        startDt = sdtNoZone;
                                         // The kind is cleared to Unspecified, so later steps treat
-                                        // the shifted value as wall-clock time and do not convert
-                                        // it again.
+                                        // the value as wall-clock time and do not convert it.
                                         startDt = DateTime.SpecifyKind(startDt, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -604,7 +602,7 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(eventItem.End.DateTime, out DateTime edtNoZone))
                                     {
-                                        endDt = edtNoZone.AddHours(-5.5);
+                                        endDt = edtNoZone;
                                         endDt = DateTime.SpecifyKind(endDt, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -681,7 +679,7 @@ namespace LorraVia
                                                 if (recRange.NumberOfOccurrences != null && recRange.NumberOfOccurrences > 0)
                                                 {
                                                     mapiPattern.OccurrenceCount = (uint)recRange.NumberOfOccurrences;
-                                                    mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterDate;
+                                                    mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                 }
                                                 else if (!string.IsNullOrEmpty(recRange.EndDate))
                                                 {

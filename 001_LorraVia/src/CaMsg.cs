@@ -73,7 +73,7 @@ namespace LorraVia
         }
 
         /// <summary>
-        /// Entry point for one user. Exceptions are swallowed here, and because the method is async
+        /// Entry point for one user. Exceptions are logged here, and because the method is async
         /// void the caller cannot await it.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator objlogger)
@@ -118,8 +118,9 @@ namespace LorraVia
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                m_objLogger?.WriteLog($"[SaveMessage Fatal Error]: {ex.Message}", 121, "SaveMessage");
             }
         }
         /// <summary>
@@ -507,19 +508,18 @@ namespace LorraVia
 
                                     DateTime startDate = DateTime.Now;
                                     // If Start or End cannot be parsed, the current time and one
-                                    // hour later are used instead. These fallback values are not
-                                    // shifted.
+                                    // hour later are used instead.
                                     DateTime endDate = DateTime.Now.AddHours(1);
 
                                     if (ev.Start != null && !string.IsNullOrEmpty(ev.Start.DateTime))
                                     {
                                         if (DateTime.TryParse(ev.Start.DateTime, out DateTime parsedStart))
                                         {
-                                            // The parsed start is moved back five and a half hours
-                                            // and marked Unspecified, so the MSG keeps that
-                                            // shifted wall-clock time with no time zone attached.
-                                            // For example, 15:30 becomes 10:00.
-                                            startDate = parsedStart.AddHours(-5.5);
+                                            // Graph gives the start as clock text in UTC, as no
+                                            // time zone is asked for. It is kept as given, as the
+                                            // full export does, and marked Unspecified, so the MSG
+                                            // keeps that wall-clock time with no time zone attached.
+                                            startDate = parsedStart;
                                             startDate = DateTime.SpecifyKind(startDate, DateTimeKind.Unspecified);
                                         }
                                     }
@@ -527,11 +527,8 @@ namespace LorraVia
                                     {
                                         if (DateTime.TryParse(ev.End.DateTime, out DateTime parsedEnd))
                                         {
-                                            // The end time gets the same five-and-a-half-hour
-                                            // shift as the start, so the duration stays the same.
-                                            // If this shift is changed, it must change in both
-                                            // places together.
-                                            endDate = parsedEnd.AddHours(-5.5);
+                                            // The end time is taken the same way as the start.
+                                            endDate = parsedEnd;
                                             endDate = DateTime.SpecifyKind(endDate, DateTimeKind.Unspecified);
                                         }
                                     }
@@ -606,7 +603,7 @@ namespace LorraVia
                                                         if (DateTime.TryParse(ruleR.EndDate, out DateTime parsedEnd))
                                                         {
                                                             // The recurrence end date is stored as Unspecified,
-                                                            // without the start-time shift.
+                                                            // as given.
                                                             recurrencePattern.EndDate = DateTime.SpecifyKind(parsedEnd, DateTimeKind.Unspecified);
                                                             recurrencePattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterDate;
                                                         }

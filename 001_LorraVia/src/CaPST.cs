@@ -305,12 +305,11 @@ namespace LorraVia
                                     {
                                         if (DateTime.TryParse(calendarEvent.Start.DateTime, out DateTime dtv))
                                         {
-                                            // Start.DateTime is parsed without its zone and
-                                            // shifted back by a fixed 5.5 hours. Example:
-                                            // "2024-03-10T15:00:00" becomes 09:30. The result is
-                                            // then marked Unspecified, so the PST stores the
-                                            // shifted clock time as it stands.
-                                            startTime = dtv.AddHours(-5.5);
+                                            // Start.DateTime is clock text in UTC, Graph's default
+                                            // as no time zone is asked for. It is marked
+                                            // Unspecified, so the PST stores that clock time as
+                                            // it stands.
+                                            startTime = dtv;
                                             startTime = DateTime.SpecifyKind(startTime, DateTimeKind.Unspecified);
                                         }
                                     }
@@ -319,10 +318,8 @@ namespace LorraVia
                                     {
                                         if (DateTime.TryParse(calendarEvent.End.DateTime, out DateTime dte))
                                         {
-                                            // End gets the same fixed 5.5 hour shift as Start, so
-                                            // the duration is kept. Example: 15:00 to 16:00
-                                            // becomes 09:30 to 10:30.
-                                            endTime = dte.AddHours(-5.5);
+                                            // End is taken the same way as Start.
+                                            endTime = dte;
                                             endTime = DateTime.SpecifyKind(endTime, DateTimeKind.Unspecified);
                                         }
                                     }
@@ -380,9 +377,8 @@ namespace LorraVia
                                             if (rPattern != null)
                                             {
 
-                                                // The recurrence start is the shifted startTime, so
-                                                // the series lines up with the stored first
-                                                // occurrence.
+                                                // The recurrence start is startTime, so the series
+                                                // lines up with the stored first occurrence.
                                                 rPattern.StartDate = startTime;
 
                                                 if (range != null)
@@ -631,7 +627,7 @@ namespace LorraVia
                                     {
                                         if (DateTime.TryParse(calendarEvent.Start.DateTime, out DateTime dtv))
                                         {
-                                            startTime = dtv.AddHours(-5.5);
+                                            startTime = dtv;
                                             startTime = DateTime.SpecifyKind(startTime, DateTimeKind.Unspecified);
                                         }
                                     }
@@ -640,7 +636,7 @@ namespace LorraVia
                                     {
                                         if (DateTime.TryParse(calendarEvent.End.DateTime, out DateTime dte))
                                         {
-                                            endTime = dte.AddHours(-5.5);
+                                            endTime = dte;
                                             endTime = DateTime.SpecifyKind(endTime, DateTimeKind.Unspecified);
                                         }
                                     }

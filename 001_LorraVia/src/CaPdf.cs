@@ -554,12 +554,12 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(evt.Start.DateTime, out DateTime rawStart))
                                     {
-                                        // Graph returns the start time as wall-clock text; a fixed
-                                        // 5.5 hours is taken off it before it goes into
-                                        // MapiCalendar. The kind is then set to Unspecified, so no
-                                        // further local or UTC conversion is applied. Example:
-                                        // "2024-03-10T15:00:00" is stored as 09:30.
-                                        startTime = rawStart.AddHours(-5.5);
+                                        // Graph returns the start time as wall-clock text in UTC,
+                                        // as no time zone is asked for, and it goes into
+                                        // MapiCalendar as given, as in ProcessDriveItems. The kind
+                                        // is set to Unspecified, so no local or UTC conversion is
+                                        // applied.
+                                        startTime = rawStart;
                                         startTime = DateTime.SpecifyKind(startTime, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -568,10 +568,8 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(evt.End.DateTime, out DateTime rawEnd))
                                     {
-                                        // The same fixed 5.5 hour shift is applied to the end time
-                                        // as to the start, so the event keeps its original length.
-                                        // Example: a 15:00–16:00 event becomes 09:30–10:30.
-                                        endTime = rawEnd.AddHours(-5.5);
+                                        // The end time is taken the same way as the start.
+                                        endTime = rawEnd;
                                         endTime = DateTime.SpecifyKind(endTime, DateTimeKind.Unspecified);
                                     }
                                 }

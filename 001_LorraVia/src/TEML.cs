@@ -534,13 +534,12 @@ namespace LorraVia
                     foreach (var foldersToinclude in filteredList)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        // These entries are marked visited by their Id, which was matched to the
-                        // user id above. As a result, only the first matching entry is processed
-                        // and the rest are skipped.
-                        if (string.IsNullOrEmpty(foldersToinclude.Id) || m_visitedFolderIds.Contains(foldersToinclude.Id))
+                        // Every entry's Id is the user id, so entries are told apart by their
+                        // folderId. The recursive walk marks that folderId visited, and a "Tasks"
+                        // entry is marked below, so a list selected twice is saved once.
+                        if (string.IsNullOrEmpty(foldersToinclude.folderId) || m_visitedFolderIds.Contains(foldersToinclude.folderId))
                             continue;
 
-                        m_visitedFolderIds.Add(foldersToinclude.Id);
                         var folder = new GraphTaskFolder { id = foldersToinclude.folderId, displayName = foldersToinclude.Name };
 
                         string currentPath = SaveFolder;
@@ -557,6 +556,7 @@ namespace LorraVia
                         // the recursive walk, which creates the named directory itself.
                         if (foldersToinclude.Name != null && foldersToinclude.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                         {
+                            m_visitedFolderIds.Add(foldersToinclude.folderId);
                             // Save tasks items of this folder directly without making sub-folder
                             await ProcessTaskFolderItemsDirect(folder, currentPath, user, logger);
 

@@ -577,13 +577,11 @@ namespace LorraVia
                     if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
                         return;
 
-                    // Here the visited set is keyed on the selection entry's Id, which is also
-                    // compared with the user id in the filter, while folder recursion keys on
-                    // folder ids.
-                    if (string.IsNullOrEmpty(item.Id) || m_visitedFolderIds.Contains(item.Id))
+                    // Every entry's Id is the user id, so the visited set is keyed on the
+                    // entry's folderId, as folder recursion keys on folder ids. The recursion
+                    // marks it visited, and a "Tasks" entry is marked below.
+                    if (string.IsNullOrEmpty(item.folderId) || m_visitedFolderIds.Contains(item.folderId))
                         continue;
-
-                    m_visitedFolderIds.Add(item.Id);
 
                     GraphTaskFolder targetFolder = new GraphTaskFolder
                     {
@@ -604,6 +602,7 @@ namespace LorraVia
                     // Save direct task items
                     if (item.Name != null && item.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                     {
+                        m_visitedFolderIds.Add(item.folderId);
                         await ProcessTaskFolderItemsDirect(targetFolder, targetLocalPath, UserID.UserId, logger);
 
                         // Recursive children handling

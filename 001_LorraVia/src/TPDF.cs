@@ -459,11 +459,11 @@ namespace LorraVia
                     // Aspose PDF Conversion
                     using (MemoryStream mapiMs = new MemoryStream())
                     {
-                        // The task goes through several formats: it is saved as a VTODO stream,
+                        // The task goes through several formats: it is saved as an MSG stream,
                         // loaded as a mail message, written out as MHTML, loaded by Aspose.Words
                         // and saved as PDF. Each stream is rewound before the next load reads it
                         // from the start.
-                        mapTask.Save(mapiMs, TaskSaveFormat.VTodo); // Save as VTODO stream
+                        mapTask.Save(mapiMs, TaskSaveFormat.Msg); // Save as MSG stream
                         mapiMs.Position = 0;
 
                         using (var mailMessage = Aspose.Email.MailMessage.Load(mapiMs))
@@ -547,12 +547,10 @@ namespace LorraVia
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                    // Entries are deduplicated by Id, but the Graph list id used below comes from
-                    // folderId.
-                    if (string.IsNullOrEmpty(folder.Id) || m_visitedFolderIds.Contains(folder.Id))
+                    // Every entry's Id is the user id, so entries are deduplicated by folderId,
+                    // the Graph list id used below.
+                    if (string.IsNullOrEmpty(folder.folderId) || m_visitedFolderIds.Contains(folder.folderId))
                         continue;
-
-                    m_visitedFolderIds.Add(folder.Id);
 
                     GraphTaskFolder currentGraphFolder = new GraphTaskFolder
                     {
@@ -576,6 +574,7 @@ namespace LorraVia
                     // the recursive walk with SaveFolder, and the walk makes its own subfolder.
                     if (folder.Name != null && folder.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                     {
+                        m_visitedFolderIds.Add(folder.folderId);
                         // Tasks items will save directly inside root folder Name
                         await ProcessTaskFolderItemsDirect(currentGraphFolder, thisFolderPath, user, logger);
 

@@ -887,13 +887,11 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger))
                                 return;
 
-                            // This checks root.Id, the user id that every entry in roots shares,
-                            // not the folder id. After the first selected entry is handled, the
-                            // rest are skipped by this check.
-                            if (string.IsNullOrEmpty(root.Id) || m_visitedFolderIds.Contains(root.Id))
+                            // Every entry in roots shares the user id as its Id, so entries are
+                            // told apart by folderId. The recursive walk marks it visited, and a
+                            // "Tasks" entry is marked below.
+                            if (string.IsNullOrEmpty(root.folderId) || m_visitedFolderIds.Contains(root.folderId))
                                 continue;
-
-                            m_visitedFolderIds.Add(root.Id);
 
                             GraphTaskFolder gfolder = new GraphTaskFolder
                             {
@@ -906,6 +904,7 @@ namespace LorraVia
                             // subfolders of it, instead of a nested "Tasks/Tasks".
                             if (root.Name != null && root.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                             {
+                                m_visitedFolderIds.Add(root.folderId);
                                 await ProcessTaskFolderItemsDirect(gfolder, tasksRoot, user, logger);
 
                                 // A failure here leaves errorStr set and childFoldersRaw empty or
