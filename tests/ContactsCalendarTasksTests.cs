@@ -290,6 +290,8 @@ namespace Tests
 
         [Theory]
         [InlineData("CaMsg")]
+        [InlineData("CaEml")]
+        [InlineData("CaPdf")]
         public void CalendarExporterLogsTheErrorThatEndsAUsersBackup(string exporter)
         {
             string jobId = Guid.NewGuid().ToString();
@@ -297,6 +299,8 @@ namespace Tests
             var tokens = new MOCommunicator.TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
             LorraVia.IFileExtention calendar = exporter switch
             {
+                "CaEml" => new LorraVia.CaEml(tokens, logger, false, new FileProgressStatus(), jobId, null, false, new List<Items>()),
+                "CaPdf" => new LorraVia.CaPdf(tokens, logger, false, new FileProgressStatus(), jobId, null, false, new List<Items>()),
                 _ => new LorraVia.CaMsg(tokens, logger, false, new FileProgressStatus(), jobId, null, false, new List<Items>()),
             };
 
@@ -306,6 +310,53 @@ namespace Tests
             string log = Path.Combine(AppContext.BaseDirectory, "Logs", "tests", $"{jobId}_{DateTime.Now:yyyyMMdd}.log");
             Assert.True(File.Exists(log));
             Assert.Contains("[SaveMessage Fatal Error]", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void FullPdfCalendarGivesASensitivityOnlyToEventsThatAreNotNormal()
+        {
+            Job job = AnnaJob(".pdf", contacts: false, calendar: true, tasks: false);
+
+            SaveAndRun(job);
+
+            string Saved(string subject) => SavedText(Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "*_" + subject + ".pdf", SearchOption.AllDirectories).Single());
+            Assert.DoesNotContain("Sensitivity", Saved("Quarterly planning"));
+            Assert.Contains("Sensitivity: Private", Saved("Doctor appointment"));
+        }
+
+        /// <summary>The property tags of a .msg in a stand-in PST.</summary>
+        private static List<uint> MsgTags(ZipArchiveEntry entry)
+        {
+            var msg = new MemoryStream();
+            using (Stream item = entry.Open())
+            {
+                item.CopyTo(msg);
+            }
+            using var root = OpenMcdf.RootStorage.Open(msg);
+            using var stream = root.OpenStream("__properties_version1.0");
+            var properties = new byte[stream.Length];
+            stream.ReadExactly(properties);
+            // After the 32-byte header, each property begins on an 8-byte step with its tag.
+            return Enumerable.Range(4, properties.Length / 8 - 4).Select(i => BitConverter.ToUInt32(properties, i * 8)).ToList();
+        }
+
+        [Fact]
+        public void CalendarJobsPstWalkGivesASensitivityOnlyToEventsThatAreNotNormal()
+        {
+            var tokens = new MOCommunicator.TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
+            var logger = new LogGenerator("tests", "");
+            var calendarJob = new LorraVia.MigrationCalenderJob(false);
+            calendarJob.OneDriveEnurum(tokens, logger, null);
+            string error = "";
+            var calendars = new MOCommunicator.calendraOpBrameToAPI(tokens, null, null).getCalenderFolder(GraphStandInFixture.Anna, null, ref error);
+            string folder = GraphStandInFixture.NewDestination();
+
+            calendarJob.ProcessDriveItems(calendars, "", GraphStandInFixture.Anna, folder, logger).Wait();
+
+            using ZipArchive pst = ZipFile.OpenRead(Path.Combine(folder, "backup.pst"));
+            var sensitive = pst.Entries.Where(e => e.Name.EndsWith(".msg") && MsgTags(e).Contains(0x00360003u)).Select(e => e.Name);
+            // PR_SENSITIVITY is written for the private event alone.
+            Assert.Equal(new[] { "Doctor appointment.msg" }, sensitive);
         }
     }
 }

@@ -65,7 +65,7 @@ namespace LorraVia
         }
         /// <summary>
         /// This exports one user's calendars either through the selection list or by taking all
-        /// calendars. Exceptions are caught here, so callers never see a failure.
+        /// calendars. Exceptions are caught and logged here, so callers never see a failure.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator objlogger)
         {
@@ -108,7 +108,7 @@ namespace LorraVia
             }
             catch (Exception ex)
             {
-
+                m_objLogger?.WriteLog("[SaveMessage Fatal Error]: " + ex.Message, 110, "SaveMessage");
             }
 
         }
@@ -681,7 +681,7 @@ namespace LorraVia
                                                     mapiPattern.OccurrenceCount = (uint)recRange.NumberOfOccurrences;
                                                     mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                 }
-                                                else if (!string.IsNullOrEmpty(recRange.EndDate))
+                                                else if (!string.IsNullOrEmpty(recRange.EndDate) && recRange.Type?.ToLower() != "noend")
                                                 {
                                                     if (DateTime.TryParse(recRange.EndDate, out DateTime endDateDt))
                                                     {
@@ -694,8 +694,9 @@ namespace LorraVia
                                                 else
                                                 {
                                                     // This is reached only when a range exists but has
-                                                    // neither a count nor an end date. With no range at
-                                                    // all, EndType is left at the library default.
+                                                    // neither a count nor an end date, or is a noEnd range
+                                                    // whose end date is only a placeholder. With no range
+                                                    // at all, EndType is left at the library default.
                                                     mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.NeverEnd;
                                                 }
                                             }

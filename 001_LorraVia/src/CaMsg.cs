@@ -598,7 +598,7 @@ namespace LorraVia
                                                         recurrencePattern.OccurrenceCount = (uint)ruleR.NumberOfOccurrences.Value;
                                                         recurrencePattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                     }
-                                                    else if (!string.IsNullOrEmpty(ruleR.EndDate))
+                                                    else if (!string.IsNullOrEmpty(ruleR.EndDate) && ruleR.Type?.ToLower() != "noend")
                                                     {
                                                         if (DateTime.TryParse(ruleR.EndDate, out DateTime parsedEnd))
                                                         {
@@ -611,8 +611,9 @@ namespace LorraVia
                                                     else
                                                     {
                                                         // A range with neither a positive count nor an end
-                                                        // date repeats with no end. If there is no range
-                                                        // object at all, no end type is set.
+                                                        // date, or a noEnd range whose end date is only a
+                                                        // placeholder, repeats with no end. If there is no
+                                                        // range object at all, no end type is set.
                                                         recurrencePattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.NeverEnd;
                                                     }
                                                 }

@@ -384,15 +384,16 @@ namespace LorraVia
                                                 if (range != null)
                                                 {
                                                     // A positive occurrence count takes priority over an
-                                                    // end date. If the end date does not parse, EndType
-                                                    // is left unset. If Range is null, no end type is
-                                                    // set at all.
+                                                    // end date, and a noEnd range, whose end date is only
+                                                    // a placeholder, never ends. If the end date does not
+                                                    // parse, EndType is left unset. If Range is null, no
+                                                    // end type is set at all.
                                                     if (range.NumberOfOccurrences.HasValue && range.NumberOfOccurrences > 0)
                                                     {
                                                         rPattern.OccurrenceCount = (uint)(range.NumberOfOccurrences.Value);
                                                         rPattern.EndType = MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                     }
-                                                    else if (!string.IsNullOrEmpty(range.EndDate))
+                                                    else if (!string.IsNullOrEmpty(range.EndDate) && range.Type?.ToLower() != "noend")
                                                     {
                                                         if (DateTime.TryParse(range.EndDate, out DateTime dtEnd))
                                                         {
@@ -692,7 +693,7 @@ namespace LorraVia
                                                         rPattern.OccurrenceCount = (uint)(range.NumberOfOccurrences.Value);
                                                         rPattern.EndType = MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                     }
-                                                    else if (!string.IsNullOrEmpty(range.EndDate))
+                                                    else if (!string.IsNullOrEmpty(range.EndDate) && range.Type?.ToLower() != "noend")
                                                     {
                                                         if (DateTime.TryParse(range.EndDate, out DateTime dtEnd))
                                                         {

@@ -61,7 +61,7 @@ namespace LorraVia
 
         /// <summary>
         /// This is async void, so callers cannot await it or see its exceptions. Both catch blocks
-        /// discard every error.
+        /// log the error.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator objlogger)
         {
@@ -100,10 +100,12 @@ namespace LorraVia
                 }
                 catch (Exception ex)
                 {
+                    m_objLogger?.WriteLog($"[SaveMessage Error]: {ex.Message}", 103, nameof(SaveMessage));
                 }
             }
             catch (Exception ex)
             {
+                m_objLogger?.WriteLog($"[SaveMessage Fatal Error]: {ex.Message}", 107, nameof(SaveMessage));
             }
         }
 
@@ -373,11 +375,10 @@ namespace LorraVia
                                         case "confidential":
                                             mapiCal.Sensitivity = MapiSensitivity.Confidential;
                                             break;
-                                        // In this path, any sensitivity other than private or
-                                        // confidential becomes Personal. The selective path maps
-                                        // the same values to None instead.
+                                        // "normal", a null value and any unknown text map to
+                                        // None, as in the selective path.
                                         default:
-                                            mapiCal.Sensitivity = MapiSensitivity.Personal;
+                                            mapiCal.Sensitivity = MapiSensitivity.None;
                                             break;
                                     }
                                 }
@@ -633,16 +634,17 @@ namespace LorraVia
                                             {
                                                 // A positive occurrence count takes precedence over
                                                 // an end date. The date branch runs only when there
-                                                // is no count and the end date is not empty;
-                                                // otherwise the series never ends. If the end date
-                                                // is present but cannot be parsed, no end type is
-                                                // set at all.
+                                                // is no count, the end date is not empty and the
+                                                // range is not a noEnd one, whose end date is only a
+                                                // placeholder; otherwise the series never ends. If
+                                                // the end date is present but cannot be parsed, no
+                                                // end type is set at all.
                                                 if (range.NumberOfOccurrences.HasValue && range.NumberOfOccurrences > 0)
                                                 {
                                                     mappedPattern.OccurrenceCount = (uint)range.NumberOfOccurrences.Value;
                                                     mappedPattern.EndType = MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                 }
-                                                else if (!string.IsNullOrEmpty(range.EndDate))
+                                                else if (!string.IsNullOrEmpty(range.EndDate) && range.Type?.ToLower() != "noend")
                                                 {
                                                     if (DateTime.TryParse(range.EndDate, out DateTime rEnd))
                                                     {
@@ -680,7 +682,7 @@ namespace LorraVia
                                         mapiCal.Sensitivity = MapiSensitivity.Confidential;
                                         break;
                                     // "normal", a null value and any unknown text all map to None
-                                    // here. ProcessDriveItems maps these cases to Personal.
+                                    // here, as in ProcessDriveItems.
                                     default:
                                         mapiCal.Sensitivity = MapiSensitivity.None;
                                         break;

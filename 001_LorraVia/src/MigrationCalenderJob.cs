@@ -406,33 +406,44 @@ public class MigrationCalenderJob
                                     // yearly. Any other type leaves the pattern null, and the
                                     // event is saved without recurrence.
                                     string patternType = recPattern.Type.ToString().ToLower();
+                                    // An interval of zero or below counts as 1.
+                                    uint interval = (uint)(recPattern.Interval > 0 ? recPattern.Interval : 1);
 
                                     if (patternType.Contains("daily"))
-                                        pattern = new Aspose.Email.Mapi.MapiCalendarDailyRecurrencePattern();
+                                        pattern = new Aspose.Email.Mapi.MapiCalendarDailyRecurrencePattern { Period = interval };
 
                                     else if (patternType.Contains("weekly"))
-                                        pattern = new Aspose.Email.Mapi.MapiCalendarWeeklyRecurrencePattern();
+                                        pattern = new Aspose.Email.Mapi.MapiCalendarWeeklyRecurrencePattern { Period = interval };
 
                                     else if (patternType.Contains("monthly"))
-                                        pattern = new Aspose.Email.Mapi.MapiCalendarMonthlyRecurrencePattern();
+                                        pattern = new Aspose.Email.Mapi.MapiCalendarMonthlyRecurrencePattern { Period = interval };
 
                                     else if (patternType.Contains("yearly"))
-                                        pattern = new Aspose.Email.Mapi.MapiCalendarMonthlyRecurrencePattern(); // yearly uses monthly pattern
+                                        pattern = new Aspose.Email.Mapi.MapiCalendarMonthlyRecurrencePattern { Period = interval * 12 }; // yearly uses a monthly pattern of 12 months a year
 
                                     if (pattern != null && recRange != null)
                                     {
-                                        // Set range end type
-                                        if (recRange.NumberOfOccurrences != null)
+                                        // Set range end type: a positive count ends after that
+                                        // many occurrences, else an end date ends on it, unless
+                                        // the range is a noEnd one, whose end date is only a
+                                        // placeholder; else the series never ends.
+                                        if (recRange.NumberOfOccurrences != null && recRange.NumberOfOccurrences > 0)
                                         {
                                             // NumberOfOccurrences comes through dynamic, so an
                                             // explicit cast is needed to assign it to the unsigned
                                             // count.
                                             pattern.OccurrenceCount = (uint)recRange.NumberOfOccurrences;
-   
+                                            pattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                         }
-
-
-                                        pattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterDate;
+                                        else if (((string)recRange.Type)?.ToLower() != "noend" && DateTime.TryParse((string)recRange.EndDate, out DateTime rangeEnd))
+                                        {
+                                            pattern.EndDate = DateTime.SpecifyKind(rangeEnd, DateTimeKind.Unspecified);
+                                            pattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterDate;
+                                        }
+                                        else
+                                        {
+                                            pattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.NeverEnd;
+                                        }
 
 
                                         rec.RecurrencePattern = pattern;
@@ -463,7 +474,7 @@ public class MigrationCalenderJob
                                     evObj.Sensitivity = Aspose.Email.Storage.Pst.MapiSensitivity.CompanyConfidential;
                                     break;
                                 default:
-                                    evObj.Sensitivity = Aspose.Email.Storage.Pst.MapiSensitivity.Personal;
+                                    evObj.Sensitivity = Aspose.Email.Storage.Pst.MapiSensitivity.None;
                                     break;
 
 
