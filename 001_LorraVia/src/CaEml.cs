@@ -65,7 +65,7 @@ namespace LorraVia
         }
         /// <summary>
         /// This exports one user's calendars either through the selection list or by taking all
-        /// calendars. Exceptions are caught here, so callers never see a failure.
+        /// calendars. Exceptions are caught and logged here, so callers never see a failure.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator objlogger)
         {
@@ -108,7 +108,7 @@ namespace LorraVia
             }
             catch (Exception ex)
             {
-
+                m_objLogger?.WriteLog("[SaveMessage Fatal Error]: " + ex.Message, 110, "SaveMessage");
             }
 
         }
@@ -589,14 +589,12 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(eventItem.Start.DateTime, out DateTime sdtNoZone))
                                     {
-                                        // The parsed start is shifted back by 5.5 hours before
-                                        // export. For example, 14:00 becomes 08:30. The end time
-                                        // below gets the same shift, so the duration stays the
-                                        // same.
-                                        startDt = sdtNoZone.AddHours(-5.5);
+                                        // Graph gives the start as clock text in UTC, as no time
+                                        // zone is asked for, and it is kept as given, as the full
+                                        // export does. The end time below is taken the same way.
+                                        startDt = sdtNoZone;
                                         // The kind is cleared to Unspecified, so later steps treat
-                                        // the shifted value as wall-clock time and do not convert
-                                        // it again.
+                                        // the value as wall-clock time and do not convert it.
                                         startDt = DateTime.SpecifyKind(startDt, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -604,7 +602,7 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(eventItem.End.DateTime, out DateTime edtNoZone))
                                     {
-                                        endDt = edtNoZone.AddHours(-5.5);
+                                        endDt = edtNoZone;
                                         endDt = DateTime.SpecifyKind(endDt, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -681,9 +679,9 @@ namespace LorraVia
                                                 if (recRange.NumberOfOccurrences != null && recRange.NumberOfOccurrences > 0)
                                                 {
                                                     mapiPattern.OccurrenceCount = (uint)recRange.NumberOfOccurrences;
-                                                    mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterDate;
+                                                    mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                 }
-                                                else if (!string.IsNullOrEmpty(recRange.EndDate))
+                                                else if (!string.IsNullOrEmpty(recRange.EndDate) && recRange.Type?.ToLower() != "noend")
                                                 {
                                                     if (DateTime.TryParse(recRange.EndDate, out DateTime endDateDt))
                                                     {
@@ -696,8 +694,9 @@ namespace LorraVia
                                                 else
                                                 {
                                                     // This is reached only when a range exists but has
-                                                    // neither a count nor an end date. With no range at
-                                                    // all, EndType is left at the library default.
+                                                    // neither a count nor an end date, or is a noEnd range
+                                                    // whose end date is only a placeholder. With no range
+                                                    // at all, EndType is left at the library default.
                                                     mapiPattern.EndType = Aspose.Email.Mapi.MapiCalendarRecurrenceEndType.NeverEnd;
                                                 }
                                             }

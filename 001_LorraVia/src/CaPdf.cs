@@ -61,7 +61,7 @@ namespace LorraVia
 
         /// <summary>
         /// This is async void, so callers cannot await it or see its exceptions. Both catch blocks
-        /// discard every error.
+        /// log the error.
         /// </summary>
         public async void SaveMessage(User UserID, LogGenerator objlogger)
         {
@@ -100,10 +100,12 @@ namespace LorraVia
                 }
                 catch (Exception ex)
                 {
+                    m_objLogger?.WriteLog($"[SaveMessage Error]: {ex.Message}", 103, nameof(SaveMessage));
                 }
             }
             catch (Exception ex)
             {
+                m_objLogger?.WriteLog($"[SaveMessage Fatal Error]: {ex.Message}", 107, nameof(SaveMessage));
             }
         }
 
@@ -373,11 +375,10 @@ namespace LorraVia
                                         case "confidential":
                                             mapiCal.Sensitivity = MapiSensitivity.Confidential;
                                             break;
-                                        // In this path, any sensitivity other than private or
-                                        // confidential becomes Personal. The selective path maps
-                                        // the same values to None instead.
+                                        // "normal", a null value and any unknown text map to
+                                        // None, as in the selective path.
                                         default:
-                                            mapiCal.Sensitivity = MapiSensitivity.Personal;
+                                            mapiCal.Sensitivity = MapiSensitivity.None;
                                             break;
                                     }
                                 }
@@ -554,12 +555,12 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(evt.Start.DateTime, out DateTime rawStart))
                                     {
-                                        // Graph returns the start time as wall-clock text; a fixed
-                                        // 5.5 hours is taken off it before it goes into
-                                        // MapiCalendar. The kind is then set to Unspecified, so no
-                                        // further local or UTC conversion is applied. Example:
-                                        // "2024-03-10T15:00:00" is stored as 09:30.
-                                        startTime = rawStart.AddHours(-5.5);
+                                        // Graph returns the start time as wall-clock text in UTC,
+                                        // as no time zone is asked for, and it goes into
+                                        // MapiCalendar as given, as in ProcessDriveItems. The kind
+                                        // is set to Unspecified, so no local or UTC conversion is
+                                        // applied.
+                                        startTime = rawStart;
                                         startTime = DateTime.SpecifyKind(startTime, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -568,10 +569,8 @@ namespace LorraVia
                                 {
                                     if (DateTime.TryParse(evt.End.DateTime, out DateTime rawEnd))
                                     {
-                                        // The same fixed 5.5 hour shift is applied to the end time
-                                        // as to the start, so the event keeps its original length.
-                                        // Example: a 15:00–16:00 event becomes 09:30–10:30.
-                                        endTime = rawEnd.AddHours(-5.5);
+                                        // The end time is taken the same way as the start.
+                                        endTime = rawEnd;
                                         endTime = DateTime.SpecifyKind(endTime, DateTimeKind.Unspecified);
                                     }
                                 }
@@ -635,16 +634,17 @@ namespace LorraVia
                                             {
                                                 // A positive occurrence count takes precedence over
                                                 // an end date. The date branch runs only when there
-                                                // is no count and the end date is not empty;
-                                                // otherwise the series never ends. If the end date
-                                                // is present but cannot be parsed, no end type is
-                                                // set at all.
+                                                // is no count, the end date is not empty and the
+                                                // range is not a noEnd one, whose end date is only a
+                                                // placeholder; otherwise the series never ends. If
+                                                // the end date is present but cannot be parsed, no
+                                                // end type is set at all.
                                                 if (range.NumberOfOccurrences.HasValue && range.NumberOfOccurrences > 0)
                                                 {
                                                     mappedPattern.OccurrenceCount = (uint)range.NumberOfOccurrences.Value;
                                                     mappedPattern.EndType = MapiCalendarRecurrenceEndType.EndAfterNOccurrences;
                                                 }
-                                                else if (!string.IsNullOrEmpty(range.EndDate))
+                                                else if (!string.IsNullOrEmpty(range.EndDate) && range.Type?.ToLower() != "noend")
                                                 {
                                                     if (DateTime.TryParse(range.EndDate, out DateTime rEnd))
                                                     {
@@ -682,7 +682,7 @@ namespace LorraVia
                                         mapiCal.Sensitivity = MapiSensitivity.Confidential;
                                         break;
                                     // "normal", a null value and any unknown text all map to None
-                                    // here. ProcessDriveItems maps these cases to Personal.
+                                    // here, as in ProcessDriveItems.
                                     default:
                                         mapiCal.Sensitivity = MapiSensitivity.None;
                                         break;
