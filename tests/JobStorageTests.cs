@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using CommonAPI;
 using LocalOprations;
@@ -7,8 +8,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The files that the wizard's Create step writes and the backend reads (005).
+    /// The files that the wizard's Create step writes and the backend reads (005). In the Graph
+    /// collection, as the backend tests there share the one jobs file.
     /// </summary>
+    [Collection("Graph")]
     public class JobStorageTests
     {
         [Fact]
@@ -49,6 +52,77 @@ namespace Tests
             Assert.Equal(StatusEnum.Stopped, mapping[0].Status);
             Assert.Equal("Stopped By User", mapping[0].Remark);
             Assert.Equal(StatusEnum.Pending, mapping[1].Status);
+        }
+
+        [Fact]
+        public void UpdatesLeaveAFileTheyCannotReadAsItIs()
+        {
+            string jobId = System.Guid.NewGuid().ToString();
+            string jobs = PathHelper.GetJobFilePath();
+            string savedJobs = File.Exists(jobs) ? File.ReadAllText(jobs) : null;
+            void Kept(string path, System.Action update)
+            {
+                File.WriteAllText(path, "<Half");
+                update();
+                Assert.Equal("<Half", File.ReadAllText(path));
+            }
+            try
+            {
+                Kept(jobs, () => new XmlJobStorageService().SaveJob(new Job { Id = jobId }));
+            }
+            finally
+            {
+                if (savedJobs == null) File.Delete(jobs); else File.WriteAllText(jobs, savedJobs);
+            }
+            Kept(PathHelper.GetSessionsListFilePath(jobId), () => Assert.Null(new XmlSessionService(jobId).StartSession()));
+            Kept(PathHelper.GetUserMappingFilePath(jobId), () => new XmlUserMappingService().UpdateStatus(jobId, "u1", TypeEnum.Mail, StatusEnum.Failed));
+            Kept(PathHelper.GetUserProgressFilePath(jobId), () => Assert.Null(new XmlUserProgressService().Write(new UserProgressStatus { JobId = jobId, UserId = "u1" }, false)));
+            Kept(Path.Combine(PathHelper.GetMigrationDetailsDirectoryPath(jobId, "1", TypeEnum.Mail, ""), "000001.xml"), () => new MigrationHistoryService(jobId, "1", TypeEnum.Mail).Add(new FileProgressStatus()));
+            var credentials = new CredentialXmlRepository(EnumDomainRole.Source);
+            var credential = new Credential { TenantId = "t1", ClientId = "c1", ClientSecret = "s1", Domain = "contoso.test" };
+            Kept(PathHelper.GetO365CredFactoryPath(EnumDomainRole.Source), () => credentials.Write(credential));
+            Kept(PathHelper.GetO365CredFactoryPathHistory(EnumDomainRole.Source), () => credentials.WriteHistory(credential));
+        }
+
+        [Fact]
+        public void WritesThatFailReturnNoPath()
+        {
+            string jobId = System.Guid.NewGuid().ToString();
+            var mapping = new List<Items> { new Items { Id = "u1" } };
+            foreach (string path in new[] { PathHelper.GetSessionsListFilePath(jobId), PathHelper.GetUserMappingFilePath(jobId), PathHelper.GetUserProgressFilePath(jobId), PathHelper.GetSelectiveFilePath(jobId), PathHelper.GetSelectiveFilePathOne(jobId) })
+                Directory.CreateDirectory(path);
+
+            Assert.Null(new XmlSessionService(jobId).StartSession());
+            Assert.StartsWith("Error: ", new XmlUserMappingService().Write(jobId, mapping));
+            Assert.Null(new XmlUserProgressService().Write(new UserProgressStatus { JobId = jobId, UserId = "u1" }, false));
+            Assert.Null(new XmlUserSelectiveMapping().Write(jobId, mapping));
+            Assert.Null(new XmlUserSelectiveforOneDrive().Write(jobId, mapping));
+        }
+
+        [Fact]
+        public void ProgressOfTwoUsersWithTheSamePathsKeepsAnEntryEach()
+        {
+            string jobId = System.Guid.NewGuid().ToString();
+            var progress = new XmlUserProgressService();
+            UserProgressStatus Of(string user) => new UserProgressStatus { JobId = jobId, UserId = user, Type = "Mail", SourcePath = "Inbox", DestinationPath = "/backup" };
+
+            progress.Write(Of("u1"), false);
+            progress.Write(Of("u2"), false);
+            progress.Write(Of("u1"), true);
+
+            Assert.Equal("u2", Assert.Single(progress.Read(jobId, "u2")).UserId);
+        }
+
+        [Fact]
+        public void RemoveTakesOutTheCredentialOfItsTenant()
+        {
+            var credentials = new CredentialXmlRepository(EnumDomainRole.Destination);
+            File.Delete(PathHelper.GetO365CredFactoryPath(EnumDomainRole.Destination));
+            credentials.Write(new Credential { TenantId = "t1", ClientId = "c1", ClientSecret = "s1", Domain = "one.test" });
+            credentials.Write(new Credential { TenantId = "t2", ClientId = "c2", ClientSecret = "s2", Domain = "two.test" });
+
+            Assert.True(credentials.Remove(new Credential { TenantId = "t1" }));
+            Assert.Equal("t2", Assert.Single(credentials.ReadAll()).TenantId);
         }
     }
 }

@@ -53,8 +53,9 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Returns an empty list when the file is missing or unreadable. An entry that fails to
-        /// decrypt is dropped, so the result can be shorter than the file.
+        /// Returns an empty list when the file is missing and throws when it cannot be read, so
+        /// Write and Remove do not save over it. An entry that fails to decrypt is dropped, so the
+        /// result can be shorter than the file.
         /// </summary>
         public List<Credential> ReadAll()
         {
@@ -85,6 +86,7 @@ namespace LocalOprations
             }
             catch (Exception ex)
             {
+                throw;
             }
 
             return decryptedCredentials;
@@ -121,6 +123,7 @@ namespace LocalOprations
             }
             catch (Exception ex)
             {
+                throw;
             }
 
             return decryptedCredentials;
@@ -248,15 +251,16 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Returns true only after the matching entry has been removed and the rest rewritten.
-        /// Returns false when nothing matches or an exception occurs.
+        /// Matches on TenantId, ignoring case. Returns true only after the matching entry has been
+        /// removed and the rest rewritten. Returns false when nothing matches or an exception
+        /// occurs.
         /// </summary>
         public bool Remove(Credential objCred)
         {
             try
             {
                 List<Credential> objCredList = ReadAll();
-                var existingCred = objCredList.FirstOrDefault(c=> c.TenantId.Equals(objCred.Id, StringComparison.OrdinalIgnoreCase));
+                var existingCred = objCredList.FirstOrDefault(c=> c.TenantId.Equals(objCred.TenantId, StringComparison.OrdinalIgnoreCase));
                 if (existingCred == null)
                     return false;
                 objCredList.Remove(existingCred);
@@ -287,8 +291,8 @@ namespace LocalOprations
         }
 
         /// <summary>
-        /// Encrypts and overwrites the given file. Entries that fail to encrypt are skipped and
-        /// failures are swallowed, so the caller gets no signal.
+        /// Encrypts and overwrites the given file. Entries that fail to encrypt are skipped; a
+        /// failure to write is passed on, so Remove and RemoveHistroy return false.
         /// </summary>
         private void SaveAll(List<Credential> credentials, string storagePath)
         {
@@ -311,7 +315,7 @@ namespace LocalOprations
                     serializer.Serialize(stream, encryptedCredentials);
                 }
             }
-            catch(Exception Ex) { }
+            catch(Exception Ex) { throw; }
         }
 
     }

@@ -144,9 +144,9 @@ namespace LocalOprations
             catch (Exception BaseException)
             {
                 Console.WriteLine("LoadCollection Error: " + BaseException.Message);
-                // An unreadable or malformed file also yields an empty collection, and a later
-                // save then overwrites it with only the new contents.
-                return new JobCollection();
+                // An unreadable or malformed file is passed on, not taken for an empty one, so
+                // SaveJob and Remove do not overwrite it; the reads return no jobs.
+                throw;
             }
         }
         /// <summary>

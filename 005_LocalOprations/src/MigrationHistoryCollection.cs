@@ -52,13 +52,13 @@ namespace LocalOprations
                     FileAccess.Read,
                     FileShare.Read);
 
-                // Any read or parse failure falls back to an empty collection, so a damaged
-                // sequence file contributes no items rather than failing the call.
+                // A read or parse failure is passed on: GetAll skips that file, and Add does not
+                // save over it.
                 return (MigrationHistoryCollection)serializer.Deserialize(stream);
             }
             catch
             {
-                return new MigrationHistoryCollection();
+                throw;
             }
         }
 
@@ -162,9 +162,11 @@ namespace LocalOprations
                 _mutex.WaitOne();
                 return func();
             }
-            catch(Exception)
+            catch(AbandonedMutexException)
             {
-                // The function is run a second time here, this time outside the lock.
+                // An abandoned mutex is owned by this thread once the exception is raised, so the
+                // function, not yet run, runs once under the lock. Any other failure goes to the
+                // caller, which catches it.
                 return func();
             }
             finally

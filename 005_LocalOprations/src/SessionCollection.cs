@@ -44,6 +44,9 @@ namespace LocalOprations
             }
             catch (Exception Ex)
             {
+                // Falls back to an unnamed mutex, which locks nothing across processes, so the
+                // sessions are still kept.
+                _mutex = new Mutex(false);
             }
         }
         /// <summary>
@@ -66,7 +69,9 @@ namespace LocalOprations
             }
             catch
             {
-                return new SessionCollection();
+                // An unreadable file is not taken for an empty one, so no caller saves over the
+                // sessions it holds.
+                throw;
             }
         }
         /// <summary>
@@ -87,6 +92,8 @@ namespace LocalOprations
             }
             catch(Exception ex)
             {
+                // Passed on, so StartSession returns no id for a session that was not stored.
+                throw;
             }
         }
         /// <summary>

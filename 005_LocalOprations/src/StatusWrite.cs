@@ -21,15 +21,14 @@ namespace LocalOprations
         {
             try
             {
-                // One progress file per job holds entries for every user, yet the lock below is
-                // per job and user, so different users of the same job do not block each other on
-                // this file.
+                // One progress file per job holds entries for every user, and the lock below is
+                // per job, so writers for different users of the same job wait for each other.
                 string filePath = PathHelper.GetUserProgressFilePath(status.JobId);
 
                 if (string.IsNullOrEmpty(filePath))
                     return null;
 
-                using (var mutex = CreateMutex(status.JobId, status.UserId))
+                using (var mutex = CreateMutex(status.JobId))
                 {
                     bool lockAcquired = false;
 
@@ -53,12 +52,13 @@ namespace LocalOprations
                             return null;
                         }
 
-                        // A missing or unreadable file is treated as no progress so far.
+                        // A missing file is treated as no progress so far; an unreadable one ends
+                        // the write before anything is saved over it.
                         var userProgresses = Deserialize(filePath) ?? new List<UserProgressStatus>();
 
-                        // An entry is identified by type plus source and destination path; UserId
-                        // and JobId are not compared.
-                        var existing = userProgresses.Find(x => x.Type == status.Type && x.SourcePath == status.SourcePath &&
+                        // An entry is identified by user, type, source and destination path;
+                        // JobId is not compared, as the file is the job's own.
+                        var existing = userProgresses.Find(x => x.UserId == status.UserId && x.Type == status.Type && x.SourcePath == status.SourcePath &&
                             x.DestinationPath == status.DestinationPath
                         );
 
@@ -128,7 +128,7 @@ namespace LocalOprations
                 // returned without waiting.
                 if (File.Exists(filePath))
                 {
-                    using (var mutex = CreateMutex(jobId, userId))
+                    using (var mutex = CreateMutex(jobId))
                     {
                         bool lockAcquired = false;
 
@@ -177,17 +177,16 @@ namespace LocalOprations
             }
         }
         /// <summary>
-        /// This method is used to create a mutex for the respective user
+        /// This method is used to create a mutex for the progress file of the respective job
         /// </summary>
         /// <param name="jobId"></param>
-        /// <param name="userId"></param>
         /// <returns></returns>
-        private System.Threading.Mutex CreateMutex(string jobId, string userId)
+        private System.Threading.Mutex CreateMutex(string jobId)
         {
             try
             {
-                // Built from job and user id, so each user of a job gets a separate lock.
-                string mutexName = @"Local\Job_" + jobId + "_User_" + userId;
+                // Built from the job id, as the file is, so all users of a job share one lock.
+                string mutexName = @"Local\Job_" + jobId + "_UserProgress";
                 return new System.Threading.Mutex(false, mutexName);
             }
             catch
@@ -215,6 +214,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Serialize Error: " + ex.Message);
+                throw;
             }
         }
         /// <summary>
@@ -240,7 +240,7 @@ namespace LocalOprations
             catch (Exception ex)
             {
                 Console.WriteLine("Deserialize Error: " + ex.Message);
-                return new List<UserProgressStatus>();
+                throw;
             }
         }
 
@@ -399,6 +399,8 @@ namespace LocalOprations
             }
             catch (Exception ex)
             {
+                // Passed on, so Write returns null rather than the path.
+                throw;
             }
         }
     }
@@ -553,6 +555,8 @@ namespace LocalOprations
             }
             catch (Exception ex)
             {
+                // Passed on, so Write returns null rather than the path.
+                throw;
             }
         }
 

@@ -101,7 +101,7 @@ namespace LocalOprations
 
                     var loadedCollection = Load(jobId);
 
-                    return loadedCollection.Mappings;
+                    return loadedCollection?.Mappings ?? new List<Items>();
                 }
                 finally
                 {
@@ -135,8 +135,10 @@ namespace LocalOprations
                             return;
                         }
 
-                        // Load latest data
+                        // Load latest data; a file that cannot be read is left as it is
                         var collection = Load(jobId);
+                        if (collection == null)
+                            return;
 
                         // Find target mapping
                         var target = collection.Mappings
@@ -183,7 +185,8 @@ namespace LocalOprations
             }
             catch
             {
-                return new MappingCollection();
+                // Null, not an empty collection, so UpdateStatus does not save over the file.
+                return null;
             }
         }
         private void Save(string jobId, MappingCollection collection)
@@ -203,6 +206,8 @@ namespace LocalOprations
             }
             catch
             {
+                // Passed on, so Write returns its error text rather than the path.
+                throw;
             }
         }
     }
