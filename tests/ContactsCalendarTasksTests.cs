@@ -133,8 +133,8 @@ namespace Tests
         [InlineData(".eml", false)]
         public void SelectiveJobSavesEachContactOnceWithOrWithoutTheContactsFolderPicked(string format, bool pickContacts)
         {
-            // Picked: the Contacts folder, or only a mail folder, which leaves the contacts whole.
-            Job job = AnnaJob(format, contacts: true, calendar: false, tasks: !pickContacts);
+            // Picked: the Contacts folder, or only a mail folder, which leaves the contacts, calendar and tasks whole.
+            Job job = AnnaJob(format, contacts: true, calendar: !pickContacts, tasks: !pickContacts);
             job.MailselectiveBackup = true;
             new XmlUserSelectiveMapping().Write(job.Id, new List<Items>
             {
@@ -146,8 +146,12 @@ namespace Tests
 
             Assert.Equal(Served("contacts.json", "displayName").Count(n => n != "Suppliers"), SavedContacts(job));
             if (!pickContacts)
+            {
                 Assert.Equal(Served("todo.json", "title", skipList: "Flagged Emails").Count,
                     Directory.GetFiles(Path.Combine(AnnaFolder(job), "TasksBackup"), "*.eml", SearchOption.AllDirectories).Length);
+                Assert.Equal(Served("events.json", "subject").Count,
+                    Directory.GetFiles(Path.Combine(AnnaFolder(job), "CalendarBackup"), "*.eml", SearchOption.AllDirectories).Length);
+            }
         }
 
         [Fact]

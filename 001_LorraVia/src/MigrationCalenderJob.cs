@@ -208,7 +208,8 @@ public class MigrationCalenderJob
                         fileExtention = fileEx
                     };
 
-                    await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective, FindMail);
+                    // A mailbox with no calendar picked is backed up whole, in a selective job too.
+                    await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
                     if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                     {
                         objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Failed, "stopped by user");
@@ -216,6 +217,12 @@ public class MigrationCalenderJob
                     objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Completed, null);
 
                     fileProgressStatusService.Write(initialStatus, false);//status logging
+                }
+                catch (Exception ex)
+                {
+                    // A failed user is logged and marked, and the other users go on.
+                    objLogger.WriteLog("Calendar backup failed for " + userID.Id + ": " + ex, 233, nameof(startBackup));
+                    objMappingService.UpdateStatus(m_jobId, userID.Id, TypeEnum.Mail, StatusEnum.Error, ex.Message);
                 }
                 finally
                 {
@@ -257,12 +264,12 @@ public class MigrationCalenderJob
             // this job.
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList);
+                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
                 obj1.SaveMessage(UserID, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                 obj1.SaveMessage(UserID, logger);
             }
             
@@ -271,12 +278,12 @@ public class MigrationCalenderJob
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList);
+                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
                 obj1.SaveMessage(UserID, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                 obj1.SaveMessage(UserID, logger);
             }
             
@@ -285,12 +292,12 @@ public class MigrationCalenderJob
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList);
+                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
                 obj1.SaveMessage(UserID, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                 obj1.SaveMessage(UserID, logger);
             }
             
@@ -299,12 +306,12 @@ public class MigrationCalenderJob
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList);
+                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
                 obj1.SaveMessage(UserID, logger); 
             }
             else
             {
-                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, Selective, fullMailboxList, startDate, enddate);
+                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                 obj1.SaveMessage(UserID, logger);
             }
         }
