@@ -155,6 +155,23 @@ namespace Tests
         }
 
         [Fact]
+        public void PickedContactFolderWhoseContactsCannotBeReadIsLogged()
+        {
+            // The picked folder is gone from the mailbox since the job was made.
+            Job job = AnnaJob(".eml", contacts: true, calendar: false, tasks: false);
+            job.MailselectiveBackup = true;
+            new XmlUserSelectiveMapping().Write(job.Id, new List<Items>
+            {
+                new Items { Id = GraphStandInFixture.Anna, Name = "Gone", Paths = "Contacts/Gone", folderId = "no-such-folder",
+                    ExchangeType = CommonAPI.Type.EXCHANGE, isSelected = true, Type = TypeEnum.Mail.ToString() },
+            });
+
+            SaveAndRun(job);
+
+            Assert.Contains("Fetching contacts of Gone", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{job.Id}_{DateTime.Now:yyyyMMdd}.log")));
+        }
+
+        [Fact]
         public void CalendarOnlyJobSavesEveryEventAsMsgAndNoContactsOrTasks()
         {
             Job job = AnnaJob(".msg", contacts: false, calendar: true, tasks: false);

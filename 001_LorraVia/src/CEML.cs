@@ -159,6 +159,8 @@ namespace LorraVia
                 string errMsg = "";
                 // Get contacts in folder
                 List<Contact> contacts = objConatctOperations.GetContactItemsList(ref errMsg, user, folder.id);
+                if (!string.IsNullOrEmpty(errMsg))
+                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {errMsg}", 162, "ProcessFolderRecursiveForMsg");
                 // Date filter start
                 if (contacts != null && contacts.Count > 0 && !string.IsNullOrEmpty(StartDate) && !string.IsNullOrEmpty(enddate))
                 {

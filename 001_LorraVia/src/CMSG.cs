@@ -155,6 +155,8 @@ namespace LorraVia
 
                 string error = "";
                 List<Contact> contacts = objOper.GetContactItemsList(ref error, user, folder.id);
+                if (!string.IsNullOrEmpty(error))
+                    logger.WriteLog("[API ERROR] Fetching contacts of " + folder.displayName + ": " + error, 158, "ProcessFolderRecursiveForMsg");
                 // --- Date Filtering Logic ---
                 if (contacts != null && contacts.Count > 0 && !string.IsNullOrEmpty(StartDate) && !string.IsNullOrEmpty(enddate))
                 {

@@ -145,6 +145,8 @@ namespace LorraVia
                 // ========== FETCH contacts ==========
                 string xmlError = "";
                 List<Contact> contacts = Driveops.GetContactItemsList(ref xmlError,user, folder.id);
+                if (!string.IsNullOrEmpty(xmlError))
+                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {xmlError}", 148, "ProcessFolderRecursiveForMsg");
 
                 // The date filter applies only when both dates are set; with either one empty,
                 // every contact in the folder is backed up.

@@ -229,6 +229,7 @@ public class CPST : IFileExtention
 
             fileProgressStatusService.Write(m_fileprogresssataus, false);
             var rootItems = vmContact.GetContactItemsList(ref errMsg, user, targetFolderId);
+            if (!string.IsNullOrEmpty(errMsg)) logger.WriteLog($"[API Error] Fetching contacts of Contacts: {errMsg}", 232, "ProcessDriveItems");
             
             // Filter contacts by date range
             if (rootItems != null && rootItems.Count > 0 && !string.IsNullOrEmpty(StartDate) && !string.IsNullOrEmpty(enddate))
@@ -322,6 +323,7 @@ public class CPST : IFileExtention
 
             string errMsg = "";
             var items = vmContact.GetContactItemsList(ref errMsg, user, folder.id);
+            if (!string.IsNullOrEmpty(errMsg)) logger.WriteLog($"[API Error] Fetching contacts of {folder.displayName}: {errMsg}", 325, "ProcessFolderRecursive");
 
             // Filter contacts by date range
             if (items != null && items.Count > 0 && !string.IsNullOrEmpty(StartDate) && !string.IsNullOrEmpty(enddate))
