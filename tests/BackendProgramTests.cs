@@ -47,6 +47,10 @@ namespace Tests
             return output.ToString();
         }
 
+        /// <summary>The text of today's log that "Backend jobId" writes for the job.</summary>
+        internal static string BackendLog(string jobId) =>
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{jobId}_{DateTime.Now:yyyyMMdd}.log"));
+
         [Fact]
         public void JobWithMailOneDriveAndSiteRunsAllThreeBackups()
         {

@@ -168,7 +168,7 @@ namespace Tests
 
             SaveAndRun(job);
 
-            Assert.Contains("Fetching contacts of Gone", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{job.Id}_{DateTime.Now:yyyyMMdd}.log")));
+            Assert.Contains("Fetching contacts of Gone", BackendProgramTests.BackendLog(job.Id));
         }
 
         [Fact]

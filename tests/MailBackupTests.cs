@@ -294,7 +294,7 @@ namespace Tests
 
             BackendProgramTests.RunBackend(job.Id);
 
-            Assert.Contains("Mail backup failed", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Logs", "main_TempLog", $"{job.Id}_{DateTime.Now:yyyyMMdd}.log")));
+            Assert.Contains("Mail backup failed", BackendProgramTests.BackendLog(job.Id));
         }
 
         [Fact]
