@@ -28,7 +28,7 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_CExeHandler;
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop = false;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo = false;
         public string m_jobid;
         private MigrationHistoryService vm_HistorySave;
@@ -45,7 +45,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -60,7 +60,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -195,7 +195,7 @@ namespace LorraVia
                 int uploadcount = 0;
                 // FileSize holds the contact count of the current folder, not a byte size, and is
                 // overwritten for each folder.
-                m_fileprogresssataus.FileSize = ((contacts?.Count) ?? 0).ToString();
+                m_fileProgressStatus.FileSize = ((contacts?.Count) ?? 0).ToString();
 
                 if (contacts != null)
                 {
@@ -207,14 +207,14 @@ namespace LorraVia
                             // again before moving to the next folder.
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             uploadcount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
-                            m_fileprogresssataus.UploadedBytes = Convert.ToString(uploadcount);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
+                            m_fileProgressStatus.UploadedBytes = Convert.ToString(uploadcount);
                             // The demo cap counts per folder, because uploadcount restarts at zero
                             // in every call, so each folder yields at most 100 files.
                             if (m_demo && uploadcount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                vm_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -279,11 +279,11 @@ namespace LorraVia
                         }
                         try
                         {
-                            m_fileprogresssataus.FileId = (string.IsNullOrEmpty(c.givenName?.ToString())) ? c.surname ?? "contact" : c.givenName.ToString();
+                            m_fileProgressStatus.FileId = (string.IsNullOrEmpty(c.givenName?.ToString())) ? c.surname ?? "contact" : c.givenName.ToString();
                             // Set to the folder total after each contact, not to uploadcount.
-                            m_fileprogresssataus.UploadedBytes = (contacts.Count).ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = (contacts.Count).ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            vm_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {
@@ -384,7 +384,7 @@ namespace LorraVia
                 // new.
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Select only those items that are relevant for this user
@@ -446,8 +446,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 421, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Manage, StatusEnum.UserStopped, $"stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

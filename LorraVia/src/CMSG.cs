@@ -28,7 +28,7 @@ namespace LorraVia
         XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private volatile bool m_stop = false;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         bool m_demo;
         public string m_jobid;
         MigrationHistoryService vm_HistorySave;
@@ -42,7 +42,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -54,7 +54,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -198,7 +198,7 @@ namespace LorraVia
                 int MessageCount = 0;
                 // FileSize holds the contact count after filtering, not a byte size; it is the
                 // total that progress is measured against.
-                m_fileprogresssataus.FileSize = (contacts != null ? contacts.Count : 0).ToString();
+                m_fileProgressStatus.FileSize = (contacts != null ? contacts.Count : 0).ToString();
                 if (contacts != null)
                 {
                     foreach (Contact m in contacts)
@@ -211,17 +211,17 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                             MessageCount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                            m_fileprogresssataus.UploadedBytes = MessageCount.ToString();
+                            m_fileProgressStatus.UploadedBytes = MessageCount.ToString();
 
                             // MessageCount is already incremented, so the 101st contact triggers
                             // the cap: 100 files are written per folder. The count restarts in
                             // each folder, so the cap is not a total across the run.
                             if (m_demo && MessageCount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                vm_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -281,12 +281,12 @@ namespace LorraVia
                             // past it. Progress reports the whole folder count rather than
                             // MessageCount, so the UI shows the folder as complete after each
                             // contact.
-                            m_fileprogresssataus.FileId = string.IsNullOrEmpty (m.givenName?.ToString()) ?
+                            m_fileProgressStatus.FileId = string.IsNullOrEmpty (m.givenName?.ToString()) ?
                                 m.surname ?? "contact" : m.givenName.ToString();
 
-                            m_fileprogresssataus.UploadedBytes = contacts.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            vm_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception pex) { }
                     }
@@ -390,7 +390,7 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 // Start UI Progress
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -465,8 +465,8 @@ namespace LorraVia
                     // ✅ Uses m_jobid directly
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.selective, StatusEnum.paused, "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -14,7 +14,7 @@ namespace LorraVia
         private TokkenHandler m_objTokenHandler;
         private LogGenerator m_objLogger;
         private CExecutionHandlerForBackend m_CExeHandler;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
@@ -32,7 +32,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this.m_selective = selective;
@@ -45,7 +45,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -185,7 +185,7 @@ namespace LorraVia
                 int fileCount = 0;
                 // FileSize holds the number of contacts left after date filtering, not a byte
                 // count.
-                m_fileprogresssataus.FileSize = (contacts?.Count ?? 0).ToString();
+                m_fileProgressStatus.FileSize = (contacts?.Count ?? 0).ToString();
                 if (contacts != null)
                 {
                     foreach (var c in contacts)
@@ -199,15 +199,15 @@ namespace LorraVia
                                 return;
 
                             fileCount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
-                            m_fileprogresssataus.UploadedBytes = fileCount.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
+                            m_fileProgressStatus.UploadedBytes = fileCount.ToString();
                             // In demo mode the counter is bumped before this check, so 100
                             // contacts are written and the 101st ends the loop. The limit is
                             // counted per folder, since fileCount starts at zero in each call.
                             if (m_demo && fileCount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                vm_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
                             // When the contact has no display name, the name is built from given
@@ -296,10 +296,10 @@ namespace LorraVia
                             // After each saved contact, the uploaded count is set to the folder's
                             // full contact count, overwriting the running count set above. Errors
                             // here are swallowed so progress reporting cannot stop the backup.
-                            m_fileprogresssataus.FileId = string.IsNullOrEmpty(c.givenName?.ToString()) ? (c.surname ?? "contact") : c.givenName.ToString();
-                            m_fileprogresssataus.UploadedBytes = contacts.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.FileId = string.IsNullOrEmpty(c.givenName?.ToString()) ? (c.surname ?? "contact") : c.givenName.ToString();
+                            m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            vm_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {
@@ -399,7 +399,7 @@ namespace LorraVia
                     Directory.CreateDirectory(msgPath);
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // Only entries for this user that are selected and have a non-empty path are
                 // backed up.
@@ -482,8 +482,8 @@ namespace LorraVia
                         "stopped by user"
                     );
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -24,7 +24,7 @@ public class CPST : IFileExtention
     private CExecutionHandlerForBackend m_CExeHandler;
     private CExecutionHandlerForBackend m_objExecutionHandler;
     private volatile bool m_stop = false;
-    private FileProgressStatus m_fileprogresssataus;
+    private FileProgressStatus m_fileProgressStatus;
     private bool m_demo = false;
     public string m_jobid;
     private MigrationHistoryService vm_HistorySave;
@@ -36,7 +36,7 @@ public class CPST : IFileExtention
     {
         m_objTokenHandler = tokenHandler;
         this.m_demo = is_Bool;
-        this.m_fileprogresssataus = initialStatus;
+        this.m_fileProgressStatus = initialStatus;
         m_objLogger = logger;
         m_jobid = Jobid;
         this.vm_HistorySave = m_HistorySave;
@@ -47,7 +47,7 @@ public class CPST : IFileExtention
     {
         m_objTokenHandler = tokenHandler;
         this.m_demo = is_Bool;
-        this.m_fileprogresssataus = initialStatus;
+        this.m_fileProgressStatus = initialStatus;
         m_objLogger = logger;
         m_jobid = Jobid;
         this.vm_HistorySave = m_HistorySave;
@@ -98,7 +98,7 @@ public class CPST : IFileExtention
             }
         }
         catch (Exception ex) { logger.WriteLog($"[SaveMessage Fatal Error]: {ex.Message}", 116, "SaveMessage"); }
-        finally { fileProgressStatusService.Write(m_fileprogresssataus, true); }
+        finally { fileProgressStatusService.Write(m_fileProgressStatus, true); }
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public class CPST : IFileExtention
             if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
             if (m_stop || CheckUserStopStatus(vm.user, logger)) return;
 
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             string pstPath = Path.Combine(SaveFolder, "ContactBackup.pst");
 
             // Create starts a new file at this path each run; disposing at the end of the using
@@ -190,7 +190,7 @@ public class CPST : IFileExtention
 
         if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-        fileProgressStatusService.Write(m_fileprogresssataus, true);
+        fileProgressStatusService.Write(m_fileProgressStatus, true);
         
         // Create the PST file
         string pstFilePath = Path.Combine(SaveFolder, "ContactBackup.pst");
@@ -227,7 +227,7 @@ public class CPST : IFileExtention
                 if (contactsFolder != null) targetFolderId = contactsFolder.id;
             }
 
-            fileProgressStatusService.Write(m_fileprogresssataus, false);
+            fileProgressStatusService.Write(m_fileProgressStatus, false);
             var rootItems = vmContact.GetContactItemsList(ref errMsg, user, targetFolderId);
             if (!string.IsNullOrEmpty(errMsg)) logger.WriteLog($"[API Error] Fetching contacts of Contacts: {errMsg}", 232, "ProcessDriveItems");
             
@@ -309,7 +309,7 @@ public class CPST : IFileExtention
         if (folder == null || m_stop || CheckUserStopStatus(user, logger)) return;
         try
         {
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             ContactOprations vmContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
             // A folder with no display name is stored under a fixed placeholder name; same-named
@@ -380,7 +380,7 @@ public class CPST : IFileExtention
         int index = 0;
         // FileSize is reset to this folder's count on every call, so progress is always relative
         // to the current folder, not the whole mailbox.
-        m_fileprogresssataus.FileSize = contacts.Count.ToString();
+        m_fileProgressStatus.FileSize = contacts.Count.ToString();
 
         // Forces the contact class in case the folder was found with another class.
         if (targetPstFolder != null && targetPstFolder.ContainerClass != "IPF.Contact")
@@ -395,18 +395,18 @@ public class CPST : IFileExtention
             if (m_stop || CheckUserStopStatus(user, logger)) break;
             index++;
 
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             // The running index is stored as the uploaded count, against FileSize holding the
             // folder total, so 5 of 40 reads as "5" over "40".
-            m_fileprogresssataus.UploadedBytes = index.ToString();
+            m_fileProgressStatus.UploadedBytes = index.ToString();
 
             // Demo cap is per call, so it applies per folder: index restarts at 0 for every
             // folder, and a demo run saves contacts 1 to 100 of each folder, then records history
             // once and stops that folder.
             if (m_demo && index > 100)
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                vm_HistorySave.Add(m_fileprogresssataus);
+                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                vm_HistorySave.Add(m_fileProgressStatus);
                 break;
             }
 
@@ -505,7 +505,7 @@ public class CPST : IFileExtention
                     }
                 }
 
-                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                 // Personal notes
                 if (!string.IsNullOrEmpty(item.personalNotes))
@@ -555,14 +555,14 @@ public class CPST : IFileExtention
                 // FileId takes the given name when it has text, else the surname, else "contact",
                 // so every history entry gets a non-null label. The previous item's record is
                 // closed first, as CEML does, so no record is left running.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
-                m_fileprogresssataus.FileId = string.IsNullOrEmpty(item.givenName?.ToString()) ? item.surname ?? "contact" : item.givenName.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
+                m_fileProgressStatus.FileId = string.IsNullOrEmpty(item.givenName?.ToString()) ? item.surname ?? "contact" : item.givenName.ToString();
                 // Overwrites the running index set before the item with the folder total, so after
                 // each saved contact the progress reads as folder-complete until the next item
                 // resets it.
-                m_fileprogresssataus.UploadedBytes = contacts.Count.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                vm_HistorySave.Add(m_fileprogresssataus);
+                m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                vm_HistorySave.Add(m_fileProgressStatus);
             }
             catch (Exception) { }
         }
@@ -584,8 +584,8 @@ public class CPST : IFileExtention
                 m_stop = true;
                 logger.WriteLog("Stopped by user", 601, "CheckUserStopStatus");
                 objMappingService.UpdateStatus(m_jobid, user, TypeEnum.pst, StatusEnum.Cancel, "stopped by user");
-                m_fileprogresssataus.Status = "User Stopped";
-                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                m_fileProgressStatus.Status = "User Stopped";
+                fileProgressStatusService.Write(m_fileProgressStatus, false);
                 return true;
             }
         }

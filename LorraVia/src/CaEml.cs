@@ -16,7 +16,7 @@ namespace LorraVia
         private bool m_demo;
         private MigrationHistoryService mm_HistorySave;
         private CommonAPI.LogGenerator m_objLogger;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private LocalOprations.XmlUserMappingService objMappingService = new LocalOprations.XmlUserMappingService();
         private LocalOprations.XmlFileProgressService fileProgressStatusService = new LocalOprations.XmlFileProgressService();
 
@@ -37,7 +37,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             mm_HistorySave = m_HistorySave;
 
@@ -55,7 +55,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             mm_HistorySave = m_HistorySave;
             this.startdate = startdate;
@@ -119,14 +119,14 @@ namespace LorraVia
         /// </summary>
         public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             // If a stop has already been requested, the method leaves before any folder is
             // created.
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
             Console.WriteLine("In Calender Process mailbox");
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             try
             {
                 // Ensure master save folder exists
@@ -141,12 +141,12 @@ namespace LorraVia
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Retrieve details
                         if (cal == null || string.IsNullOrEmpty(cal.Id))
                             continue;
-                        m_fileprogresssataus.FileId = cal.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = cal.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         string folderName = SanitizeFileName(cal.DisplayName);
@@ -158,9 +158,9 @@ namespace LorraVia
                         List<GraphEvent> eventsList = calendarProcessor.GetEventsByCalendarId(user, cal.Id);
                         // FileSize is first set to the unfiltered count. It is reset after
                         // filtering and can then be lower.
-                        m_fileprogresssataus.FileSize = eventsList.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = calendarSizeInByte.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = eventsList.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = calendarSizeInByte.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddate))
                         {
@@ -203,7 +203,7 @@ namespace LorraVia
                         int calentyCount = 1;
                         int totalEvents = eventsList.Count;
 
-                        m_fileprogresssataus.FileSize = totalEvents.ToString();
+                        m_fileProgressStatus.FileSize = totalEvents.ToString();
 
                         // The events are handled as dynamic, so each property is looked up at run
                         // time. Every read is wrapped in its own try, so one missing or odd
@@ -217,8 +217,8 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try { if (eventItem.Subject != null) subject = eventItem.Subject.ToString(); } catch { }
@@ -434,7 +434,7 @@ namespace LorraVia
                                 calentyCount++;
 
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                             }
@@ -446,7 +446,7 @@ namespace LorraVia
 
                         // This record is added once a calendar's loop ends, even if some of its
                         // events failed.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog("Calendar '" + cal.DisplayName + "' exported successfully.", 399, "ProcessDriveItems");
                     }
                     catch (Exception ex)
@@ -475,7 +475,7 @@ namespace LorraVia
                     return;
 
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -493,12 +493,12 @@ namespace LorraVia
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     try
                     {
 
-                        m_fileprogresssataus.FileId = it.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = it.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         // The stop status is checked again just before the fetch, which may be
@@ -543,13 +543,13 @@ namespace LorraVia
                         // at 1.
                         int calentyCount = 0;
 
-                        m_fileprogresssataus.FileSize = eventsList.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = eventsList.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // History is recorded before any event is exported. Because the same
                         // progress object is added, what the history ends up holding depends on
                         // how Add keeps it.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
 
 
                         foreach (var eventItem in eventsList)
@@ -567,12 +567,12 @@ namespace LorraVia
                                 // 100th event triggers the break.
                                 if (m_demo && calentyCount > 99)
                                 {
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                                 string subject = eventItem.Subject ?? "No Subject";
@@ -801,7 +801,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -833,8 +833,8 @@ namespace LorraVia
                                                        "stopped by user");
 
 
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         return true;
                     }

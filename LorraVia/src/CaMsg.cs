@@ -29,7 +29,7 @@ namespace LorraVia
         LogGenerator m_objLogger;
         bool m_demo = false;
         LocalOprations.MigrationHistoryService mm_HistorySave;
-        private readonly FileProgressStatus m_fileprogresssataus;
+        private readonly FileProgressStatus m_fileProgressStatus;
         public string m_jobidc;
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         volatile bool m_stop = false;
@@ -43,7 +43,7 @@ namespace LorraVia
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
             this.m_jobidc = m_jobId;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.mm_HistorySave = m_HistorySave;
             this.m_selective = selective;
@@ -62,7 +62,7 @@ namespace LorraVia
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
             this.m_jobidc = m_jobId;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.mm_HistorySave = m_HistorySave;
             this.startdate = startdate;
@@ -131,12 +131,12 @@ namespace LorraVia
         {
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
@@ -146,14 +146,14 @@ namespace LorraVia
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Calendars without an Id cannot be queried, so they are skipped without
                         // any progress update.
                         if (d == null || string.IsNullOrEmpty(d.Id)) continue;
 
                         int saveCounter = 0;
-                        m_fileprogresssataus.FileId = d.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = d.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         string folderPath = Path.Combine(SaveFolder, SanitizeFileName(d.DisplayName));
                         if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
@@ -162,9 +162,9 @@ namespace LorraVia
                         var events = api.GetEventsByCalendarId(user, d.Id);
                         // FileSize first holds the count before filtering. It is overwritten after
                         // filtering with the number of events actually processed.
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = saveCounter.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = saveCounter.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddate))
@@ -208,7 +208,7 @@ namespace LorraVia
                         saveCounter = 1;
                         int totalItems = events.Count;
 
-                        m_fileprogresssataus.FileSize = totalItems.ToString();
+                        m_fileProgressStatus.FileSize = totalItems.ToString();
 
 
                         foreach (dynamic ev in events)
@@ -219,8 +219,8 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = saveCounter.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = saveCounter.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try
@@ -383,7 +383,7 @@ namespace LorraVia
                                 // event does not use up a number.
                                 saveCounter++;
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 
                             }
@@ -394,7 +394,7 @@ namespace LorraVia
                         }
                         // History is recorded once per calendar after its loop. It is skipped when
                         // a stop request causes a return from inside the loop.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
 
                
                         logger.WriteLog($"Calendar '{d.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
@@ -421,7 +421,7 @@ namespace LorraVia
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
                 var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -431,11 +431,11 @@ namespace LorraVia
                 foreach (var itemObj in matchedItems)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     try
                     {
-                        m_fileprogresssataus.FileId = itemObj.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = itemObj.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             // A calendar with no events is skipped before the date filter runs. A
@@ -472,13 +472,13 @@ namespace LorraVia
                             if (events == null || events.Count == 0) continue;
 
                             int count = 0;
-                            m_fileprogresssataus.FileSize = events.Count.ToString();
-                            m_fileprogresssataus.UploadedBytes = count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileSize = events.Count.ToString();
+                            m_fileProgressStatus.UploadedBytes = count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             // The progress record is added to history before any event is saved,
                             // so it is present even if the loop stops early.
-                            mm_HistorySave.Add(m_fileprogresssataus);
+                            mm_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var ev in events)
                             {
@@ -493,12 +493,12 @@ namespace LorraVia
                                     // path.
                                     if (m_demo && count > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = ev.Subject ?? "No Subject";
                                     string location = ev.Location?.DisplayName ?? "";
@@ -694,7 +694,7 @@ namespace LorraVia
             {
                 logger?.WriteLog($"[ProcessDriveItems Fatal Error]: {ex.Message}", 654, "selectiveMailBoxPst");
             }
-            finally { fileProgressStatusService.Write(m_fileprogresssataus, true); }
+            finally { fileProgressStatusService.Write(m_fileProgressStatus, true); }
         }
         private bool CheckUserStopStatus(string user, LogGenerator logger)
         {
@@ -715,8 +715,8 @@ namespace LorraVia
                         m_stop = true;
                         logger?.WriteLog($"Backup stopped by user for: {user}", 673, "CheckUserStopStatus");
                         objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Archive, StatusEnum.UserStopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

@@ -34,7 +34,7 @@ namespace LorraVia
         private LogGenerator m_objLogger;
         private bool m_demo;
         private MigrationHistoryService mm_HistorySave;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
 
         public string m_jobidc;
 
@@ -58,7 +58,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             mm_HistorySave = m_HistorySave;
             m_selective = selective;
@@ -70,7 +70,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             mm_HistorySave = m_HistorySave;
             this.startdate = startdate;
@@ -130,7 +130,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -145,7 +145,7 @@ namespace LorraVia
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -176,14 +176,14 @@ namespace LorraVia
                     foreach (var item in selectiveCalendars)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                         try
                         {
                             // FileId is set to the calendar name so progress readers can see which
                             // calendar is being worked on.
-                            m_fileprogresssataus.FileId = item.Name;
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = item.Name;
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             // This checks the owner Id, which the filter above already matched to
                             // user, while events are fetched by folderId.
@@ -259,13 +259,13 @@ namespace LorraVia
 
                             // Progress tracking
                             int uploadedCount = 0;
-                            m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                            m_fileprogresssataus.FileSize = items.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                            m_fileProgressStatus.FileSize = items.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             // In selective mode the history entry is added once per calendar,
                             // before its events are written. Calendars that are skipped earlier
                             // get no entry.
-                            mm_HistorySave.Add(m_fileprogresssataus);
+                            mm_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var calendarEvent in items)
                             {
@@ -285,11 +285,11 @@ namespace LorraVia
                                     // the loop before its progress is written.
                                     if (m_demo && uploadedCount > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = calendarEvent.Subject ?? "No Subject";
                                     string location = calendarEvent.Location?.DisplayName ?? "";
@@ -466,7 +466,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -480,7 +480,7 @@ namespace LorraVia
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -519,12 +519,12 @@ namespace LorraVia
                     foreach (var calendarInfo in calendars)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                         try
                         {
-                            m_fileprogresssataus.FileId = calendarInfo.DisplayName;
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = calendarInfo.DisplayName;
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             if (string.IsNullOrEmpty(calendarInfo.Id)) continue;
 
@@ -596,9 +596,9 @@ namespace LorraVia
 
                             // Progress tracking
                             int uploadedCount = 0;
-                            m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                            m_fileprogresssataus.FileSize = items.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                            m_fileProgressStatus.FileSize = items.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             foreach (var calendarEvent in items)
                             {
@@ -610,11 +610,11 @@ namespace LorraVia
                                     uploadedCount += 1;
                                     if (m_demo && uploadedCount > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = calendarEvent.Subject ?? "No Subject";
                                     string location = calendarEvent.Location?.DisplayName ?? "";
@@ -757,7 +757,7 @@ namespace LorraVia
                         }
                         // In full mode a history entry is added after every calendar, even one
                         // that was skipped, failed or hit the demo cap. A stop return skips it.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
                     }
                 }
             }
@@ -767,7 +767,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -790,8 +790,8 @@ namespace LorraVia
                         m_stop = true;
                         logger?.WriteLog("Backup stopped by user for: " + user, 711, "CheckUserStopStatus");
                         objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Calendar, StatusEnum.Stopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

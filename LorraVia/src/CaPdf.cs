@@ -39,7 +39,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             this.mm_HistorySave = m_HistorySave;
             m_selective = selective;
@@ -50,7 +50,7 @@ namespace LorraVia
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             this.mm_HistorySave = m_HistorySave;
             this.startdate = startdate;
@@ -117,10 +117,10 @@ namespace LorraVia
                 // The progress record is shared and rewritten at each step. FileId holds the
                 // calendar name, FileSize the number of events and UploadedBytes the current event
                 // index.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder))
                 {
                     Directory.CreateDirectory(SaveFolder);
@@ -131,13 +131,13 @@ namespace LorraVia
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Entries with no id are skipped, because events are fetched by calendar
                         // id.
                         if (calendar == null || string.IsNullOrEmpty(calendar.Id))
                             continue;
-                        m_fileprogresssataus.FileId = calendar.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = calendar.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // Create Folder for Calendar
                         string calendarFolderPath = Path.Combine(SaveFolder, SanitizeFileName(calendar.DisplayName));
@@ -146,9 +146,9 @@ namespace LorraVia
                             Directory.CreateDirectory(calendarFolderPath);
                         }
                         var events = objcalendra.GetEventsByCalendarId(user, calendar.Id);
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = processedVideoCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = processedVideoCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // The date filter applies only when both dates are non-empty. A single
                         // bound on its own is ignored.
@@ -184,7 +184,7 @@ namespace LorraVia
 
                         int eventIndex = 1;
                         int totalEvents = events.Count;
-                        m_fileprogresssataus.FileSize = totalEvents.ToString();
+                        m_fileProgressStatus.FileSize = totalEvents.ToString();
 
 
                         // The event is handled as dynamic, so each property read is resolved at
@@ -198,8 +198,8 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try
@@ -438,7 +438,7 @@ namespace LorraVia
                                 logger.WriteLog($"Saved Calendar PDF: {finalPdfPath}", 412, nameof(ProcessDriveItems));
                                 eventIndex++;
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
                             }
                             catch (Exception ex)
                             {
@@ -446,7 +446,7 @@ namespace LorraVia
                             }
                         }
 
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog($"Calendar '{calendar.DisplayName}' exported successfully.", 423, nameof(ProcessDriveItems));
                     }
                     catch (Exception ex)
@@ -467,7 +467,7 @@ namespace LorraVia
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder))
                 {
                     Directory.CreateDirectory(SaveFolder);
@@ -481,12 +481,12 @@ namespace LorraVia
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     try
                     {
-                        m_fileprogresssataus.FileId = calendar.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = calendar.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
                         var events = objcalendra.GetEventsByCalendarId(user, calendar.folderId);
                         if (events == null || events.Count == 0) continue;
@@ -519,12 +519,12 @@ namespace LorraVia
                         if (events == null || events.Count == 0) continue;
 
                         int eventIndex = 0;
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // The history entry is added before any event is exported. In
                         // ProcessDriveItems it is added only after the calendar loop ends.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        mm_HistorySave.Add(m_fileProgressStatus);
                         foreach (var evt in events)
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
@@ -537,12 +537,12 @@ namespace LorraVia
                                 // This cap exists only in the selective path.
                                 if (m_demo && eventIndex > 99)
                                 {
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = evt.Subject ?? "No Subject";
                                 string location = evt.Location?.DisplayName ?? "";
@@ -769,7 +769,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -777,7 +777,7 @@ namespace LorraVia
         public string m_jobidc;
         bool m_selective = false;
         public List<Items> selectivelist = new List<Items>();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
 
 
         /// <summary>
@@ -803,8 +803,8 @@ namespace LorraVia
                         // progress status is written. Later checks return early, so this runs only
                         // once.
                         objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Mailbox, StatusEnum.UserStopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

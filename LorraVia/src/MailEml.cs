@@ -23,7 +23,7 @@ namespace LorraVia
 
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo = false;
         public  string m_jobid;
         public    List<CommonAPI.Items> selectivelist;
@@ -37,7 +37,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -51,7 +51,7 @@ namespace LorraVia
             inrecemental= incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -127,11 +127,11 @@ namespace LorraVia
                         return;
                     }
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                    m_fileprogresssataus.FileId = folder.Name;
+                    m_fileProgressStatus.FileId = folder.Name;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                     MailOperations mailOperations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -190,13 +190,13 @@ namespace LorraVia
 
                                 if (m_demo && count > 100)
                                 {
-                                    m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
-                                m_fileprogresssataus.UploadedBytes = count.ToString();
+                                m_fileProgressStatus.UploadedBytes = count.ToString();
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 var mimeResult = mailOperations.GetMimeContent(user, msg.MessageId, ref apierror);
                                 if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes != null)
@@ -225,15 +225,15 @@ namespace LorraVia
                             }
                         }
                     }
-                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     var historyItem = new FileProgressStatus
                     {
-                        SourcePath = m_fileprogresssataus.SourcePath,
-                        DestinationPath = m_fileprogresssataus.DestinationPath,
+                        SourcePath = m_fileProgressStatus.SourcePath,
+                        DestinationPath = m_fileProgressStatus.DestinationPath,
                         FileId = folder.Name,
-                        FileSize = m_fileprogresssataus.FileSize,
-                        UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                        FileSize = m_fileProgressStatus.FileSize,
+                        UploadedBytes = m_fileProgressStatus.UploadedBytes,
                         Remark = ""
                     };
                     _HistorySave.Add(historyItem);
@@ -256,7 +256,7 @@ namespace LorraVia
             {
                 return;
             }
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             try
             {
                 foreach (var folder in folders)
@@ -268,11 +268,11 @@ namespace LorraVia
                             return;
                         }
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
 
 
                         string error = "";
@@ -338,12 +338,12 @@ namespace LorraVia
 
                                     if (m_demo && savedCount > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = savedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = savedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     var mimeResult = mailOperations.GetMimeContent(user, msg.MessageId, ref error);
                                     if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes != null)
                                     {
@@ -376,15 +376,15 @@ namespace LorraVia
                                 }
                             }
                         }
-                        m_fileprogresssataus.UploadedBytes = savedCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.UploadedBytes = savedCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         var historyItem = new FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
                         _HistorySave.Add(historyItem);
@@ -488,8 +488,8 @@ namespace LorraVia
                     logger.WriteLog("Stopped by user", 504, nameof(CheckUserStopStatus));
 
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Cancelled, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

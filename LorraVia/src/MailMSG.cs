@@ -27,7 +27,7 @@ namespace LorraVia
         private readonly CExecutionHandlerForBackend m_CExeHandler;
         private readonly MigrationHistoryService _HistorySave;
 
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         private volatile bool m_stop = false;
         public string m_jobid;
@@ -49,7 +49,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -73,7 +73,7 @@ namespace LorraVia
             inrecemental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -137,9 +137,9 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
-                m_fileprogresssataus.FileId = file.Name;
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
+                m_fileProgressStatus.FileId = file.Name;
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                 var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
                 string senderFolder = Path.Combine(SaveFolder, SanitizeFolderName(file.Name));
@@ -199,15 +199,15 @@ namespace LorraVia
                             maiseaded++;
                             if (m_demo && maiseaded > 100)
                             {
-                                m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                            
                                 break;
                             }
 
-                            m_fileprogresssataus.FileSize = msgRes.Data.Count().ToString();
-                            m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                            m_fileProgressStatus.FileSize = msgRes.Data.Count().ToString();
+                            m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                             var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
 
@@ -238,18 +238,18 @@ namespace LorraVia
 
                 }
 
-                m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
              
 
                 var _status = new FileProgressStatus
                 {
-                    SourcePath = m_fileprogresssataus.SourcePath,
-                    DestinationPath = m_fileprogresssataus.DestinationPath,
+                    SourcePath = m_fileProgressStatus.SourcePath,
+                    DestinationPath = m_fileProgressStatus.DestinationPath,
                     FileId = file.Name,
-                    FileSize = m_fileprogresssataus.FileSize,
-                    UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                    FileSize = m_fileProgressStatus.FileSize,
+                    UploadedBytes = m_fileProgressStatus.UploadedBytes,
                     Remark = "",
 
                 };
@@ -270,18 +270,18 @@ namespace LorraVia
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
 
                 foreach (var folder in folders)
                 {
                     try
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
 
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
                         logger.WriteLog("Processing Folder: " + folder.displayName, 293, "ProcessFoldersToMsg");
 
                         var error = "";
@@ -344,13 +344,13 @@ namespace LorraVia
 
                                     if(m_demo && maiseaded > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                    m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                                     var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
                                     if (mimeRes?.IsSuccess == true && mimeRes.MimeBytes != null)
@@ -377,16 +377,16 @@ namespace LorraVia
                             }
                         }
 
-                        m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                        m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                         var _status = new FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = "",
 
                         };
@@ -482,8 +482,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user",499, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, CommonAPI.StatusEnum.StoppedbyUser, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus,false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus,false);
                     return true;
                 }
             }

@@ -22,7 +22,7 @@ namespace LorraVia
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
         CExecutionHandlerForBackend m_CExeHandler;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo;
         private volatile bool m_stop = false;
         public string m_jobid;
@@ -39,7 +39,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this._HistorySave = m_HistorySave;
@@ -53,7 +53,7 @@ namespace LorraVia
             this.inrecemental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this._HistorySave = m_HistorySave;
@@ -161,10 +161,10 @@ namespace LorraVia
                             {
                                 return;
                             }
-                            m_fileprogresssataus.FileId = folder.displayName;
-                            m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                            m_fileprogresssataus.UploadedBytes = "0";
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = folder.displayName;
+                            m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                            m_fileProgressStatus.UploadedBytes = "0";
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             string error = "";
                             var mailOperations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
                             FolderInfo pstFolder = null;
@@ -253,12 +253,12 @@ namespace LorraVia
                                     // per folder, so each child folder starts again at zero.
                                     if (m_demo && currentCount > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     try
                                     {
                                         var mimeResult = mailOperations.GetMimeContent(user, graphMail.MessageId, ref error);
@@ -288,13 +288,13 @@ namespace LorraVia
                             // Progress is written again after the loop so the last count is
                             // recorded even when the loop broke on the demo cap or had no
                             // messages.
-                            m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             // One history entry is added per folder here, after the folder's
                             // messages are done and before its child folders are processed.
-                            _HistorySave.Add(m_fileprogresssataus);
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
+                            _HistorySave.Add(m_fileProgressStatus);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
                             // Recursively process child folders
                             var childFolders = mailOperations.GetMailFolders(ref error, user, folder.id);
                             if (childFolders != null && childFolders.Count > 0)
@@ -322,7 +322,7 @@ namespace LorraVia
                         // This runs on every exit from the folder, including the early returns on
                         // stop and a caught folder error, so the final progress state is always
                         // written.
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                     }
                 }
             }
@@ -471,8 +471,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog($"Stopped by user", 630);
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Processstop, $"stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }
@@ -495,7 +495,7 @@ namespace LorraVia
             {
                 // The progress record is flushed once before the PST opens, so the backup shows as
                 // started even if opening the PST fails.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string pstPath = Path.Combine(SaveFolder, "Mailbackup.pst");
 
@@ -520,9 +520,9 @@ namespace LorraVia
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
-                        m_fileprogresssataus.FileId = folderItem.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
+                        m_fileProgressStatus.FileId = folderItem.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // Create folder structure. If folder exists (from prev cycle), GetSubFolder resolves it.
                         FolderInfo currentPstFolder = pst.RootFolder;
@@ -577,7 +577,7 @@ namespace LorraVia
                         {
                             // FileSize holds the count after date filtering, not the folder's
                             // total item count.
-                            m_fileprogresssataus.FileSize = messagesResult.Data.Count.ToString();
+                            m_fileProgressStatus.FileSize = messagesResult.Data.Count.ToString();
 
                             foreach (var graphMail in messagesResult.Data)
                             {
@@ -595,17 +595,17 @@ namespace LorraVia
                                 if (m_demo && currentCount > 100)
                                 {
                                     logger.WriteLog($"Demo limit (100) reached for folder: {folderItem.Name}", 256, "selectiveMailBoxPst");
-                                    m_fileprogresssataus.FileId = "Demo Limit";
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                    m_fileProgressStatus.FileId = "Demo Limit";
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
                                 // History is added once before the download and again after it, so
                                 // each message adds two entries when the download does not throw.
-                                _HistorySave.Add(m_fileprogresssataus);
+                                _HistorySave.Add(m_fileProgressStatus);
 
                                 try
                                 {
@@ -621,7 +621,7 @@ namespace LorraVia
                                         string subError = "";
                                         SaveEmailItemToDatabase(user, graphFolderId, graphMail.MessageId, mailMessage.Subject, logger, ref subError);
                                     }
-                                    _HistorySave.Add(m_fileprogresssataus);
+                                    _HistorySave.Add(m_fileProgressStatus);
                                 }
                                 catch (Exception ex)
                                 {
@@ -642,7 +642,7 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                         }
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                     }
                 }
             }

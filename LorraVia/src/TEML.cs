@@ -18,7 +18,7 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_objExecutionHandler;
 
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
@@ -36,7 +36,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -52,7 +52,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -134,7 +134,7 @@ namespace LorraVia
             }
             finally
             {
-                try { fileProgressStatusService.Write(m_fileprogresssataus, true); } catch { }
+                try { fileProgressStatusService.Write(m_fileProgressStatus, true); } catch { }
             }
         }
         public async Task ProcessTaskDriveItems(List<GraphTaskFolder> rootFolders, string token, string user, string SaveFolder, string fileEx, LogGenerator logger)
@@ -146,7 +146,7 @@ namespace LorraVia
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 // The visited set is cleared here as well as in SaveMessage, so each call to this
                 // method starts from an empty set.
                 m_visitedFolderIds.Clear();
@@ -170,7 +170,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
         private async Task ProcessTaskFolderRecursive(GraphTaskFolder folder, string parentFolderPath, string user, LogGenerator logger)
@@ -185,7 +185,7 @@ namespace LorraVia
                 if (!m_visitedFolderIds.Add(folder.id))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Save tasks of THIS folder into parentFolderPath.
                 // If the folder itself has a displayName, create a sub-directory.
@@ -331,7 +331,7 @@ namespace LorraVia
             int processedCount = 0;
             // FileSize holds the task count of the current folder, not a byte size. UploadedBytes
             // below holds the running count within that folder.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -352,22 +352,22 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     // With demo on, at most 100 tasks per folder are written. processedCount is
                     // incremented before this check, so the 101st task triggers the break and is
                     // not saved. The count is kept per call, so the cap applies to each folder
                     // separately, not to the whole user.
                     if (m_demo && processedCount > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
+                        vm_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = processedCount.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = processedCount.ToString();
                     }
                     catch { }
 
@@ -489,8 +489,8 @@ namespace LorraVia
                 {
                     // Progress and history are recorded once per task, including tasks that failed
                     // to save.
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    vm_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -524,7 +524,7 @@ namespace LorraVia
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Only entries that belong to this user, are selected and have a path are used.
                 // Where has already produced a list, so the null check never fails.
@@ -607,8 +607,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 636);
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.User, StatusEnum.Stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -24,7 +24,7 @@ namespace LorraVia
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
 
         private volatile bool m_stop;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
 
         private bool m_demo;
 
@@ -48,7 +48,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -62,7 +62,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -150,7 +150,7 @@ namespace LorraVia
             {
                 // Progress is written on every exit path, including an early return on a token
                 // error or a stop.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -169,7 +169,7 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     // The visited set is cleared here as well as in SaveMessage, so each call to
                     // this method starts with no folders marked as seen.
                     m_visitedFolderIds.Clear();
@@ -194,7 +194,7 @@ namespace LorraVia
                 }
                 finally
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                 }
             }
             catch (Exception ex)
@@ -218,7 +218,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // If the folder has no name, it acts effectively as root
                 if (string.IsNullOrWhiteSpace(folder.displayName))
@@ -370,7 +370,7 @@ namespace LorraVia
             int itemno = 0;
             // FileSize holds the task count for this folder and UploadedBytes holds the item
             // number, so progress is shown per folder and not in bytes.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -394,22 +394,22 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     // itemno counts from 1 inside this call only, so in demo mode each folder
                     // saves at most 100 tasks; the 101st item writes progress, records history and
                     // ends the loop.
                     if (m_demo && itemno > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus);
+                        vm_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = itemno.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = itemno.ToString();
                     }
                     catch { }
 
@@ -523,8 +523,8 @@ namespace LorraVia
                 {
                     // Progress and history are recorded after every item, whether or not its save
                     // succeeded.
-                    fileProgressStatusService.Write(m_fileprogresssataus);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus);
+                    vm_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -561,7 +561,7 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Filter selected items of this user
                 var askFolders = selectivelist.Where(db =>
@@ -662,8 +662,8 @@ namespace LorraVia
                     // m_stop is set first and later calls return early.
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.TSK, StatusEnum.UserStopped, "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus);
 
                     return true;
                 }

@@ -21,7 +21,7 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_CExeHandler;
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private MigrationHistoryService vm_HistorySave;
@@ -42,7 +42,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -53,7 +53,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
             vm_HistorySave = m_HistorySave;
@@ -132,7 +132,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -148,7 +148,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // The visited set is cleared again here, so a direct call that skips SaveMessage
                 // still starts fresh.
@@ -176,7 +176,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -196,7 +196,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // 1. ROOT FOLDER TASK ITEMS (Directly in parentFolderPath, no nesting creation)
                 if (string.IsNullOrWhiteSpace(folder.displayName))
@@ -327,7 +327,7 @@ namespace LorraVia
             int count = 0;
             // FileSize holds the number of tasks in this list, and UploadedBytes below holds the
             // current position within it. They are counts, not byte sizes.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -349,22 +349,22 @@ namespace LorraVia
                 count++;
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     // In demo mode a call stops after 100 tasks. The check runs after the
                     // increment, so the 101st task records a final history entry and then breaks
                     // without being saved. The cap counts per list, not per user.
                     if (m_demo && count > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
+                        vm_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = count.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = count.ToString();
                     }
                     catch { }
 
@@ -494,8 +494,8 @@ namespace LorraVia
                 // failed. The same progress object is added each time.
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    vm_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -535,7 +535,7 @@ namespace LorraVia
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Only entries for this user that have a path and are marked selected are
                 // processed. The list is copied with ToList before the loop, so changes to the
@@ -629,8 +629,8 @@ namespace LorraVia
                     // The stop is recorded against this user's mapping and progress only once,
                     // because later calls return early on m_stop.
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.tasks, StatusEnum.stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -29,7 +29,7 @@ namespace LorraVia
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
         private volatile bool m_stop;
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private MigrationHistoryService vm_HistorySave;
@@ -49,7 +49,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this.vm_HistorySave = m_HistorySave;
@@ -68,7 +68,7 @@ namespace LorraVia
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_Bool;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.m_jobid = Jobid;
             this.vm_HistorySave = m_HistorySave;
@@ -184,7 +184,7 @@ namespace LorraVia
             {
                 // Progress is written on every exit, including the early returns and the selective
                 // path.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -209,7 +209,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string pstFilePath = System.IO.Path.Combine(
                     SaveFolder,
@@ -276,7 +276,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -301,7 +301,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // A blank display name falls back to a fixed name. All unnamed folders at this
                 // level then share, and merge into, that one PST folder.
@@ -381,7 +381,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string folderName = string.IsNullOrWhiteSpace(folder.displayName)
                     ? "SubTaskFolder"
@@ -625,7 +625,7 @@ namespace LorraVia
 
             // FileSize holds the number of tasks in the current folder, not a byte count. It is
             // overwritten for each folder saved.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
             if (targetPstFolder != null && targetPstFolder.ContainerClass != "IPF.Task")
             {
                 try { targetPstFolder.ChangeContainerClass("IPF.Task"); }
@@ -640,13 +640,13 @@ namespace LorraVia
 
                 tasksProcessed++;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // ✅ DEMO LIMIT
                 if (m_demo && tasksProcessed > 100)
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    vm_HistorySave.Add(m_fileProgressStatus);
                     break;
                 }
 
@@ -654,13 +654,13 @@ namespace LorraVia
                 {
                     try
                     {
-                        m_fileprogresssataus.SourcePath =
+                        m_fileProgressStatus.SourcePath =
                             !string.IsNullOrEmpty(task.title)
                             ? task.title
                             : "TaskItem";
 
                         // UploadedBytes holds the running task count within this folder, as text.
-                        m_fileprogresssataus.UploadedBytes =
+                        m_fileProgressStatus.UploadedBytes =
                             tasksProcessed.ToString();
                     }
                     catch { }
@@ -820,11 +820,11 @@ namespace LorraVia
                     // save failed. Errors here are ignored so that one bad write does not stop the
                     // loop.
                     fileProgressStatusService.Write(
-                        m_fileprogresssataus,
+                        m_fileProgressStatus,
                         false);
 
                     vm_HistorySave.Add(
-                        m_fileprogresssataus);
+                        m_fileProgressStatus);
                 }
                 catch (Exception)
                 {
@@ -848,7 +848,7 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 string pstFilePath = Path.Combine(SaveFolder, "TaskBackup.pst");
 
                 using (PersonalStorage pst = PersonalStorage.Create(pstFilePath, FileFormatVersion.Unicode))
@@ -981,10 +981,10 @@ namespace LorraVia
                         StatusEnum.UserStopped,
                         "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
+                    m_fileProgressStatus.Status = "User Stopped";
 
                     fileProgressStatusService.Write(
-                        m_fileprogresssataus,
+                        m_fileProgressStatus,
                         false);
 
                     return true;

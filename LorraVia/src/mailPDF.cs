@@ -39,7 +39,7 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_CExeHandler;
         private MigrationHistoryService _HistorySave;
 
-        private CommonAPI.FileProgressStatus m_fileprogresssataus;
+        private CommonAPI.FileProgressStatus m_fileProgressStatus;
 
         private bool m_demo;
         private volatile bool m_stop;
@@ -66,7 +66,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -82,7 +82,7 @@ namespace LorraVia
             inrecemental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             _HistorySave = m_HistorySave;
@@ -147,9 +147,9 @@ namespace LorraVia
                 // before each message, so a stop request takes effect without waiting for a whole
                 // folder.
                 if (m_stop || CheckUserStopStatus(user, logger)) break;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
-                m_fileprogresssataus.FileId = item.Name;
-                fileProgressStatusService.Write(m_fileprogresssataus);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
+                m_fileProgressStatus.FileId = item.Name;
+                fileProgressStatusService.Write(m_fileProgressStatus);
 
                 var mails_operations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -222,13 +222,13 @@ namespace LorraVia
                             // are still processed.
                             if (m_demo && count > 100)
                             {
-                                m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                fileProgressStatusService.Write(m_fileprogresssataus);
+                                m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                fileProgressStatusService.Write(m_fileProgressStatus);
                                 break;
                             }
 
-                            m_fileprogresssataus.UploadedBytes = count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus);
 
                             var mimeResult = mails_operations.GetMimeContent(user, msg.MessageId, ref error);
                             if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes is not null)
@@ -277,16 +277,16 @@ namespace LorraVia
                     }
                 }
 
-                m_fileprogresssataus.UploadedBytes = count.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus);
+                m_fileProgressStatus.UploadedBytes = count.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus);
 
                 var destinationHistory = new CommonAPI.FileProgressStatus
                 {
-                    SourcePath = m_fileprogresssataus.SourcePath,
-                    DestinationPath = m_fileprogresssataus.DestinationPath,
+                    SourcePath = m_fileProgressStatus.SourcePath,
+                    DestinationPath = m_fileProgressStatus.DestinationPath,
                     FileId = item.Name,
-                    FileSize = m_fileprogresssataus.FileSize,
-                    UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                    FileSize = m_fileProgressStatus.FileSize,
+                    UploadedBytes = m_fileProgressStatus.UploadedBytes,
                     Remark = ""
                 };
                 // One history entry is recorded per folder, holding the number of messages counted
@@ -306,17 +306,17 @@ namespace LorraVia
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 foreach (var folder in folders)
                 {
                     try
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) break;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
 
                         string error = "";
                         var mails_operations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
@@ -397,13 +397,13 @@ namespace LorraVia
                                     // folder, including each child folder.
                                     if (m_demo && count > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus);
+                                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus);
 
                                     var mimeResult = mails_operations.GetMimeContent(user, msg.MessageId, ref error);
 
@@ -455,19 +455,19 @@ namespace LorraVia
                             }
                         }
 
-                        m_fileprogresssataus.UploadedBytes = count.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus);
+                        m_fileProgressStatus.UploadedBytes = count.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus);
 
 
 
 
                         var destinationHistory = new CommonAPI.FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
                         _HistorySave.Add(destinationHistory);
@@ -579,8 +579,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 530, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                     return true;
                 }
             }
