@@ -31,7 +31,7 @@ namespace LorraVia
         FileProgressStatus m_fileProgressStatus;
         bool m_demo = false;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private bool m_selective;
         public List<Items> selectivelist;
         string StartDate = string.Empty;
@@ -41,14 +41,14 @@ namespace LorraVia
         /// Without a start and end date, the date filter in ProcessFolderRecursiveForMsg stays off
         /// because both strings remain empty.
         /// </summary>
-        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
@@ -56,14 +56,14 @@ namespace LorraVia
         /// Both dates must be "dd-MM-yyyy"; the filter runs only when both are non-empty after
         /// trimming.
         /// </summary>
-        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.StartDate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -214,7 +214,7 @@ namespace LorraVia
                             if (m_demo && uploadcount > 100)
                             {
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
-                                vm_HistorySave.Add(m_fileProgressStatus);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -283,7 +283,7 @@ namespace LorraVia
                             // Set to the folder total after each contact, not to uploadcount.
                             m_fileProgressStatus.UploadedBytes = (contacts.Count).ToString();
                             fileProgressStatusService.Write(m_fileProgressStatus, false);
-                            vm_HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {

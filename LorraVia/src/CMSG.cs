@@ -31,33 +31,33 @@ namespace LorraVia
         private FileProgressStatus m_fileProgressStatus;
         bool m_demo;
         public string m_jobid;
-        MigrationHistoryService vm_HistorySave;
+        MigrationHistoryService m_HistorySave;
 
         // 🔹 Selective
         bool m_selective;
         public List<CommonAPI.Items> selectivelist;
         string StartDate = string.Empty;
         string enddate = string.Empty;
-        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist)
+        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
-        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist,string startdate,string enddate)
+        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist,string startdate,string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             StartDate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -221,7 +221,7 @@ namespace LorraVia
                             if (m_demo && MessageCount > 100)
                             {
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
-                                vm_HistorySave.Add(m_fileProgressStatus);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -286,7 +286,7 @@ namespace LorraVia
 
                             m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
                             fileProgressStatusService.Write(m_fileProgressStatus, false);
-                            vm_HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception pex) { }
                     }

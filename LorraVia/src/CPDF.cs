@@ -22,13 +22,13 @@ namespace LorraVia
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private string StartDate = string.Empty;
         private string enddate = string.Empty;
         private bool m_selective;
         public List<Items> selectivelist;
 
-        public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
@@ -37,18 +37,18 @@ namespace LorraVia
             m_jobid = Jobid;
             this.m_selective = selective;
             this.selectivelist = selectivelist;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
         }
 
         public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid,
-            MigrationHistoryService m_HistorySave,bool selective,List<Items> selectivelist,string startdate,string enddate)
+            MigrationHistoryService historySave,bool selective,List<Items> selectivelist,string startdate,string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.StartDate = startdate;
             this.enddate = enddate;
             this.m_selective = selective;
@@ -207,7 +207,7 @@ namespace LorraVia
                             if (m_demo && fileCount > 100)
                             {
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
-                                vm_HistorySave.Add(m_fileProgressStatus);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
                             // When the contact has no display name, the name is built from given
@@ -299,7 +299,7 @@ namespace LorraVia
                             m_fileProgressStatus.FileId = string.IsNullOrEmpty(c.givenName?.ToString()) ? (c.surname ?? "contact") : c.givenName.ToString();
                             m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
                             fileProgressStatusService.Write(m_fileProgressStatus, false);
-                            vm_HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {

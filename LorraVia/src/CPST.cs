@@ -27,30 +27,30 @@ public class CPST : IFileExtention
     private FileProgressStatus m_fileProgressStatus;
     private bool m_demo = false;
     public string m_jobid;
-    private MigrationHistoryService vm_HistorySave;
+    private MigrationHistoryService m_HistorySave;
     private string StartDate = string.Empty;
     private string enddate = string.Empty;
     bool m_selective = false;
     public List<CommonAPI.Items>? selectivelist = null;
-    public CPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items>? selectivelist)
+    public CPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items>? selectivelist)
     {
         m_objTokenHandler = tokenHandler;
         this.m_demo = is_Bool;
         this.m_fileProgressStatus = initialStatus;
         m_objLogger = logger;
         m_jobid = Jobid;
-        this.vm_HistorySave = m_HistorySave;
+        this.m_HistorySave = historySave;
         m_selective = selective;
         this.selectivelist = selectivelist;
     }
-    public CPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items>? selectivelist, string startdate, string enddate)
+    public CPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items>? selectivelist, string startdate, string enddate)
     {
         m_objTokenHandler = tokenHandler;
         this.m_demo = is_Bool;
         this.m_fileProgressStatus = initialStatus;
         m_objLogger = logger;
         m_jobid = Jobid;
-        this.vm_HistorySave = m_HistorySave;
+        this.m_HistorySave = historySave;
         this.StartDate = startdate;
         this.enddate = enddate;
         m_selective = selective;
@@ -406,7 +406,7 @@ public class CPST : IFileExtention
             if (m_demo && index > 100)
             {
                 fileProgressStatusService.Write(m_fileProgressStatus, false);
-                vm_HistorySave.Add(m_fileProgressStatus);
+                m_HistorySave.Add(m_fileProgressStatus);
                 break;
             }
 
@@ -562,7 +562,7 @@ public class CPST : IFileExtention
                 // resets it.
                 m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
                 fileProgressStatusService.Write(m_fileProgressStatus, false);
-                vm_HistorySave.Add(m_fileProgressStatus);
+                m_HistorySave.Add(m_fileProgressStatus);
             }
             catch (Exception) { }
         }

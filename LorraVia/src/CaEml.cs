@@ -14,7 +14,7 @@ namespace LorraVia
         private TokkenHandler m_objTokenHandler;
         private CommonAPI.LogGenerator logger;
         private bool m_demo;
-        private MigrationHistoryService mm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private CommonAPI.LogGenerator m_objLogger;
         private FileProgressStatus m_fileProgressStatus;
         private LocalOprations.XmlUserMappingService objMappingService = new LocalOprations.XmlUserMappingService();
@@ -31,7 +31,7 @@ namespace LorraVia
         private bool m_selective;
         public List<Items> selectivelist;
 
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
 
             m_objTokenHandler = tokenHandler;
@@ -39,7 +39,7 @@ namespace LorraVia
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
 
 
             m_selective = selective;
@@ -49,7 +49,7 @@ namespace LorraVia
         /// This overload also takes a creation-date range in dd-MM-yyyy form. The range is used
         /// only when both dates are non-empty.
         /// </summary>
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
 
             m_objTokenHandler = tokenHandler;
@@ -57,7 +57,7 @@ namespace LorraVia
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -446,7 +446,7 @@ namespace LorraVia
 
                         // This record is added once a calendar's loop ends, even if some of its
                         // events failed.
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog("Calendar '" + cal.DisplayName + "' exported successfully.", 399, "ProcessDriveItems");
                     }
                     catch (Exception ex)
@@ -549,7 +549,7 @@ namespace LorraVia
                         // History is recorded before any event is exported. Because the same
                         // progress object is added, what the history ends up holding depends on
                         // how Add keeps it.
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
 
 
                         foreach (var eventItem in eventsList)

@@ -28,7 +28,7 @@ namespace LorraVia
         XmlUserMappingService objMappingService = new XmlUserMappingService();
         LogGenerator m_objLogger;
         bool m_demo = false;
-        LocalOprations.MigrationHistoryService mm_HistorySave;
+        LocalOprations.MigrationHistoryService m_HistorySave;
         private readonly FileProgressStatus m_fileProgressStatus;
         public string m_jobidc;
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
@@ -38,14 +38,14 @@ namespace LorraVia
         bool m_selective;
         public List<Items> selectivelist;
 
-        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, LocalOprations.MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
             this.m_jobidc = m_jobId;
             this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.m_selective = selective;
             this.selectivelist = selectivelist;
 
@@ -57,14 +57,14 @@ namespace LorraVia
         /// </summary>
         public CaMsg(TokkenHandler tokenHandler, LogGenerator logger,
                 bool is_demo, FileProgressStatus initialStatus, string m_jobId,
-                 LocalOprations.MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+                 LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
             this.m_jobidc = m_jobId;
             this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             this.m_selective = selective;
@@ -394,7 +394,7 @@ namespace LorraVia
                         }
                         // History is recorded once per calendar after its loop. It is skipped when
                         // a stop request causes a return from inside the loop.
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
 
                
                         logger.WriteLog($"Calendar '{d.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
@@ -478,7 +478,7 @@ namespace LorraVia
 
                             // The progress record is added to history before any event is saved,
                             // so it is present even if the loop stops early.
-                            mm_HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var ev in events)
                             {

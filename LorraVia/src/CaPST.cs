@@ -33,7 +33,7 @@ namespace LorraVia
 
         private LogGenerator m_objLogger;
         private bool m_demo;
-        private MigrationHistoryService mm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private FileProgressStatus m_fileProgressStatus;
 
         public string m_jobidc;
@@ -50,7 +50,7 @@ namespace LorraVia
             bool is_demo,
             FileProgressStatus initialStatus,
             string m_jobId,
-            MigrationHistoryService m_HistorySave,
+            MigrationHistoryService historySave,
             bool selective,
             List<Items> selectivelist
         )
@@ -60,19 +60,19 @@ namespace LorraVia
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
-        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate =enddate;
             m_selective = selective;
@@ -265,7 +265,7 @@ namespace LorraVia
                             // In selective mode the history entry is added once per calendar,
                             // before its events are written. Calendars that are skipped earlier
                             // get no entry.
-                            mm_HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var calendarEvent in items)
                             {
@@ -757,7 +757,7 @@ namespace LorraVia
                         }
                         // In full mode a history entry is added after every calendar, even one
                         // that was skipped, failed or hit the demo cap. A stop return skips it.
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                     }
                 }
             }

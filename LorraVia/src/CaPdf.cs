@@ -30,29 +30,29 @@ namespace LorraVia
         LogGenerator logger;
         LogGenerator m_objLogger;
         bool m_demo = false;
-        MigrationHistoryService mm_HistorySave;
+        MigrationHistoryService m_HistorySave;
         string startdate = string.Empty;
         string enddate = string.Empty;
 
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
             m_jobidc = m_jobId;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -446,7 +446,7 @@ namespace LorraVia
                             }
                         }
 
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog($"Calendar '{calendar.DisplayName}' exported successfully.", 423, nameof(ProcessDriveItems));
                     }
                     catch (Exception ex)
@@ -524,7 +524,7 @@ namespace LorraVia
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // The history entry is added before any event is exported. In
                         // ProcessDriveItems it is added only after the calendar loop ends.
-                        mm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         foreach (var evt in events)
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;

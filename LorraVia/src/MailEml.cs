@@ -19,7 +19,7 @@ namespace LorraVia
         XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         CExecutionHandlerForBackend m_objExecutionHandler, m_CExeHandler;
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-        MigrationHistoryService _HistorySave;
+        MigrationHistoryService m_HistorySave;
 
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
@@ -33,20 +33,20 @@ namespace LorraVia
 
         private string startDate = string.Empty;
         private string enddate = string.Empty;
-        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid,MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> fullbackup)
+        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid,MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
-        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> fullbackup,string startDate,string endDate,bool incremental)
+        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> fullbackup,string startDate,string endDate,bool incremental)
         {
             inrecemental= incremental;
             m_objTokenHandler = tokenHandler;
@@ -54,7 +54,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -236,7 +236,7 @@ namespace LorraVia
                         UploadedBytes = m_fileProgressStatus.UploadedBytes,
                         Remark = ""
                     };
-                    _HistorySave.Add(historyItem);
+                    m_HistorySave.Add(historyItem);
                     List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref apierror, user, folder.folderId);
                     if (subFolders != null && subFolders.Count > 0)
                     {
@@ -387,7 +387,7 @@ namespace LorraVia
                             UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
-                        _HistorySave.Add(historyItem);
+                        m_HistorySave.Add(historyItem);
                         List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref error, user, folder.id);
                         if (subFolders != null && subFolders.Count > 0)
                         {

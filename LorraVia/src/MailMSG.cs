@@ -25,7 +25,7 @@ namespace LorraVia
         private readonly XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private readonly LogGenerator m_objLogger;
         private readonly CExecutionHandlerForBackend m_CExeHandler;
-        private readonly MigrationHistoryService _HistorySave;
+        private readonly MigrationHistoryService m_HistorySave;
 
         private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
@@ -43,7 +43,7 @@ namespace LorraVia
                        bool m_bool,
                        FileProgressStatus initialStatus,
                        string Jobid,
-                       MigrationHistoryService m_HistorySave,
+                       MigrationHistoryService historySave,
                        bool selective,
                        List<Items> fullbackup)
         {
@@ -52,7 +52,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
 
@@ -65,7 +65,7 @@ namespace LorraVia
                        bool m_bool,
                        FileProgressStatus initialStatus,
                        string Jobid,
-                       MigrationHistoryService m_HistorySave,
+                       MigrationHistoryService historySave,
                        bool selective,
                        List<Items> fullbackup,
                         string startDate,string endDate,bool incremental)
@@ -76,7 +76,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
 
@@ -254,7 +254,7 @@ namespace LorraVia
 
                 };
 
-                _HistorySave.Add(_status);
+                m_HistorySave.Add(_status);
 
 
                 var childFolders = mailops.GetMailFolders(ref error, user, file.folderId);
@@ -391,7 +391,7 @@ namespace LorraVia
 
                         };
 
-                        _HistorySave.Add(_status);
+                        m_HistorySave.Add(_status);
 
                         // Recurse into child folders
                         var childFolders = mailops.GetMailFolders(ref error, user, folder.id);

@@ -17,7 +17,7 @@ namespace LorraVia
 {
     public class MailPST:IFileExtention
     {
-        private readonly MigrationHistoryService _HistorySave;
+        private readonly MigrationHistoryService m_HistorySave;
         CExecutionHandlerForBackend m_objExecutionHandler;
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
@@ -35,20 +35,20 @@ namespace LorraVia
 
         string startDate = string.Empty;
         string enddate = string.Empty;
-        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,string Jobid, MigrationHistoryService m_HistorySave,bool selective, List<Items> fullbackup)
+        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,string Jobid, MigrationHistoryService historySave,bool selective, List<Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this._HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
-        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
+        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
             this.inrecemental = incremental;
             m_objTokenHandler = tokenHandler;
@@ -56,7 +56,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this._HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -293,7 +293,7 @@ namespace LorraVia
                             fileProgressStatusService.Write(m_fileProgressStatus, false);
                             // One history entry is added per folder here, after the folder's
                             // messages are done and before its child folders are processed.
-                            _HistorySave.Add(m_fileProgressStatus);
+                            m_HistorySave.Add(m_fileProgressStatus);
                             fileProgressStatusService.Write(m_fileProgressStatus, true);
                             // Recursively process child folders
                             var childFolders = mailOperations.GetMailFolders(ref error, user, folder.id);
@@ -605,7 +605,7 @@ namespace LorraVia
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
                                 // History is added once before the download and again after it, so
                                 // each message adds two entries when the download does not throw.
-                                _HistorySave.Add(m_fileProgressStatus);
+                                m_HistorySave.Add(m_fileProgressStatus);
 
                                 try
                                 {
@@ -621,7 +621,7 @@ namespace LorraVia
                                         string subError = "";
                                         SaveEmailItemToDatabase(user, graphFolderId, graphMail.MessageId, mailMessage.Subject, logger, ref subError);
                                     }
-                                    _HistorySave.Add(m_fileProgressStatus);
+                                    m_HistorySave.Add(m_fileProgressStatus);
                                 }
                                 catch (Exception ex)
                                 {

@@ -22,7 +22,7 @@ namespace LorraVia
         private bool m_demo;
         public string m_jobid;
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private volatile bool m_stop = false;
         private bool m_selective;
         private HashSet<string> m_visitedFolderIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -31,7 +31,7 @@ namespace LorraVia
         private string Startdate = string.Empty;
         public TEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
                               FileProgressStatus initialStatus, string Jobid,
-                              MigrationHistoryService m_HistorySave,
+                              MigrationHistoryService historySave,
                               bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
@@ -39,14 +39,14 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
         public TEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
                               FileProgressStatus initialStatus, string Jobid,
-                              MigrationHistoryService m_HistorySave,
+                              MigrationHistoryService historySave,
                               bool selective, List<Items> selectivelist,
                               string startdate, string enddate)
         {
@@ -55,7 +55,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -360,7 +360,7 @@ namespace LorraVia
                     if (m_demo && processedCount > 100)
                     {
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
-                        vm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
@@ -490,7 +490,7 @@ namespace LorraVia
                     // Progress and history are recorded once per task, including tasks that failed
                     // to save.
                     fileProgressStatusService.Write(m_fileProgressStatus, false);
-                    vm_HistorySave.Add(m_fileProgressStatus);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }

@@ -29,7 +29,7 @@ namespace LorraVia
         private bool m_demo;
 
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
 
         private bool m_selective;
 
@@ -43,7 +43,7 @@ namespace LorraVia
         private string Startdate = string.Empty;
 
         public TMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave,
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave,
             bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
@@ -51,13 +51,13 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
         public TMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave,
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave,
             bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
@@ -65,7 +65,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -402,7 +402,7 @@ namespace LorraVia
                     if (m_demo && itemno > 100)
                     {
                         fileProgressStatusService.Write(m_fileProgressStatus);
-                        vm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
@@ -524,7 +524,7 @@ namespace LorraVia
                     // Progress and history are recorded after every item, whether or not its save
                     // succeeded.
                     fileProgressStatusService.Write(m_fileProgressStatus);
-                    vm_HistorySave.Add(m_fileProgressStatus);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }

@@ -24,7 +24,7 @@ namespace LorraVia
         private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private bool m_selective;
         public List<CommonAPI.Items> selectivelist;
 
@@ -38,25 +38,25 @@ namespace LorraVia
         private string Startdate = string.Empty;
 
         // ---------- CONSTRUCTOR & VARIABLES ----------
-        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist)
+        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
-        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist, string startdate, string enddate)
+        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
             m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -357,7 +357,7 @@ namespace LorraVia
                     if (m_demo && count > 100)
                     {
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
-                        vm_HistorySave.Add(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
@@ -495,7 +495,7 @@ namespace LorraVia
                 try
                 {
                     fileProgressStatusService.Write(m_fileProgressStatus, false);
-                    vm_HistorySave.Add(m_fileProgressStatus);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }

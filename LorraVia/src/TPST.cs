@@ -32,7 +32,7 @@ namespace LorraVia
         private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
 
         private HashSet<string> m_visitedFolderIds =
@@ -44,7 +44,7 @@ namespace LorraVia
         public TPST(
             TokkenHandler tokenHandler,
             LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid,MigrationHistoryService m_HistorySave,bool selective,List<Items>selectivelist
+            FileProgressStatus initialStatus, string Jobid,MigrationHistoryService historySave,bool selective,List<Items>selectivelist
         )
         {
             m_objTokenHandler = tokenHandler;
@@ -52,7 +52,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this.vm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
@@ -63,7 +63,7 @@ namespace LorraVia
         public TPST(
             TokkenHandler tokenHandler,
             LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate
         )
         {
             this.m_objTokenHandler = tokenHandler;
@@ -71,7 +71,7 @@ namespace LorraVia
             this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.m_jobid = Jobid;
-            this.vm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.Enddate = enddate;
             this.Startdate = startdate;
             m_selective = selective;
@@ -646,7 +646,7 @@ namespace LorraVia
                 if (m_demo && tasksProcessed > 100)
                 {
                     fileProgressStatusService.Write(m_fileProgressStatus, false);
-                    vm_HistorySave.Add(m_fileProgressStatus);
+                    m_HistorySave.Add(m_fileProgressStatus);
                     break;
                 }
 
@@ -823,7 +823,7 @@ namespace LorraVia
                         m_fileProgressStatus,
                         false);
 
-                    vm_HistorySave.Add(
+                    m_HistorySave.Add(
                         m_fileProgressStatus);
                 }
                 catch (Exception)

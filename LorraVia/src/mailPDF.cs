@@ -37,7 +37,7 @@ namespace LorraVia
         private MOCommunicator.TokkenHandler m_objTokenHandler;
         private LogGenerator m_objLogger;
         private CExecutionHandlerForBackend m_CExeHandler;
-        private MigrationHistoryService _HistorySave;
+        private MigrationHistoryService m_HistorySave;
 
         private CommonAPI.FileProgressStatus m_fileProgressStatus;
 
@@ -60,7 +60,7 @@ namespace LorraVia
             bool m_bool,
             FileProgressStatus initialStatus,
             string Jobid,
-            MigrationHistoryService m_HistorySave,
+            MigrationHistoryService historySave,
             bool selective,
             List<Items> fullbackup)
         {
@@ -69,7 +69,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
 
@@ -77,7 +77,7 @@ namespace LorraVia
         }
 
         public mailPDF(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,
-            string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
+            string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
             inrecemental = incremental;
             m_objTokenHandler = tokenHandler;
@@ -85,7 +85,7 @@ namespace LorraVia
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_seletive = selective;
             selectivelist = fullbackup;
 
@@ -291,7 +291,7 @@ namespace LorraVia
                 };
                 // One history entry is recorded per folder, holding the number of messages counted
                 // there as UploadedBytes.
-                _HistorySave.Add(destinationHistory);
+                m_HistorySave.Add(destinationHistory);
 
                 var childFolders = mails_operations.GetMailFolders(ref error, user, item.folderId);
                 // Child folders are handled by the full-tree routine, so every subfolder under a
@@ -470,7 +470,7 @@ namespace LorraVia
                             UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
-                        _HistorySave.Add(destinationHistory);
+                        m_HistorySave.Add(destinationHistory);
 
 
 
