@@ -21,7 +21,7 @@ namespace LorraVia
         private LocalOprations.XmlFileProgressService fileProgressStatusService = new LocalOprations.XmlFileProgressService();
 
         private CExecutionHandlerForBackend m_CExeHandler;
-        public string m_jobidc;
+        public string m_jobid;
         private volatile bool m_stop;
 
         private CExecutionHandlerForBackend m_objExecutionHandler;
@@ -31,12 +31,12 @@ namespace LorraVia
         private bool m_selective;
         public List<Items> selectivelist;
 
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
 
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_HistorySave = historySave;
@@ -49,12 +49,12 @@ namespace LorraVia
         /// This overload also takes a creation-date range in dd-MM-yyyy form. The range is used
         /// only when both dates are non-empty.
         /// </summary>
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
 
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_HistorySave = historySave;
@@ -75,7 +75,7 @@ namespace LorraVia
                 XmlExecutionStatusService xmlExecutionStatusService = new XmlExecutionStatusService();
                 // The handler is created here, so the stop check can only read the job status
                 // after this point. Before it, the check only looks at the local flag.
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlExecutionStatusService, m_jobidc);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlExecutionStatusService, m_jobid);
 
 
 
@@ -827,7 +827,7 @@ namespace LorraVia
 
                         // The user's mapping entry is marked as cancelled, using the OneDrive
                         // type.
-                        objMappingService.UpdateStatus(m_jobidc, user,
+                        objMappingService.UpdateStatus(m_jobid, user,
                                                        CommonAPI.TypeEnum.OneDrive,
                                                        CommonAPI.StatusEnum.Cancelled,
                                                        "stopped by user");

@@ -30,7 +30,7 @@ namespace LorraVia
         bool m_demo = false;
         LocalOprations.MigrationHistoryService m_HistorySave;
         private readonly FileProgressStatus m_fileProgressStatus;
-        public string m_jobidc;
+        public string m_jobid;
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         volatile bool m_stop = false;
         private string startdate = string.Empty;
@@ -38,11 +38,11 @@ namespace LorraVia
         bool m_selective;
         public List<Items> selectivelist;
 
-        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
+        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
-            this.m_jobidc = m_jobId;
+            this.m_jobid = Jobid;
             this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.m_HistorySave = historySave;
@@ -56,12 +56,12 @@ namespace LorraVia
         /// other constructor, both stay empty and every event is kept.
         /// </summary>
         public CaMsg(TokkenHandler tokenHandler, LogGenerator logger,
-                bool is_demo, FileProgressStatus initialStatus, string m_jobId,
+                bool is_demo, FileProgressStatus initialStatus, string Jobid,
                  LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
-            this.m_jobidc = m_jobId;
+            this.m_jobid = Jobid;
             this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.m_HistorySave = historySave;
@@ -86,7 +86,7 @@ namespace LorraVia
 
                     // INITIALIZE THE CALL HANDLER
                     XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                    m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobidc);
+                    m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
 
                     string accessToken = m_objTokenHandler.GetToken(ref token);
                     string user = UserID.UserId;
@@ -714,7 +714,7 @@ namespace LorraVia
                     {
                         m_stop = true;
                         logger?.WriteLog($"Backup stopped by user for: {user}", 673, "CheckUserStopStatus");
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Archive, StatusEnum.UserStopped, "stopped by user");
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Archive, StatusEnum.UserStopped, "stopped by user");
                         m_fileProgressStatus.Status = "User Stopped";
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;

@@ -36,7 +36,7 @@ namespace LorraVia
         private MigrationHistoryService m_HistorySave;
         private FileProgressStatus m_fileProgressStatus;
 
-        public string m_jobidc;
+        public string m_jobid;
 
         private volatile bool m_stop = false;
 
@@ -49,7 +49,7 @@ namespace LorraVia
             LogGenerator logger,
             bool is_demo,
             FileProgressStatus initialStatus,
-            string m_jobId,
+            string Jobid,
             MigrationHistoryService historySave,
             bool selective,
             List<Items> selectivelist
@@ -57,7 +57,7 @@ namespace LorraVia
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_HistorySave = historySave;
@@ -65,11 +65,11 @@ namespace LorraVia
             this.selectivelist = selectivelist;
         }
 
-        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_HistorySave = historySave;
@@ -89,7 +89,7 @@ namespace LorraVia
             {
                 string user = UserID.UserId;
                 var xmlService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobidc);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
 
                 // The stop check comes first, so a paused or stopped job never asks for a token or
                 // touches the file system.
@@ -789,7 +789,7 @@ namespace LorraVia
                     {
                         m_stop = true;
                         logger?.WriteLog("Backup stopped by user for: " + user, 711, "CheckUserStopStatus");
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Calendar, StatusEnum.Stopped, "stopped by user");
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Calendar, StatusEnum.Stopped, "stopped by user");
                         m_fileProgressStatus.Status = "User Stopped";
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;

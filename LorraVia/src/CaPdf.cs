@@ -34,22 +34,22 @@ namespace LorraVia
         string startdate = string.Empty;
         string enddate = string.Empty;
 
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             this.m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
+            m_jobid = Jobid;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             this.m_HistorySave = historySave;
@@ -68,7 +68,7 @@ namespace LorraVia
             try
             {
                 string? response = "";
-                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobidc);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string token = m_objTokenHandler.GetToken(ref response);
                 string user = UserID.UserId;
@@ -774,7 +774,7 @@ namespace LorraVia
         }
 
         volatile bool m_stop = false;
-        public string m_jobidc;
+        public string m_jobid;
         bool m_selective = false;
         public List<Items> selectivelist = new List<Items>();
         private FileProgressStatus m_fileProgressStatus;
@@ -802,7 +802,7 @@ namespace LorraVia
                         // On the first stop seen, the user mapping is marked UserStopped and the
                         // progress status is written. Later checks return early, so this runs only
                         // once.
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Mailbox, StatusEnum.UserStopped, "stopped by user");
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mailbox, StatusEnum.UserStopped, "stopped by user");
                         m_fileProgressStatus.Status = "User Stopped";
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;

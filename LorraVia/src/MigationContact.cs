@@ -29,7 +29,7 @@ namespace LorraVia
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         private bool Selective;
         bool m_demo = false;
-        public string m_jonid;
+        public string m_jobid;
         private string startDate = string.Empty;
         private string enddate = string.Empty;
 
@@ -45,8 +45,8 @@ namespace LorraVia
         /// </summary>
         public async Task startBackup(CommonAPI.Job objJob, LogGenerator logger)
         {
-            m_jonid = objJob.Id;
-            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jonid);
+            m_jobid = objJob.Id;
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
             m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
@@ -125,10 +125,10 @@ namespace LorraVia
                 if (user == null)
                     return;
 
-                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
+                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
                 var initialStatus = new FileProgressStatus
                 {
-                    JobId = m_jonid,
+                    JobId = m_jobid,
                     UserId = user.Id,
                     FileId = "", // optional
                     FileName = "", // or actual filename if available
@@ -159,7 +159,7 @@ namespace LorraVia
 
                 }
 
-                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jonid, objJob.SessionId, TypeEnum.Contact, "");
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobid, objJob.SessionId, TypeEnum.Contact, "");
                 // Wait() blocks the loop until this user finishes. Users therefore run one after
                 // another, in list order.
                 Task.Run(async () =>
@@ -181,7 +181,7 @@ namespace LorraVia
 
                         if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
-                            objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 
                         }
 
@@ -202,12 +202,12 @@ namespace LorraVia
                             // An exception here leaves the user at Progress rather than Completed.
                             if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                             {
-                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+                                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 
                             }
                             else
                             {
-                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Completed, "");
+                                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Completed, "");
                             }
                         }
                         catch (Exception ex)
@@ -235,14 +235,14 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
                         gStreampst.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gStreampst.SaveMessage(UserID, logger);
                     }
 
@@ -253,12 +253,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         cmsg.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cmsg.SaveMessage(UserID, logger);
                     }
 
@@ -269,12 +269,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         gmime.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         gmime.SaveMessage(UserID, logger);
                     }
 
@@ -285,12 +285,12 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
                     else
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                         cemlpdf.SaveMessage(UserID, logger);
                     }
 
