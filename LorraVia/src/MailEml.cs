@@ -27,8 +27,8 @@ namespace LorraVia
         bool m_demo = false;
         public  string m_jobid;
         public    List<CommonAPI.Items> selectivelist;
-        bool m_seletive=false; 
-        bool inrecemental=false;
+        bool m_selective=false; 
+        bool m_incremental=false;
         private volatile bool m_stop = false;
 
         private string startDate = string.Empty;
@@ -41,21 +41,21 @@ namespace LorraVia
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
         public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> fullbackup,string startDate,string endDate,bool incremental)
         {
-            inrecemental= incremental;
+            m_incremental= incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
             this.startDate = startDate;
@@ -83,7 +83,7 @@ namespace LorraVia
                     Directory.CreateDirectory(baseFolder);
                 }
 
-                if (m_seletive)
+                if (m_selective)
                 {
 
                     await selectiveMailBoxPst(UserID, baseFolder, logger);
@@ -182,7 +182,7 @@ namespace LorraVia
                                 {
                                     return;
                                 }
-                                if (inrecemental && isEmailAlreayExitst(user, msg.MessageId))
+                                if (m_incremental && isEmailAlreayExitst(user, msg.MessageId))
                                 {
                                     continue;
                                 }
@@ -329,7 +329,7 @@ namespace LorraVia
                                     {
                                         return;
                                     }
-                                    if (inrecemental&& isEmailAlreayExitst(user,msg.MessageId))
+                                    if (m_incremental&& isEmailAlreayExitst(user,msg.MessageId))
                                     {
                                         continue;
                                     }

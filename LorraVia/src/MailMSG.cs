@@ -35,8 +35,8 @@ namespace LorraVia
         private string enddate = string.Empty;
 
         public List<Items> selectivelist;
-        private bool m_seletive;
-        private bool inrecemental;
+        private bool m_selective;
+        private bool m_incremental;
 
         public MailMSG(TokkenHandler tokenHandler,
                        LogGenerator logger,
@@ -53,7 +53,7 @@ namespace LorraVia
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -70,14 +70,14 @@ namespace LorraVia
                        List<Items> fullbackup,
                         string startDate,string endDate,bool incremental)
         {
-            inrecemental = incremental;
+            m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -105,7 +105,7 @@ namespace LorraVia
                 string FolderOneDrive = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
                 if (!Directory.Exists(FolderOneDrive)) Directory.CreateDirectory(FolderOneDrive);
 
-                    if (m_seletive)
+                    if (m_selective)
                     {
                     // SELECTIVE backup → MSG
                     await selectiveMailBoxPst(UserID, FolderOneDrive, logger);
@@ -188,7 +188,7 @@ namespace LorraVia
                         try
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
-                            if(inrecemental)
+                            if(m_incremental)
                             {
                                 if (isEmailAlreayExitst(user, mail.MessageId))
                                 {
@@ -333,7 +333,7 @@ namespace LorraVia
                                 {
                                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                                    if(inrecemental)
+                                    if(m_incremental)
                                     {
                                         if (isEmailAlreayExitst(user, mail.MessageId))
                                         {

@@ -27,8 +27,8 @@ namespace LorraVia
         private volatile bool m_stop = false;
         public string m_jobid;
         public List<Items> selectivelist;
-        bool m_seletive;
-        bool inrecemental = false;
+        bool m_selective;
+        bool m_incremental = false;
         private readonly XmlUserMappingService objMappingService = new XmlUserMappingService();
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
@@ -43,21 +43,21 @@ namespace LorraVia
             m_objLogger = logger;
             m_jobid = Jobid;
             this.m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
         public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
-            this.inrecemental = incremental;
+            this.m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this.m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
             this.startDate = startDate;
@@ -97,7 +97,7 @@ namespace LorraVia
                 {
                     Console.WriteLine($"Folder already exists: {userFolder}");
                 }
-                if (m_seletive)
+                if (m_selective)
                 {
                     await selectiveMailBoxPst(UserID, userFolder, logger);
 
@@ -240,7 +240,7 @@ namespace LorraVia
                                     // Incremental runs skip any message whose id is already in
                                     // this user's FolderItems table. Those skipped messages don't
                                     // count toward currentCount or the demo cap.
-                                    if (inrecemental == true)
+                                    if (m_incremental == true)
                                     {
                                         if (isEmailAlreayExitst(user, graphMail.MessageId))
                                         {
@@ -583,7 +583,7 @@ namespace LorraVia
                             {
                                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                                if (inrecemental && isEmailAlreayExitst(user, graphMail.MessageId))
+                                if (m_incremental && isEmailAlreayExitst(user, graphMail.MessageId))
                                 {
                                     continue;
                                 }

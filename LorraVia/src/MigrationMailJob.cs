@@ -41,7 +41,7 @@ namespace LorraVia
         private bool Selective = false;
         string startDate = string.Empty;
         string enddate = string.Empty;
-        private bool increemntalMail = false;
+        private bool incrementalMail = false;
         List<Items> selectiveMail = new List<Items>();
         private bool m_DemoExperied = false;
         private List<Items> m_BackedUpUsers = new List<Items>();
@@ -85,7 +85,7 @@ namespace LorraVia
 
                     startDate = string.Empty;
                     enddate = string.Empty;
-                    increemntalMail = objJob.incrementalMigration;
+                    incrementalMail = objJob.incrementalMigration;
                     // Parse
                     if (!string.IsNullOrEmpty(startRaw) && startRaw.Contains("to"))
                     {
@@ -555,7 +555,7 @@ namespace LorraVia
                     IFileExtention fileProcessor = new MailPST(new TokkenHandler(
 m_SrcCred.TenantId,
 m_SrcCred.ClientId,
-m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis, startDate, enddate, increemntalMail);
+m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis, startDate, enddate, incrementalMail);
 
                     fileProcessor.SaveMessage(UserID, logger);
                 }
@@ -577,7 +577,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".pst")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailPST(new TokkenHandler(
                         m_SrcCred.TenantId,
@@ -591,7 +591,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         IFileExtention fileProcessor = new MailPST(new TokkenHandler(
    m_SrcCred.TenantId,
    m_SrcCred.ClientId,
-   m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+   m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
                         fileProcessor.SaveMessage(UserID, logger);
                     }
@@ -599,7 +599,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".msg")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailMSG(new TokkenHandler(
                             m_SrcCred.TenantId,
@@ -613,14 +613,14 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         IFileExtention fileProcessor = new MailMSG(new TokkenHandler(
     m_SrcCred.TenantId,
     m_SrcCred.ClientId,
-    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
                         fileProcessor.SaveMessage(UserID, logger);
                     }
                 }
                 if (UserID.fileExtention == ".eml")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailEml(new TokkenHandler(
                         m_SrcCred.TenantId,
@@ -634,7 +634,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         IFileExtention fileProcessor = new MailEml(new TokkenHandler(
                             m_SrcCred.TenantId,
                             m_SrcCred.ClientId,
-                            m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+                            m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
                         fileProcessor.SaveMessage(UserID, logger);
                     }
@@ -642,7 +642,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
 
                 if (UserID.fileExtention == ".pdf")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new mailPDF(new TokkenHandler(
                                       m_SrcCred.TenantId,
@@ -656,7 +656,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         IFileExtention fileProcessor = new mailPDF(new TokkenHandler(
                            m_SrcCred.TenantId,
                            m_SrcCred.ClientId,
-                           m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+                           m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
                         fileProcessor.SaveMessage(UserID, logger);
                     }

@@ -46,8 +46,8 @@ namespace LorraVia
         public string m_jobid;
 
         public List<Items> selectivelist;
-        private bool m_seletive;
-        bool inrecemental = false;
+        private bool m_selective;
+        bool m_incremental = false;
         string startDate = string.Empty;
         string enddate = string.Empty;
 
@@ -70,7 +70,7 @@ namespace LorraVia
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -79,14 +79,14 @@ namespace LorraVia
         public mailPDF(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,
             string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
-            inrecemental = incremental;
+            m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
             m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             m_HistorySave = historySave;
-            m_seletive = selective;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -114,7 +114,7 @@ namespace LorraVia
                 if (!Directory.Exists(EmailSavePath))
                     Directory.CreateDirectory(EmailSavePath);
 
-                if (m_seletive)
+                if (m_selective)
                 {
                     await selectiveMailBoxPst(UserID, EmailSavePath, logger);
                 }
@@ -208,7 +208,7 @@ namespace LorraVia
                             // In incremental mode a message whose id is already recorded for this
                             // user is skipped before it is counted, so skipped items do not use up
                             // the demo allowance.
-                            if (inrecemental)
+                            if (m_incremental)
                             {
                                 bool check = isEmailAlreayExitst(user, msg.MessageId);
                                 if (check) continue;
@@ -384,7 +384,7 @@ namespace LorraVia
                                     // Already recorded messages are skipped before counting, so
                                     // the demo cap and the progress count cover only newly saved
                                     // messages.
-                                    if (inrecemental)
+                                    if (m_incremental)
                                     {
                                         bool check = isEmailAlreayExitst(user, msg.MessageId);
                                         if (check) continue;
