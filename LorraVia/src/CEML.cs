@@ -74,12 +74,12 @@ namespace LorraVia
         /// Being async void, callers cannot await this or catch its exceptions, so it catches and
         /// logs its own.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
             var errmessage = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
 
             // Must be set before any folder is processed, because CheckUserStopStatus reads the
             // job status through this handler.
@@ -92,8 +92,8 @@ namespace LorraVia
                 logger.WriteLog("[Error]: " + errmessage, 77, "SaveMessage");
                 return;
             }
-            string fileEx = UserID.fileExtention;
-            var destinationpath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string fileEx = userInfo.fileExtention;
+            var destinationpath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
             if (!m_selective)
             {
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
@@ -109,7 +109,7 @@ namespace LorraVia
             }
             else
             {
-                await selectiveMailBoxPst(UserID, destinationpath, logger);
+                await selectiveMailBoxPst(userInfo, destinationpath, logger);
                 return;
             }
             }
@@ -366,10 +366,10 @@ namespace LorraVia
         /// <summary>
         /// SelectiveMailBox Pst
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             var errmessage = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             try
             {
                 // ✅ Ensure save directory exists

@@ -69,12 +69,12 @@ namespace LorraVia
         /// the end on its own, catches its own exceptions and reports only through the log and
         /// progress files.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
             var user = "";
-            user = UserID.UserId;
+            user = userInfo.UserId;
             // Must be created before any folder is processed, since CheckUserStopStatus reads the
             // job status through this handler.
             m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
@@ -88,8 +88,8 @@ namespace LorraVia
                 return;
             }
 
-            string format = UserID.fileExtention;
-            string copyFolderPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string format = userInfo.fileExtention;
+            string copyFolderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
 
             // ---------------------------------------------------------
             // 🔹 1) SELECTIVE MODE
@@ -98,7 +98,7 @@ namespace LorraVia
             {
                 // Selective mode uses only the chosen folders from selectivelist and never lists
                 // the full folder set.
-                await selectiveMailBoxPst(UserID, copyFolderPath, logger);
+                await selectiveMailBoxPst(userInfo, copyFolderPath, logger);
                 return;
             }
 
@@ -372,11 +372,11 @@ namespace LorraVia
         /// Handles only entries of selectivelist whose Id is this user, with a non-empty Paths and
         /// isSelected true.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                var user = UserID.UserId;
+                var user = userInfo.UserId;
                 string error = "";
 
                 // Base Folder (e.g., C:\Users\...\TestUser\ContactBackup)

@@ -59,13 +59,13 @@ namespace LorraVia
 
 
         // ✅ Save the user's contacts as PDF files
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             // async void: callers cannot catch its exceptions, so it catches and logs its own.
             try
             {
             string xmlErrors = "";
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             XmlExecutionStatusService xmlStatusService = new XmlExecutionStatusService();
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlStatusService, m_jobid);
@@ -79,13 +79,13 @@ namespace LorraVia
                 return;
             }
 
-            string fileEx = UserID.fileExtention;
-            string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string fileEx = userInfo.fileExtention;
+            string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
             // Selective mode backs up only the chosen folders and never reaches the full folder
             // listing below.
             if (m_selective)
             {
-                await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                 return;
             }
             ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
@@ -386,11 +386,11 @@ namespace LorraVia
         #endregion
 
         #region selectiveMailbox
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 string xmlErrors = "";
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);

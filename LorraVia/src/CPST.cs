@@ -61,7 +61,7 @@ public class CPST : IFileExtention
     /// async void: callers cannot await or observe the result, so every failure must be caught
     /// here, and the finally block writes progress whatever path ends the run.
     /// </summary>
-    public async void SaveMessage(User UserID, LogGenerator logger)
+    public async void SaveMessage(User userInfo, LogGenerator logger)
     {
         try
         {
@@ -69,7 +69,7 @@ public class CPST : IFileExtention
             // status through it.
             m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
             string errMsg = "";
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             // Check stop before starting
             if (m_stop || CheckUserStopStatus(user, logger)) return;
@@ -78,14 +78,14 @@ public class CPST : IFileExtention
             // A token error stops the whole run before any folder or PST file is created.
             if (!string.IsNullOrEmpty(errMsg)) { logger.WriteLog($"[Error]: {errMsg}", 84, "SaveMessage"); return; }
 
-            string fileEx = UserID.fileExtention;
+            string fileEx = userInfo.fileExtention;
             // A null user name falls back to an empty segment, so files go straight into the
             // destination path.
-            string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
 
             if (m_selective)
             {
-                await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                await selectiveMailBoxPst(userInfo, SaveFolder, logger);
             }
             else
             {
@@ -105,10 +105,10 @@ public class CPST : IFileExtention
     /// Builds the PST from the user's selected entries only; entries for other users, entries
     /// without a path and unselected ones are ignored.
     /// </summary>
-    public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+    public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
     {
         string errMsg = "";
-        var vm = new { user = UserID.UserId };
+        var vm = new { user = userInfo.UserId };
 
         try
         {

@@ -67,7 +67,7 @@ namespace LorraVia
         /// This exports one user's calendars either through the selection list or by taking all
         /// calendars. Exceptions are caught and logged here, so callers never see a failure.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
 
             try
@@ -81,16 +81,16 @@ namespace LorraVia
 
                 string lastAgrumentForTokenGenrator = "";
                 string token = m_objTokenHandler.GetToken(ref lastAgrumentForTokenGenrator);
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
-                string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
                 List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);
+                    await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
                 }
                 else
                 {
@@ -465,9 +465,9 @@ namespace LorraVia
         /// Exports only the calendars picked for this user, keeping HTML bodies, reminders and
         /// recurrence. The progress file is always written at the end, even after a stop or error.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             try
             {

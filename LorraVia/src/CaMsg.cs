@@ -76,7 +76,7 @@ namespace LorraVia
         /// Entry point for one user. Exceptions are logged here, and because the method is async
         /// void the caller cannot await it.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
@@ -89,19 +89,19 @@ namespace LorraVia
                     m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
 
                     string accessToken = m_objTokenHandler.GetToken(ref token);
-                    string user = UserID.UserId;
+                    string user = userInfo.UserId;
                     var calendera = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
 
                     // A missing user name gives an empty segment, so the backup goes straight
                     // under the destination path.
-                    string folderPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                    string folderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
                     var calenderfolders = calendera.getCalenderFolder(user, logger, ref token);
 
                     if (m_selective)
                     {
-                        await selectiveMailBoxPst(UserID, SaveFolder, m_objLogger);
+                        await selectiveMailBoxPst(userInfo, SaveFolder, m_objLogger);
                     }
                     else
                     {
@@ -414,9 +414,9 @@ namespace LorraVia
         /// Exports only the calendars picked for this user. The progress status is always written
         /// in the finally block, even after a stop or a failure.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;

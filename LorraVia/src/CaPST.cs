@@ -83,11 +83,11 @@ namespace LorraVia
         /// async void: callers cannot await this or see its exceptions. Every failure is caught and
         /// logged here, and the progress record is always flushed in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 var xmlService = new XmlExecutionStatusService();
                 m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
 
@@ -98,12 +98,12 @@ namespace LorraVia
                 string Error = "";
                 string tkn = m_objTokenHandler.GetToken(ref Error);
                 // A null UserName gives the user's destination folder itself as the save path.
-                string userPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string userPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                 // Selective mode works from selectivelist, not from the calendar list fetched from
                 // the service, so no calendar enumeration is done on that path.
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, userPath, objlogger);
+                    await selectiveMailBoxPst(userInfo, userPath, objlogger);
                 }
                 else
                 {
@@ -138,9 +138,9 @@ namespace LorraVia
         /// Writes only the calendars picked for this user in selectivelist into Calenderbackup.pst.
         /// Each one becomes its own subfolder under a top-level "Calendar" folder.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;

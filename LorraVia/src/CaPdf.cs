@@ -63,7 +63,7 @@ namespace LorraVia
         /// This is async void, so callers cannot await it or see its exceptions. Both catch blocks
         /// log the error.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
@@ -71,9 +71,9 @@ namespace LorraVia
                 m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string token = m_objTokenHandler.GetToken(ref response);
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {
@@ -84,7 +84,7 @@ namespace LorraVia
                     if (m_selective)
                     {
 
-                        await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);
+                        await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
                     }
                     else
                     {
@@ -460,9 +460,9 @@ namespace LorraVia
                 logger.WriteLog($"ProcessDriveItems fatal error: {ex.Message}", 433, nameof(ProcessDriveItems));
             }
         }
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;

@@ -8,6 +8,6 @@ namespace LorraVia
     /// </summary>
     public interface IFileExtention
     {
-        void SaveMessage(User UserID, LogGenerator logger);
+        void SaveMessage(User userInfo, LogGenerator logger);
     }
 }

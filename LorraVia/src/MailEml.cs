@@ -61,13 +61,13 @@ namespace LorraVia
             this.startDate = startDate;
             this.enddate = endDate;
         }
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
                 string error = "";
 
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
 
                 if (!string.IsNullOrEmpty(error))
@@ -77,7 +77,7 @@ namespace LorraVia
                 }
 
 
-                string baseFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
+                string baseFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(baseFolder))
                 {
                     Directory.CreateDirectory(baseFolder);
@@ -86,7 +86,7 @@ namespace LorraVia
                 if (m_selective)
                 {
 
-                    await selectiveMailBoxPst(UserID, baseFolder, logger);
+                    await selectiveMailBoxPst(userInfo, baseFolder, logger);
                     return;
 
                 }
@@ -110,9 +110,9 @@ namespace LorraVia
             }
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             string apierror = "";
             var inactive = selectivelist
                 .Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected)

@@ -86,13 +86,13 @@ namespace LorraVia
 
         }
         
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
                 var error = "";
 
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
             
 
                 if (!string.IsNullOrEmpty(error))
@@ -102,13 +102,13 @@ namespace LorraVia
 
                     
 
-                string FolderOneDrive = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
+                string FolderOneDrive = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(FolderOneDrive)) Directory.CreateDirectory(FolderOneDrive);
 
                     if (m_selective)
                     {
                     // SELECTIVE backup → MSG
-                    await selectiveMailBoxPst(UserID, FolderOneDrive, logger);
+                    await selectiveMailBoxPst(userInfo, FolderOneDrive, logger);
                     return;
                     }
 
@@ -124,9 +124,9 @@ namespace LorraVia
             }
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             var error = "";
 
             var mailFolders = selectivelist.Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();

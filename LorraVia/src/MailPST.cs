@@ -68,12 +68,12 @@ namespace LorraVia
         /// The method is async void, so callers cannot await it or see its failures. Every
         /// exception is caught and logged inside it.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             string error = "";
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 // Stop is checked before any folder or file is touched, so a stopped job creates
                 // nothing for this user.
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -88,7 +88,7 @@ namespace LorraVia
                     return;
                 }
                 // Create a directory if it doesn't exist
-                string userFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName??"");
+                string userFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName??"");
                 if (!Directory.Exists(userFolder))
                 {
                     Directory.CreateDirectory(userFolder);
@@ -99,7 +99,7 @@ namespace LorraVia
                 }
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, userFolder, logger);
+                    await selectiveMailBoxPst(userInfo, userFolder, logger);
 
                 }
                 else
@@ -486,10 +486,10 @@ namespace LorraVia
             return m_stop;
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             string error = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
 
             try
             {

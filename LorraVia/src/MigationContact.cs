@@ -225,11 +225,11 @@ namespace LorraVia
         /// parsed. An extension that matches none of the four branches does nothing. Failures are
         /// logged and not rethrown.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
             try
             {
-                var fileExtentionValue = UserID.fileExtention;
+                var fileExtentionValue = userInfo.fileExtention;
 
                 if (fileExtentionValue == ".pst")
                 {
@@ -238,12 +238,12 @@ namespace LorraVia
                         IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
-                        gStreampst.SaveMessage(UserID, logger);
+                        gStreampst.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gStreampst.SaveMessage(UserID, logger);
+                        gStreampst.SaveMessage(userInfo, logger);
                     }
 
 
@@ -254,12 +254,12 @@ namespace LorraVia
                     if (startDate == string.Empty)
                     {
                         IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        cmsg.SaveMessage(UserID, logger);
+                        cmsg.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cmsg.SaveMessage(UserID, logger);
+                        cmsg.SaveMessage(userInfo, logger);
                     }
 
 
@@ -270,12 +270,12 @@ namespace LorraVia
                     if (startDate == string.Empty)
                     {
                         IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        gmime.SaveMessage(UserID, logger);
+                        gmime.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gmime.SaveMessage(UserID, logger);
+                        gmime.SaveMessage(userInfo, logger);
                     }
 
 
@@ -286,12 +286,12 @@ namespace LorraVia
                     if (startDate == string.Empty)
                     {
                         IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        cemlpdf.SaveMessage(UserID, logger);
+                        cemlpdf.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cemlpdf.SaveMessage(UserID, logger);
+                        cemlpdf.SaveMessage(userInfo, logger);
                     }
 
                 }

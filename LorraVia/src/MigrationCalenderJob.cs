@@ -256,63 +256,63 @@ public class MigrationCalenderJob
     /// Nothing in this method is awaited, so the export runs synchronously on the caller's task. An
     /// extension that matches none of the four formats does nothing.
     /// </summary>
-    public async Task UserDrive(User UserID,LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+    public async Task UserDrive(User userInfo,LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
     {
-        if (UserID.fileExtention == FormatPST_GalbeRex)
+        if (userInfo.fileExtention == FormatPST_GalbeRex)
         {
             // Start and end are only ever set together, so an empty start means no date range for
             // this job.
             if (startDate == String.Empty)
             {
                 IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             else
             {
                 IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             
         }
-        if (UserID.fileExtention == FormatMSG_GalbeRex)
+        if (userInfo.fileExtention == FormatMSG_GalbeRex)
         {
             if (startDate == String.Empty)
             {
                 IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             else
             {
                 IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             
         }
-        if (UserID.fileExtention == FormatEML_GalbeRex)
+        if (userInfo.fileExtention == FormatEML_GalbeRex)
         {
             if (startDate == String.Empty)
             {
                 IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             else
             {
                 IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
             
         }
-        if (UserID.fileExtention == FormatPDF_GalbeRex)
+        if (userInfo.fileExtention == FormatPDF_GalbeRex)
         {
             if (startDate == String.Empty)
             {
                 IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(UserID, logger); 
+                obj1.SaveMessage(userInfo, logger); 
             }
             else
             {
                 IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(UserID, logger);
+                obj1.SaveMessage(userInfo, logger);
             }
         }
 

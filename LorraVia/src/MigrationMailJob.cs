@@ -531,12 +531,12 @@ namespace LorraVia
             }
             }
 
-        public async Task SelectUserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxLis)
+        public async Task SelectUserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxLis)
         {
 
             // Only PST is handled for selective backups; any other extension does nothing.
             // SaveMessage is not awaited, so this method completes as soon as that call returns.
-            if (UserID.fileExtention == ".pst")
+            if (userInfo.fileExtention == ".pst")
             {
                 // An empty start date means no date range was parsed, so the constructor without
                 // date and incremental arguments is used. The incremental flag is passed only when
@@ -548,7 +548,7 @@ namespace LorraVia
                     m_SrcCred.ClientId,
                     m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis);
 
-                    fileProcessor.SaveMessage(UserID, logger);
+                    fileProcessor.SaveMessage(userInfo, logger);
                 }
                 else
                 {
@@ -557,7 +557,7 @@ m_SrcCred.TenantId,
 m_SrcCred.ClientId,
 m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis, startDate, enddate, incrementalMail);
 
-                    fileProcessor.SaveMessage(UserID, logger);
+                    fileProcessor.SaveMessage(userInfo, logger);
                 }
             }
 
@@ -568,14 +568,14 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
         /// exactly, including the dot and the case; any other value exports nothing without raising
         /// an error. Each exporter gets its own token handler built from the source credentials.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
 
             try
             {
 
 
-                if (UserID.fileExtention == ".pst")
+                if (userInfo.fileExtention == ".pst")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -584,7 +584,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         m_SrcCred.ClientId,
                         m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
@@ -593,11 +593,11 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
    m_SrcCred.ClientId,
    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 
-                if (UserID.fileExtention == ".msg")
+                if (userInfo.fileExtention == ".msg")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -606,7 +606,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                             m_SrcCred.ClientId,
                             m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
@@ -615,10 +615,10 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
     m_SrcCred.ClientId,
     m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
-                if (UserID.fileExtention == ".eml")
+                if (userInfo.fileExtention == ".eml")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -627,7 +627,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         m_SrcCred.ClientId,
                         m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
@@ -636,11 +636,11 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                             m_SrcCred.ClientId,
                             m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 
-                if (UserID.fileExtention == ".pdf")
+                if (userInfo.fileExtention == ".pdf")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -649,7 +649,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                                       m_SrcCred.ClientId,
                                       m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
@@ -658,7 +658,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                            m_SrcCred.ClientId,
                            m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 

@@ -247,9 +247,9 @@ namespace LorraVia
         /// Chooses the writer for the user's file extension. The match is exact and case-sensitive
         /// and includes the leading dot, so any other value writes nothing.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
-            if (UserID.fileExtention == ".pst")
+            if (userInfo.fileExtention == ".pst")
             {
                 // The end date is only set together with the start date, so an empty start date
                 // means no date range is used.
@@ -257,60 +257,60 @@ namespace LorraVia
                 {
                     IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
 
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
                     IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
 
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
             }
-            if (UserID.fileExtention == ".msg")
+            if (userInfo.fileExtention == ".msg")
             {
                 if (startDate == string.Empty)
                 {
                     IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
                     IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
             }
 
-            if (UserID.fileExtention == ".eml")
+            if (userInfo.fileExtention == ".eml")
             {
                 if (startDate == string.Empty)
                 {
                     IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
                     IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
                 }
             }
 
-            if (UserID.fileExtention == ".pdf")
+            if (userInfo.fileExtention == ".pdf")
             {
                 if (startDate == string.Empty)
                 {
                     IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
                     IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    fileExtention.SaveMessage(userInfo, logger);
                 }
             }
         }

@@ -66,7 +66,7 @@ namespace LorraVia
         /// async void means callers cannot await this method or observe its exceptions. Everything
         /// is caught here, and the progress file is always written in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
@@ -74,7 +74,7 @@ namespace LorraVia
                 m_objExecutionHandler = new CExecutionHandlerForBackend(objService, m_jobid);
 
                 string error = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // Stop check before any operation
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -87,15 +87,15 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = UserID.fileExtention;
+                string fileEx = userInfo.fileExtention;
                 // Tasks are stored under: Onedesinationpath\UserName\TasksBackup\<task items/folders>
                 string savePath = System.IO.Path.Combine(
-                UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
 
                 // ✅ Selective backup
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, savePath, logger);
+                    await selectiveMailBoxPst(userInfo, savePath, logger);
                     return;
                 }
 
@@ -514,11 +514,11 @@ namespace LorraVia
             return name;
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 if (!System.IO.Directory.Exists(SaveFolder))
                     System.IO.Directory.CreateDirectory(SaveFolder);
 

@@ -76,7 +76,7 @@ namespace LorraVia
         /// This method is async void, so callers cannot await it or catch its errors; everything it
         /// throws is logged here, and the finally block writes progress at the end.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
@@ -84,7 +84,7 @@ namespace LorraVia
                 m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
 
                 string ErrorMessage = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // The stop check runs before the token request so a job that is already stopped
                 // makes no service calls.
@@ -99,15 +99,15 @@ namespace LorraVia
                     return;
                 }
 
-                string extension = UserID.fileExtention;
-                string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                string extension = userInfo.fileExtention;
+                string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE BACKUP LOGIC - Use selectiveMailBoxPst
                 if (m_selective)
                 {
                     // In selective mode only the chosen folders are saved, so the full folder walk
                     // below is skipped.
-                    await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                    await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                     return; // Exit after selective backup only
                 }
 
@@ -551,21 +551,21 @@ namespace LorraVia
         }
 
         // Selective backup of task folders
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
 
-                if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                     return;
 
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Filter selected items of this user
                 var askFolders = selectivelist.Where(db =>
-                    db.Id == UserID.UserId &&
+                    db.Id == userInfo.UserId &&
                     !string.IsNullOrEmpty(db.Paths) &&
                     db.isSelected).ToList();
 
@@ -574,7 +574,7 @@ namespace LorraVia
 
                 foreach (var item in askFolders)
                 {
-                    if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                    if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                         return;
 
                     // Every entry's Id is the user id, so the visited set is keyed on the
@@ -603,17 +603,17 @@ namespace LorraVia
                     if (item.Name != null && item.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                     {
                         m_visitedFolderIds.Add(item.folderId);
-                        await ProcessTaskFolderItemsDirect(targetFolder, targetLocalPath, UserID.UserId, logger);
+                        await ProcessTaskFolderItemsDirect(targetFolder, targetLocalPath, userInfo.UserId, logger);
 
                         // Recursive children handling
                         var children = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler)
-                            .GetTaskFolders(UserID.UserId, item.folderId, ref apiError);
+                            .GetTaskFolders(userInfo.UserId, item.folderId, ref apiError);
 
                         if (children != null && children.Count > 0)
                         {
                             foreach (var child in children)
                             {
-                                if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                                if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                                     return;
 
                                 if (string.IsNullOrEmpty(child.Id) || m_visitedFolderIds.Contains(child.Id))
@@ -625,13 +625,13 @@ namespace LorraVia
                                     displayName = child.DisplayName
                                 };
 
-                                await ProcessTaskFolderRecursive(childFolder, targetLocalPath, UserID.UserId, logger);
+                                await ProcessTaskFolderRecursive(childFolder, targetLocalPath, userInfo.UserId, logger);
                             }
                         }
                     }
                     else
                     {
-                        await ProcessTaskFolderRecursive(targetFolder, SaveFolder, UserID.UserId, logger);
+                        await ProcessTaskFolderRecursive(targetFolder, SaveFolder, userInfo.UserId, logger);
                     }
                 }
             }

@@ -64,7 +64,7 @@ namespace LorraVia
         }
 
         // ---------- MAIN ENTRY POINT ----------
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
@@ -72,7 +72,7 @@ namespace LorraVia
                 // CheckUserStopStatus reads the job status through it.
                 m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
                 string errMsg = "";
-                string Username = UserID.UserId;
+                string Username = userInfo.UserId;
 
                 // Check stop before starting
                 if (m_stop || CheckUserStopStatus(Username, logger)) return;
@@ -86,13 +86,13 @@ namespace LorraVia
                     return;
                 }
 
-                string fileExtention = UserID.fileExtention;
-                string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                string fileExtention = userInfo.fileExtention;
+                string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE MODE
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                    await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                     return;
                 }
 
@@ -521,10 +521,10 @@ namespace LorraVia
         // ---------------------------------------------------------------------------------
         // SELECTIVE MIGRATION
         // ---------------------------------------------------------------------------------
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             string errMsg = "";
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             try
             {

@@ -91,7 +91,7 @@ namespace LorraVia
         /// async void: callers cannot await this method or observe its exceptions. Everything is
         /// therefore caught and logged here, and progress is written in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
@@ -101,7 +101,7 @@ namespace LorraVia
                     new CExecutionHandlerForBackend(xmlExecutionService, m_jobid);
 
                 string errorStr = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // 🔥 STOP CHECK
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -116,17 +116,17 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = UserID.fileExtention;
+                string fileEx = userInfo.fileExtention;
                 string saveFolderBase = System.IO.Path.Combine(
-                    UserID.Onedesinationpath,
-                    UserID.UserName ?? ""
+                    userInfo.Onedesinationpath,
+                    userInfo.UserName ?? ""
                 );
 
 
                 // ✅ Selective → PST with selected Task folders
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, saveFolderBase, logger);
+                    await selectiveMailBoxPst(userInfo, saveFolderBase, logger);
                     return;
                 }
 
@@ -835,9 +835,9 @@ namespace LorraVia
         /// Selective backup – creates a PST only for the selected Task folders,
         /// placed under a "Tasks" folder in the PST root.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             string errorStr = "";
 
             try

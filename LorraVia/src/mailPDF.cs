@@ -96,12 +96,12 @@ namespace LorraVia
         // =========================================================================
         // Entry Points
         // =========================================================================
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             string error = "";
             try
             {
-                string userId = UserID.UserId;
+                string userId = userInfo.UserId;
 
                 if (!string.IsNullOrEmpty(error))
                 {
@@ -110,13 +110,13 @@ namespace LorraVia
                 }
 
                 // Backups go to <destination>/<user name>/Mailbackup, created on first use.
-                string EmailSavePath = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
+                string EmailSavePath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(EmailSavePath))
                     Directory.CreateDirectory(EmailSavePath);
 
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, EmailSavePath, logger);
+                    await selectiveMailBoxPst(userInfo, EmailSavePath, logger);
                 }
                 else
                 {
@@ -133,9 +133,9 @@ namespace LorraVia
             }
             catch (Exception ex) { logger.WriteLog($"[SaveMessageAsEml Exception]: {ex.Message}", 130, "SaveMessage"); }
         }
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             // Only selected entries for this user with a non-empty path are processed; an empty
             // list means nothing is saved.
             var itemsToSave = selectivelist.Where(x => x.Id == user && !String.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
