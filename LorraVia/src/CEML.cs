@@ -38,7 +38,7 @@ namespace LorraVia
         string enddate = string.Empty;
 
         /// <summary>
-        /// Without a start and end date, the date filter in ProcessFolderRecursiveForMsg stays off
+        /// Without a start and end date, the date filter in ProcessFolderRecursiveForVcf stays off
         /// because both strings remain empty.
         /// </summary>
         public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
@@ -128,26 +128,26 @@ namespace LorraVia
             if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
             // Subfolder for contact backups
-            string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-            if (!Directory.Exists(msgPath)) Directory.CreateDirectory(msgPath);
+            string vcfPath = Path.Combine(SaveFolder, "ContactBackup");
+            if (!Directory.Exists(vcfPath)) Directory.CreateDirectory(vcfPath);
 
             foreach (var f in folders)
             {
-                await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                await ProcessFolderRecursiveForVcf(f, vcfPath, user, logger);
             }
 
-            logger.WriteLog("[SUCCESS] MSGs saved at " + msgPath, 125, "ProcessDriveItems");
+            logger.WriteLog("[SUCCESS] MSGs saved at " + vcfPath, 125, "ProcessDriveItems");
         }
 
 
         /// <summary>
-        /// Folder Recursive for Msg
+        /// Folder Recursive for Vcf
         /// </summary>
-        private async Task ProcessFolderRecursiveForMsg(GraphContactFolder folder, string parentFolderPath, string user, LogGenerator logger)
+        private async Task ProcessFolderRecursiveForVcf(GraphContactFolder folder, string parentFolderPath, string user, LogGenerator logger)
         {
             try
             {
-                var objConatctOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                var objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // Sanitize folder name
                 string folderName = folder.displayName ?? "Contacts";
                 string safeFolderName = SanitizeFolderName(folderName);
@@ -158,7 +158,7 @@ namespace LorraVia
 
                 string errMsg = "";
                 // Get contacts in folder
-                List<Contact> contacts = objConatctOperations.GetContactItemsList(ref errMsg, user, folder.id);
+                List<Contact> contacts = objContactOperations.GetContactItemsList(ref errMsg, user, folder.id);
                 if (!string.IsNullOrEmpty(errMsg))
                     logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {errMsg}", 162, "ProcessFolderRecursiveForMsg");
                 // Date filter start
@@ -292,7 +292,7 @@ namespace LorraVia
                     }
                 }
                 // Recursively process child folders
-                var childFolders = objConatctOperations.GetContactFolders(ref errMsg, user, folder.id);
+                var childFolders = objContactOperations.GetContactFolders(ref errMsg, user, folder.id);
                 // A child-folder lookup error is logged and ends only this branch; contacts
                 // already saved in this folder stay on disk.
                 if (!string.IsNullOrEmpty(errMsg))
@@ -303,7 +303,7 @@ namespace LorraVia
                 if (childFolders != null && childFolders.Count > 0)
                 {
                     foreach (var child in childFolders)
-                        await ProcessFolderRecursiveForMsg(child, folderPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(child, folderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -377,8 +377,8 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
 
                 // Subfolder for contact backups
-                string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-                if (!Directory.Exists(msgPath)) Directory.CreateDirectory(msgPath);
+                string vcfPath = Path.Combine(SaveFolder, "ContactBackup");
+                if (!Directory.Exists(vcfPath)) Directory.CreateDirectory(vcfPath);
 
                 // Checked once before the progress file is opened so a stopped job writes nothing
                 // new.
@@ -397,10 +397,10 @@ namespace LorraVia
                     // ✅ Determine save folder
                     string safeFolderName = SanitizeFolderName(item.Name ?? "ContactsFolder");  // because this item has emojis
                     // This folder is created even for non-Contacts items, whose contacts are
-                    // written to msgPath/<sanitized name> by the recursion instead.
-                    string fileprogresspath = Path.Combine(msgPath, safeFolderName);
-                    if (!Directory.Exists(fileprogresspath))
-                        Directory.CreateDirectory(fileprogresspath);
+                    // written to vcfPath/<sanitized name> by the recursion instead.
+                    string folderPath = Path.Combine(vcfPath, safeFolderName);
+                    if (!Directory.Exists(folderPath))
+                        Directory.CreateDirectory(folderPath);
 
                     // Process root Contacts recursively
                     if (item.Name != null && item.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
@@ -411,17 +411,17 @@ namespace LorraVia
                             displayName = item.Name
                         };
                         // The recursion also walks the children of the Contacts folder.
-                        await ProcessFolderRecursiveForMsg(contactsFolder, msgPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(contactsFolder, vcfPath, user, logger);
                     }
                     else
                     {
                         // Call the core function
-                        var folder1 = new GraphContactFolder
+                        var subFolder = new GraphContactFolder
                         {
                             id = item.folderId,
                             displayName = item.Name
                         };
-                        await ProcessFolderRecursiveForMsg(folder1, msgPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(subFolder, vcfPath, user, logger);
                     }
                 }
             }

@@ -235,27 +235,27 @@ namespace LorraVia
                             string path = Path.Combine(currentFolderPath, $"{safeFileName}_{Guid.NewGuid().ToString().Substring(0, 4)}.msg");
 
                             // Create MSG using Aspose.Email
-                            MapiContact vCard = new MapiContact(m.givenName, m.surname, m.primaryEmailAddress?.Address);
+                            MapiContact contact = new MapiContact(m.givenName, m.surname, m.primaryEmailAddress?.Address);
 
-                            if (vCard.NameInfo != null)
-                                vCard.NameInfo.DisplayName = contactName;
+                            if (contact.NameInfo != null)
+                                contact.NameInfo.DisplayName = contactName;
 
                             if (!string.IsNullOrEmpty(m.primaryEmailAddress?.Address))
-                                vCard.ElectronicAddresses.Email1 = new MapiContactElectronicAddress(m.primaryEmailAddress.Address);
+                                contact.ElectronicAddresses.Email1 = new MapiContactElectronicAddress(m.primaryEmailAddress.Address);
 
                             if (!string.IsNullOrEmpty(m.secondaryEmailAddress?.Address))
-                                vCard.ElectronicAddresses.Email2 = new MapiContactElectronicAddress(m.secondaryEmailAddress.Address);
+                                contact.ElectronicAddresses.Email2 = new MapiContactElectronicAddress(m.secondaryEmailAddress.Address);
 
                             if (!string.IsNullOrEmpty(m.mobilePhone))
-                                vCard.Telephones.MobileTelephoneNumber = m.mobilePhone;
+                                contact.Telephones.MobileTelephoneNumber = m.mobilePhone;
 
                             if (m.businessPhones != null && m.businessPhones.Any())
-                                vCard.Telephones.BusinessTelephoneNumber = m.businessPhones.First();
+                                contact.Telephones.BusinessTelephoneNumber = m.businessPhones.First();
 
                             var a = m.postalAddresses?.FirstOrDefault();
                             if (a != null)
                             {
-                                vCard.PhysicalAddresses.WorkAddress = new MapiContactPhysicalAddress
+                                contact.PhysicalAddresses.WorkAddress = new MapiContactPhysicalAddress
                                 {
                                     Street = a.street,
                                     City = a.city,
@@ -267,7 +267,7 @@ namespace LorraVia
 
                             // Contact fields absent from the source stay unset on the MapiContact
                             // rather than written as empty values.
-                            vCard.Save(path, Aspose.Email.Mapi.ContactSaveFormat.Msg);
+                            contact.Save(path, Aspose.Email.Mapi.ContactSaveFormat.Msg);
                             logger.WriteLog($"[SUCCESS] Processed: {safeFileName}", 244, "ProcessFolderRecursiveForMsg");
                         }
                         catch (Exception cex)
@@ -397,28 +397,28 @@ namespace LorraVia
                 // ---------------------------------------------------------
                 // 🔹 Filter: Only process items marked as "Selected"
                 // ---------------------------------------------------------
-                var props = selectivelist
+                var selectedItems = selectivelist
                     .Where(a => a.Id == user && !string.IsNullOrEmpty(a.Paths) && a.isSelected)
                     .ToList();
 
-                foreach (var props2 in props)
+                foreach (var item in selectedItems)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) break;
 
-                    string fname = SanitizeFolderName(props2.Name ?? "ContactsFolder");
+                    string fname = SanitizeFolderName(item.Name ?? "ContactsFolder");
                     string folderPath = Path.Combine(msgPath, fname);
                     if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                     // "Contacts" is processed into msgPath/Contacts; the recursion walks its
                     // children under that directory.
-                    if (props2.Name != null && props2.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
+                    if (item.Name != null && item.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
                         // 🔹 CASE 1: ROOT LEVEL "CONTACTS"
                         // We pass msgPath as the base so it creates msgPath/Contacts/...
                         GraphContactFolder rootFolder = new GraphContactFolder
                         {
-                            id = props2.folderId,
-                            displayName = props2.Name
+                            id = item.folderId,
+                            displayName = item.Name
                         };
                         // Passing msgPath as the parent makes ProcessFolderRecursiveForMsg create
                         // msgPath/<name>, the same directory as folderPath above.
@@ -429,8 +429,8 @@ namespace LorraVia
                         // 🔹 CASE 2: SUB-FOLDERS (e.g. Contacts/Selected_Sub)
                         GraphContactFolder subFolder = new GraphContactFolder
                         {
-                            id = props2.folderId,
-                            displayName = props2.Name
+                            id = item.folderId,
+                            displayName = item.Name
                         };
                         // A selected sub-folder is also placed directly under msgPath, not under
                         // its parent's directory, and its own children follow through the

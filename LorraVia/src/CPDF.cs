@@ -64,7 +64,7 @@ namespace LorraVia
             // async void: callers cannot catch its exceptions, so it catches and logs its own.
             try
             {
-            string xmlErrors = "";
+            string errMsg = "";
             string user = userInfo.UserId;
 
             XmlExecutionStatusService xmlStatusService = new XmlExecutionStatusService();
@@ -72,10 +72,10 @@ namespace LorraVia
 
             // The token is fetched only to check that authentication works; failure ends the run
             // before any folder is created.
-            string token = m_objTokenHandler.GetToken(ref xmlErrors);
-            if (!string.IsNullOrEmpty(xmlErrors))
+            string token = m_objTokenHandler.GetToken(ref errMsg);
+            if (!string.IsNullOrEmpty(errMsg))
             {
-                logger.WriteLog($"[Error]: {xmlErrors}", 74, "SaveMessage");
+                logger.WriteLog($"[Error]: {errMsg}", 74, "SaveMessage");
                 return;
             }
 
@@ -88,16 +88,16 @@ namespace LorraVia
                 await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                 return;
             }
-            ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+            ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
             // The walk starts at the default Contacts folder; the other folders are its child folders.
-            List<GraphContactFolder> driveItems = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
-            if (!string.IsNullOrEmpty(xmlErrors))
+            List<GraphContactFolder> folders = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
+            if (!string.IsNullOrEmpty(errMsg))
             {
-                logger.WriteLog($"[API Error]: {xmlErrors}", 93, "SaveMessage");
+                logger.WriteLog($"[API Error]: {errMsg}", 93, "SaveMessage");
                 return;
             }
 
-            await ProcessDriveItems(driveItems, token, user, SaveFolder, fileEx, logger);
+            await ProcessDriveItems(folders, token, user, SaveFolder, fileEx, logger);
             }
             catch (Exception ex)
             {
@@ -114,25 +114,25 @@ namespace LorraVia
             if (!Directory.Exists(SaveFolder))
                 Directory.CreateDirectory(SaveFolder);
 
-            string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-            if (!Directory.Exists(msgPath))
-                Directory.CreateDirectory(msgPath);
+            string pdfPath = Path.Combine(SaveFolder, "ContactBackup");
+            if (!Directory.Exists(pdfPath))
+                Directory.CreateDirectory(pdfPath);
 
             foreach (var f in folders)
             {
-                await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
             }
-            logger.WriteLog($"[SUCCESS] MSGs saved at {msgPath}", 122, "ProcessDriveItems");
+            logger.WriteLog($"[SUCCESS] MSGs saved at {pdfPath}", 122, "ProcessDriveItems");
         }
 
         #region ContactBackup
 
-        private async Task ProcessFolderRecursiveForMsg(GraphContactFolder folder, string parentFolderPath, string user,
+        private async Task ProcessFolderRecursiveForPdf(GraphContactFolder folder, string parentFolderPath, string user,
                                                         LogGenerator logger)
         {
             try
             {
-                ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Safe folder name
                 string folderDisplayName = folder.displayName ?? "Contacts";
@@ -143,10 +143,10 @@ namespace LorraVia
                     Directory.CreateDirectory(currentFolderPath);
 
                 // ========== FETCH contacts ==========
-                string xmlError = "";
-                List<Contact> contacts = Driveops.GetContactItemsList(ref xmlError,user, folder.id);
-                if (!string.IsNullOrEmpty(xmlError))
-                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {xmlError}", 148, "ProcessFolderRecursiveForMsg");
+                string errMsg = "";
+                List<Contact> contacts = objContactOperations.GetContactItemsList(ref errMsg,user, folder.id);
+                if (!string.IsNullOrEmpty(errMsg))
+                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {errMsg}", 148, "ProcessFolderRecursiveForMsg");
 
                 // The date filter applies only when both dates are set; with either one empty,
                 // every contact in the folder is backed up.
@@ -309,13 +309,13 @@ namespace LorraVia
                 }
 
                 // ========== SUB-FOLDERS ==========
-                List<GraphContactFolder> childFolders = Driveops.GetContactFolders(ref xmlError, user, folder.id);
+                List<GraphContactFolder> childFolders = objContactOperations.GetContactFolders(ref errMsg, user, folder.id);
 
-                // xmlError is shared with the contact fetch above, so an error from that call also
+                // errMsg is shared with the contact fetch above, so an error from that call also
                 // stops sub-folders from being processed.
-                if (!string.IsNullOrEmpty(xmlError))
+                if (!string.IsNullOrEmpty(errMsg))
                 {
-                    logger.WriteLog($"[API ERROR] Fetching child folders for {folder.displayName}: {xmlError}", 276, "ProcessFolderRecursiveForMsg");
+                    logger.WriteLog($"[API ERROR] Fetching child folders for {folder.displayName}: {errMsg}", 276, "ProcessFolderRecursiveForMsg");
                 }
                 else if (childFolders != null && childFolders.Count > 0)
                 {
@@ -323,7 +323,7 @@ namespace LorraVia
                     {
                         // Sub-folders are nested under this folder's path, so the disk tree
                         // mirrors the mailbox folder tree.
-                        await ProcessFolderRecursiveForMsg(child, currentFolderPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(child, currentFolderPath, user, logger);
                     }
                 }
             }
@@ -391,31 +391,31 @@ namespace LorraVia
             try
             {
                 string user = userInfo.UserId;
-                string xmlErrors = "";
+                string errMsg = "";
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
-                string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-                if (!Directory.Exists(msgPath))
-                    Directory.CreateDirectory(msgPath);
+                string pdfPath = Path.Combine(SaveFolder, "ContactBackup");
+                if (!Directory.Exists(pdfPath))
+                    Directory.CreateDirectory(pdfPath);
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
-                ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // Only entries for this user that are selected and have a non-empty path are
                 // backed up.
-                List<Items> ls = selectivelist
+                List<Items> selectedFolders = selectivelist
     .Where(p => p.Id == user &&
                 !string.IsNullOrEmpty(p.Paths) &&
                 p.isSelected)
     .ToList();
 
-                foreach (Items folder in ls)
+                foreach (Items folder in selectedFolders)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
-                    string temp = SanitizeFolderName(folder.Name ?? "ContactsFolder");
-                    string currentFolderPath = Path.Combine(msgPath, temp);
+                    string folderName = SanitizeFolderName(folder.Name ?? "ContactsFolder");
+                    string currentFolderPath = Path.Combine(pdfPath, folderName);
                     if (!Directory.Exists(currentFolderPath))
                         Directory.CreateDirectory(currentFolderPath);
 
@@ -432,7 +432,7 @@ namespace LorraVia
                         // The selected folder itself is written under ContactBackup, using its
                         // display name sanitized by SanitizeFileName, while currentFolderPath
                         // above uses SanitizeFolderName. The two names may differ.
-                        await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
                     }
                     else
                     {
@@ -442,7 +442,7 @@ namespace LorraVia
                             displayName = folder.Name
                         };
 
-                        await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
                     }
                 }
             }

@@ -127,7 +127,7 @@ public class CPST : IFileExtention
                 try
                 {
                     string _pst_name = "ContactBackup";
-                    MailOperations _vmmai = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
+                    MailOperations mailOperations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
                     vPST.Store.ChangeDisplayName(_pst_name);
                     long tag = MapiPropertyTag.PR_DISPLAY_NAME_W;
                     MapiProperty objMapiProperty = new MapiProperty(tag, Encoding.Unicode.GetBytes(_pst_name));
@@ -135,7 +135,7 @@ public class CPST : IFileExtention
                 }
                 catch { }
 
-                ContactOprations _vmCMailOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                ContactOprations contactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // The Contacts folder is looked up first so that a second call inside one file
                 // reuses it instead of adding a duplicate.
                 var rootPstFolder = vPST.RootFolder.GetSubFolder("Contacts", true);
@@ -165,14 +165,14 @@ public class CPST : IFileExtention
                     else
                     {
                         // Handle other contact folders if they exist
-                        var anAnMovesFolder = new GraphContactFolder()
+                        var otherFolder = new GraphContactFolder()
                         {
                             id = folder.folderId,
                             displayName = folder.Name
                         };
                         // Any other selection is wrapped as a folder so it takes the same
                         // recursive path as subfolders.
-                        await ProcessFolderRecursive(anAnMovesFolder, rootPstFolder, vm.user, logger);
+                        await ProcessFolderRecursive(otherFolder, rootPstFolder, vm.user, logger);
                     }
                 }
             }

@@ -69,13 +69,13 @@ namespace LorraVia
                 return;
             }
             Console.WriteLine($"in Contact");
-            var fileE = objJob.BackupFormat;
-            if (string.IsNullOrEmpty(fileE))
+            var fileEx = objJob.BackupFormat;
+            if (string.IsNullOrEmpty(fileEx))
             {
                 // An empty BackupFormat falls back to PST. Any other value must match ".pst",
                 // ".msg", ".eml" or ".pdf" exactly, leading dot included, or UserDrive writes
                 // nothing.
-                fileE = ".pst";
+                fileEx = ".pst";
             }
 
             // The folder name uses the local date when the job starts. Two jobs on the same day
@@ -95,22 +95,22 @@ namespace LorraVia
                 Selective = true;
 
             }
-            string DAte = objJob.dateFilterMail;
+            string dateFilter = objJob.dateFilterMail;
             startDate = string.Empty;
             enddate = string.Empty;
             // The range is split on "to ", so "2024-01-01 to 2024-02-01" gives "2024-01-01 " and
             // "2024-02-01". The start keeps its trailing space. Any other number of parts leaves
             // both dates empty, meaning no filter.
-            if (!string.IsNullOrEmpty(DAte) && DAte.Contains("to"))
+            if (!string.IsNullOrEmpty(dateFilter) && dateFilter.Contains("to"))
             {
-                var parts = DAte.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = dateFilter.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 2)
                 {
                     startDate = parts[0];
                     enddate = parts[1];
                 }
             }
-            String distinationNewFolder = FolderPath;
+            String destinationNewFolder = FolderPath;
             if (FolderPath == null)
             {
                 logger.WriteLog($"bhai path de de nhi call mt kar ", 143, nameof(startBackup));
@@ -168,16 +168,16 @@ namespace LorraVia
                     try
                     {
                         m_SemaphoreForUsersControl.WaitOne();
-                        var users = new User
+                        var mapping = new User
                         {
                             UserId = user.Id,
-                            Onedesinationpath = distinationNewFolder,
+                            Onedesinationpath = destinationNewFolder,
                             UserName = user.Name,
-                            fileExtention = fileE
+                            fileExtention = fileEx
 
                         };
                         // A mailbox with no contact folder picked is backed up whole, in a selective job too.
-                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
+                        await this.UserDrive(mapping, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
 
                         if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
@@ -235,15 +235,15 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention writer = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
-                        gStreampst.SaveMessage(userInfo, logger);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gStreampst.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
@@ -253,13 +253,13 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        cmsg.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cmsg.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
@@ -269,13 +269,13 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        gmime.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gmime.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
@@ -285,13 +285,13 @@ namespace LorraVia
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
-                        cemlpdf.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cemlpdf.SaveMessage(userInfo, logger);
+                        IFileExtention writer = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
                 }
