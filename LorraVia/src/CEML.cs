@@ -372,7 +372,7 @@ namespace LorraVia
             var user = userInfo.UserId;
             try
             {
-                // ✅ Ensure save directory exists
+                // Ensure save directory exists
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
 
@@ -394,7 +394,7 @@ namespace LorraVia
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                    // ✅ Determine save folder
+                    // Determine save folder
                     string safeFolderName = SanitizeFolderName(item.Name ?? "ContactsFolder");  // because this item has emojis
                     // This folder is created even for non-Contacts items, whose contacts are
                     // written to vcfPath/<sanitized name> by the recursion instead.

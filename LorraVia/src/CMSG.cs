@@ -33,7 +33,7 @@ namespace LorraVia
         public string m_jobid;
         MigrationHistoryService m_HistorySave;
 
-        // 🔹 Selective
+        // Selective
         bool m_selective;
         public List<CommonAPI.Items> selectivelist;
         string StartDate = string.Empty;
@@ -92,7 +92,7 @@ namespace LorraVia
             string copyFolderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
 
             // ---------------------------------------------------------
-            // 🔹 1) SELECTIVE MODE
+            // Selective mode
             // ---------------------------------------------------------
             if (m_selective)
             {
@@ -103,7 +103,7 @@ namespace LorraVia
             }
 
             // ---------------------------------------------------------
-            // 🔹 2) FULL MAILBOX MIGRATION
+            // Full mailbox migration
             // ---------------------------------------------------------
             ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
             // The walk starts at the default Contacts folder; the other folders are its child folders.
@@ -395,7 +395,7 @@ namespace LorraVia
                 ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // ---------------------------------------------------------
-                // 🔹 Filter: Only process items marked as "Selected"
+                // Filter: Only process items marked as "Selected"
                 // ---------------------------------------------------------
                 var selectedItems = selectivelist
                     .Where(a => a.Id == user && !string.IsNullOrEmpty(a.Paths) && a.isSelected)
@@ -413,7 +413,7 @@ namespace LorraVia
                     // children under that directory.
                     if (item.Name != null && item.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
-                        // 🔹 CASE 1: ROOT LEVEL "CONTACTS"
+                        // Root level "Contacts"
                         // We pass msgPath as the base so it creates msgPath/Contacts/...
                         GraphContactFolder rootFolder = new GraphContactFolder
                         {
@@ -426,7 +426,7 @@ namespace LorraVia
                     }
                     else
                     {
-                        // 🔹 CASE 2: SUB-FOLDERS (e.g. Contacts/Selected_Sub)
+                        // Sub-folders (e.g. Contacts/Selected_Sub)
                         GraphContactFolder subFolder = new GraphContactFolder
                         {
                             id = item.folderId,
@@ -462,7 +462,7 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 421, "CheckUserStopStatus");
 
-                    // ✅ Uses m_jobid directly
+                    // Uses m_jobid directly
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.selective, StatusEnum.paused, "stopped by user");
 
                     m_fileProgressStatus.Status = "User Stopped";

@@ -58,7 +58,7 @@ namespace LorraVia
 
 
 
-        // ✅ Save the user's contacts as PDF files
+        // Save the user's contacts as PDF files
         public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             // async void: callers cannot catch its exceptions, so it catches and logs its own.
@@ -105,7 +105,7 @@ namespace LorraVia
             }
         }
 
-        // ✅ Process each contact folder into the backup folder
+        // Process each contact folder into the backup folder
         public async Task ProcessDriveItems(List<GraphContactFolder> folders, string token, string user, string SaveFolder,
             string fileEx,LogGenerator  logger)
         {
