@@ -79,15 +79,15 @@ namespace LorraVia
 
 
 
-                string lastAgrumentForTokenGenrator = "";
-                string token = m_objTokenHandler.GetToken(ref lastAgrumentForTokenGenrator);
+                string apiError = "";
+                string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
                 string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
+                List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref apiError);
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
@@ -96,9 +96,9 @@ namespace LorraVia
                 {
                     // Any text returned by the token or folder call counts as an API error, so
                     // nothing is exported. The selective branch above does not check this.
-                    if (!string.IsNullOrEmpty(lastAgrumentForTokenGenrator))
+                    if (!string.IsNullOrEmpty(apiError))
                     {
-                        m_objLogger.WriteLog("[API Error]: " + lastAgrumentForTokenGenrator, 105, "SaveMessage");
+                        m_objLogger.WriteLog("[API Error]: " + apiError, 105, "SaveMessage");
                         return;
                     }
 
@@ -200,7 +200,7 @@ namespace LorraVia
 
                         // Numbering starts at 1 and goes up only after a successful save. A failed
                         // event therefore does not use up a number in the file names.
-                        int calentyCount = 1;
+                        int eventCount = 1;
                         int totalEvents = eventsList.Count;
 
                         m_fileProgressStatus.FileSize = totalEvents.ToString();
@@ -217,7 +217,7 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                m_fileProgressStatus.UploadedBytes = eventCount.ToString();
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
@@ -400,7 +400,7 @@ namespace LorraVia
 
                                 // Each file name begins with the running event number, so events
                                 // with the same subject rarely collide inside one calendar folder.
-                                string filename = $"{calentyCount}_{safeName}.eml";
+                                string filename = $"{eventCount}_{safeName}.eml";
                                 string fullPath = Path.Combine(currentSavePath, filename);
 
                                 int j = 1;
@@ -410,7 +410,7 @@ namespace LorraVia
                                 // Existing files are never overwritten.
                                 while (File.Exists(finalPath))
                                 {
-                                    finalPath = Path.Combine(currentSavePath, $"{calentyCount}_{safeName}_{j}.eml");
+                                    finalPath = Path.Combine(currentSavePath, $"{eventCount}_{safeName}_{j}.eml");
                                     j++;
                                 }
 
@@ -431,7 +431,7 @@ namespace LorraVia
                                 }
 
                                 logger.WriteLog("Saved EML: " + finalPath, 388, "ProcessDriveItems");
-                                calentyCount++;
+                                eventCount++;
 
 
                                 fileProgressStatusService.Write(m_fileProgressStatus, true);
@@ -541,10 +541,10 @@ namespace LorraVia
                         // The counter starts at 0 and is increased before each event, so the
                         // progress value shows how many events have been handled so far, starting
                         // at 1.
-                        int calentyCount = 0;
+                        int eventCount = 0;
 
                         m_fileProgressStatus.FileSize = eventsList.Count.ToString();
-                        m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = eventCount.ToString();
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // History is recorded before any event is exported. Because the same
                         // progress object is added, what the history ends up holding depends on
@@ -559,19 +559,19 @@ namespace LorraVia
 
                             try
                             {
-                                calentyCount++;
+                                eventCount++;
 
 
                                 // In demo mode, at most 99 events per selected calendar are
                                 // exported. The counter is increased before this check, so the
                                 // 100th event triggers the break.
-                                if (m_demo && calentyCount > 99)
+                                if (m_demo && eventCount > 99)
                                 {
                                     fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                m_fileProgressStatus.UploadedBytes = eventCount.ToString();
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 

@@ -80,7 +80,7 @@ namespace LorraVia
         {
             try
             {
-                string token = "";
+                string apiError = "";
               
                 {
 
@@ -88,7 +88,7 @@ namespace LorraVia
                     XmlExecutionStatusService statusService = new XmlExecutionStatusService();
                     m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
 
-                    string accessToken = m_objTokenHandler.GetToken(ref token);
+                    string accessToken = m_objTokenHandler.GetToken(ref apiError);
                     string user = userInfo.UserId;
                     var calendera = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -97,7 +97,7 @@ namespace LorraVia
                     // under the destination path.
                     string folderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
-                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref token);
+                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -105,12 +105,12 @@ namespace LorraVia
                     }
                     else
                     {
-                        // The token string is filled with an error text when the API call fails. A
+                        // The apiError string is filled with an error text when the API call fails. A
                         // non-empty value ends the full backup before any calendar is touched. The
                         // selective path does not check it.
-                        if (!string.IsNullOrEmpty(token))
+                        if (!string.IsNullOrEmpty(apiError))
                         {
-                            m_objLogger.WriteLog($"[API Error]: {token}", 106, "SaveMessage");
+                            m_objLogger.WriteLog($"[API Error]: {apiError}", 106, "SaveMessage");
                             return;
                         }
 
@@ -142,24 +142,24 @@ namespace LorraVia
 
                 var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
-                foreach (var d in calendars)
+                foreach (var cal in calendars)
                 {
                     try
                     {
                         fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Calendars without an Id cannot be queried, so they are skipped without
                         // any progress update.
-                        if (d == null || string.IsNullOrEmpty(d.Id)) continue;
+                        if (cal == null || string.IsNullOrEmpty(cal.Id)) continue;
 
                         int saveCounter = 0;
-                        m_fileProgressStatus.FileId = d.DisplayName;
+                        m_fileProgressStatus.FileId = cal.DisplayName;
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
 
-                        string folderPath = Path.Combine(SaveFolder, SanitizeFileName(d.DisplayName));
+                        string folderPath = Path.Combine(SaveFolder, SanitizeFileName(cal.DisplayName));
                         if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
 
-                        var events = api.GetEventsByCalendarId(user, d.Id);
+                        var events = api.GetEventsByCalendarId(user, cal.Id);
                         // FileSize first holds the count before filtering. It is overwritten after
                         // filtering with the number of events actually processed.
                         m_fileProgressStatus.FileSize = events.Count.ToString();
@@ -397,11 +397,11 @@ namespace LorraVia
                         m_HistorySave.Add(m_fileProgressStatus);
 
                
-                        logger.WriteLog($"Calendar '{d.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
+                        logger.WriteLog($"Calendar '{cal.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
                     }
                     catch (Exception calEx)
                     {
-                        logger.WriteLog($"Calendar error ({d.DisplayName}): {calEx.Message}", 396, "ProcessDriveItems");
+                        logger.WriteLog($"Calendar error ({cal.DisplayName}): {calEx.Message}", 396, "ProcessDriveItems");
                     }
                 }
             }

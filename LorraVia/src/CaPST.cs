@@ -342,7 +342,7 @@ namespace LorraVia
 
                                             var range = calendarEvent.Recurrence.Range;
 
-                                            var amsRecurrenceInfo = new MapiCalendarEventRecurrence();
+                                            var recurrenceInfo = new MapiCalendarEventRecurrence();
                                             MapiCalendarRecurrencePattern rPattern = null;
 
                                             string type = pattern.Type?.ToLower() ?? "";
@@ -407,8 +407,8 @@ namespace LorraVia
                                                     }
                                                 }
 
-                                                amsRecurrenceInfo.RecurrencePattern = rPattern;
-                                                mappedEvent.Recurrence = amsRecurrenceInfo;
+                                                recurrenceInfo.RecurrencePattern = rPattern;
+                                                mappedEvent.Recurrence = recurrenceInfo;
                                             }
                                         }
                                         catch (Exception rex)
@@ -658,7 +658,7 @@ namespace LorraVia
 
                                             var range = calendarEvent.Recurrence.Range;
 
-                                            var amsRecurrenceInfo = new MapiCalendarEventRecurrence();
+                                            var recurrenceInfo = new MapiCalendarEventRecurrence();
                                             MapiCalendarRecurrencePattern rPattern = null;
 
                                             string type = pattern.Type?.ToLower() ?? "";
@@ -707,8 +707,8 @@ namespace LorraVia
                                                     }
                                                 }
 
-                                                amsRecurrenceInfo.RecurrencePattern = rPattern;
-                                                mappedEvent.Recurrence = amsRecurrenceInfo;
+                                                recurrenceInfo.RecurrencePattern = rPattern;
+                                                mappedEvent.Recurrence = recurrenceInfo;
                                             }
                                         }
                                         catch (Exception rex)

@@ -67,10 +67,10 @@ namespace LorraVia
         {
             try
             {
-                string? response = "";
+                string? apiError = "";
                 m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
-                string token = m_objTokenHandler.GetToken(ref response);
+                string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
                 string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
@@ -79,7 +79,7 @@ namespace LorraVia
                 {
 
                     List<calendraOpBrameToAPI.FolderInfo> calendars =
-                    objcalendra.getCalenderFolder(user, logger, ref response);
+                    objcalendra.getCalenderFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -90,9 +90,9 @@ namespace LorraVia
                     {
                         // The API error is checked only in the non-selective branch. The selective
                         // branch does not use the fetched calendar list.
-                        if (!string.IsNullOrEmpty(response))
+                        if (!string.IsNullOrEmpty(apiError))
                         {
-                            m_objLogger.WriteLog($"[API Error]: {response}", 107, nameof(SaveMessage));
+                            m_objLogger.WriteLog($"[API Error]: {apiError}", 107, nameof(SaveMessage));
                             return;
                         }
                         await ProcessDriveItems(calendars, token, user, saveFolder, m_objLogger);
@@ -126,7 +126,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
                 }
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                int processedVideoCount = 0;
+                int processedEventCount = 0;
                 foreach (var calendar in calendars)
                 {
                     try
@@ -147,7 +147,7 @@ namespace LorraVia
                         }
                         var events = objcalendra.GetEventsByCalendarId(user, calendar.Id);
                         m_fileProgressStatus.FileSize = events.Count.ToString();
-                        m_fileProgressStatus.UploadedBytes = processedVideoCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = processedEventCount.ToString();
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // The date filter applies only when both dates are non-empty. A single

@@ -26,10 +26,10 @@ public class MigrationCalenderJob
     /// Format values are compared to the job's BackupFormat exactly, including the leading dot and
     /// the case.
     /// </summary>
-    private const string FormatPST_GalbeRex = ".pst";
-    private const string FormatEML_GalbeRex = ".eml";
-    private const string FormatPDF_GalbeRex = ".pdf";
-    private const string FormatMSG_GalbeRex = ".msg";
+    private const string FormatPST = ".pst";
+    private const string FormatEML = ".eml";
+    private const string FormatPDF = ".pdf";
+    private const string FormatMSG = ".msg";
     private CExecutionHandlerForBackend m_CExeHandler;
     CExecutionHandlerForBackend m_objExecutionHandler;
 
@@ -100,18 +100,18 @@ public class MigrationCalenderJob
         // A job with no format set is exported as PST.
         if (string.IsNullOrEmpty(fileEx))
         {
-            fileEx = FormatPST_GalbeRex;
+            fileEx = FormatPST;
         }
         //date Filter
-        string f = objJob.dateFilterMail;
+        string dateFilter = objJob.dateFilterMail;
         startDate = string.Empty;
         enddate = string.Empty;
-        if (!string.IsNullOrEmpty(f) && f.Contains("to"))
+        if (!string.IsNullOrEmpty(dateFilter) && dateFilter.Contains("to"))
         {
             // A value like "A to B" splits into "A " and "B", so the start keeps a trailing space.
             // The check above looks for "to" without a space, so a value containing "to" but not
             // "to " yields one part and leaves both dates empty.
-            string[] parts = f.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = dateFilter.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 2)
             {
                 startDate = parts[0];
@@ -122,16 +122,16 @@ public class MigrationCalenderJob
         var name = "Office365_backup_" + DateTime.Now.ToString("yyyy-MM-dd");
         // The folder name uses the local date, so every run on the same day writes into the same
         // folder.
-        var path2 = Path.Combine(objJob.DestinationPath, name);
-        if (path2 == null)
+        var baseFolder = Path.Combine(objJob.DestinationPath, name);
+        if (baseFolder == null)
         {
             return;
         }
-        var distinationNewFolder = Path.Combine(path2, "mailbox");
+        var destinationNewFolder = Path.Combine(baseFolder, "mailbox");
         // CreateDirectory also creates the dated parent folder when it does not exist yet.
-        if (!Directory.Exists(distinationNewFolder))
+        if (!Directory.Exists(destinationNewFolder))
         {
-            Directory.CreateDirectory(distinationNewFolder);
+            Directory.CreateDirectory(destinationNewFolder);
         }
         Console.WriteLine("In Calender");
         for (int index = 0; index < objJob.MailBoxUsersList.Count; index++)
@@ -160,7 +160,7 @@ public class MigrationCalenderJob
                 FileId = "",
                 FileName = "",
                 SourcePath = "Calender: " + userID.Id,
-                DestinationPath = distinationNewFolder,
+                DestinationPath = destinationNewFolder,
                 Status = "Running",
                 LastUpdated = DateTime.UtcNow,
                 Type = "M - Caldener"
@@ -203,7 +203,7 @@ public class MigrationCalenderJob
                     User mapping = new User()
                     {
                         UserId = userID.Id,
-                        Onedesinationpath = distinationNewFolder,
+                        Onedesinationpath = destinationNewFolder,
                         UserName = userID.Name,
                         fileExtention = fileEx
                     };
@@ -258,61 +258,61 @@ public class MigrationCalenderJob
     /// </summary>
     public async Task UserDrive(User userInfo,LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
     {
-        if (userInfo.fileExtention == FormatPST_GalbeRex)
+        if (userInfo.fileExtention == FormatPST)
         {
             // Start and end are only ever set together, so an empty start means no date range for
             // this job.
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
+                writer.SaveMessage(userInfo, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaPST(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                writer.SaveMessage(userInfo, logger);
             }
             
         }
-        if (userInfo.fileExtention == FormatMSG_GalbeRex)
+        if (userInfo.fileExtention == FormatMSG)
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
+                writer.SaveMessage(userInfo, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaMsg(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                writer.SaveMessage(userInfo, logger);
             }
             
         }
-        if (userInfo.fileExtention == FormatEML_GalbeRex)
+        if (userInfo.fileExtention == FormatEML)
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
+                writer.SaveMessage(userInfo, logger);
             }
             else
             {
-                IFileExtention obj1 = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaEml(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                writer.SaveMessage(userInfo, logger);
             }
             
         }
-        if (userInfo.fileExtention == FormatPDF_GalbeRex)
+        if (userInfo.fileExtention == FormatPDF)
         {
             if (startDate == String.Empty)
             {
-                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
-                obj1.SaveMessage(userInfo, logger); 
+                IFileExtention writer = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger,m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
+                writer.SaveMessage(userInfo, logger); 
             }
             else
             {
-                IFileExtention obj1 = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                obj1.SaveMessage(userInfo, logger);
+                IFileExtention writer = new CaPdf(new(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                writer.SaveMessage(userInfo, logger);
             }
         }
 
