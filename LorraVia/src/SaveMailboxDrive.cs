@@ -41,7 +41,7 @@ namespace LorraVia
         private readonly Semaphore m_SemaphoreForUsersControl = new(3, 3);
         private readonly bool m_demo;
         private bool Selective;
-        CommonAPI.Credential m_sred = new CommonAPI.Credential();
+        CommonAPI.Credential m_SrcCred = new CommonAPI.Credential();
         string JobId = string.Empty;
         string startDate = string.Empty;
         string enddate = string.Empty;
@@ -63,7 +63,7 @@ namespace LorraVia
 
 
             JobId = objJob.Id;
-            m_sred = new CommonAPI.Credential
+            m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
                 ClientId = objJob.SourceCredential.ClientId,
@@ -73,20 +73,20 @@ namespace LorraVia
             if (string.IsNullOrEmpty(JobId))
                return;
 
-            if (m_sred == null)
+            if (m_SrcCred == null)
                return;
 
-            var dateq = objJob.dateFilterMail;
+            var dateFilter = objJob.dateFilterMail;
             startDate = string.Empty;
             enddate = string.Empty;
 
 
-            if (!string.IsNullOrEmpty(dateq) && dateq.Contains("to"))
+            if (!string.IsNullOrEmpty(dateFilter) && dateFilter.Contains("to"))
             {
                 // The split is on "to " with a trailing space, so "A to B" gives "A " and "B", and
                 // the start keeps its trailing space. Any other piece count leaves both dates
                 // empty, so no date filter is applied.
-                string[] dates = dateq.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+                string[] dates = dateFilter.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (dates.Length == 2)
                 {
@@ -104,11 +104,11 @@ namespace LorraVia
             // folders and runs on the same day share one.
             string foldername = $"Office365_backup_{DateTime.Now:yyyy-MM-dd}";
             string baseFolder = Path.Combine(objJob.DestinationPath, foldername);
-            string distinationNewFolder = Path.Combine(baseFolder, "mailbox");
+            string destinationNewFolder = Path.Combine(baseFolder, "mailbox");
 
-            if (!Directory.Exists(distinationNewFolder))
+            if (!Directory.Exists(destinationNewFolder))
             {
-                Directory.CreateDirectory(distinationNewFolder);
+                Directory.CreateDirectory(destinationNewFolder);
             }
 
             // Only selections of the mail and calendar type are passed on to the writers as the
@@ -147,7 +147,7 @@ namespace LorraVia
                     FileId = "",
                     FileName = "",
                     SourcePath = "Tasks: " + user.Id,
-                    DestinationPath = distinationNewFolder,
+                    DestinationPath = destinationNewFolder,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
                     Type = "M - Tasks"
@@ -191,7 +191,7 @@ namespace LorraVia
                         User mapping = new()
                         {
                             UserId = user.Id,
-                            Onedesinationpath = distinationNewFolder,
+                            Onedesinationpath = destinationNewFolder,
                             UserName = user.Name,
                             fileExtention = fileEx
 
@@ -255,14 +255,14 @@ namespace LorraVia
                 // means no date range is used.
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
 
                     fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
 
                     fileExtention.SaveMessage(userInfo, logger);
 
@@ -272,13 +272,13 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
                     fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                     fileExtention.SaveMessage(userInfo, logger);
 
                 }
@@ -288,13 +288,13 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
                     fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                     fileExtention.SaveMessage(userInfo, logger);
                 }
             }
@@ -303,13 +303,13 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
                     fileExtention.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
                     fileExtention.SaveMessage(userInfo, logger);
                 }
             }

@@ -318,7 +318,7 @@ namespace LorraVia
                 // 8. Write .eml immediately to disk
                 if (fullTasks.Count > 0)
                 {
-                    await SaveTasksToMsgFiles(fullTasks, targetFolderPath, user, logger);
+                    await SaveTasksToEmlFiles(fullTasks, targetFolderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -326,7 +326,7 @@ namespace LorraVia
                 logger?.WriteLog("[Direct Folder Items Error] " + folder.displayName + ": " + ex.Message, 345);
             }
         }
-        private async Task SaveTasksToMsgFiles(List<GraphTaskItem> tasks, string outputFolder,string user, LogGenerator logger)
+        private async Task SaveTasksToEmlFiles(List<GraphTaskItem> tasks, string outputFolder,string user, LogGenerator logger)
         {
             int processedCount = 0;
             // FileSize holds the task count of the current folder, not a byte size. UploadedBytes
@@ -372,18 +372,18 @@ namespace LorraVia
                     catch { }
 
                     // 9. Set properties on MapiTask object: Subject (task.title), Body (body.content), StartDate/DueDate (start/dueDateTime)
-                    MapiTask task2 = new MapiTask();
-                    task2.MessageClass = ("IPM.Task");
-                    task2.Subject = (task.title ?? "");
-                    task2.Body = (task.body?.Content ?? "");
+                    MapiTask mapiTask = new MapiTask();
+                    mapiTask.MessageClass = ("IPM.Task");
+                    mapiTask.Subject = (task.title ?? "");
+                    mapiTask.Body = (task.body?.Content ?? "");
                     if (!string.IsNullOrEmpty(task.importance))
                     {
                         if (task.importance.Equals("high", StringComparison.OrdinalIgnoreCase))
-                            task2.AcceptanceState = MapiTaskAcceptanceState.Accepted;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.Accepted;
                         else if (task.importance.Equals("low", StringComparison.OrdinalIgnoreCase))
-                            task2.AcceptanceState = MapiTaskAcceptanceState.Declined;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.Declined;
                         else
-                            task2.AcceptanceState = MapiTaskAcceptanceState.NotAssigned;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.NotAssigned;
                     }
 
                     // Map Task Status and Percent Complete
@@ -391,55 +391,55 @@ namespace LorraVia
                     {
                         if (task.status.Equals("completed", StringComparison.OrdinalIgnoreCase))
                         {
-                            task2.PercentComplete = 100;
-                            task2.Status = MapiTaskStatus.Complete;
+                            mapiTask.PercentComplete = 100;
+                            mapiTask.Status = MapiTaskStatus.Complete;
                             if (task.completedDateTime != null)
                             {
                                 DateTime parsedTime = task.completedDateTime.DateTime;
                                 // Unspecified kind keeps the wall-clock value as the service gave
                                 // it, with no local or UTC conversion applied when saving. The
                                 // same applies to the start and due dates.
-                                task2.DateCompleted = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                                mapiTask.DateCompleted = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                             }
                         }
                         else if (task.status.Equals("inProgress", StringComparison.OrdinalIgnoreCase))
                         {
                             // The service reports only a status and no percentage, so in progress
                             // is recorded as a fixed 50.
-                            task2.PercentComplete = 50;
-                            task2.Status = MapiTaskStatus.InProgress;
+                            mapiTask.PercentComplete = 50;
+                            mapiTask.Status = MapiTaskStatus.InProgress;
                         }
                         else
                         {
-                            task2.PercentComplete = 0;
-                            task2.Status = MapiTaskStatus.NotStarted;
+                            mapiTask.PercentComplete = 0;
+                            mapiTask.Status = MapiTaskStatus.NotStarted;
                         }
                     }
 
                     if (task.startDateTime != null)
                     {
                         DateTime parsedTime = task.startDateTime.DateTime;
-                        task2.StartDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                        mapiTask.StartDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                     }
 
                     if (task.dueDateTime != null)
                     {
                         DateTime parsedTime = task.dueDateTime.DateTime;
-                        task2.DueDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                        mapiTask.DueDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                     }
 
                     // 10. Disable the reminder and give it a valid time
-                    task2.ReminderSet = false;
+                    mapiTask.ReminderSet = false;
                     // StartDate stays at MinValue when the task has no start. In that case the
                     // reminder time falls back to the current time, so it is never left at
                     // MinValue even though the reminder is off.
-                    if (task2.StartDate != DateTime.MinValue)
+                    if (mapiTask.StartDate != DateTime.MinValue)
                     {
-                        task2.ReminderTime = task2.StartDate;
+                        mapiTask.ReminderTime = mapiTask.StartDate;
                     }
                     else
                     {
-                        task2.ReminderTime = DateTime.Now;
+                        mapiTask.ReminderTime = DateTime.Now;
                     }
 
                     // 11. Save each task into an individual EML file (prefix: counter + filename)
@@ -466,7 +466,7 @@ namespace LorraVia
                         // The task is first written as MSG into memory and then reloaded as a
                         // MailMessage. MapiTask is saved here only in MSG form, and the reload is
                         // what allows the output to be written as EML.
-                        task2.Save(msgStream, TaskSaveFormat.Msg);
+                        mapiTask.Save(msgStream, TaskSaveFormat.Msg);
                         // Rewind the stream, or Load would start reading at the end of the data
                         // just written.
                         msgStream.Position = 0;
@@ -531,21 +531,21 @@ namespace LorraVia
                 var filteredList = selectivelist.Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
                 if (filteredList != null)
                 {
-                    foreach (var foldersToinclude in filteredList)
+                    foreach (var selectedFolder in filteredList)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
                         // Every entry's Id is the user id, so entries are told apart by their
                         // folderId. The recursive walk marks that folderId visited, and a "Tasks"
                         // entry is marked below, so a list selected twice is saved once.
-                        if (string.IsNullOrEmpty(foldersToinclude.folderId) || m_visitedFolderIds.Contains(foldersToinclude.folderId))
+                        if (string.IsNullOrEmpty(selectedFolder.folderId) || m_visitedFolderIds.Contains(selectedFolder.folderId))
                             continue;
 
-                        var folder = new GraphTaskFolder { id = foldersToinclude.folderId, displayName = foldersToinclude.Name };
+                        var folder = new GraphTaskFolder { id = selectedFolder.folderId, displayName = selectedFolder.Name };
 
                         string currentPath = SaveFolder;
-                        if (!string.IsNullOrWhiteSpace(foldersToinclude.Name))
+                        if (!string.IsNullOrWhiteSpace(selectedFolder.Name))
                         {
-                            currentPath = System.IO.Path.Combine(SaveFolder, SanitizeFileName(foldersToinclude.Name));
+                            currentPath = System.IO.Path.Combine(SaveFolder, SanitizeFileName(selectedFolder.Name));
                         }
 
                         if (!System.IO.Directory.Exists(currentPath))
@@ -554,9 +554,9 @@ namespace LorraVia
                         // A folder named "Tasks" has its own items saved in its directory, and
                         // each subfolder gets its own subdirectory. Any other name goes through
                         // the recursive walk, which creates the named directory itself.
-                        if (foldersToinclude.Name != null && foldersToinclude.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
+                        if (selectedFolder.Name != null && selectedFolder.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                         {
-                            m_visitedFolderIds.Add(foldersToinclude.folderId);
+                            m_visitedFolderIds.Add(selectedFolder.folderId);
                             // Save tasks items of this folder directly without making sub-folder
                             await ProcessTaskFolderItemsDirect(folder, currentPath, user, logger);
 
@@ -564,7 +564,7 @@ namespace LorraVia
                             string error = "";
                             var taskApi = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler);
 
-                            var subFolders = taskApi.GetTaskFolders(user, foldersToinclude.folderId, ref error);
+                            var subFolders = taskApi.GetTaskFolders(user, selectedFolder.folderId, ref error);
                             if (subFolders != null && subFolders.Count > 0)
                             {
                                 foreach (var sub in subFolders)

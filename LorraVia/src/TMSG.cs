@@ -564,15 +564,15 @@ namespace LorraVia
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Filter selected items of this user
-                var askFolders = selectivelist.Where(db =>
-                    db.Id == userInfo.UserId &&
-                    !string.IsNullOrEmpty(db.Paths) &&
-                    db.isSelected).ToList();
+                var selectedFolders = selectivelist.Where(x =>
+                    x.Id == userInfo.UserId &&
+                    !string.IsNullOrEmpty(x.Paths) &&
+                    x.isSelected).ToList();
 
-                if (askFolders == null)
+                if (selectedFolders == null)
                     return;
 
-                foreach (var item in askFolders)
+                foreach (var item in selectedFolders)
                 {
                     if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                         return;

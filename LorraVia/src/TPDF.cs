@@ -72,14 +72,14 @@ namespace LorraVia
                 // CheckUserStopStatus reads the job status through it.
                 m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
                 string errMsg = "";
-                string Username = userInfo.UserId;
+                string user = userInfo.UserId;
 
                 // Check stop before starting
-                if (m_stop || CheckUserStopStatus(Username, logger)) return;
+                if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 // This token is only passed along and is not used. Each TaskOperations call
                 // fetches what it needs through the token handler.
-                string rfsttoken = m_objTokenHandler.GetToken(ref errMsg);
+                string token = m_objTokenHandler.GetToken(ref errMsg);
                 if (!string.IsNullOrEmpty(errMsg))
                 {
                     logger.WriteLog("[Error]: " + errMsg, 80, "SaveMessage");
@@ -100,7 +100,7 @@ namespace LorraVia
                 m_visitedFolderIds.Clear();
 
                 // Get ALL folders under root
-                List<FolderInfo> rootApiFolders = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler).GetTaskFolders(Username, "", ref errMsg);
+                List<FolderInfo> rootApiFolders = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler).GetTaskFolders(user, "", ref errMsg);
 
                 if (!string.IsNullOrEmpty(errMsg))
                 {
@@ -108,7 +108,7 @@ namespace LorraVia
                     return;
                 }
 
-                if (m_stop || CheckUserStopStatus(Username, logger)) return;
+                if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 List<GraphTaskFolder> rootFolders = new List<GraphTaskFolder>();
 
@@ -124,7 +124,7 @@ namespace LorraVia
                     }
                 }
 
-                await ProcessTaskDriveItems(rootFolders, rfsttoken, Username, SaveFolder, fileExtention, logger);
+                await ProcessTaskDriveItems(rootFolders, token, user, SaveFolder, fileExtention, logger);
             }
             catch (Exception ex)
             {
@@ -310,7 +310,7 @@ namespace LorraVia
 
                 if (graphTasks.Count > 0)
                 {
-                    await SaveTasksToMsgFiles(graphTasks, targetFolderPath, user, logger);
+                    await SaveTasksToPdfFiles(graphTasks, targetFolderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -322,7 +322,7 @@ namespace LorraVia
         // ---------------------------------------------------------------------------------
         // TASK ITEMS SAVER
         // ---------------------------------------------------------------------------------
-        private async Task SaveTasksToMsgFiles(List<GraphTaskItem> tasks, string outputFolder, string user, LogGenerator logger)
+        private async Task SaveTasksToPdfFiles(List<GraphTaskItem> tasks, string outputFolder, string user, LogGenerator logger)
         {
             int count = 0;
             // FileSize holds the number of tasks in this list, and UploadedBytes below holds the
