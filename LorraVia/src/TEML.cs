@@ -92,14 +92,14 @@ namespace LorraVia
                 string savePath = System.IO.Path.Combine(
                 userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
 
-                // ✅ Selective backup
+                // Selective backup
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(userInfo, savePath, logger);
                     return;
                 }
 
-                // ✅ FULL TaskDrive backup (recursive) using direct Get Tasks API
+                // Full TaskDrive backup (recursive) using direct Get Tasks API
                 m_visitedFolderIds.Clear();
 
                 // m_CExeHandler is never assigned in this class, so it is passed as null. The
@@ -270,7 +270,7 @@ namespace LorraVia
                     return;
                 }
 
-                // 7. Date Filtering Fallback
+                // Date Filtering Fallback
                 if (taskItems != null && taskItems.Count > 0 && !string.IsNullOrWhiteSpace(Startdate) && !string.IsNullOrWhiteSpace(Enddate))
                 {
                     try
@@ -315,7 +315,7 @@ namespace LorraVia
                     }
                 }
 
-                // 8. Write .eml immediately to disk
+                // Write .eml immediately to disk
                 if (fullTasks.Count > 0)
                 {
                     await SaveTasksToEmlFiles(fullTasks, targetFolderPath, user, logger);
@@ -371,7 +371,7 @@ namespace LorraVia
                     }
                     catch { }
 
-                    // 9. Set properties on MapiTask object: Subject (task.title), Body (body.content), StartDate/DueDate (start/dueDateTime)
+                    // Set properties on MapiTask object: Subject (task.title), Body (body.content), StartDate/DueDate (start/dueDateTime)
                     MapiTask mapiTask = new MapiTask();
                     mapiTask.MessageClass = ("IPM.Task");
                     mapiTask.Subject = (task.title ?? "");
@@ -428,7 +428,7 @@ namespace LorraVia
                         mapiTask.DueDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                     }
 
-                    // 10. Disable the reminder and give it a valid time
+                    // Disable the reminder and give it a valid time
                     mapiTask.ReminderSet = false;
                     // StartDate stays at MinValue when the task has no start. In that case the
                     // reminder time falls back to the current time, so it is never left at
@@ -442,7 +442,7 @@ namespace LorraVia
                         mapiTask.ReminderTime = DateTime.Now;
                     }
 
-                    // 11. Save each task into an individual EML file (prefix: counter + filename)
+                    // Save each task into an individual EML file (prefix: counter + filename)
                     string rawTitle = !string.IsNullOrWhiteSpace(task.title) ? task.title : $"TaskItem_{processedCount}";
                     string safeTitle = SanitizeFileName(rawTitle);
                     // processedCount prefixes each name so that tasks with the same title in one
@@ -460,7 +460,7 @@ namespace LorraVia
                         duplicateIndex++;
                     }
 
-                    // 12. Save MSG into stream and construct .eml file (MIME format)
+                    // Save MSG into stream and construct .eml file (MIME format)
                     using (var msgStream = new System.IO.MemoryStream())
                     {
                         // The task is first written as MSG into memory and then reloaded as a

@@ -198,14 +198,14 @@ namespace LorraVia
             {
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                // 1. ROOT FOLDER TASK ITEMS (Directly in parentFolderPath, no nesting creation)
+                // Root folder task items (directly in parentFolderPath, no nesting creation)
                 if (string.IsNullOrWhiteSpace(folder.displayName))
                 {
                     await ProcessTaskFolderItemsDirect(folder, parentFolderPath, user, logger);
                     return; // Root folder handled
                 }
 
-                // 2. SUB FOLDER TASK ITEMS (Separate directory for each sub folder)
+                // Sub folder task items (separate directory for each sub folder)
                 string subFolderName = folder.displayName.Trim();
                 string thisFolderPath = Path.Combine(parentFolderPath, SanitizeFileName(subFolderName));
                 if (!Directory.Exists(thisFolderPath)) Directory.CreateDirectory(thisFolderPath);

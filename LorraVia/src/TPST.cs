@@ -95,7 +95,7 @@ namespace LorraVia
         {
             try
             {
-                // ✅ Create execution handler for Backend job
+                // Create execution handler for Backend job
                 XmlExecutionStatusService xmlExecutionService = new XmlExecutionStatusService();
                 m_objExecutionHandler =
                     new CExecutionHandlerForBackend(xmlExecutionService, m_jobid);
@@ -103,7 +103,7 @@ namespace LorraVia
                 string errorStr = "";
                 string user = userInfo.UserId;
 
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
@@ -123,16 +123,16 @@ namespace LorraVia
                 );
 
 
-                // ✅ Selective → PST with selected Task folders
+                // Selective → PST with selected Task folders
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(userInfo, saveFolderBase, logger);
                     return;
                 }
 
-                // 🔥 Clear folder cache for this user run (prevents cache leaks across iterations)
+                // Clear folder cache for this user run (prevents cache leaks across iterations)
                 m_visitedFolderIds.Clear();
-                // ✅ Get Task Folder list from Graph
+                // Get Task Folder list from Graph
                 string folderErrorStr = "";
 
                 List<MOCommunicator.FolderInfo> rootFoldersRaw =
@@ -146,7 +146,7 @@ namespace LorraVia
                     return;
                 }
 
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
@@ -164,7 +164,7 @@ namespace LorraVia
                     }
                 }
 
-                // 🔥 Save Tasks into SINGLE PST (TaskBackup.pst) – PST root contains the Task folders
+                // Save Tasks into single PST (TaskBackup.pst) – PST root contains the Task folders
                 await ProcessTaskDriveItems(
                     rootFolders,
                     token,
@@ -203,7 +203,7 @@ namespace LorraVia
             if (!System.IO.Directory.Exists(SaveFolder))
                 System.IO.Directory.CreateDirectory(SaveFolder);
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
@@ -243,7 +243,7 @@ namespace LorraVia
                         logger?.WriteLog("[PST Display Name Error]: " + ex.Message, 168, "ProcessTaskDriveItems");
                     }
 
-                    // 🔥 Clear folder visited cache once per user run
+                    // Clear folder visited cache once per user run
                     m_visitedFolderIds.Clear();
 
                     // Top Task folders are created DIRECTLY under PST root
@@ -371,11 +371,11 @@ namespace LorraVia
             if (folder == null || string.IsNullOrEmpty(folder.id) || pstParentFolder == null)
                 return;
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
-            // 🔥 DUPLICATE PROTECTION
+            // Duplicate protection
             if (!m_visitedFolderIds.Add(folder.id))
                 return;
 
@@ -389,7 +389,7 @@ namespace LorraVia
 
                 FolderInfo pstFolder = null;
 
-                // 🔥 CHECK IF ALREADY EXISTS
+                // Check if already exists
                 foreach (var f in pstParentFolder.GetSubFolders())
                 {
                     if (f.DisplayName.Equals(folderName, StringComparison.OrdinalIgnoreCase))
@@ -417,18 +417,18 @@ namespace LorraVia
                     }
                 }
 
-                // ✅ Save items into this folder
+                // Save items into this folder
                 await ProcessTaskFolderItemsDirect(
                     folder,
                     pstFolder,
                     user,
                     logger);
 
-                // 🔥 STOP CHECK BEFORE CHILD FOLDERS
+                // Stop check before child folders
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
-                // ✅ GET CHILD FOLDERS
+                // Get child folders
                 string childError = "";
 
                 // A child-folder fetch error is silently ignored. The current folder's own items
@@ -443,7 +443,7 @@ namespace LorraVia
                 if (childFoldersRaw == null || childFoldersRaw.Count == 0)
                     return;
 
-                // 🔥 RECURSIVE PROCESSING
+                // Recursive processing
                 foreach (var child in childFoldersRaw)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger))
@@ -452,7 +452,7 @@ namespace LorraVia
                     if (child == null || string.IsNullOrEmpty(child.Id))
                         continue;
 
-                    // 🔥 SKIP SAME FOLDER / ALREADY VISITED
+                    // Skip same folder / already visited
                     if (child.Id.Equals(folder.id, StringComparison.OrdinalIgnoreCase) ||
                         m_visitedFolderIds.Contains(child.Id))
                         continue;
@@ -491,7 +491,7 @@ namespace LorraVia
             if (folder == null || string.IsNullOrEmpty(folder.id) || targetPstFolder == null)
                 return;
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
@@ -573,7 +573,7 @@ namespace LorraVia
 
                 foreach (var task in tasks)
                 {
-                    // 🔥 STOP CHECK DURING DETAIL FETCH
+                    // Stop check during detail fetch
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
@@ -634,7 +634,7 @@ namespace LorraVia
 
             foreach (var task in tasks)
             {
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
