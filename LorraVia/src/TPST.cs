@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-using Applystock = Aspose.Email.Mapi;
 using FolderInfo = Aspose.Email.Storage.Pst.FolderInfo;
 using CommonAPI;
 using LocalOprations;
@@ -666,8 +665,8 @@ namespace LorraVia
                     catch { }
 
                     // Create Task Item
-                    Applystock.MapiTask item =
-                        new Applystock.MapiTask();
+                    MapiTask item =
+                        new MapiTask();
 
                     // VERY IMPORTANT
                     item.MessageClass = "IPM.Task";
