@@ -114,11 +114,11 @@ namespace LorraVia
         {
             var user = userInfo.UserId;
             string apierror = "";
-            var inactive = selectivelist
+            var selectedFolders = selectivelist
                 .Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected)
                 .ToList();
 
-            foreach (var folder in inactive)
+            foreach (var folder in selectedFolders)
             {
                 try
                 {
@@ -182,7 +182,7 @@ namespace LorraVia
                                 {
                                     return;
                                 }
-                                if (m_incremental && isEmailAlreayExitst(user, msg.MessageId))
+                                if (m_incremental && isEmailAlreadyExists(user, msg.MessageId))
                                 {
                                     continue;
                                 }
@@ -329,7 +329,7 @@ namespace LorraVia
                                     {
                                         return;
                                     }
-                                    if (m_incremental&& isEmailAlreayExitst(user,msg.MessageId))
+                                    if (m_incremental&& isEmailAlreadyExists(user,msg.MessageId))
                                     {
                                         continue;
                                     }
@@ -440,7 +440,7 @@ namespace LorraVia
                 logger.WriteLog($"[Folder Insert Error]: {ex.Message}", 457, nameof(SaveFolderToDatabase));
             }
         }
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
             string dbName = $"BackupMetadata_{userid}.db";
             string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dbName);

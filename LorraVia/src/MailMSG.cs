@@ -102,13 +102,13 @@ namespace LorraVia
 
                     
 
-                string FolderOneDrive = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
-                if (!Directory.Exists(FolderOneDrive)) Directory.CreateDirectory(FolderOneDrive);
+                string baseFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
+                if (!Directory.Exists(baseFolder)) Directory.CreateDirectory(baseFolder);
 
                     if (m_selective)
                     {
                     // SELECTIVE backup → MSG
-                    await selectiveMailBoxPst(userInfo, FolderOneDrive, logger);
+                    await selectiveMailBoxPst(userInfo, baseFolder, logger);
                     return;
                     }
 
@@ -116,7 +116,7 @@ namespace LorraVia
                 var folders = new MailOperations(m_objTokenHandler, logger, m_CExeHandler).GetMailFolders(ref error, user, "");
                 if (!string.IsNullOrEmpty(error)) { logger.WriteLog("[API Error]: " + error, 118, "SaveMessage"); return; }
 
-                await ProcessFoldersToMsg(folders, FolderOneDrive, user, logger);
+                await ProcessFoldersToMsg(folders, baseFolder, user, logger);
             }
             catch (Exception ex)
             {
@@ -132,25 +132,25 @@ namespace LorraVia
             var mailFolders = selectivelist.Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
 
 
-            foreach (var file in mailFolders)
+            foreach (var folder in mailFolders)
             {
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
                 fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
-                m_fileProgressStatus.FileId = file.Name;
+                m_fileProgressStatus.FileId = folder.Name;
                 fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                 var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
-                string senderFolder = Path.Combine(SaveFolder, SanitizeFolderName(file.Name));
-                if (!Directory.Exists(senderFolder)) Directory.CreateDirectory(senderFolder);
+                string folderPath = Path.Combine(SaveFolder, SanitizeFolderName(folder.Name));
+                if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                 // Save folder metadata
-                string extError = "";
-                SaveFolderToDatabase(user, file.Name, file.folderId, file.Name, logger, ref extError);
+                string dbError = "";
+                SaveFolderToDatabase(user, folder.Name, folder.folderId, folder.Name, logger, ref dbError);
 
 
-                var msgRes = mailops.GetMessages(user, file.folderId, ref error);
+                var msgRes = mailops.GetMessages(user, folder.folderId, ref error);
 
                
 
@@ -190,7 +190,7 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             if(m_incremental)
                             {
-                                if (isEmailAlreayExitst(user, mail.MessageId))
+                                if (isEmailAlreadyExists(user, mail.MessageId))
                                 {
                                     continue;
                                 }
@@ -218,14 +218,14 @@ namespace LorraVia
 
                                 MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
-                                string filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? ""));
+                                string filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? ""));
                                 for (int n = 1; File.Exists(filePath + ".msg"); n++)
-                                    filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n);
+                                    filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n);
 
                                 string fullMsgPath = Path.GetFullPath(filePath + ".msg");
 
                                 msgOut.Save(fullMsgPath);
-                                MailPST.SaveEmailItemToDatabase(user, file.folderId, mail.MessageId, mailMsg.Subject, logger, ref extError);
+                                MailPST.SaveEmailItemToDatabase(user, folder.folderId, mail.MessageId, mailMsg.Subject, logger, ref dbError);
 
                                 logger.WriteLog("Saved Email: " + filePath, 231, "selectiveMailBoxPst");
                             }
@@ -243,24 +243,24 @@ namespace LorraVia
 
              
 
-                var _status = new FileProgressStatus
+                var historyItem = new FileProgressStatus
                 {
                     SourcePath = m_fileProgressStatus.SourcePath,
                     DestinationPath = m_fileProgressStatus.DestinationPath,
-                    FileId = file.Name,
+                    FileId = folder.Name,
                     FileSize = m_fileProgressStatus.FileSize,
                     UploadedBytes = m_fileProgressStatus.UploadedBytes,
                     Remark = "",
 
                 };
 
-                m_HistorySave.Add(_status);
+                m_HistorySave.Add(historyItem);
 
 
-                var childFolders = mailops.GetMailFolders(ref error, user, file.folderId);
+                var childFolders = mailops.GetMailFolders(ref error, user, folder.folderId);
                 if (childFolders != null && childFolders.Count > 0)
                 {
-                    await ProcessFoldersToMsg(childFolders, senderFolder, user, logger);
+                    await ProcessFoldersToMsg(childFolders, folderPath, user, logger);
                 }
             }
         }
@@ -287,13 +287,13 @@ namespace LorraVia
                         var error = "";
                         var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
-                        string senderEmail = folder.displayName;
-                        string mailSenderFolder = Path.Combine(parentPath, SanitizeFolderName(senderEmail));
-                        if (!Directory.Exists(mailSenderFolder)) Directory.CreateDirectory(mailSenderFolder);
+                        string folderName = folder.displayName;
+                        string folderPath = Path.Combine(parentPath, SanitizeFolderName(folderName));
+                        if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                         // Save folder metadata
-                        string extError = "";
-                        SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref extError);
+                        string dbError = "";
+                        SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref dbError);
 
                         // Get messages for this folder
                         var msgRes = mailops.GetMessages(user, folder.id, ref error);
@@ -335,7 +335,7 @@ namespace LorraVia
 
                                     if(m_incremental)
                                     {
-                                        if (isEmailAlreayExitst(user, mail.MessageId))
+                                        if (isEmailAlreadyExists(user, mail.MessageId))
                                         {
                                             continue;
                                         }
@@ -360,12 +360,12 @@ namespace LorraVia
 
                                         MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
-                                        string filePath = Path.Combine(mailSenderFolder,SanitizeFileName(mailMsg.Subject ?? "") + ".msg");
+                                        string filePath = Path.Combine(folderPath,SanitizeFileName(mailMsg.Subject ?? "") + ".msg");
                                         for (int n = 1; File.Exists(filePath); n++)
-                                            filePath = Path.Combine(mailSenderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n + ".msg");
+                                            filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n + ".msg");
                                         string finalPath = filePath.StartsWith(@"\\?\") ? filePath : ("\\\\?\\" + Path.GetFullPath(filePath));
                                         msgOut.Save(finalPath);
-                                        MailPST.SaveEmailItemToDatabase(user, folder.id, mail.MessageId, mailMsg.Subject, logger, ref extError);
+                                        MailPST.SaveEmailItemToDatabase(user, folder.id, mail.MessageId, mailMsg.Subject, logger, ref dbError);
 
                                         logger.WriteLog("Saved Email: " + filePath, 378, "ProcessFoldersToMsg");
                                     }
@@ -380,7 +380,7 @@ namespace LorraVia
                         m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
                         fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
-                        var _status = new FileProgressStatus
+                        var historyItem = new FileProgressStatus
                         {
                             SourcePath = m_fileProgressStatus.SourcePath,
                             DestinationPath = m_fileProgressStatus.DestinationPath,
@@ -391,13 +391,13 @@ namespace LorraVia
 
                         };
 
-                        m_HistorySave.Add(_status);
+                        m_HistorySave.Add(historyItem);
 
                         // Recurse into child folders
                         var childFolders = mailops.GetMailFolders(ref error, user, folder.id);
                         if (childFolders != null && childFolders.Count > 0)
                         {
-                            await ProcessFoldersToMsg(childFolders, mailSenderFolder, user, logger);
+                            await ProcessFoldersToMsg(childFolders, folderPath, user, logger);
                         }
                     }
                     catch (Exception exFolder)
@@ -442,7 +442,7 @@ namespace LorraVia
             }
         }
 
-        public static bool isEmailAlreayExitst(string userid,string messageID)
+        public static bool isEmailAlreadyExists(string userid,string messageID)
         {
             string backupDir = AppDomain.CurrentDomain.BaseDirectory;
             string dbPath = Path.Combine(backupDir, $"BackupMetadata_{userid}.db");

@@ -137,7 +137,7 @@ namespace LorraVia
             }
         }
 
-        public void intilzationDatabse()
+        public void initializeDatabase()
         {
         }
 
@@ -199,9 +199,9 @@ namespace LorraVia
                             SaveFolderToDatabase(user,folder.displayName,folder.id,folder.displayName, logger, ref savefoldererror);
                             // The folder row is written before its messages are read, so the
                             // folder is recorded even if reading or saving its messages fails.
-                            var @if = mailOperations.GetMessages(user, folder.id, ref error);
+                            var messagesResult = mailOperations.GetMessages(user, folder.id, ref error);
 
-                            if (@if != null && @if.IsSuccess && @if.Data != null && !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(enddate))
+                            if (messagesResult != null && messagesResult.IsSuccess && messagesResult.Data != null && !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(enddate))
                             {
                                 string startStr = startDate.Trim();
                                 string endStr = enddate.Trim();
@@ -217,8 +217,8 @@ namespace LorraVia
                                 end = end.AddDays(1).AddTicks(-1);
                                 // The filter runs only when both dates are set. If either is
                                 // empty, every message the call returned is kept.
-                                var filteredItems = @if.Data.Where(x => x.CreatedDateTime >= start && x.CreatedDateTime <= end).ToList();
-                                @if.Data = filteredItems;
+                                var filteredItems = messagesResult.Data.Where(x => x.CreatedDateTime >= start && x.CreatedDateTime <= end).ToList();
+                                messagesResult.Data = filteredItems;
                             }
                             if (!string.IsNullOrEmpty(error))
                             {
@@ -229,9 +229,9 @@ namespace LorraVia
                                 {
                                     return;
                                 }
-                                if (@if?.Data != null)
+                                if (messagesResult?.Data != null)
                             {
-                                foreach (var graphMail in @if.Data)
+                                foreach (var graphMail in messagesResult.Data)
                                 {
                                     if (m_stop || CheckUserStopStatus(user, logger))
                                     {
@@ -242,7 +242,7 @@ namespace LorraVia
                                     // count toward currentCount or the demo cap.
                                     if (m_incremental == true)
                                     {
-                                        if (isEmailAlreayExitst(user, graphMail.MessageId))
+                                        if (isEmailAlreadyExists(user, graphMail.MessageId))
                                         {
                                             continue;
                                         }
@@ -338,12 +338,12 @@ namespace LorraVia
         /// </summary>
         public static bool isFolderAlreadyAvailable(string folderId, string userId)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_"+userId+".db");
-            if (!File.Exists(folderPath))
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_"+userId+".db");
+            if (!File.Exists(dbPath))
             {
                 return false;
             }
-            string connectionString = "Data Source=" + folderPath;
+            string connectionString = "Data Source=" + dbPath;
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
@@ -363,15 +363,15 @@ namespace LorraVia
         /// Looks up by message id alone, not by folder. An id saved from any folder counts as
         /// already backed up.
         /// </summary>
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
-            if (!File.Exists(folderPath))
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
+            if (!File.Exists(dbPath))
             {
                 return false;
 
             }
-            string connectionString = "Data Source=" + folderPath;
+            string connectionString = "Data Source=" + dbPath;
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
@@ -393,8 +393,8 @@ namespace LorraVia
         /// </summary>
         public void SaveFolderToDatabase(string userId, string folderName,string folderId,string childFolderID,LogGenerator logger, ref string error)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userId + ".db");
-            string connectionString = "Data Source=" + folderPath;
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userId + ".db");
+            string connectionString = "Data Source=" + dbPath;
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(connectionString))
@@ -425,8 +425,8 @@ namespace LorraVia
         /// </summary>
         public static void SaveEmailItemToDatabase(string userid,string folderId, string itemId, string subject,LogGenerator logger, ref string error)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
-            string connectionString = "Data Source=" + folderPath;
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
+            string connectionString = "Data Source=" + dbPath;
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(connectionString))
@@ -583,7 +583,7 @@ namespace LorraVia
                             {
                                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                                if (m_incremental && isEmailAlreayExitst(user, graphMail.MessageId))
+                                if (m_incremental && isEmailAlreadyExists(user, graphMail.MessageId))
                                 {
                                     continue;
                                 }

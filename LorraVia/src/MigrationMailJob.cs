@@ -114,7 +114,7 @@ namespace LorraVia
                     Directory.CreateDirectory(destinationFilePath);
 
                 }
-                var distinationNewFolder = destinationFilePath;
+                var destinationNewFolder = destinationFilePath;
                 var FindMail = objJob.MailBoxSelect.Where(x => x.ExchangeType == Type.Email).ToList();
                 if (objJob.MailselectiveBackup)
                 {
@@ -180,7 +180,7 @@ namespace LorraVia
                         FileId = "",
                         FileName = "",
                         SourcePath = $"Mailbox: {userID.Name}",
-                        DestinationPath = distinationNewFolder,
+                        DestinationPath = destinationNewFolder,
                         Status = "Running",
                         LastUpdated = DateTime.UtcNow,
                         Type = "Mailbox"
@@ -198,21 +198,21 @@ namespace LorraVia
                         try
                         {
                             m_SemaphoreForUsersControl.WaitOne();
-                            User m = new User
+                            User mapping = new User
                             {
                                 UserId = userID.Id,
-                                Onedesinationpath = distinationNewFolder,
+                                Onedesinationpath = destinationNewFolder,
                                 UserName = userID.Name,
 
                                 fileExtention = FileEx,
                             };
                             // A mailbox with no folder picked is backed up whole, in a selective job too.
-                            await UserDrive(m, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
+                            await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
                                 // History and the non-final progress record are written only after
                                 // the export call returns, so a user whose export throws gets no
                                 // history entry.
                                 m_HistorySave.Add(initialStatus);
-                            objMappingService.UpdateStatus(m_jobId, m.UserId, TypeEnum.Mail, StatusEnum.Pending);
+                            objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Pending);
                             fileProgressStatusService.Write(initialStatus, false);
                         }
                         catch (Exception ex)
@@ -366,7 +366,7 @@ namespace LorraVia
         /// </summary>
         public void MailSelective(Job objJob, LogGenerator ObjLogger)
         {
-            var distinationFolder = objJob.DestinationPath;
+            var destinationFolder = objJob.DestinationPath;
             List<Task> tasks = new List<Task>();
 
             for (int i = 0; i < objJob.MailBoxUsersList.Count(); i++)
@@ -438,7 +438,7 @@ namespace LorraVia
                 MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail);
 
                 // This second history instance is not passed on to any call below.
-                MigrationHistoryService m_HistorySaveselct = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail, "");
+                MigrationHistoryService m_HistorySaveSelective = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail, "");
 
                 var task = Task.Run(async () =>
                 {
@@ -446,18 +446,18 @@ namespace LorraVia
                     try
                     {
                         m_SemaphoreForUsersControl.WaitOne();
-                        User m = new User
+                        User mapping = new User
                         {
                             UserId = userID.Id,
-                            Onedesinationpath = distinationFolder,
+                            Onedesinationpath = destinationFolder,
                             UserName = userID.Name,
 
                             fileExtention = ".pst"
                         };
 
-                        await SelectUserDrive(m, ObjLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, objJob.MailBoxSelect);
+                        await SelectUserDrive(mapping, ObjLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, objJob.MailBoxSelect);
                         m_HistorySave.Add( initialStatus);
-                        objMappingService.UpdateStatus(m_jobId, m.UserId, TypeEnum.Mail, StatusEnum.Pending);
+                        objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Pending);
                         fileProgressStatusService.Write(initialStatus, false);
                     }
                     catch (Exception ex)
@@ -531,7 +531,7 @@ namespace LorraVia
             }
             }
 
-        public async Task SelectUserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxLis)
+        public async Task SelectUserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
 
             // Only PST is handled for selective backups; any other extension does nothing.
@@ -546,7 +546,7 @@ namespace LorraVia
                     IFileExtention fileProcessor = new MailPST(new TokkenHandler(
                     m_SrcCred.TenantId,
                     m_SrcCred.ClientId,
-                    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis);
+                    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
                     fileProcessor.SaveMessage(userInfo, logger);
                 }
@@ -555,7 +555,7 @@ namespace LorraVia
                     IFileExtention fileProcessor = new MailPST(new TokkenHandler(
 m_SrcCred.TenantId,
 m_SrcCred.ClientId,
-m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis, startDate, enddate, incrementalMail);
+m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
                     fileProcessor.SaveMessage(userInfo, logger);
                 }

@@ -128,7 +128,7 @@ namespace LorraVia
                         logger.WriteLog($"[API Error]: {error}", 121, "SaveMessage");
                         return;
                     }
-                    await ProcessFoldersToEml(folders, EmailSavePath, userId, logger);
+                    await ProcessFoldersToPdf(folders, EmailSavePath, userId, logger);
                 }
             }
             catch (Exception ex) { logger.WriteLog($"[SaveMessageAsEml Exception]: {ex.Message}", 130, "SaveMessage"); }
@@ -210,7 +210,7 @@ namespace LorraVia
                             // the demo allowance.
                             if (m_incremental)
                             {
-                                bool check = isEmailAlreayExitst(user, msg.MessageId);
+                                bool check = isEmailAlreadyExists(user, msg.MessageId);
                                 if (check) continue;
 
 
@@ -297,11 +297,11 @@ namespace LorraVia
                 // Child folders are handled by the full-tree routine, so every subfolder under a
                 // selected item is backed up regardless of selection.
                 if (childFolders?.Count > 0)
-                    await ProcessFoldersToEml(childFolders, folderPath, user, logger);
+                    await ProcessFoldersToPdf(childFolders, folderPath, user, logger);
             }
         }
 
-        public async Task ProcessFoldersToEml(List<GraphMailFolder> folders, string parentPath, string user, LogGenerator logger)
+        public async Task ProcessFoldersToPdf(List<GraphMailFolder> folders, string parentPath, string user, LogGenerator logger)
         {
             try
             {
@@ -326,8 +326,8 @@ namespace LorraVia
 
 
 
-                        string s = "";
-                        this.SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref s);
+                        string dbError = "";
+                        this.SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref dbError);
                         var result = mails_operations.GetMessages(user, folder.id, ref error);
 
 
@@ -386,7 +386,7 @@ namespace LorraVia
                                     // messages.
                                     if (m_incremental)
                                     {
-                                        bool check = isEmailAlreayExitst(user, msg.MessageId);
+                                        bool check = isEmailAlreadyExists(user, msg.MessageId);
                                         if (check) continue;
 
 
@@ -447,7 +447,7 @@ namespace LorraVia
                                             }
 
                                             logger.WriteLog($"Saved Email PDF: {outputPath}", 409, "ProcessFoldersToEml");
-                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mailMessage.Subject, logger, ref s);
+                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mailMessage.Subject, logger, ref dbError);
                                         }
                                     }
                                 }
@@ -479,7 +479,7 @@ namespace LorraVia
 
                         if (childFolders?.Count > 0)
                         {
-                            await ProcessFoldersToEml(childFolders, currentPath, user, logger);
+                            await ProcessFoldersToPdf(childFolders, currentPath, user, logger);
                         }
                     }
                     catch (Exception fex) { logger.WriteLog($"Folder Error ({folder.displayName}): {fex.Message}", 445, "ProcessFoldersToEml"); }
@@ -530,7 +530,7 @@ namespace LorraVia
         /// run saves everything. Exceptions from opening or querying are not caught here; callers
         /// catch them per message.
         /// </summary>
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string dbPath = Path.Combine(baseDir, $"BackupMetadata_{userid}.db");
