@@ -546,7 +546,7 @@ namespace LorraVia
                         // Determine folder ID. Fallback to Paths if FolderId is empty
                         string graphFolderId = !string.IsNullOrEmpty(folderItem.folderId) ? folderItem.folderId : folderItem.Paths;
 
-                        // 1.A. Download Emails in this folder
+                        // Download Emails in this folder
                         var messagesResult = mailOperations.GetMessages(user, graphFolderId, ref error);
 
                         // error is shared across folders, so it is cleared before continuing.
@@ -630,7 +630,7 @@ namespace LorraVia
                             }
                         }
 
-                        // 1.B. Recursively Check for Child Folders
+                        // Recursively Check for Child Folders
                         var childFolders = mailOperations.GetMailFolders(ref error, user, graphFolderId);
                         if (childFolders != null && childFolders.Count > 0)
                         {
