@@ -67,8 +67,7 @@ namespace LorraVia
             string errMsg = "";
             string user = userInfo.UserId;
 
-            XmlExecutionStatusService xmlStatusService = new XmlExecutionStatusService();
-            m_objExecutionHandler = new CExecutionHandlerForBackend(xmlStatusService, m_jobid);
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
             // The token is fetched only to check that authentication works; failure ends the run
             // before any folder is created.

@@ -72,10 +72,9 @@ namespace LorraVia
 
             try
             {
-                XmlExecutionStatusService xmlExecutionStatusService = new XmlExecutionStatusService();
                 // The handler is created here, so the stop check can only read the job status
                 // after this point. Before it, the check only looks at the local flag.
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlExecutionStatusService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
 
 

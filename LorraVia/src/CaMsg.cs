@@ -85,8 +85,7 @@ namespace LorraVia
                 {
 
                     // INITIALIZE THE CALL HANDLER
-                    XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                    m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
+                    m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                     string accessToken = m_objTokenHandler.GetToken(ref apiError);
                     string user = userInfo.UserId;

@@ -88,8 +88,7 @@ namespace LorraVia
             try
             {
                 string user = userInfo.UserId;
-                var xmlService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 // The stop check comes first, so a paused or stopped job never asks for a token or
                 // touches the file system.

@@ -142,8 +142,7 @@ public class MigrationCalenderJob
             objMappingService.UpdateStatus(m_jobId, userID.Id, CommonAPI.TypeEnum.Mail, StatusEnum.Progress, "");
 
             // A handler is built per user; the stop status is read for the job's id.
-            XmlExecutionStatusService executionService = new XmlExecutionStatusService();
-            m_objExecutionHandler = new CExecutionHandlerForBackend(executionService, m_jobId);
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobId);
 
             // Checked once per user before any work. Returning here leaves the remaining users in
             // the list untouched.

@@ -223,8 +223,7 @@ namespace LorraVia
                         {
                             try
                             {
-                                XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-                                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobId);
+                                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobId);
 
                                 // The job status is read again after every user, so a stop request
                                 // made while a task was running turns that user's result into an
@@ -469,8 +468,7 @@ namespace LorraVia
                     {
                         try
                         {
-                            XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-                            m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobId);
+                            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobId);
 
 
                             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)

@@ -128,8 +128,7 @@ namespace LorraVia
             {
                 var user = objJob.MailBoxUsersList[n];
                 objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mailbox, StatusEnum.WatingForJob);
-                XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, JobId);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), JobId);
                 // The stop request is checked before each user, so stopping ends the loop before
                 // any further users are started.
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)

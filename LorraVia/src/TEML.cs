@@ -70,8 +70,7 @@ namespace LorraVia
         {
             try
             {
-                XmlExecutionStatusService objService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(objService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string error = "";
                 string user = userInfo.UserId;

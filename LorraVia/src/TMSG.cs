@@ -80,8 +80,7 @@ namespace LorraVia
         {
             try
             {
-                var statusService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string ErrorMessage = "";
                 string user = userInfo.UserId;

@@ -95,9 +95,8 @@ namespace LorraVia
             try
             {
                 // Create execution handler for Backend job
-                XmlExecutionStatusService xmlExecutionService = new XmlExecutionStatusService();
                 m_objExecutionHandler =
-                    new CExecutionHandlerForBackend(xmlExecutionService, m_jobid);
+                    new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string errorStr = "";
                 string user = userInfo.UserId;

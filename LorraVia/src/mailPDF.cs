@@ -210,8 +210,7 @@ namespace LorraVia
                             // the demo allowance.
                             if (m_incremental)
                             {
-                                bool check = isEmailAlreadyExists(user, msg.MessageId);
-                                if (check) continue;
+                                if (isEmailAlreadyExists(user, msg.MessageId)) continue;
 
 
                             }
@@ -386,8 +385,7 @@ namespace LorraVia
                                     // messages.
                                     if (m_incremental)
                                     {
-                                        bool check = isEmailAlreadyExists(user, msg.MessageId);
-                                        if (check) continue;
+                                        if (isEmailAlreadyExists(user, msg.MessageId)) continue;
 
 
                                     }
