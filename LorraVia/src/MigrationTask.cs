@@ -254,16 +254,16 @@ namespace LorraVia
                 // means no date range is used.
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention writer = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
 
-                    fileExtention.SaveMessage(userInfo, logger);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention writer = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
 
-                    fileExtention.SaveMessage(userInfo, logger);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
             }
@@ -271,14 +271,14 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
             }
@@ -287,14 +287,14 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
                 }
             }
 
@@ -302,14 +302,14 @@ namespace LorraVia
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(userInfo, logger);
+                    IFileExtention writer = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
                 }
             }
         }
