@@ -92,8 +92,8 @@ namespace LorraVia
                 logger.WriteLog("[Error]: " + errmessage, 77, "SaveMessage");
                 return;
             }
-            string fileEx = userInfo.fileExtention;
-            var destinationpath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+            string fileEx = userInfo.fileExtension;
+            var destinationpath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
             if (!m_selective)
             {
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);

@@ -88,8 +88,8 @@ namespace LorraVia
                 return;
             }
 
-            string format = userInfo.fileExtention;
-            string copyFolderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+            string format = userInfo.fileExtension;
+            string copyFolderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
 
             // ---------------------------------------------------------
             // Selective mode

@@ -78,8 +78,8 @@ namespace LorraVia
                 return;
             }
 
-            string fileEx = userInfo.fileExtention;
-            string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+            string fileEx = userInfo.fileExtension;
+            string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
             // Selective mode backs up only the chosen folders and never reaches the full folder
             // listing below.
             if (m_selective)

@@ -78,10 +78,10 @@ public class CPST : IFileExtention
             // A token error stops the whole run before any folder or PST file is created.
             if (!string.IsNullOrEmpty(errMsg)) { logger.WriteLog($"[Error]: {errMsg}", 84, "SaveMessage"); return; }
 
-            string fileEx = userInfo.fileExtention;
+            string fileEx = userInfo.fileExtension;
             // A null user name falls back to an empty segment, so files go straight into the
             // destination path.
-            string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+            string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
 
             if (m_selective)
             {

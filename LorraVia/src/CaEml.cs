@@ -83,7 +83,7 @@ namespace LorraVia
                 string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
-                string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
                 List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref apiError);

@@ -94,7 +94,7 @@ namespace LorraVia
 
                     // A missing user name gives an empty segment, so the backup goes straight
                     // under the destination path.
-                    string folderPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+                    string folderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
                     var calenderfolders = calendera.getCalenderFolder(user, logger, ref apiError);
 

@@ -97,7 +97,7 @@ namespace LorraVia
                 string Error = "";
                 string tkn = m_objTokenHandler.GetToken(ref Error);
                 // A null UserName gives the user's destination folder itself as the save path.
-                string userPath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+                string userPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 // Selective mode works from selectivelist, not from the calendar list fetched from
                 // the service, so no calendar enumeration is done on that path.
                 if (m_selective)

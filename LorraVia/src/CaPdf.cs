@@ -73,7 +73,7 @@ namespace LorraVia
                 string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                string saveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {

@@ -102,7 +102,7 @@ namespace LorraVia
 
                     
 
-                string baseFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
+                string baseFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(baseFolder)) Directory.CreateDirectory(baseFolder);
 
                     if (m_selective)

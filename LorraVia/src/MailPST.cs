@@ -88,7 +88,7 @@ namespace LorraVia
                     return;
                 }
                 // Create a directory if it doesn't exist
-                string userFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName??"");
+                string userFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName??"");
                 if (!Directory.Exists(userFolder))
                 {
                     Directory.CreateDirectory(userFolder);

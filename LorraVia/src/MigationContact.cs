@@ -171,9 +171,9 @@ namespace LorraVia
                         var mapping = new User
                         {
                             UserId = user.Id,
-                            Onedesinationpath = destinationNewFolder,
+                            DestinationPath = destinationNewFolder,
                             UserName = user.Name,
-                            fileExtention = fileEx
+                            fileExtension = fileEx
 
                         };
                         // A mailbox with no contact folder picked is backed up whole, in a selective job too.
@@ -229,9 +229,9 @@ namespace LorraVia
         {
             try
             {
-                var fileExtentionValue = userInfo.fileExtention;
+                var fileExtensionValue = userInfo.fileExtension;
 
-                if (fileExtentionValue == ".pst")
+                if (fileExtensionValue == ".pst")
                 {
                     if (startDate == string.Empty)
                     {
@@ -249,7 +249,7 @@ namespace LorraVia
 
                 }
 
-                if (fileExtentionValue == ".msg")
+                if (fileExtensionValue == ".msg")
                 {
                     if (startDate == string.Empty)
                     {
@@ -265,7 +265,7 @@ namespace LorraVia
 
 
                 }
-                if (fileExtentionValue == ".eml")
+                if (fileExtensionValue == ".eml")
                 {
                     if (startDate == string.Empty)
                     {
@@ -281,7 +281,7 @@ namespace LorraVia
 
                 }
 
-                if (fileExtentionValue == ".pdf")
+                if (fileExtensionValue == ".pdf")
                 {
                     if (startDate == string.Empty)
                     {

@@ -202,9 +202,9 @@ public class MigrationCalenderJob
                     User mapping = new User()
                     {
                         UserId = userID.Id,
-                        Onedesinationpath = destinationNewFolder,
+                        DestinationPath = destinationNewFolder,
                         UserName = userID.Name,
-                        fileExtention = fileEx
+                        fileExtension = fileEx
                     };
 
                     // A mailbox with no calendar picked is backed up whole, in a selective job too.
@@ -257,7 +257,7 @@ public class MigrationCalenderJob
     /// </summary>
     public async Task UserDrive(User userInfo,LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
     {
-        if (userInfo.fileExtention == FormatPST)
+        if (userInfo.fileExtension == FormatPST)
         {
             // Start and end are only ever set together, so an empty start means no date range for
             // this job.
@@ -273,7 +273,7 @@ public class MigrationCalenderJob
             }
             
         }
-        if (userInfo.fileExtention == FormatMSG)
+        if (userInfo.fileExtension == FormatMSG)
         {
             if (startDate == String.Empty)
             {
@@ -287,7 +287,7 @@ public class MigrationCalenderJob
             }
             
         }
-        if (userInfo.fileExtention == FormatEML)
+        if (userInfo.fileExtension == FormatEML)
         {
             if (startDate == String.Empty)
             {
@@ -301,7 +301,7 @@ public class MigrationCalenderJob
             }
             
         }
-        if (userInfo.fileExtention == FormatPDF)
+        if (userInfo.fileExtension == FormatPDF)
         {
             if (startDate == String.Empty)
             {

@@ -201,10 +201,10 @@ namespace LorraVia
                             User mapping = new User
                             {
                                 UserId = userID.Id,
-                                Onedesinationpath = destinationNewFolder,
+                                DestinationPath = destinationNewFolder,
                                 UserName = userID.Name,
 
-                                fileExtention = FileEx,
+                                fileExtension = FileEx,
                             };
                             // A mailbox with no folder picked is backed up whole, in a selective job too.
                             await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
@@ -448,10 +448,10 @@ namespace LorraVia
                         User mapping = new User
                         {
                             UserId = userID.Id,
-                            Onedesinationpath = destinationFolder,
+                            DestinationPath = destinationFolder,
                             UserName = userID.Name,
 
-                            fileExtention = ".pst"
+                            fileExtension = ".pst"
                         };
 
                         await SelectUserDrive(mapping, ObjLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, objJob.MailBoxSelect);
@@ -534,7 +534,7 @@ namespace LorraVia
 
             // Only PST is handled for selective backups; any other extension does nothing.
             // SaveMessage is not awaited, so this method completes as soon as that call returns.
-            if (userInfo.fileExtention == ".pst")
+            if (userInfo.fileExtension == ".pst")
             {
                 // An empty start date means no date range was parsed, so the constructor without
                 // date and incremental arguments is used. The incremental flag is passed only when
@@ -573,7 +573,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
             {
 
 
-                if (userInfo.fileExtention == ".pst")
+                if (userInfo.fileExtension == ".pst")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -595,7 +595,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                     }
                 }
 
-                if (userInfo.fileExtention == ".msg")
+                if (userInfo.fileExtension == ".msg")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -616,7 +616,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                         fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
-                if (userInfo.fileExtention == ".eml")
+                if (userInfo.fileExtension == ".eml")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {
@@ -638,7 +638,7 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
                     }
                 }
 
-                if (userInfo.fileExtention == ".pdf")
+                if (userInfo.fileExtension == ".pdf")
                 {
                     if (startDate == string.Empty && !incrementalMail)
                     {

@@ -20,11 +20,11 @@ namespace LorraVia
     public class User
     {
         public string UserId { get; set; }
-        public string Onedesinationpath { get; set; }
+        public string DestinationPath { get; set; }
         public string paths { get; set; }
         public string folderID { get; set; }
         public string UserName { get; set; }
-        public string fileExtention { get; set; }
+        public string fileExtension { get; set; }
     }
     /// <summary>
     /// Runs a To Do tasks backup job user by user and hands each user to the writer for the chosen
@@ -190,9 +190,9 @@ namespace LorraVia
                         User mapping = new()
                         {
                             UserId = user.Id,
-                            Onedesinationpath = destinationNewFolder,
+                            DestinationPath = destinationNewFolder,
                             UserName = user.Name,
-                            fileExtention = fileEx
+                            fileExtension = fileEx
 
 
                         };
@@ -248,7 +248,7 @@ namespace LorraVia
         /// </summary>
         public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
-            if (userInfo.fileExtention == ".pst")
+            if (userInfo.fileExtension == ".pst")
             {
                 // The end date is only set together with the start date, so an empty start date
                 // means no date range is used.
@@ -267,7 +267,7 @@ namespace LorraVia
 
                 }
             }
-            if (userInfo.fileExtention == ".msg")
+            if (userInfo.fileExtension == ".msg")
             {
                 if (startDate == string.Empty)
                 {
@@ -283,7 +283,7 @@ namespace LorraVia
                 }
             }
 
-            if (userInfo.fileExtention == ".eml")
+            if (userInfo.fileExtension == ".eml")
             {
                 if (startDate == string.Empty)
                 {
@@ -298,7 +298,7 @@ namespace LorraVia
                 }
             }
 
-            if (userInfo.fileExtention == ".pdf")
+            if (userInfo.fileExtension == ".pdf")
             {
                 if (startDate == string.Empty)
                 {

@@ -86,10 +86,10 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = userInfo.fileExtention;
-                // Tasks are stored under: Onedesinationpath\UserName\TasksBackup\<task items/folders>
+                string fileEx = userInfo.fileExtension;
+                // Tasks are stored under: DestinationPath\UserName\TasksBackup\<task items/folders>
                 string savePath = System.IO.Path.Combine(
-                userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
+                userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
                 // Selective backup
                 if (m_selective)

@@ -98,8 +98,8 @@ namespace LorraVia
                     return;
                 }
 
-                string extension = userInfo.fileExtention;
-                string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
+                string extension = userInfo.fileExtension;
+                string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE BACKUP LOGIC - Use selectiveMailBoxPst
                 if (m_selective)

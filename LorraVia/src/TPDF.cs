@@ -86,8 +86,8 @@ namespace LorraVia
                     return;
                 }
 
-                string fileExtention = userInfo.fileExtention;
-                string SaveFolder = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName ?? "", "TasksBackup");
+                string fileExtension = userInfo.fileExtension;
+                string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE MODE
                 if (m_selective)
@@ -124,7 +124,7 @@ namespace LorraVia
                     }
                 }
 
-                await ProcessTaskDriveItems(rootFolders, token, user, SaveFolder, fileExtention, logger);
+                await ProcessTaskDriveItems(rootFolders, token, user, SaveFolder, fileExtension, logger);
             }
             catch (Exception ex)
             {

@@ -114,9 +114,9 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = userInfo.fileExtention;
+                string fileEx = userInfo.fileExtension;
                 string saveFolderBase = System.IO.Path.Combine(
-                    userInfo.Onedesinationpath,
+                    userInfo.DestinationPath,
                     userInfo.UserName ?? ""
                 );
 

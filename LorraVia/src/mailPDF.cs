@@ -110,7 +110,7 @@ namespace LorraVia
                 }
 
                 // Backups go to <destination>/<user name>/Mailbackup, created on first use.
-                string EmailSavePath = Path.Combine(userInfo.Onedesinationpath, userInfo.UserName, "Mailbackup");
+                string EmailSavePath = Path.Combine(userInfo.DestinationPath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(EmailSavePath))
                     Directory.CreateDirectory(EmailSavePath);
 
