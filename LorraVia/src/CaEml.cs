@@ -78,15 +78,15 @@ namespace LorraVia
 
 
 
-                string apiError = "";
-                string token = m_objTokenHandler.GetToken(ref apiError);
+                string lastAgrumentForTokenGenrator = "";
+                string token = m_objTokenHandler.GetToken(ref lastAgrumentForTokenGenrator);
                 string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
                 string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref apiError);
+                List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
@@ -95,9 +95,9 @@ namespace LorraVia
                 {
                     // Any text returned by the token or folder call counts as an API error, so
                     // nothing is exported. The selective branch above does not check this.
-                    if (!string.IsNullOrEmpty(apiError))
+                    if (!string.IsNullOrEmpty(lastAgrumentForTokenGenrator))
                     {
-                        m_objLogger.WriteLog("[API Error]: " + apiError, 105, "SaveMessage");
+                        m_objLogger.WriteLog("[API Error]: " + lastAgrumentForTokenGenrator, 105, "SaveMessage");
                         return;
                     }
 
