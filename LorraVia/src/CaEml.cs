@@ -199,7 +199,7 @@ namespace LorraVia
 
                         // Numbering starts at 1 and goes up only after a successful save. A failed
                         // event therefore does not use up a number in the file names.
-                        int eventCount = 1;
+                        int calentyCount = 1;
                         int totalEvents = eventsList.Count;
 
                         m_fileProgressStatus.FileSize = totalEvents.ToString();
@@ -216,7 +216,7 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileProgressStatus.UploadedBytes = eventCount.ToString();
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
@@ -399,7 +399,7 @@ namespace LorraVia
 
                                 // Each file name begins with the running event number, so events
                                 // with the same subject rarely collide inside one calendar folder.
-                                string filename = $"{eventCount}_{safeName}.eml";
+                                string filename = $"{calentyCount}_{safeName}.eml";
                                 string fullPath = Path.Combine(currentSavePath, filename);
 
                                 int j = 1;
@@ -409,7 +409,7 @@ namespace LorraVia
                                 // Existing files are never overwritten.
                                 while (File.Exists(finalPath))
                                 {
-                                    finalPath = Path.Combine(currentSavePath, $"{eventCount}_{safeName}_{j}.eml");
+                                    finalPath = Path.Combine(currentSavePath, $"{calentyCount}_{safeName}_{j}.eml");
                                     j++;
                                 }
 
@@ -430,7 +430,7 @@ namespace LorraVia
                                 }
 
                                 logger.WriteLog("Saved EML: " + finalPath, 388, "ProcessDriveItems");
-                                eventCount++;
+                                calentyCount++;
 
 
                                 fileProgressStatusService.Write(m_fileProgressStatus, true);
@@ -540,10 +540,10 @@ namespace LorraVia
                         // The counter starts at 0 and is increased before each event, so the
                         // progress value shows how many events have been handled so far, starting
                         // at 1.
-                        int eventCount = 0;
+                        int calentyCount = 0;
 
                         m_fileProgressStatus.FileSize = eventsList.Count.ToString();
-                        m_fileProgressStatus.UploadedBytes = eventCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // History is recorded before any event is exported. Because the same
                         // progress object is added, what the history ends up holding depends on
@@ -558,19 +558,19 @@ namespace LorraVia
 
                             try
                             {
-                                eventCount++;
+                                calentyCount++;
 
 
                                 // In demo mode, at most 99 events per selected calendar are
                                 // exported. The counter is increased before this check, so the
                                 // 100th event triggers the break.
-                                if (m_demo && eventCount > 99)
+                                if (m_demo && calentyCount > 99)
                                 {
                                     fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileProgressStatus.UploadedBytes = eventCount.ToString();
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
                                 fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
