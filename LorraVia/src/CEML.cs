@@ -28,27 +28,27 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_CExeHandler;
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop = false;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo = false;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private bool m_selective;
         public List<Items> selectivelist;
         string StartDate = string.Empty;
         string enddate = string.Empty;
 
         /// <summary>
-        /// Without a start and end date, the date filter in ProcessFolderRecursiveForMsg stays off
+        /// Without a start and end date, the date filter in ProcessFolderRecursiveForVcf stays off
         /// because both strings remain empty.
         /// </summary>
-        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
@@ -56,14 +56,14 @@ namespace LorraVia
         /// Both dates must be "dd-MM-yyyy"; the filter runs only when both are non-empty after
         /// trimming.
         /// </summary>
-        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.StartDate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -74,12 +74,12 @@ namespace LorraVia
         /// Being async void, callers cannot await this or catch its exceptions, so it catches and
         /// logs its own.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
             var errmessage = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
 
             // Must be set before any folder is processed, because CheckUserStopStatus reads the
             // job status through this handler.
@@ -92,8 +92,8 @@ namespace LorraVia
                 logger.WriteLog("[Error]: " + errmessage, 77, "SaveMessage");
                 return;
             }
-            string fileEx = UserID.fileExtention;
-            var destinationpath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string fileEx = userInfo.fileExtension;
+            var destinationpath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
             if (!m_selective)
             {
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
@@ -109,7 +109,7 @@ namespace LorraVia
             }
             else
             {
-                await selectiveMailBoxPst(UserID, destinationpath, logger);
+                await selectiveMailBoxPst(userInfo, destinationpath, logger);
                 return;
             }
             }
@@ -128,26 +128,26 @@ namespace LorraVia
             if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
             // Subfolder for contact backups
-            string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-            if (!Directory.Exists(msgPath)) Directory.CreateDirectory(msgPath);
+            string vcfPath = Path.Combine(SaveFolder, "ContactBackup");
+            if (!Directory.Exists(vcfPath)) Directory.CreateDirectory(vcfPath);
 
             foreach (var f in folders)
             {
-                await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                await ProcessFolderRecursiveForVcf(f, vcfPath, user, logger);
             }
 
-            logger.WriteLog("[SUCCESS] MSGs saved at " + msgPath, 125, "ProcessDriveItems");
+            logger.WriteLog("[SUCCESS] MSGs saved at " + vcfPath, 125, "ProcessDriveItems");
         }
 
 
         /// <summary>
-        /// Folder Recursive for Msg
+        /// Folder Recursive for Vcf
         /// </summary>
-        private async Task ProcessFolderRecursiveForMsg(GraphContactFolder folder, string parentFolderPath, string user, LogGenerator logger)
+        private async Task ProcessFolderRecursiveForVcf(GraphContactFolder folder, string parentFolderPath, string user, LogGenerator logger)
         {
             try
             {
-                var objConatctOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                var objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // Sanitize folder name
                 string folderName = folder.displayName ?? "Contacts";
                 string safeFolderName = SanitizeFolderName(folderName);
@@ -158,7 +158,7 @@ namespace LorraVia
 
                 string errMsg = "";
                 // Get contacts in folder
-                List<Contact> contacts = objConatctOperations.GetContactItemsList(ref errMsg, user, folder.id);
+                List<Contact> contacts = objContactOperations.GetContactItemsList(ref errMsg, user, folder.id);
                 if (!string.IsNullOrEmpty(errMsg))
                     logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {errMsg}", 162, "ProcessFolderRecursiveForMsg");
                 // Date filter start
@@ -195,7 +195,7 @@ namespace LorraVia
                 int uploadcount = 0;
                 // FileSize holds the contact count of the current folder, not a byte size, and is
                 // overwritten for each folder.
-                m_fileprogresssataus.FileSize = ((contacts?.Count) ?? 0).ToString();
+                m_fileProgressStatus.FileSize = ((contacts?.Count) ?? 0).ToString();
 
                 if (contacts != null)
                 {
@@ -207,14 +207,14 @@ namespace LorraVia
                             // again before moving to the next folder.
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             uploadcount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
-                            m_fileprogresssataus.UploadedBytes = Convert.ToString(uploadcount);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
+                            m_fileProgressStatus.UploadedBytes = Convert.ToString(uploadcount);
                             // The demo cap counts per folder, because uploadcount restarts at zero
                             // in every call, so each folder yields at most 100 files.
                             if (m_demo && uploadcount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -279,11 +279,11 @@ namespace LorraVia
                         }
                         try
                         {
-                            m_fileprogresssataus.FileId = (string.IsNullOrEmpty(c.givenName?.ToString())) ? c.surname ?? "contact" : c.givenName.ToString();
+                            m_fileProgressStatus.FileId = (string.IsNullOrEmpty(c.givenName?.ToString())) ? c.surname ?? "contact" : c.givenName.ToString();
                             // Set to the folder total after each contact, not to uploadcount.
-                            m_fileprogresssataus.UploadedBytes = (contacts.Count).ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = (contacts.Count).ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {
@@ -292,7 +292,7 @@ namespace LorraVia
                     }
                 }
                 // Recursively process child folders
-                var childFolders = objConatctOperations.GetContactFolders(ref errMsg, user, folder.id);
+                var childFolders = objContactOperations.GetContactFolders(ref errMsg, user, folder.id);
                 // A child-folder lookup error is logged and ends only this branch; contacts
                 // already saved in this folder stay on disk.
                 if (!string.IsNullOrEmpty(errMsg))
@@ -303,7 +303,7 @@ namespace LorraVia
                 if (childFolders != null && childFolders.Count > 0)
                 {
                     foreach (var child in childFolders)
-                        await ProcessFolderRecursiveForMsg(child, folderPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(child, folderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -366,25 +366,25 @@ namespace LorraVia
         /// <summary>
         /// SelectiveMailBox Pst
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             var errmessage = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             try
             {
-                // ✅ Ensure save directory exists
+                // Ensure save directory exists
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
 
                 // Subfolder for contact backups
-                string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-                if (!Directory.Exists(msgPath)) Directory.CreateDirectory(msgPath);
+                string vcfPath = Path.Combine(SaveFolder, "ContactBackup");
+                if (!Directory.Exists(vcfPath)) Directory.CreateDirectory(vcfPath);
 
                 // Checked once before the progress file is opened so a stopped job writes nothing
                 // new.
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 ContactOprations objContact = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Select only those items that are relevant for this user
@@ -394,13 +394,13 @@ namespace LorraVia
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                    // ✅ Determine save folder
+                    // Determine save folder
                     string safeFolderName = SanitizeFolderName(item.Name ?? "ContactsFolder");  // because this item has emojis
                     // This folder is created even for non-Contacts items, whose contacts are
-                    // written to msgPath/<sanitized name> by the recursion instead.
-                    string fileprogresspath = Path.Combine(msgPath, safeFolderName);
-                    if (!Directory.Exists(fileprogresspath))
-                        Directory.CreateDirectory(fileprogresspath);
+                    // written to vcfPath/<sanitized name> by the recursion instead.
+                    string folderPath = Path.Combine(vcfPath, safeFolderName);
+                    if (!Directory.Exists(folderPath))
+                        Directory.CreateDirectory(folderPath);
 
                     // Process root Contacts recursively
                     if (item.Name != null && item.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
@@ -411,17 +411,17 @@ namespace LorraVia
                             displayName = item.Name
                         };
                         // The recursion also walks the children of the Contacts folder.
-                        await ProcessFolderRecursiveForMsg(contactsFolder, msgPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(contactsFolder, vcfPath, user, logger);
                     }
                     else
                     {
                         // Call the core function
-                        var folder1 = new GraphContactFolder
+                        var subFolder = new GraphContactFolder
                         {
                             id = item.folderId,
                             displayName = item.Name
                         };
-                        await ProcessFolderRecursiveForMsg(folder1, msgPath, user, logger);
+                        await ProcessFolderRecursiveForVcf(subFolder, vcfPath, user, logger);
                     }
                 }
             }
@@ -446,8 +446,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 421, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Manage, StatusEnum.UserStopped, $"stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

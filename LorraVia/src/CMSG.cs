@@ -28,36 +28,36 @@ namespace LorraVia
         XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private volatile bool m_stop = false;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         bool m_demo;
         public string m_jobid;
-        MigrationHistoryService vm_HistorySave;
+        MigrationHistoryService m_HistorySave;
 
-        // 🔹 Selective
+        // Selective
         bool m_selective;
         public List<CommonAPI.Items> selectivelist;
         string StartDate = string.Empty;
         string enddate = string.Empty;
-        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist)
+        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
-        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist,string startdate,string enddate)
+        public CMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist,string startdate,string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             StartDate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -69,12 +69,12 @@ namespace LorraVia
         /// the end on its own, catches its own exceptions and reports only through the log and
         /// progress files.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
             var user = "";
-            user = UserID.UserId;
+            user = userInfo.UserId;
             // Must be created before any folder is processed, since CheckUserStopStatus reads the
             // job status through this handler.
             m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
@@ -88,22 +88,22 @@ namespace LorraVia
                 return;
             }
 
-            string format = UserID.fileExtention;
-            string copyFolderPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string format = userInfo.fileExtension;
+            string copyFolderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
 
             // ---------------------------------------------------------
-            // 🔹 1) SELECTIVE MODE
+            // Selective mode
             // ---------------------------------------------------------
             if (m_selective)
             {
                 // Selective mode uses only the chosen folders from selectivelist and never lists
                 // the full folder set.
-                await selectiveMailBoxPst(UserID, copyFolderPath, logger);
+                await selectiveMailBoxPst(userInfo, copyFolderPath, logger);
                 return;
             }
 
             // ---------------------------------------------------------
-            // 🔹 2) FULL MAILBOX MIGRATION
+            // Full mailbox migration
             // ---------------------------------------------------------
             ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
             // The walk starts at the default Contacts folder; the other folders are its child folders.
@@ -198,7 +198,7 @@ namespace LorraVia
                 int MessageCount = 0;
                 // FileSize holds the contact count after filtering, not a byte size; it is the
                 // total that progress is measured against.
-                m_fileprogresssataus.FileSize = (contacts != null ? contacts.Count : 0).ToString();
+                m_fileProgressStatus.FileSize = (contacts != null ? contacts.Count : 0).ToString();
                 if (contacts != null)
                 {
                     foreach (Contact m in contacts)
@@ -211,17 +211,17 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                             MessageCount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                            m_fileprogresssataus.UploadedBytes = MessageCount.ToString();
+                            m_fileProgressStatus.UploadedBytes = MessageCount.ToString();
 
                             // MessageCount is already incremented, so the 101st contact triggers
                             // the cap: 100 files are written per folder. The count restarts in
                             // each folder, so the cap is not a total across the run.
                             if (m_demo && MessageCount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
 
@@ -235,27 +235,27 @@ namespace LorraVia
                             string path = Path.Combine(currentFolderPath, $"{safeFileName}_{Guid.NewGuid().ToString().Substring(0, 4)}.msg");
 
                             // Create MSG using Aspose.Email
-                            MapiContact vCard = new MapiContact(m.givenName, m.surname, m.primaryEmailAddress?.Address);
+                            MapiContact contact = new MapiContact(m.givenName, m.surname, m.primaryEmailAddress?.Address);
 
-                            if (vCard.NameInfo != null)
-                                vCard.NameInfo.DisplayName = contactName;
+                            if (contact.NameInfo != null)
+                                contact.NameInfo.DisplayName = contactName;
 
                             if (!string.IsNullOrEmpty(m.primaryEmailAddress?.Address))
-                                vCard.ElectronicAddresses.Email1 = new MapiContactElectronicAddress(m.primaryEmailAddress.Address);
+                                contact.ElectronicAddresses.Email1 = new MapiContactElectronicAddress(m.primaryEmailAddress.Address);
 
                             if (!string.IsNullOrEmpty(m.secondaryEmailAddress?.Address))
-                                vCard.ElectronicAddresses.Email2 = new MapiContactElectronicAddress(m.secondaryEmailAddress.Address);
+                                contact.ElectronicAddresses.Email2 = new MapiContactElectronicAddress(m.secondaryEmailAddress.Address);
 
                             if (!string.IsNullOrEmpty(m.mobilePhone))
-                                vCard.Telephones.MobileTelephoneNumber = m.mobilePhone;
+                                contact.Telephones.MobileTelephoneNumber = m.mobilePhone;
 
                             if (m.businessPhones != null && m.businessPhones.Any())
-                                vCard.Telephones.BusinessTelephoneNumber = m.businessPhones.First();
+                                contact.Telephones.BusinessTelephoneNumber = m.businessPhones.First();
 
                             var a = m.postalAddresses?.FirstOrDefault();
                             if (a != null)
                             {
-                                vCard.PhysicalAddresses.WorkAddress = new MapiContactPhysicalAddress
+                                contact.PhysicalAddresses.WorkAddress = new MapiContactPhysicalAddress
                                 {
                                     Street = a.street,
                                     City = a.city,
@@ -267,7 +267,7 @@ namespace LorraVia
 
                             // Contact fields absent from the source stay unset on the MapiContact
                             // rather than written as empty values.
-                            vCard.Save(path, Aspose.Email.Mapi.ContactSaveFormat.Msg);
+                            contact.Save(path, Aspose.Email.Mapi.ContactSaveFormat.Msg);
                             logger.WriteLog($"[SUCCESS] Processed: {safeFileName}", 244, "ProcessFolderRecursiveForMsg");
                         }
                         catch (Exception cex)
@@ -281,12 +281,12 @@ namespace LorraVia
                             // past it. Progress reports the whole folder count rather than
                             // MessageCount, so the UI shows the folder as complete after each
                             // contact.
-                            m_fileprogresssataus.FileId = string.IsNullOrEmpty (m.givenName?.ToString()) ?
+                            m_fileProgressStatus.FileId = string.IsNullOrEmpty (m.givenName?.ToString()) ?
                                 m.surname ?? "contact" : m.givenName.ToString();
 
-                            m_fileprogresssataus.UploadedBytes = contacts.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception pex) { }
                     }
@@ -372,11 +372,11 @@ namespace LorraVia
         /// Handles only entries of selectivelist whose Id is this user, with a non-empty Paths and
         /// isSelected true.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                var user = UserID.UserId;
+                var user = userInfo.UserId;
                 string error = "";
 
                 // Base Folder (e.g., C:\Users\...\TestUser\ContactBackup)
@@ -390,35 +390,35 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 // Start UI Progress
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 ContactOprations objOper = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // ---------------------------------------------------------
-                // 🔹 Filter: Only process items marked as "Selected"
+                // Filter: Only process items marked as "Selected"
                 // ---------------------------------------------------------
-                var props = selectivelist
+                var selectedItems = selectivelist
                     .Where(a => a.Id == user && !string.IsNullOrEmpty(a.Paths) && a.isSelected)
                     .ToList();
 
-                foreach (var props2 in props)
+                foreach (var item in selectedItems)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) break;
 
-                    string fname = SanitizeFolderName(props2.Name ?? "ContactsFolder");
+                    string fname = SanitizeFolderName(item.Name ?? "ContactsFolder");
                     string folderPath = Path.Combine(msgPath, fname);
                     if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                     // "Contacts" is processed into msgPath/Contacts; the recursion walks its
                     // children under that directory.
-                    if (props2.Name != null && props2.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
+                    if (item.Name != null && item.Name.Equals("Contacts", StringComparison.OrdinalIgnoreCase))
                     {
-                        // 🔹 CASE 1: ROOT LEVEL "CONTACTS"
+                        // Root level "Contacts"
                         // We pass msgPath as the base so it creates msgPath/Contacts/...
                         GraphContactFolder rootFolder = new GraphContactFolder
                         {
-                            id = props2.folderId,
-                            displayName = props2.Name
+                            id = item.folderId,
+                            displayName = item.Name
                         };
                         // Passing msgPath as the parent makes ProcessFolderRecursiveForMsg create
                         // msgPath/<name>, the same directory as folderPath above.
@@ -426,11 +426,11 @@ namespace LorraVia
                     }
                     else
                     {
-                        // 🔹 CASE 2: SUB-FOLDERS (e.g. Contacts/Selected_Sub)
+                        // Sub-folders (e.g. Contacts/Selected_Sub)
                         GraphContactFolder subFolder = new GraphContactFolder
                         {
-                            id = props2.folderId,
-                            displayName = props2.Name
+                            id = item.folderId,
+                            displayName = item.Name
                         };
                         // A selected sub-folder is also placed directly under msgPath, not under
                         // its parent's directory, and its own children follow through the
@@ -462,11 +462,11 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 421, "CheckUserStopStatus");
 
-                    // ✅ Uses m_jobid directly
+                    // Uses m_jobid directly
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.selective, StatusEnum.paused, "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -14,7 +14,7 @@ namespace LorraVia
         private TokkenHandler m_objTokenHandler;
         private LogGenerator m_objLogger;
         private CExecutionHandlerForBackend m_CExeHandler;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
@@ -22,33 +22,33 @@ namespace LorraVia
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private string StartDate = string.Empty;
         private string enddate = string.Empty;
         private bool m_selective;
         public List<Items> selectivelist;
 
-        public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
             this.m_selective = selective;
             this.selectivelist = selectivelist;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
         }
 
         public CPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid,
-            MigrationHistoryService m_HistorySave,bool selective,List<Items> selectivelist,string startdate,string enddate)
+            MigrationHistoryService historySave,bool selective,List<Items> selectivelist,string startdate,string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.StartDate = startdate;
             this.enddate = enddate;
             this.m_selective = selective;
@@ -58,46 +58,45 @@ namespace LorraVia
 
 
 
-        // ✅ Save the user's contacts as PDF files
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        // Save the user's contacts as PDF files
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             // async void: callers cannot catch its exceptions, so it catches and logs its own.
             try
             {
-            string xmlErrors = "";
-            string user = UserID.UserId;
+            string errMsg = "";
+            string user = userInfo.UserId;
 
-            XmlExecutionStatusService xmlStatusService = new XmlExecutionStatusService();
-            m_objExecutionHandler = new CExecutionHandlerForBackend(xmlStatusService, m_jobid);
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
             // The token is fetched only to check that authentication works; failure ends the run
             // before any folder is created.
-            string token = m_objTokenHandler.GetToken(ref xmlErrors);
-            if (!string.IsNullOrEmpty(xmlErrors))
+            string token = m_objTokenHandler.GetToken(ref errMsg);
+            if (!string.IsNullOrEmpty(errMsg))
             {
-                logger.WriteLog($"[Error]: {xmlErrors}", 74, "SaveMessage");
+                logger.WriteLog($"[Error]: {errMsg}", 74, "SaveMessage");
                 return;
             }
 
-            string fileEx = UserID.fileExtention;
-            string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+            string fileEx = userInfo.fileExtension;
+            string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
             // Selective mode backs up only the chosen folders and never reaches the full folder
             // listing below.
             if (m_selective)
             {
-                await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                 return;
             }
-            ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+            ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
             // The walk starts at the default Contacts folder; the other folders are its child folders.
-            List<GraphContactFolder> driveItems = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
-            if (!string.IsNullOrEmpty(xmlErrors))
+            List<GraphContactFolder> folders = new List<GraphContactFolder> { new GraphContactFolder { id = "contacts", displayName = "Contacts" } };
+            if (!string.IsNullOrEmpty(errMsg))
             {
-                logger.WriteLog($"[API Error]: {xmlErrors}", 93, "SaveMessage");
+                logger.WriteLog($"[API Error]: {errMsg}", 93, "SaveMessage");
                 return;
             }
 
-            await ProcessDriveItems(driveItems, token, user, SaveFolder, fileEx, logger);
+            await ProcessDriveItems(folders, token, user, SaveFolder, fileEx, logger);
             }
             catch (Exception ex)
             {
@@ -105,7 +104,7 @@ namespace LorraVia
             }
         }
 
-        // ✅ Process each contact folder into the backup folder
+        // Process each contact folder into the backup folder
         public async Task ProcessDriveItems(List<GraphContactFolder> folders, string token, string user, string SaveFolder,
             string fileEx,LogGenerator  logger)
         {
@@ -114,25 +113,25 @@ namespace LorraVia
             if (!Directory.Exists(SaveFolder))
                 Directory.CreateDirectory(SaveFolder);
 
-            string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-            if (!Directory.Exists(msgPath))
-                Directory.CreateDirectory(msgPath);
+            string pdfPath = Path.Combine(SaveFolder, "ContactBackup");
+            if (!Directory.Exists(pdfPath))
+                Directory.CreateDirectory(pdfPath);
 
             foreach (var f in folders)
             {
-                await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
             }
-            logger.WriteLog($"[SUCCESS] MSGs saved at {msgPath}", 122, "ProcessDriveItems");
+            logger.WriteLog($"[SUCCESS] MSGs saved at {pdfPath}", 122, "ProcessDriveItems");
         }
 
         #region ContactBackup
 
-        private async Task ProcessFolderRecursiveForMsg(GraphContactFolder folder, string parentFolderPath, string user,
+        private async Task ProcessFolderRecursiveForPdf(GraphContactFolder folder, string parentFolderPath, string user,
                                                         LogGenerator logger)
         {
             try
             {
-                ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Safe folder name
                 string folderDisplayName = folder.displayName ?? "Contacts";
@@ -143,10 +142,10 @@ namespace LorraVia
                     Directory.CreateDirectory(currentFolderPath);
 
                 // ========== FETCH contacts ==========
-                string xmlError = "";
-                List<Contact> contacts = Driveops.GetContactItemsList(ref xmlError,user, folder.id);
-                if (!string.IsNullOrEmpty(xmlError))
-                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {xmlError}", 148, "ProcessFolderRecursiveForMsg");
+                string errMsg = "";
+                List<Contact> contacts = objContactOperations.GetContactItemsList(ref errMsg,user, folder.id);
+                if (!string.IsNullOrEmpty(errMsg))
+                    logger.WriteLog($"[API ERROR] Fetching contacts of {folder.displayName}: {errMsg}", 148, "ProcessFolderRecursiveForMsg");
 
                 // The date filter applies only when both dates are set; with either one empty,
                 // every contact in the folder is backed up.
@@ -185,7 +184,7 @@ namespace LorraVia
                 int fileCount = 0;
                 // FileSize holds the number of contacts left after date filtering, not a byte
                 // count.
-                m_fileprogresssataus.FileSize = (contacts?.Count ?? 0).ToString();
+                m_fileProgressStatus.FileSize = (contacts?.Count ?? 0).ToString();
                 if (contacts != null)
                 {
                     foreach (var c in contacts)
@@ -199,15 +198,15 @@ namespace LorraVia
                                 return;
 
                             fileCount++;
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
-                            m_fileprogresssataus.UploadedBytes = fileCount.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
+                            m_fileProgressStatus.UploadedBytes = fileCount.ToString();
                             // In demo mode the counter is bumped before this check, so 100
                             // contacts are written and the 101st ends the loop. The limit is
                             // counted per folder, since fileCount starts at zero in each call.
                             if (m_demo && fileCount > 100)
                             {
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                vm_HistorySave.Add(m_fileprogresssataus);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                m_HistorySave.Add(m_fileProgressStatus);
                                 break;
                             }
                             // When the contact has no display name, the name is built from given
@@ -296,10 +295,10 @@ namespace LorraVia
                             // After each saved contact, the uploaded count is set to the folder's
                             // full contact count, overwriting the running count set above. Errors
                             // here are swallowed so progress reporting cannot stop the backup.
-                            m_fileprogresssataus.FileId = string.IsNullOrEmpty(c.givenName?.ToString()) ? (c.surname ?? "contact") : c.givenName.ToString();
-                            m_fileprogresssataus.UploadedBytes = contacts.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            vm_HistorySave.Add(m_fileprogresssataus);
+                            m_fileProgressStatus.FileId = string.IsNullOrEmpty(c.givenName?.ToString()) ? (c.surname ?? "contact") : c.givenName.ToString();
+                            m_fileProgressStatus.UploadedBytes = contacts.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            m_HistorySave.Add(m_fileProgressStatus);
                         }
                         catch (Exception)
                         {
@@ -309,13 +308,13 @@ namespace LorraVia
                 }
 
                 // ========== SUB-FOLDERS ==========
-                List<GraphContactFolder> childFolders = Driveops.GetContactFolders(ref xmlError, user, folder.id);
+                List<GraphContactFolder> childFolders = objContactOperations.GetContactFolders(ref errMsg, user, folder.id);
 
-                // xmlError is shared with the contact fetch above, so an error from that call also
+                // errMsg is shared with the contact fetch above, so an error from that call also
                 // stops sub-folders from being processed.
-                if (!string.IsNullOrEmpty(xmlError))
+                if (!string.IsNullOrEmpty(errMsg))
                 {
-                    logger.WriteLog($"[API ERROR] Fetching child folders for {folder.displayName}: {xmlError}", 276, "ProcessFolderRecursiveForMsg");
+                    logger.WriteLog($"[API ERROR] Fetching child folders for {folder.displayName}: {errMsg}", 276, "ProcessFolderRecursiveForMsg");
                 }
                 else if (childFolders != null && childFolders.Count > 0)
                 {
@@ -323,7 +322,7 @@ namespace LorraVia
                     {
                         // Sub-folders are nested under this folder's path, so the disk tree
                         // mirrors the mailbox folder tree.
-                        await ProcessFolderRecursiveForMsg(child, currentFolderPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(child, currentFolderPath, user, logger);
                     }
                 }
             }
@@ -386,36 +385,36 @@ namespace LorraVia
         #endregion
 
         #region selectiveMailbox
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                string user = UserID.UserId;
-                string xmlErrors = "";
+                string user = userInfo.UserId;
+                string errMsg = "";
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
-                string msgPath = Path.Combine(SaveFolder, "ContactBackup");
-                if (!Directory.Exists(msgPath))
-                    Directory.CreateDirectory(msgPath);
+                string pdfPath = Path.Combine(SaveFolder, "ContactBackup");
+                if (!Directory.Exists(pdfPath))
+                    Directory.CreateDirectory(pdfPath);
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
-                ContactOprations Driveops = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
+                ContactOprations objContactOperations = new ContactOprations(m_objTokenHandler, logger, m_CExeHandler);
                 // Only entries for this user that are selected and have a non-empty path are
                 // backed up.
-                List<Items> ls = selectivelist
+                List<Items> selectedFolders = selectivelist
     .Where(p => p.Id == user &&
                 !string.IsNullOrEmpty(p.Paths) &&
                 p.isSelected)
     .ToList();
 
-                foreach (Items folder in ls)
+                foreach (Items folder in selectedFolders)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
-                    string temp = SanitizeFolderName(folder.Name ?? "ContactsFolder");
-                    string currentFolderPath = Path.Combine(msgPath, temp);
+                    string folderName = SanitizeFolderName(folder.Name ?? "ContactsFolder");
+                    string currentFolderPath = Path.Combine(pdfPath, folderName);
                     if (!Directory.Exists(currentFolderPath))
                         Directory.CreateDirectory(currentFolderPath);
 
@@ -432,7 +431,7 @@ namespace LorraVia
                         // The selected folder itself is written under ContactBackup, using its
                         // display name sanitized by SanitizeFileName, while currentFolderPath
                         // above uses SanitizeFolderName. The two names may differ.
-                        await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
                     }
                     else
                     {
@@ -442,7 +441,7 @@ namespace LorraVia
                             displayName = folder.Name
                         };
 
-                        await ProcessFolderRecursiveForMsg(f, msgPath, user, logger);
+                        await ProcessFolderRecursiveForPdf(f, pdfPath, user, logger);
                     }
                 }
             }
@@ -482,8 +481,8 @@ namespace LorraVia
                         "stopped by user"
                     );
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -14,14 +14,14 @@ namespace LorraVia
         private TokkenHandler m_objTokenHandler;
         private CommonAPI.LogGenerator logger;
         private bool m_demo;
-        private MigrationHistoryService mm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private CommonAPI.LogGenerator m_objLogger;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private LocalOprations.XmlUserMappingService objMappingService = new LocalOprations.XmlUserMappingService();
         private LocalOprations.XmlFileProgressService fileProgressStatusService = new LocalOprations.XmlFileProgressService();
 
         private CExecutionHandlerForBackend m_CExeHandler;
-        public string m_jobidc;
+        public string m_jobid;
         private volatile bool m_stop;
 
         private CExecutionHandlerForBackend m_objExecutionHandler;
@@ -31,15 +31,15 @@ namespace LorraVia
         private bool m_selective;
         public List<Items> selectivelist;
 
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
 
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
 
 
             m_selective = selective;
@@ -49,15 +49,15 @@ namespace LorraVia
         /// This overload also takes a creation-date range in dd-MM-yyyy form. The range is used
         /// only when both dates are non-empty.
         /// </summary>
-        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaEml(TokkenHandler tokenHandler, CommonAPI.LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
 
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -67,30 +67,29 @@ namespace LorraVia
         /// This exports one user's calendars either through the selection list or by taking all
         /// calendars. Exceptions are caught and logged here, so callers never see a failure.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
 
             try
             {
-                XmlExecutionStatusService xmlExecutionStatusService = new XmlExecutionStatusService();
                 // The handler is created here, so the stop check can only read the job status
                 // after this point. Before it, the check only looks at the local flag.
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlExecutionStatusService, m_jobidc);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
 
 
                 string lastAgrumentForTokenGenrator = "";
                 string token = m_objTokenHandler.GetToken(ref lastAgrumentForTokenGenrator);
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
-                string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
                 List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);
+                    await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
                 }
                 else
                 {
@@ -119,14 +118,14 @@ namespace LorraVia
         /// </summary>
         public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             // If a stop has already been requested, the method leaves before any folder is
             // created.
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
             Console.WriteLine("In Calender Process mailbox");
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             try
             {
                 // Ensure master save folder exists
@@ -141,12 +140,12 @@ namespace LorraVia
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Retrieve details
                         if (cal == null || string.IsNullOrEmpty(cal.Id))
                             continue;
-                        m_fileprogresssataus.FileId = cal.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = cal.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         string folderName = SanitizeFileName(cal.DisplayName);
@@ -158,9 +157,9 @@ namespace LorraVia
                         List<GraphEvent> eventsList = calendarProcessor.GetEventsByCalendarId(user, cal.Id);
                         // FileSize is first set to the unfiltered count. It is reset after
                         // filtering and can then be lower.
-                        m_fileprogresssataus.FileSize = eventsList.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = calendarSizeInByte.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = eventsList.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = calendarSizeInByte.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddate))
                         {
@@ -203,7 +202,7 @@ namespace LorraVia
                         int calentyCount = 1;
                         int totalEvents = eventsList.Count;
 
-                        m_fileprogresssataus.FileSize = totalEvents.ToString();
+                        m_fileProgressStatus.FileSize = totalEvents.ToString();
 
                         // The events are handled as dynamic, so each property is looked up at run
                         // time. Every read is wrapped in its own try, so one missing or odd
@@ -217,8 +216,8 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try { if (eventItem.Subject != null) subject = eventItem.Subject.ToString(); } catch { }
@@ -434,7 +433,7 @@ namespace LorraVia
                                 calentyCount++;
 
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                             }
@@ -446,7 +445,7 @@ namespace LorraVia
 
                         // This record is added once a calendar's loop ends, even if some of its
                         // events failed.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog("Calendar '" + cal.DisplayName + "' exported successfully.", 399, "ProcessDriveItems");
                     }
                     catch (Exception ex)
@@ -465,9 +464,9 @@ namespace LorraVia
         /// Exports only the calendars picked for this user, keeping HTML bodies, reminders and
         /// recurrence. The progress file is always written at the end, even after a stop or error.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             try
             {
@@ -475,7 +474,7 @@ namespace LorraVia
                     return;
 
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -493,12 +492,12 @@ namespace LorraVia
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     try
                     {
 
-                        m_fileprogresssataus.FileId = it.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = it.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         // The stop status is checked again just before the fetch, which may be
@@ -543,13 +542,13 @@ namespace LorraVia
                         // at 1.
                         int calentyCount = 0;
 
-                        m_fileprogresssataus.FileSize = eventsList.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = eventsList.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // History is recorded before any event is exported. Because the same
                         // progress object is added, what the history ends up holding depends on
                         // how Add keeps it.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
 
 
                         foreach (var eventItem in eventsList)
@@ -567,12 +566,12 @@ namespace LorraVia
                                 // 100th event triggers the break.
                                 if (m_demo && calentyCount > 99)
                                 {
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = calentyCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = calentyCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                                 string subject = eventItem.Subject ?? "No Subject";
@@ -801,7 +800,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -827,14 +826,14 @@ namespace LorraVia
 
                         // The user's mapping entry is marked as cancelled, using the OneDrive
                         // type.
-                        objMappingService.UpdateStatus(m_jobidc, user,
+                        objMappingService.UpdateStatus(m_jobid, user,
                                                        CommonAPI.TypeEnum.OneDrive,
                                                        CommonAPI.StatusEnum.Cancelled,
                                                        "stopped by user");
 
 
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         return true;
                     }

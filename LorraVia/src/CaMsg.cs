@@ -28,9 +28,9 @@ namespace LorraVia
         XmlUserMappingService objMappingService = new XmlUserMappingService();
         LogGenerator m_objLogger;
         bool m_demo = false;
-        LocalOprations.MigrationHistoryService mm_HistorySave;
-        private readonly FileProgressStatus m_fileprogresssataus;
-        public string m_jobidc;
+        LocalOprations.MigrationHistoryService m_HistorySave;
+        private readonly FileProgressStatus m_fileProgressStatus;
+        public string m_jobid;
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         volatile bool m_stop = false;
         private string startdate = string.Empty;
@@ -38,14 +38,14 @@ namespace LorraVia
         bool m_selective;
         public List<Items> selectivelist;
 
-        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, LocalOprations.MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaMsg(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
-            this.m_jobidc = m_jobId;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_jobid = Jobid;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.m_selective = selective;
             this.selectivelist = selectivelist;
 
@@ -56,15 +56,15 @@ namespace LorraVia
         /// other constructor, both stay empty and every event is kept.
         /// </summary>
         public CaMsg(TokkenHandler tokenHandler, LogGenerator logger,
-                bool is_demo, FileProgressStatus initialStatus, string m_jobId,
-                 LocalOprations.MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+                bool is_demo, FileProgressStatus initialStatus, string Jobid,
+                 LocalOprations.MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_demo;
-            this.m_jobidc = m_jobId;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_jobid = Jobid;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             this.m_selective = selective;
@@ -76,41 +76,40 @@ namespace LorraVia
         /// Entry point for one user. Exceptions are logged here, and because the method is async
         /// void the caller cannot await it.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
-                string token = "";
+                string apiError = "";
               
                 {
 
                     // INITIALIZE THE CALL HANDLER
-                    XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                    m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobidc);
+                    m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
-                    string accessToken = m_objTokenHandler.GetToken(ref token);
-                    string user = UserID.UserId;
+                    string accessToken = m_objTokenHandler.GetToken(ref apiError);
+                    string user = userInfo.UserId;
                     var calendera = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
 
                     // A missing user name gives an empty segment, so the backup goes straight
                     // under the destination path.
-                    string folderPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                    string folderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
-                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref token);
+                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
-                        await selectiveMailBoxPst(UserID, SaveFolder, m_objLogger);
+                        await selectiveMailBoxPst(userInfo, SaveFolder, m_objLogger);
                     }
                     else
                     {
-                        // The token string is filled with an error text when the API call fails. A
+                        // The apiError string is filled with an error text when the API call fails. A
                         // non-empty value ends the full backup before any calendar is touched. The
                         // selective path does not check it.
-                        if (!string.IsNullOrEmpty(token))
+                        if (!string.IsNullOrEmpty(apiError))
                         {
-                            m_objLogger.WriteLog($"[API Error]: {token}", 106, "SaveMessage");
+                            m_objLogger.WriteLog($"[API Error]: {apiError}", 106, "SaveMessage");
                             return;
                         }
 
@@ -131,40 +130,40 @@ namespace LorraVia
         {
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
                 var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
-                foreach (var d in calendars)
+                foreach (var cal in calendars)
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Calendars without an Id cannot be queried, so they are skipped without
                         // any progress update.
-                        if (d == null || string.IsNullOrEmpty(d.Id)) continue;
+                        if (cal == null || string.IsNullOrEmpty(cal.Id)) continue;
 
                         int saveCounter = 0;
-                        m_fileprogresssataus.FileId = d.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = cal.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
-                        string folderPath = Path.Combine(SaveFolder, SanitizeFileName(d.DisplayName));
+                        string folderPath = Path.Combine(SaveFolder, SanitizeFileName(cal.DisplayName));
                         if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
 
-                        var events = api.GetEventsByCalendarId(user, d.Id);
+                        var events = api.GetEventsByCalendarId(user, cal.Id);
                         // FileSize first holds the count before filtering. It is overwritten after
                         // filtering with the number of events actually processed.
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = saveCounter.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = saveCounter.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
 
                         if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddate))
@@ -208,7 +207,7 @@ namespace LorraVia
                         saveCounter = 1;
                         int totalItems = events.Count;
 
-                        m_fileprogresssataus.FileSize = totalItems.ToString();
+                        m_fileProgressStatus.FileSize = totalItems.ToString();
 
 
                         foreach (dynamic ev in events)
@@ -219,8 +218,8 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = saveCounter.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = saveCounter.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try
@@ -383,7 +382,7 @@ namespace LorraVia
                                 // event does not use up a number.
                                 saveCounter++;
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 
                             }
@@ -394,14 +393,14 @@ namespace LorraVia
                         }
                         // History is recorded once per calendar after its loop. It is skipped when
                         // a stop request causes a return from inside the loop.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
 
                
-                        logger.WriteLog($"Calendar '{d.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
+                        logger.WriteLog($"Calendar '{cal.DisplayName}' exported successfully.", 392, "ProcessDriveItems");
                     }
                     catch (Exception calEx)
                     {
-                        logger.WriteLog($"Calendar error ({d.DisplayName}): {calEx.Message}", 396, "ProcessDriveItems");
+                        logger.WriteLog($"Calendar error ({cal.DisplayName}): {calEx.Message}", 396, "ProcessDriveItems");
                     }
                 }
             }
@@ -414,14 +413,14 @@ namespace LorraVia
         /// Exports only the calendars picked for this user. The progress status is always written
         /// in the finally block, even after a stop or a failure.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
                 var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -431,11 +430,11 @@ namespace LorraVia
                 foreach (var itemObj in matchedItems)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     try
                     {
-                        m_fileprogresssataus.FileId = itemObj.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = itemObj.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                             // A calendar with no events is skipped before the date filter runs. A
@@ -472,13 +471,13 @@ namespace LorraVia
                             if (events == null || events.Count == 0) continue;
 
                             int count = 0;
-                            m_fileprogresssataus.FileSize = events.Count.ToString();
-                            m_fileprogresssataus.UploadedBytes = count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileSize = events.Count.ToString();
+                            m_fileProgressStatus.UploadedBytes = count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             // The progress record is added to history before any event is saved,
                             // so it is present even if the loop stops early.
-                            mm_HistorySave.Add(m_fileprogresssataus);
+                            m_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var ev in events)
                             {
@@ -493,12 +492,12 @@ namespace LorraVia
                                     // path.
                                     if (m_demo && count > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = ev.Subject ?? "No Subject";
                                     string location = ev.Location?.DisplayName ?? "";
@@ -694,7 +693,7 @@ namespace LorraVia
             {
                 logger?.WriteLog($"[ProcessDriveItems Fatal Error]: {ex.Message}", 654, "selectiveMailBoxPst");
             }
-            finally { fileProgressStatusService.Write(m_fileprogresssataus, true); }
+            finally { fileProgressStatusService.Write(m_fileProgressStatus, true); }
         }
         private bool CheckUserStopStatus(string user, LogGenerator logger)
         {
@@ -714,9 +713,9 @@ namespace LorraVia
                     {
                         m_stop = true;
                         logger?.WriteLog($"Backup stopped by user for: {user}", 673, "CheckUserStopStatus");
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Archive, StatusEnum.UserStopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Archive, StatusEnum.UserStopped, "stopped by user");
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

@@ -33,10 +33,10 @@ namespace LorraVia
 
         private LogGenerator m_objLogger;
         private bool m_demo;
-        private MigrationHistoryService mm_HistorySave;
-        private FileProgressStatus m_fileprogresssataus;
+        private MigrationHistoryService m_HistorySave;
+        private FileProgressStatus m_fileProgressStatus;
 
-        public string m_jobidc;
+        public string m_jobid;
 
         private volatile bool m_stop = false;
 
@@ -49,30 +49,30 @@ namespace LorraVia
             LogGenerator logger,
             bool is_demo,
             FileProgressStatus initialStatus,
-            string m_jobId,
-            MigrationHistoryService m_HistorySave,
+            string Jobid,
+            MigrationHistoryService historySave,
             bool selective,
             List<Items> selectivelist
         )
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
-        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPST(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            mm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate =enddate;
             m_selective = selective;
@@ -83,13 +83,12 @@ namespace LorraVia
         /// async void: callers cannot await this or see its exceptions. Every failure is caught and
         /// logged here, and the progress record is always flushed in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
-                string user = UserID.UserId;
-                var xmlService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobidc);
+                string user = userInfo.UserId;
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 // The stop check comes first, so a paused or stopped job never asks for a token or
                 // touches the file system.
@@ -98,12 +97,12 @@ namespace LorraVia
                 string Error = "";
                 string tkn = m_objTokenHandler.GetToken(ref Error);
                 // A null UserName gives the user's destination folder itself as the save path.
-                string userPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string userPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 // Selective mode works from selectivelist, not from the calendar list fetched from
                 // the service, so no calendar enumeration is done on that path.
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, userPath, objlogger);
+                    await selectiveMailBoxPst(userInfo, userPath, objlogger);
                 }
                 else
                 {
@@ -130,7 +129,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -138,14 +137,14 @@ namespace LorraVia
         /// Writes only the calendars picked for this user in selectivelist into Calenderbackup.pst.
         /// Each one becomes its own subfolder under a top-level "Calendar" folder.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -176,14 +175,14 @@ namespace LorraVia
                     foreach (var item in selectiveCalendars)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                         try
                         {
                             // FileId is set to the calendar name so progress readers can see which
                             // calendar is being worked on.
-                            m_fileprogresssataus.FileId = item.Name;
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = item.Name;
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             // This checks the owner Id, which the filter above already matched to
                             // user, while events are fetched by folderId.
@@ -259,13 +258,13 @@ namespace LorraVia
 
                             // Progress tracking
                             int uploadedCount = 0;
-                            m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                            m_fileprogresssataus.FileSize = items.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                            m_fileProgressStatus.FileSize = items.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             // In selective mode the history entry is added once per calendar,
                             // before its events are written. Calendars that are skipped earlier
                             // get no entry.
-                            mm_HistorySave.Add(m_fileprogresssataus);
+                            m_HistorySave.Add(m_fileProgressStatus);
 
                             foreach (var calendarEvent in items)
                             {
@@ -285,11 +284,11 @@ namespace LorraVia
                                     // the loop before its progress is written.
                                     if (m_demo && uploadedCount > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = calendarEvent.Subject ?? "No Subject";
                                     string location = calendarEvent.Location?.DisplayName ?? "";
@@ -342,7 +341,7 @@ namespace LorraVia
 
                                             var range = calendarEvent.Recurrence.Range;
 
-                                            var amsRecurrenceInfo = new MapiCalendarEventRecurrence();
+                                            var recurrenceInfo = new MapiCalendarEventRecurrence();
                                             MapiCalendarRecurrencePattern rPattern = null;
 
                                             string type = pattern.Type?.ToLower() ?? "";
@@ -407,8 +406,8 @@ namespace LorraVia
                                                     }
                                                 }
 
-                                                amsRecurrenceInfo.RecurrencePattern = rPattern;
-                                                mappedEvent.Recurrence = amsRecurrenceInfo;
+                                                recurrenceInfo.RecurrencePattern = rPattern;
+                                                mappedEvent.Recurrence = recurrenceInfo;
                                             }
                                         }
                                         catch (Exception rex)
@@ -466,7 +465,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -480,7 +479,7 @@ namespace LorraVia
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
 
                 if (!Directory.Exists(SaveFolder))
@@ -519,12 +518,12 @@ namespace LorraVia
                     foreach (var calendarInfo in calendars)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                         try
                         {
-                            m_fileprogresssataus.FileId = calendarInfo.DisplayName;
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = calendarInfo.DisplayName;
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             if (string.IsNullOrEmpty(calendarInfo.Id)) continue;
 
@@ -596,9 +595,9 @@ namespace LorraVia
 
                             // Progress tracking
                             int uploadedCount = 0;
-                            m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                            m_fileprogresssataus.FileSize = items.Count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                            m_fileProgressStatus.FileSize = items.Count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                             foreach (var calendarEvent in items)
                             {
@@ -610,11 +609,11 @@ namespace LorraVia
                                     uploadedCount += 1;
                                     if (m_demo && uploadedCount > 99)
                                     {
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = uploadedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = uploadedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                     string subject = calendarEvent.Subject ?? "No Subject";
                                     string location = calendarEvent.Location?.DisplayName ?? "";
@@ -658,7 +657,7 @@ namespace LorraVia
 
                                             var range = calendarEvent.Recurrence.Range;
 
-                                            var amsRecurrenceInfo = new MapiCalendarEventRecurrence();
+                                            var recurrenceInfo = new MapiCalendarEventRecurrence();
                                             MapiCalendarRecurrencePattern rPattern = null;
 
                                             string type = pattern.Type?.ToLower() ?? "";
@@ -707,8 +706,8 @@ namespace LorraVia
                                                     }
                                                 }
 
-                                                amsRecurrenceInfo.RecurrencePattern = rPattern;
-                                                mappedEvent.Recurrence = amsRecurrenceInfo;
+                                                recurrenceInfo.RecurrencePattern = rPattern;
+                                                mappedEvent.Recurrence = recurrenceInfo;
                                             }
                                         }
                                         catch (Exception rex)
@@ -757,7 +756,7 @@ namespace LorraVia
                         }
                         // In full mode a history entry is added after every calendar, even one
                         // that was skipped, failed or hit the demo cap. A stop return skips it.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                     }
                 }
             }
@@ -767,7 +766,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -789,9 +788,9 @@ namespace LorraVia
                     {
                         m_stop = true;
                         logger?.WriteLog("Backup stopped by user for: " + user, 711, "CheckUserStopStatus");
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Calendar, StatusEnum.Stopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Calendar, StatusEnum.Stopped, "stopped by user");
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

@@ -30,29 +30,29 @@ namespace LorraVia
         LogGenerator logger;
         LogGenerator m_objLogger;
         bool m_demo = false;
-        MigrationHistoryService mm_HistorySave;
+        MigrationHistoryService m_HistorySave;
         string startdate = string.Empty;
         string enddate = string.Empty;
 
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
-        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string m_jobId, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
+        public CaPdf(TokkenHandler tokenHandler, LogGenerator logger, bool is_demo, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_demo;
-            m_jobidc = m_jobId;
-            m_fileprogresssataus = initialStatus;
+            m_jobid = Jobid;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
-            this.mm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.startdate = startdate;
             this.enddate = enddate;
             m_selective = selective;
@@ -63,36 +63,36 @@ namespace LorraVia
         /// This is async void, so callers cannot await it or see its exceptions. Both catch blocks
         /// log the error.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator objlogger)
+        public async void SaveMessage(User userInfo, LogGenerator objlogger)
         {
             try
             {
-                string? response = "";
-                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobidc);
+                string? apiError = "";
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
-                string token = m_objTokenHandler.GetToken(ref response);
-                string user = UserID.UserId;
+                string token = m_objTokenHandler.GetToken(ref apiError);
+                string user = userInfo.UserId;
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
+                string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {
 
                     List<calendraOpBrameToAPI.FolderInfo> calendars =
-                    objcalendra.getCalenderFolder(user, logger, ref response);
+                    objcalendra.getCalenderFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
 
-                        await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);
+                        await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
                     }
                     else
                     {
                         // The API error is checked only in the non-selective branch. The selective
                         // branch does not use the fetched calendar list.
-                        if (!string.IsNullOrEmpty(response))
+                        if (!string.IsNullOrEmpty(apiError))
                         {
-                            m_objLogger.WriteLog($"[API Error]: {response}", 107, nameof(SaveMessage));
+                            m_objLogger.WriteLog($"[API Error]: {apiError}", 107, nameof(SaveMessage));
                             return;
                         }
                         await ProcessDriveItems(calendars, token, user, saveFolder, m_objLogger);
@@ -117,27 +117,27 @@ namespace LorraVia
                 // The progress record is shared and rewritten at each step. FileId holds the
                 // calendar name, FileSize the number of events and UploadedBytes the current event
                 // index.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder))
                 {
                     Directory.CreateDirectory(SaveFolder);
                 }
                 calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                int processedVideoCount = 0;
+                int processedEventCount = 0;
                 foreach (var calendar in calendars)
                 {
                     try
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                         // Entries with no id are skipped, because events are fetched by calendar
                         // id.
                         if (calendar == null || string.IsNullOrEmpty(calendar.Id))
                             continue;
-                        m_fileprogresssataus.FileId = calendar.DisplayName;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = calendar.DisplayName;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // Create Folder for Calendar
                         string calendarFolderPath = Path.Combine(SaveFolder, SanitizeFileName(calendar.DisplayName));
@@ -146,9 +146,9 @@ namespace LorraVia
                             Directory.CreateDirectory(calendarFolderPath);
                         }
                         var events = objcalendra.GetEventsByCalendarId(user, calendar.Id);
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = processedVideoCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = processedEventCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // The date filter applies only when both dates are non-empty. A single
                         // bound on its own is ignored.
@@ -184,7 +184,7 @@ namespace LorraVia
 
                         int eventIndex = 1;
                         int totalEvents = events.Count;
-                        m_fileprogresssataus.FileSize = totalEvents.ToString();
+                        m_fileProgressStatus.FileSize = totalEvents.ToString();
 
 
                         // The event is handled as dynamic, so each property read is resolved at
@@ -198,8 +198,8 @@ namespace LorraVia
 
                             try
                             {
-                                m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = "No Subject";
                                 try
@@ -438,7 +438,7 @@ namespace LorraVia
                                 logger.WriteLog($"Saved Calendar PDF: {finalPdfPath}", 412, nameof(ProcessDriveItems));
                                 eventIndex++;
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                fileProgressStatusService.Write(m_fileProgressStatus, true);
                             }
                             catch (Exception ex)
                             {
@@ -446,7 +446,7 @@ namespace LorraVia
                             }
                         }
 
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         logger.WriteLog($"Calendar '{calendar.DisplayName}' exported successfully.", 423, nameof(ProcessDriveItems));
                     }
                     catch (Exception ex)
@@ -460,14 +460,14 @@ namespace LorraVia
                 logger.WriteLog($"ProcessDriveItems fatal error: {ex.Message}", 433, nameof(ProcessDriveItems));
             }
         }
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
                 Console.WriteLine("In Calender Process mailbox");
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder))
                 {
                     Directory.CreateDirectory(SaveFolder);
@@ -481,12 +481,12 @@ namespace LorraVia
                 {
                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     try
                     {
-                        m_fileprogresssataus.FileId = calendar.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileId = calendar.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
                         var events = objcalendra.GetEventsByCalendarId(user, calendar.folderId);
                         if (events == null || events.Count == 0) continue;
@@ -519,12 +519,12 @@ namespace LorraVia
                         if (events == null || events.Count == 0) continue;
 
                         int eventIndex = 0;
-                        m_fileprogresssataus.FileSize = events.Count.ToString();
-                        m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.FileSize = events.Count.ToString();
+                        m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         // The history entry is added before any event is exported. In
                         // ProcessDriveItems it is added only after the calendar loop ends.
-                        mm_HistorySave.Add(m_fileprogresssataus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         foreach (var evt in events)
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
@@ -537,12 +537,12 @@ namespace LorraVia
                                 // This cap exists only in the selective path.
                                 if (m_demo && eventIndex > 99)
                                 {
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = eventIndex.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = eventIndex.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 string subject = evt.Subject ?? "No Subject";
                                 string location = evt.Location?.DisplayName ?? "";
@@ -769,15 +769,15 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
         volatile bool m_stop = false;
-        public string m_jobidc;
+        public string m_jobid;
         bool m_selective = false;
         public List<Items> selectivelist = new List<Items>();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
 
 
         /// <summary>
@@ -802,9 +802,9 @@ namespace LorraVia
                         // On the first stop seen, the user mapping is marked UserStopped and the
                         // progress status is written. Later checks return early, so this runs only
                         // once.
-                        objMappingService.UpdateStatus(m_jobidc, user, TypeEnum.Mailbox, StatusEnum.UserStopped, "stopped by user");
-                        m_fileprogresssataus.Status = "User Stopped";
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mailbox, StatusEnum.UserStopped, "stopped by user");
+                        m_fileProgressStatus.Status = "User Stopped";
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         return true;
                     }
                 }

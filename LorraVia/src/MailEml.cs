@@ -19,55 +19,55 @@ namespace LorraVia
         XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         CExecutionHandlerForBackend m_objExecutionHandler, m_CExeHandler;
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-        MigrationHistoryService _HistorySave;
+        MigrationHistoryService m_HistorySave;
 
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo = false;
         public  string m_jobid;
         public    List<CommonAPI.Items> selectivelist;
-        bool m_seletive=false; 
-        bool inrecemental=false;
+        bool m_selective=false; 
+        bool m_incremental=false;
         private volatile bool m_stop = false;
 
         private string startDate = string.Empty;
         private string enddate = string.Empty;
-        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid,MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> fullbackup)
+        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid,MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
-        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> fullbackup,string startDate,string endDate,bool incremental)
+        public MailEml(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, String Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> fullbackup,string startDate,string endDate,bool incremental)
         {
-            inrecemental= incremental;
+            m_incremental= incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
             this.startDate = startDate;
             this.enddate = endDate;
         }
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
                 string error = "";
 
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
 
                 if (!string.IsNullOrEmpty(error))
@@ -77,16 +77,16 @@ namespace LorraVia
                 }
 
 
-                string baseFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
+                string baseFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(baseFolder))
                 {
                     Directory.CreateDirectory(baseFolder);
                 }
 
-                if (m_seletive)
+                if (m_selective)
                 {
 
-                    await selectiveMailBoxPst(UserID, baseFolder, logger);
+                    await selectiveMailBoxPst(userInfo, baseFolder, logger);
                     return;
 
                 }
@@ -110,15 +110,15 @@ namespace LorraVia
             }
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             string apierror = "";
-            var inactive = selectivelist
+            var selectedFolders = selectivelist
                 .Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected)
                 .ToList();
 
-            foreach (var folder in inactive)
+            foreach (var folder in selectedFolders)
             {
                 try
                 {
@@ -127,11 +127,11 @@ namespace LorraVia
                         return;
                     }
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                    m_fileprogresssataus.FileId = folder.Name;
+                    m_fileProgressStatus.FileId = folder.Name;
 
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                     MailOperations mailOperations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -182,7 +182,7 @@ namespace LorraVia
                                 {
                                     return;
                                 }
-                                if (inrecemental && isEmailAlreayExitst(user, msg.MessageId))
+                                if (m_incremental && isEmailAlreadyExists(user, msg.MessageId))
                                 {
                                     continue;
                                 }
@@ -190,13 +190,13 @@ namespace LorraVia
 
                                 if (m_demo && count > 100)
                                 {
-                                    m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     break;
                                 }
-                                m_fileprogresssataus.UploadedBytes = count.ToString();
+                                m_fileProgressStatus.UploadedBytes = count.ToString();
 
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                                 var mimeResult = mailOperations.GetMimeContent(user, msg.MessageId, ref apierror);
                                 if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes != null)
@@ -225,18 +225,18 @@ namespace LorraVia
                             }
                         }
                     }
-                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     var historyItem = new FileProgressStatus
                     {
-                        SourcePath = m_fileprogresssataus.SourcePath,
-                        DestinationPath = m_fileprogresssataus.DestinationPath,
+                        SourcePath = m_fileProgressStatus.SourcePath,
+                        DestinationPath = m_fileProgressStatus.DestinationPath,
                         FileId = folder.Name,
-                        FileSize = m_fileprogresssataus.FileSize,
-                        UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                        FileSize = m_fileProgressStatus.FileSize,
+                        UploadedBytes = m_fileProgressStatus.UploadedBytes,
                         Remark = ""
                     };
-                    _HistorySave.Add(historyItem);
+                    m_HistorySave.Add(historyItem);
                     List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref apierror, user, folder.folderId);
                     if (subFolders != null && subFolders.Count > 0)
                     {
@@ -256,7 +256,7 @@ namespace LorraVia
             {
                 return;
             }
-            fileProgressStatusService.Write(m_fileprogresssataus, true);
+            fileProgressStatusService.Write(m_fileProgressStatus, true);
             try
             {
                 foreach (var folder in folders)
@@ -268,11 +268,11 @@ namespace LorraVia
                             return;
                         }
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
 
 
                         string error = "";
@@ -329,7 +329,7 @@ namespace LorraVia
                                     {
                                         return;
                                     }
-                                    if (inrecemental&& isEmailAlreayExitst(user,msg.MessageId))
+                                    if (m_incremental&& isEmailAlreadyExists(user,msg.MessageId))
                                     {
                                         continue;
                                     }
@@ -338,12 +338,12 @@ namespace LorraVia
 
                                     if (m_demo && savedCount > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = savedCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = savedCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     var mimeResult = mailOperations.GetMimeContent(user, msg.MessageId, ref error);
                                     if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes != null)
                                     {
@@ -376,18 +376,18 @@ namespace LorraVia
                                 }
                             }
                         }
-                        m_fileprogresssataus.UploadedBytes = savedCount.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        m_fileProgressStatus.UploadedBytes = savedCount.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                         var historyItem = new FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
-                        _HistorySave.Add(historyItem);
+                        m_HistorySave.Add(historyItem);
                         List<GraphMailFolder> subFolders = mailOperations.GetMailFolders(ref error, user, folder.id);
                         if (subFolders != null && subFolders.Count > 0)
                         {
@@ -440,7 +440,7 @@ namespace LorraVia
                 logger.WriteLog($"[Folder Insert Error]: {ex.Message}", 457, nameof(SaveFolderToDatabase));
             }
         }
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
             string dbName = $"BackupMetadata_{userid}.db";
             string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dbName);
@@ -488,8 +488,8 @@ namespace LorraVia
                     logger.WriteLog("Stopped by user", 504, nameof(CheckUserStopStatus));
 
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Cancelled, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -25,9 +25,9 @@ namespace LorraVia
         private readonly XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
         private readonly LogGenerator m_objLogger;
         private readonly CExecutionHandlerForBackend m_CExeHandler;
-        private readonly MigrationHistoryService _HistorySave;
+        private readonly MigrationHistoryService m_HistorySave;
 
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         private volatile bool m_stop = false;
         public string m_jobid;
@@ -35,25 +35,25 @@ namespace LorraVia
         private string enddate = string.Empty;
 
         public List<Items> selectivelist;
-        private bool m_seletive;
-        private bool inrecemental;
+        private bool m_selective;
+        private bool m_incremental;
 
         public MailMSG(TokkenHandler tokenHandler,
                        LogGenerator logger,
                        bool m_bool,
                        FileProgressStatus initialStatus,
                        string Jobid,
-                       MigrationHistoryService m_HistorySave,
+                       MigrationHistoryService historySave,
                        bool selective,
                        List<Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -65,19 +65,19 @@ namespace LorraVia
                        bool m_bool,
                        FileProgressStatus initialStatus,
                        string Jobid,
-                       MigrationHistoryService m_HistorySave,
+                       MigrationHistoryService historySave,
                        bool selective,
                        List<Items> fullbackup,
                         string startDate,string endDate,bool incremental)
         {
-            inrecemental = incremental;
+            m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -86,13 +86,13 @@ namespace LorraVia
 
         }
         
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
                 var error = "";
 
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
             
 
                 if (!string.IsNullOrEmpty(error))
@@ -102,13 +102,13 @@ namespace LorraVia
 
                     
 
-                string FolderOneDrive = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
-                if (!Directory.Exists(FolderOneDrive)) Directory.CreateDirectory(FolderOneDrive);
+                string baseFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName, "Mailbackup");
+                if (!Directory.Exists(baseFolder)) Directory.CreateDirectory(baseFolder);
 
-                    if (m_seletive)
+                    if (m_selective)
                     {
                     // SELECTIVE backup → MSG
-                    await selectiveMailBoxPst(UserID, FolderOneDrive, logger);
+                    await selectiveMailBoxPst(userInfo, baseFolder, logger);
                     return;
                     }
 
@@ -116,7 +116,7 @@ namespace LorraVia
                 var folders = new MailOperations(m_objTokenHandler, logger, m_CExeHandler).GetMailFolders(ref error, user, "");
                 if (!string.IsNullOrEmpty(error)) { logger.WriteLog("[API Error]: " + error, 118, "SaveMessage"); return; }
 
-                await ProcessFoldersToMsg(folders, FolderOneDrive, user, logger);
+                await ProcessFoldersToMsg(folders, baseFolder, user, logger);
             }
             catch (Exception ex)
             {
@@ -124,33 +124,33 @@ namespace LorraVia
             }
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
             var error = "";
 
             var mailFolders = selectivelist.Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
 
 
-            foreach (var file in mailFolders)
+            foreach (var folder in mailFolders)
             {
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
-                m_fileprogresssataus.FileId = file.Name;
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
+                m_fileProgressStatus.FileId = folder.Name;
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                 var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
-                string senderFolder = Path.Combine(SaveFolder, SanitizeFolderName(file.Name));
-                if (!Directory.Exists(senderFolder)) Directory.CreateDirectory(senderFolder);
+                string folderPath = Path.Combine(SaveFolder, SanitizeFolderName(folder.Name));
+                if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                 // Save folder metadata
-                string extError = "";
-                SaveFolderToDatabase(user, file.Name, file.folderId, file.Name, logger, ref extError);
+                string dbError = "";
+                SaveFolderToDatabase(user, folder.Name, folder.folderId, folder.Name, logger, ref dbError);
 
 
-                var msgRes = mailops.GetMessages(user, file.folderId, ref error);
+                var msgRes = mailops.GetMessages(user, folder.folderId, ref error);
 
                
 
@@ -188,9 +188,9 @@ namespace LorraVia
                         try
                         {
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
-                            if(inrecemental)
+                            if(m_incremental)
                             {
-                                if (isEmailAlreayExitst(user, mail.MessageId))
+                                if (isEmailAlreadyExists(user, mail.MessageId))
                                 {
                                     continue;
                                 }
@@ -199,15 +199,15 @@ namespace LorraVia
                             maiseaded++;
                             if (m_demo && maiseaded > 100)
                             {
-                                m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                            
                                 break;
                             }
 
-                            m_fileprogresssataus.FileSize = msgRes.Data.Count().ToString();
-                            m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                            m_fileProgressStatus.FileSize = msgRes.Data.Count().ToString();
+                            m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                             var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
 
@@ -218,14 +218,14 @@ namespace LorraVia
 
                                 MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
-                                string filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? ""));
+                                string filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? ""));
                                 for (int n = 1; File.Exists(filePath + ".msg"); n++)
-                                    filePath = Path.Combine(senderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n);
+                                    filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n);
 
                                 string fullMsgPath = Path.GetFullPath(filePath + ".msg");
 
                                 msgOut.Save(fullMsgPath);
-                                MailPST.SaveEmailItemToDatabase(user, file.folderId, mail.MessageId, mailMsg.Subject, logger, ref extError);
+                                MailPST.SaveEmailItemToDatabase(user, folder.folderId, mail.MessageId, mailMsg.Subject, logger, ref dbError);
 
                                 logger.WriteLog("Saved Email: " + filePath, 231, "selectiveMailBoxPst");
                             }
@@ -238,29 +238,29 @@ namespace LorraVia
 
                 }
 
-                m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
              
 
-                var _status = new FileProgressStatus
+                var historyItem = new FileProgressStatus
                 {
-                    SourcePath = m_fileprogresssataus.SourcePath,
-                    DestinationPath = m_fileprogresssataus.DestinationPath,
-                    FileId = file.Name,
-                    FileSize = m_fileprogresssataus.FileSize,
-                    UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                    SourcePath = m_fileProgressStatus.SourcePath,
+                    DestinationPath = m_fileProgressStatus.DestinationPath,
+                    FileId = folder.Name,
+                    FileSize = m_fileProgressStatus.FileSize,
+                    UploadedBytes = m_fileProgressStatus.UploadedBytes,
                     Remark = "",
 
                 };
 
-                _HistorySave.Add(_status);
+                m_HistorySave.Add(historyItem);
 
 
-                var childFolders = mailops.GetMailFolders(ref error, user, file.folderId);
+                var childFolders = mailops.GetMailFolders(ref error, user, folder.folderId);
                 if (childFolders != null && childFolders.Count > 0)
                 {
-                    await ProcessFoldersToMsg(childFolders, senderFolder, user, logger);
+                    await ProcessFoldersToMsg(childFolders, folderPath, user, logger);
                 }
             }
         }
@@ -270,30 +270,30 @@ namespace LorraVia
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
-                fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
+                fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
 
                 foreach (var folder in folders)
                 {
                     try
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: true);
 
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
                         logger.WriteLog("Processing Folder: " + folder.displayName, 293, "ProcessFoldersToMsg");
 
                         var error = "";
                         var mailops = new MOCommunicator.MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
-                        string senderEmail = folder.displayName;
-                        string mailSenderFolder = Path.Combine(parentPath, SanitizeFolderName(senderEmail));
-                        if (!Directory.Exists(mailSenderFolder)) Directory.CreateDirectory(mailSenderFolder);
+                        string folderName = folder.displayName;
+                        string folderPath = Path.Combine(parentPath, SanitizeFolderName(folderName));
+                        if (!Directory.Exists(folderPath)) Directory.CreateDirectory(folderPath);
 
                         // Save folder metadata
-                        string extError = "";
-                        SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref extError);
+                        string dbError = "";
+                        SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref dbError);
 
                         // Get messages for this folder
                         var msgRes = mailops.GetMessages(user, folder.id, ref error);
@@ -333,9 +333,9 @@ namespace LorraVia
                                 {
                                     if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                                    if(inrecemental)
+                                    if(m_incremental)
                                     {
-                                        if (isEmailAlreayExitst(user, mail.MessageId))
+                                        if (isEmailAlreadyExists(user, mail.MessageId))
                                         {
                                             continue;
                                         }
@@ -344,13 +344,13 @@ namespace LorraVia
 
                                     if(m_demo && maiseaded > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                                    m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
                                     var mimeRes = mailops.GetMimeContent(user, mail.MessageId, ref error);
                                     if (mimeRes?.IsSuccess == true && mimeRes.MimeBytes != null)
@@ -360,12 +360,12 @@ namespace LorraVia
 
                                         MapiMessage msgOut = MapiMessage.FromMailMessage(mailMsg);
 
-                                        string filePath = Path.Combine(mailSenderFolder,SanitizeFileName(mailMsg.Subject ?? "") + ".msg");
+                                        string filePath = Path.Combine(folderPath,SanitizeFileName(mailMsg.Subject ?? "") + ".msg");
                                         for (int n = 1; File.Exists(filePath); n++)
-                                            filePath = Path.Combine(mailSenderFolder, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n + ".msg");
+                                            filePath = Path.Combine(folderPath, SanitizeFileName(mailMsg.Subject ?? "") + "_" + n + ".msg");
                                         string finalPath = filePath.StartsWith(@"\\?\") ? filePath : ("\\\\?\\" + Path.GetFullPath(filePath));
                                         msgOut.Save(finalPath);
-                                        MailPST.SaveEmailItemToDatabase(user, folder.id, mail.MessageId, mailMsg.Subject, logger, ref extError);
+                                        MailPST.SaveEmailItemToDatabase(user, folder.id, mail.MessageId, mailMsg.Subject, logger, ref dbError);
 
                                         logger.WriteLog("Saved Email: " + filePath, 378, "ProcessFoldersToMsg");
                                     }
@@ -377,27 +377,27 @@ namespace LorraVia
                             }
                         }
 
-                        m_fileprogresssataus.UploadedBytes = maiseaded.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                        m_fileProgressStatus.UploadedBytes = maiseaded.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
 
-                        var _status = new FileProgressStatus
+                        var historyItem = new FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = "",
 
                         };
 
-                        _HistorySave.Add(_status);
+                        m_HistorySave.Add(historyItem);
 
                         // Recurse into child folders
                         var childFolders = mailops.GetMailFolders(ref error, user, folder.id);
                         if (childFolders != null && childFolders.Count > 0)
                         {
-                            await ProcessFoldersToMsg(childFolders, mailSenderFolder, user, logger);
+                            await ProcessFoldersToMsg(childFolders, folderPath, user, logger);
                         }
                     }
                     catch (Exception exFolder)
@@ -442,7 +442,7 @@ namespace LorraVia
             }
         }
 
-        public static bool isEmailAlreayExitst(string userid,string messageID)
+        public static bool isEmailAlreadyExists(string userid,string messageID)
         {
             string backupDir = AppDomain.CurrentDomain.BaseDirectory;
             string dbPath = Path.Combine(backupDir, $"BackupMetadata_{userid}.db");
@@ -482,8 +482,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user",499, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, CommonAPI.StatusEnum.StoppedbyUser, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus,false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus,false);
                     return true;
                 }
             }

@@ -17,47 +17,47 @@ namespace LorraVia
 {
     public class MailPST:IFileExtention
     {
-        private readonly MigrationHistoryService _HistorySave;
+        private readonly MigrationHistoryService m_HistorySave;
         CExecutionHandlerForBackend m_objExecutionHandler;
         TokkenHandler m_objTokenHandler;
         LogGenerator m_objLogger;
         CExecutionHandlerForBackend m_CExeHandler;
-        FileProgressStatus m_fileprogresssataus;
+        FileProgressStatus m_fileProgressStatus;
         bool m_demo;
         private volatile bool m_stop = false;
         public string m_jobid;
         public List<Items> selectivelist;
-        bool m_seletive;
-        bool inrecemental = false;
+        bool m_selective;
+        bool m_incremental = false;
         private readonly XmlUserMappingService objMappingService = new XmlUserMappingService();
         private readonly XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
 
         string startDate = string.Empty;
         string enddate = string.Empty;
-        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,string Jobid, MigrationHistoryService m_HistorySave,bool selective, List<Items> fullbackup)
+        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,string Jobid, MigrationHistoryService historySave,bool selective, List<Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this._HistorySave = m_HistorySave;
-            m_seletive = selective;
+            this.m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService,m_jobid);
         }
 
-        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
+        public MailPST(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
-            this.inrecemental = incremental;
+            this.m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this._HistorySave = m_HistorySave;
-            m_seletive = selective;
+            this.m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
             this.startDate = startDate;
@@ -68,12 +68,12 @@ namespace LorraVia
         /// The method is async void, so callers cannot await it or see its failures. Every
         /// exception is caught and logged inside it.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             string error = "";
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 // Stop is checked before any folder or file is touched, so a stopped job creates
                 // nothing for this user.
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -88,7 +88,7 @@ namespace LorraVia
                     return;
                 }
                 // Create a directory if it doesn't exist
-                string userFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName??"");
+                string userFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName??"");
                 if (!Directory.Exists(userFolder))
                 {
                     Directory.CreateDirectory(userFolder);
@@ -97,9 +97,9 @@ namespace LorraVia
                 {
                     Console.WriteLine($"Folder already exists: {userFolder}");
                 }
-                if (m_seletive)
+                if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, userFolder, logger);
+                    await selectiveMailBoxPst(userInfo, userFolder, logger);
 
                 }
                 else
@@ -137,7 +137,7 @@ namespace LorraVia
             }
         }
 
-        public void intilzationDatabse()
+        public void initializeDatabase()
         {
         }
 
@@ -161,10 +161,10 @@ namespace LorraVia
                             {
                                 return;
                             }
-                            m_fileprogresssataus.FileId = folder.displayName;
-                            m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                            m_fileprogresssataus.UploadedBytes = "0";
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.FileId = folder.displayName;
+                            m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                            m_fileProgressStatus.UploadedBytes = "0";
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             string error = "";
                             var mailOperations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
                             FolderInfo pstFolder = null;
@@ -199,9 +199,9 @@ namespace LorraVia
                             SaveFolderToDatabase(user,folder.displayName,folder.id,folder.displayName, logger, ref savefoldererror);
                             // The folder row is written before its messages are read, so the
                             // folder is recorded even if reading or saving its messages fails.
-                            var @if = mailOperations.GetMessages(user, folder.id, ref error);
+                            var messagesResult = mailOperations.GetMessages(user, folder.id, ref error);
 
-                            if (@if != null && @if.IsSuccess && @if.Data != null && !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(enddate))
+                            if (messagesResult != null && messagesResult.IsSuccess && messagesResult.Data != null && !string.IsNullOrEmpty(startDate) && !string.IsNullOrEmpty(enddate))
                             {
                                 string startStr = startDate.Trim();
                                 string endStr = enddate.Trim();
@@ -217,8 +217,8 @@ namespace LorraVia
                                 end = end.AddDays(1).AddTicks(-1);
                                 // The filter runs only when both dates are set. If either is
                                 // empty, every message the call returned is kept.
-                                var filteredItems = @if.Data.Where(x => x.CreatedDateTime >= start && x.CreatedDateTime <= end).ToList();
-                                @if.Data = filteredItems;
+                                var filteredItems = messagesResult.Data.Where(x => x.CreatedDateTime >= start && x.CreatedDateTime <= end).ToList();
+                                messagesResult.Data = filteredItems;
                             }
                             if (!string.IsNullOrEmpty(error))
                             {
@@ -229,9 +229,9 @@ namespace LorraVia
                                 {
                                     return;
                                 }
-                                if (@if?.Data != null)
+                                if (messagesResult?.Data != null)
                             {
-                                foreach (var graphMail in @if.Data)
+                                foreach (var graphMail in messagesResult.Data)
                                 {
                                     if (m_stop || CheckUserStopStatus(user, logger))
                                     {
@@ -240,9 +240,9 @@ namespace LorraVia
                                     // Incremental runs skip any message whose id is already in
                                     // this user's FolderItems table. Those skipped messages don't
                                     // count toward currentCount or the demo cap.
-                                    if (inrecemental == true)
+                                    if (m_incremental == true)
                                     {
-                                        if (isEmailAlreayExitst(user, graphMail.MessageId))
+                                        if (isEmailAlreadyExists(user, graphMail.MessageId))
                                         {
                                             continue;
                                         }
@@ -253,12 +253,12 @@ namespace LorraVia
                                     // per folder, so each child folder starts again at zero.
                                     if (m_demo && currentCount > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus, false);
                                         break;
                                     }
-                                    m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                    m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                                     try
                                     {
                                         var mimeResult = mailOperations.GetMimeContent(user, graphMail.MessageId, ref error);
@@ -288,13 +288,13 @@ namespace LorraVia
                             // Progress is written again after the loop so the last count is
                             // recorded even when the loop broke on the demo cap or had no
                             // messages.
-                            m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
-                            fileProgressStatusService.Write(m_fileprogresssataus, false);
+                            m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
+                            fileProgressStatusService.Write(m_fileProgressStatus, false);
                             // One history entry is added per folder here, after the folder's
                             // messages are done and before its child folders are processed.
-                            _HistorySave.Add(m_fileprogresssataus);
-                            fileProgressStatusService.Write(m_fileprogresssataus, true);
+                            m_HistorySave.Add(m_fileProgressStatus);
+                            fileProgressStatusService.Write(m_fileProgressStatus, true);
                             // Recursively process child folders
                             var childFolders = mailOperations.GetMailFolders(ref error, user, folder.id);
                             if (childFolders != null && childFolders.Count > 0)
@@ -322,7 +322,7 @@ namespace LorraVia
                         // This runs on every exit from the folder, including the early returns on
                         // stop and a caught folder error, so the final progress state is always
                         // written.
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                     }
                 }
             }
@@ -338,12 +338,12 @@ namespace LorraVia
         /// </summary>
         public static bool isFolderAlreadyAvailable(string folderId, string userId)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_"+userId+".db");
-            if (!File.Exists(folderPath))
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_"+userId+".db");
+            if (!File.Exists(dbPath))
             {
                 return false;
             }
-            string connectionString = "Data Source=" + folderPath;
+            string connectionString = "Data Source=" + dbPath;
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
@@ -363,15 +363,15 @@ namespace LorraVia
         /// Looks up by message id alone, not by folder. An id saved from any folder counts as
         /// already backed up.
         /// </summary>
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
-            if (!File.Exists(folderPath))
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
+            if (!File.Exists(dbPath))
             {
                 return false;
 
             }
-            string connectionString = "Data Source=" + folderPath;
+            string connectionString = "Data Source=" + dbPath;
             using (SQLiteConnection conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
@@ -393,8 +393,8 @@ namespace LorraVia
         /// </summary>
         public void SaveFolderToDatabase(string userId, string folderName,string folderId,string childFolderID,LogGenerator logger, ref string error)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userId + ".db");
-            string connectionString = "Data Source=" + folderPath;
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userId + ".db");
+            string connectionString = "Data Source=" + dbPath;
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(connectionString))
@@ -425,8 +425,8 @@ namespace LorraVia
         /// </summary>
         public static void SaveEmailItemToDatabase(string userid,string folderId, string itemId, string subject,LogGenerator logger, ref string error)
         {
-            string folderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
-            string connectionString = "Data Source=" + folderPath;
+            string dbPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BackupMetadata_" + userid + ".db");
+            string connectionString = "Data Source=" + dbPath;
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(connectionString))
@@ -471,8 +471,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog($"Stopped by user", 630);
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Processstop, $"stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }
@@ -486,16 +486,16 @@ namespace LorraVia
             return m_stop;
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             string error = "";
-            var user = UserID.UserId;
+            var user = userInfo.UserId;
 
             try
             {
                 // The progress record is flushed once before the PST opens, so the backup shows as
                 // started even if opening the PST fails.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string pstPath = Path.Combine(SaveFolder, "Mailbackup.pst");
 
@@ -520,9 +520,9 @@ namespace LorraVia
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
-                        m_fileprogresssataus.FileId = folderItem.Name;
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
+                        m_fileProgressStatus.FileId = folderItem.Name;
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
 
                         // Create folder structure. If folder exists (from prev cycle), GetSubFolder resolves it.
                         FolderInfo currentPstFolder = pst.RootFolder;
@@ -546,7 +546,7 @@ namespace LorraVia
                         // Determine folder ID. Fallback to Paths if FolderId is empty
                         string graphFolderId = !string.IsNullOrEmpty(folderItem.folderId) ? folderItem.folderId : folderItem.Paths;
 
-                        // 1.A. Download Emails in this folder
+                        // Download Emails in this folder
                         var messagesResult = mailOperations.GetMessages(user, graphFolderId, ref error);
 
                         // error is shared across folders, so it is cleared before continuing.
@@ -577,13 +577,13 @@ namespace LorraVia
                         {
                             // FileSize holds the count after date filtering, not the folder's
                             // total item count.
-                            m_fileprogresssataus.FileSize = messagesResult.Data.Count.ToString();
+                            m_fileProgressStatus.FileSize = messagesResult.Data.Count.ToString();
 
                             foreach (var graphMail in messagesResult.Data)
                             {
                                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                                if (inrecemental && isEmailAlreayExitst(user, graphMail.MessageId))
+                                if (m_incremental && isEmailAlreadyExists(user, graphMail.MessageId))
                                 {
                                     continue;
                                 }
@@ -595,17 +595,17 @@ namespace LorraVia
                                 if (m_demo && currentCount > 100)
                                 {
                                     logger.WriteLog($"Demo limit (100) reached for folder: {folderItem.Name}", 256, "selectiveMailBoxPst");
-                                    m_fileprogresssataus.FileId = "Demo Limit";
-                                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                                    m_fileProgressStatus.FileId = "Demo Limit";
+                                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                                     break;
                                 }
 
-                                m_fileprogresssataus.UploadedBytes = currentCount.ToString();
-                                fileProgressStatusService.Write(m_fileprogresssataus, false);
+                                m_fileProgressStatus.UploadedBytes = currentCount.ToString();
+                                fileProgressStatusService.Write(m_fileProgressStatus, false);
                                 // History is added once before the download and again after it, so
                                 // each message adds two entries when the download does not throw.
-                                _HistorySave.Add(m_fileprogresssataus);
+                                m_HistorySave.Add(m_fileProgressStatus);
 
                                 try
                                 {
@@ -621,7 +621,7 @@ namespace LorraVia
                                         string subError = "";
                                         SaveEmailItemToDatabase(user, graphFolderId, graphMail.MessageId, mailMessage.Subject, logger, ref subError);
                                     }
-                                    _HistorySave.Add(m_fileprogresssataus);
+                                    m_HistorySave.Add(m_fileProgressStatus);
                                 }
                                 catch (Exception ex)
                                 {
@@ -630,7 +630,7 @@ namespace LorraVia
                             }
                         }
 
-                        // 1.B. Recursively Check for Child Folders
+                        // Recursively Check for Child Folders
                         var childFolders = mailOperations.GetMailFolders(ref error, user, graphFolderId);
                         if (childFolders != null && childFolders.Count > 0)
                         {
@@ -642,7 +642,7 @@ namespace LorraVia
                             if (m_stop || CheckUserStopStatus(user, logger)) return;
                         }
 
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace LorraVia
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
         private bool Selective;
         bool m_demo = false;
-        public string m_jonid;
+        public string m_jobid;
         private string startDate = string.Empty;
         private string enddate = string.Empty;
 
@@ -45,8 +45,8 @@ namespace LorraVia
         /// </summary>
         public async Task startBackup(CommonAPI.Job objJob, LogGenerator logger)
         {
-            m_jonid = objJob.Id;
-            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jonid);
+            m_jobid = objJob.Id;
+            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
             m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
@@ -69,13 +69,13 @@ namespace LorraVia
                 return;
             }
             Console.WriteLine($"in Contact");
-            var fileE = objJob.BackupFormat;
-            if (string.IsNullOrEmpty(fileE))
+            var fileEx = objJob.BackupFormat;
+            if (string.IsNullOrEmpty(fileEx))
             {
                 // An empty BackupFormat falls back to PST. Any other value must match ".pst",
                 // ".msg", ".eml" or ".pdf" exactly, leading dot included, or UserDrive writes
                 // nothing.
-                fileE = ".pst";
+                fileEx = ".pst";
             }
 
             // The folder name uses the local date when the job starts. Two jobs on the same day
@@ -95,22 +95,22 @@ namespace LorraVia
                 Selective = true;
 
             }
-            string DAte = objJob.dateFilterMail;
+            string dateFilter = objJob.dateFilterMail;
             startDate = string.Empty;
             enddate = string.Empty;
             // The range is split on "to ", so "2024-01-01 to 2024-02-01" gives "2024-01-01 " and
             // "2024-02-01". The start keeps its trailing space. Any other number of parts leaves
             // both dates empty, meaning no filter.
-            if (!string.IsNullOrEmpty(DAte) && DAte.Contains("to"))
+            if (!string.IsNullOrEmpty(dateFilter) && dateFilter.Contains("to"))
             {
-                var parts = DAte.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+                var parts = dateFilter.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 2)
                 {
                     startDate = parts[0];
                     enddate = parts[1];
                 }
             }
-            String distinationNewFolder = FolderPath;
+            String destinationNewFolder = FolderPath;
             if (FolderPath == null)
             {
                 logger.WriteLog($"bhai path de de nhi call mt kar ", 143, nameof(startBackup));
@@ -125,10 +125,10 @@ namespace LorraVia
                 if (user == null)
                     return;
 
-                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
+                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Progress, "");
                 var initialStatus = new FileProgressStatus
                 {
-                    JobId = m_jonid,
+                    JobId = m_jobid,
                     UserId = user.Id,
                     FileId = "", // optional
                     FileName = "", // or actual filename if available
@@ -159,7 +159,7 @@ namespace LorraVia
 
                 }
 
-                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jonid, objJob.SessionId, TypeEnum.Contact, "");
+                MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobid, objJob.SessionId, TypeEnum.Contact, "");
                 // Wait() blocks the loop until this user finishes. Users therefore run one after
                 // another, in list order.
                 Task.Run(async () =>
@@ -168,20 +168,20 @@ namespace LorraVia
                     try
                     {
                         m_SemaphoreForUsersControl.WaitOne();
-                        var users = new User
+                        var mapping = new User
                         {
                             UserId = user.Id,
-                            Onedesinationpath = distinationNewFolder,
+                            DestinationPath = destinationNewFolder,
                             UserName = user.Name,
-                            fileExtention = fileE
+                            fileExtension = fileEx
 
                         };
                         // A mailbox with no contact folder picked is backed up whole, in a selective job too.
-                        await this.UserDrive(users, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
+                        await this.UserDrive(mapping, logg, initialStatus, m_HistorySave, Selective && FindMail.Any(x => x.Id == user.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
 
                         if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                         {
-                            objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+                            objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 
                         }
 
@@ -202,12 +202,12 @@ namespace LorraVia
                             // An exception here leaves the user at Progress rather than Completed.
                             if (this.m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
                             {
-                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
+                                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
 
                             }
                             else
                             {
-                                objMappingService.UpdateStatus(m_jonid, user.Id, TypeEnum.Mail, StatusEnum.Completed, "");
+                                objMappingService.UpdateStatus(m_jobid, user.Id, TypeEnum.Mail, StatusEnum.Completed, "");
                             }
                         }
                         catch (Exception ex)
@@ -225,73 +225,73 @@ namespace LorraVia
         /// parsed. An extension that matches none of the four branches does nothing. Failures are
         /// logged and not rethrown.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
             try
             {
-                var fileExtentionValue = UserID.fileExtention;
+                var fileExtensionValue = userInfo.fileExtension;
 
-                if (fileExtentionValue == ".pst")
+                if (fileExtensionValue == ".pst")
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
+                        IFileExtention writer = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
                         // SaveMessage is not awaited here. Whatever it does runs before this
                         // method returns.
-                        gStreampst.SaveMessage(UserID, logger);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention gStreampst = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gStreampst.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
                 }
 
-                if (fileExtentionValue == ".msg")
+                if (fileExtensionValue == ".msg")
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
-                        cmsg.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention cmsg = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cmsg.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
 
                 }
-                if (fileExtentionValue == ".eml")
+                if (fileExtensionValue == ".eml")
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
-                        gmime.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention gmime = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        gmime.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
 
                 }
 
-                if (fileExtentionValue == ".pdf")
+                if (fileExtensionValue == ".pdf")
                 {
                     if (startDate == string.Empty)
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList);
-                        cemlpdf.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList);
+                        writer.SaveMessage(userInfo, logger);
                     }
                     else
                     {
-                        IFileExtention cemlpdf = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jonid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                        cemlpdf.SaveMessage(UserID, logger);
+                        IFileExtention writer = new CPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret), logger, m_demo, initialStatus, m_jobid, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                        writer.SaveMessage(userInfo, logger);
                     }
 
                 }

@@ -41,7 +41,7 @@ namespace LorraVia
         private bool Selective = false;
         string startDate = string.Empty;
         string enddate = string.Empty;
-        private bool increemntalMail = false;
+        private bool incrementalMail = false;
         List<Items> selectiveMail = new List<Items>();
         private bool m_DemoExperied = false;
         private List<Items> m_BackedUpUsers = new List<Items>();
@@ -85,7 +85,7 @@ namespace LorraVia
 
                     startDate = string.Empty;
                     enddate = string.Empty;
-                    increemntalMail = objJob.incrementalMigration;
+                    incrementalMail = objJob.incrementalMigration;
                     // Parse
                     if (!string.IsNullOrEmpty(startRaw) && startRaw.Contains("to"))
                     {
@@ -114,7 +114,7 @@ namespace LorraVia
                     Directory.CreateDirectory(destinationFilePath);
 
                 }
-                var distinationNewFolder = destinationFilePath;
+                var destinationNewFolder = destinationFilePath;
                 var FindMail = objJob.MailBoxSelect.Where(x => x.ExchangeType == Type.Email).ToList();
                 if (objJob.MailselectiveBackup)
                 {
@@ -180,7 +180,7 @@ namespace LorraVia
                         FileId = "",
                         FileName = "",
                         SourcePath = $"Mailbox: {userID.Name}",
-                        DestinationPath = distinationNewFolder,
+                        DestinationPath = destinationNewFolder,
                         Status = "Running",
                         LastUpdated = DateTime.UtcNow,
                         Type = "Mailbox"
@@ -198,21 +198,21 @@ namespace LorraVia
                         try
                         {
                             m_SemaphoreForUsersControl.WaitOne();
-                            User m = new User
+                            User mapping = new User
                             {
                                 UserId = userID.Id,
-                                Onedesinationpath = distinationNewFolder,
+                                DestinationPath = destinationNewFolder,
                                 UserName = userID.Name,
 
-                                fileExtention = FileEx,
+                                fileExtension = FileEx,
                             };
                             // A mailbox with no folder picked is backed up whole, in a selective job too.
-                            await UserDrive(m, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
+                            await UserDrive(mapping, objLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup && FindMail.Any(x => x.Id == userID.Id && !string.IsNullOrEmpty(x.Paths) && x.isSelected), FindMail);
                                 // History and the non-final progress record are written only after
                                 // the export call returns, so a user whose export throws gets no
                                 // history entry.
                                 m_HistorySave.Add(initialStatus);
-                            objMappingService.UpdateStatus(m_jobId, m.UserId, TypeEnum.Mail, StatusEnum.Pending);
+                            objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Pending);
                             fileProgressStatusService.Write(initialStatus, false);
                         }
                         catch (Exception ex)
@@ -223,8 +223,7 @@ namespace LorraVia
                         {
                             try
                             {
-                                XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-                                m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobId);
+                                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobId);
 
                                 // The job status is read again after every user, so a stop request
                                 // made while a task was running turns that user's result into an
@@ -366,7 +365,7 @@ namespace LorraVia
         /// </summary>
         public void MailSelective(Job objJob, LogGenerator ObjLogger)
         {
-            var distinationFolder = objJob.DestinationPath;
+            var destinationFolder = objJob.DestinationPath;
             List<Task> tasks = new List<Task>();
 
             for (int i = 0; i < objJob.MailBoxUsersList.Count(); i++)
@@ -438,7 +437,7 @@ namespace LorraVia
                 MigrationHistoryService m_HistorySave = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail);
 
                 // This second history instance is not passed on to any call below.
-                MigrationHistoryService m_HistorySaveselct = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail, "");
+                MigrationHistoryService m_HistorySaveSelective = new MigrationHistoryService(m_jobId, objJob.SessionId, TypeEnum.Mail, "");
 
                 var task = Task.Run(async () =>
                 {
@@ -446,18 +445,18 @@ namespace LorraVia
                     try
                     {
                         m_SemaphoreForUsersControl.WaitOne();
-                        User m = new User
+                        User mapping = new User
                         {
                             UserId = userID.Id,
-                            Onedesinationpath = distinationFolder,
+                            DestinationPath = destinationFolder,
                             UserName = userID.Name,
 
-                            fileExtention = ".pst"
+                            fileExtension = ".pst"
                         };
 
-                        await SelectUserDrive(m, ObjLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, objJob.MailBoxSelect);
+                        await SelectUserDrive(mapping, ObjLogger, initialStatus, m_HistorySave, objJob.MailselectiveBackup, objJob.MailBoxSelect);
                         m_HistorySave.Add( initialStatus);
-                        objMappingService.UpdateStatus(m_jobId, m.UserId, TypeEnum.Mail, StatusEnum.Pending);
+                        objMappingService.UpdateStatus(m_jobId, mapping.UserId, TypeEnum.Mail, StatusEnum.Pending);
                         fileProgressStatusService.Write(initialStatus, false);
                     }
                     catch (Exception ex)
@@ -469,8 +468,7 @@ namespace LorraVia
                     {
                         try
                         {
-                            XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-                            m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobId);
+                            m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobId);
 
 
                             if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
@@ -531,12 +529,12 @@ namespace LorraVia
             }
             }
 
-        public async Task SelectUserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxLis)
+        public async Task SelectUserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
 
             // Only PST is handled for selective backups; any other extension does nothing.
             // SaveMessage is not awaited, so this method completes as soon as that call returns.
-            if (UserID.fileExtention == ".pst")
+            if (userInfo.fileExtension == ".pst")
             {
                 // An empty start date means no date range was parsed, so the constructor without
                 // date and incremental arguments is used. The incremental flag is passed only when
@@ -546,18 +544,18 @@ namespace LorraVia
                     IFileExtention fileProcessor = new MailPST(new TokkenHandler(
                     m_SrcCred.TenantId,
                     m_SrcCred.ClientId,
-                    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis);
+                    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                    fileProcessor.SaveMessage(UserID, logger);
+                    fileProcessor.SaveMessage(userInfo, logger);
                 }
                 else
                 {
                     IFileExtention fileProcessor = new MailPST(new TokkenHandler(
 m_SrcCred.TenantId,
 m_SrcCred.ClientId,
-m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxLis, startDate, enddate, increemntalMail);
+m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                    fileProcessor.SaveMessage(UserID, logger);
+                    fileProcessor.SaveMessage(userInfo, logger);
                 }
             }
 
@@ -568,97 +566,97 @@ m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_Histo
         /// exactly, including the dot and the case; any other value exports nothing without raising
         /// an error. Each exporter gets its own token handler built from the source credentials.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
 
             try
             {
 
 
-                if (UserID.fileExtention == ".pst")
+                if (userInfo.fileExtension == ".pst")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailPST(new TokkenHandler(
                         m_SrcCred.TenantId,
                         m_SrcCred.ClientId,
                         m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention fileProcessor = new MailPST(new TokkenHandler(
    m_SrcCred.TenantId,
    m_SrcCred.ClientId,
-   m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+   m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 
-                if (UserID.fileExtention == ".msg")
+                if (userInfo.fileExtension == ".msg")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailMSG(new TokkenHandler(
                             m_SrcCred.TenantId,
                             m_SrcCred.ClientId,
                             m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention fileProcessor = new MailMSG(new TokkenHandler(
     m_SrcCred.TenantId,
     m_SrcCred.ClientId,
-    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+    m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
-                if (UserID.fileExtention == ".eml")
+                if (userInfo.fileExtension == ".eml")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new MailEml(new TokkenHandler(
                         m_SrcCred.TenantId,
                         m_SrcCred.ClientId,
                         m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention fileProcessor = new MailEml(new TokkenHandler(
                             m_SrcCred.TenantId,
                             m_SrcCred.ClientId,
-                            m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+                            m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 
-                if (UserID.fileExtention == ".pdf")
+                if (userInfo.fileExtension == ".pdf")
                 {
-                    if (startDate == string.Empty && !increemntalMail)
+                    if (startDate == string.Empty && !incrementalMail)
                     {
                         IFileExtention fileProcessor = new mailPDF(new TokkenHandler(
                                       m_SrcCred.TenantId,
                                       m_SrcCred.ClientId,
                                       m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                     else
                     {
                         IFileExtention fileProcessor = new mailPDF(new TokkenHandler(
                            m_SrcCred.TenantId,
                            m_SrcCred.ClientId,
-                           m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, increemntalMail);
+                           m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, m_jobId, m_HistorySave, selective, fullMailboxList, startDate, enddate, incrementalMail);
 
-                        fileProcessor.SaveMessage(UserID, logger);
+                        fileProcessor.SaveMessage(userInfo, logger);
                     }
                 }
 

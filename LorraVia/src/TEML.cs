@@ -18,11 +18,11 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_objExecutionHandler;
 
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private volatile bool m_stop = false;
         private bool m_selective;
         private HashSet<string> m_visitedFolderIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -31,31 +31,31 @@ namespace LorraVia
         private string Startdate = string.Empty;
         public TEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
                               FileProgressStatus initialStatus, string Jobid,
-                              MigrationHistoryService m_HistorySave,
+                              MigrationHistoryService historySave,
                               bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
         public TEML(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
                               FileProgressStatus initialStatus, string Jobid,
-                              MigrationHistoryService m_HistorySave,
+                              MigrationHistoryService historySave,
                               bool selective, List<Items> selectivelist,
                               string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -66,15 +66,14 @@ namespace LorraVia
         /// async void means callers cannot await this method or observe its exceptions. Everything
         /// is caught here, and the progress file is always written in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
-                XmlExecutionStatusService objService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(objService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string error = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // Stop check before any operation
                 if (m_stop || CheckUserStopStatus(user, logger))
@@ -87,19 +86,19 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = UserID.fileExtention;
-                // Tasks are stored under: Onedesinationpath\UserName\TasksBackup\<task items/folders>
+                string fileEx = userInfo.fileExtension;
+                // Tasks are stored under: DestinationPath\UserName\TasksBackup\<task items/folders>
                 string savePath = System.IO.Path.Combine(
-                UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
-                // ✅ Selective backup
+                // Selective backup
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, savePath, logger);
+                    await selectiveMailBoxPst(userInfo, savePath, logger);
                     return;
                 }
 
-                // ✅ FULL TaskDrive backup (recursive) using direct Get Tasks API
+                // Full TaskDrive backup (recursive) using direct Get Tasks API
                 m_visitedFolderIds.Clear();
 
                 // m_CExeHandler is never assigned in this class, so it is passed as null. The
@@ -134,7 +133,7 @@ namespace LorraVia
             }
             finally
             {
-                try { fileProgressStatusService.Write(m_fileprogresssataus, true); } catch { }
+                try { fileProgressStatusService.Write(m_fileProgressStatus, true); } catch { }
             }
         }
         public async Task ProcessTaskDriveItems(List<GraphTaskFolder> rootFolders, string token, string user, string SaveFolder, string fileEx, LogGenerator logger)
@@ -146,7 +145,7 @@ namespace LorraVia
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 // The visited set is cleared here as well as in SaveMessage, so each call to this
                 // method starts from an empty set.
                 m_visitedFolderIds.Clear();
@@ -170,7 +169,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
         private async Task ProcessTaskFolderRecursive(GraphTaskFolder folder, string parentFolderPath, string user, LogGenerator logger)
@@ -185,7 +184,7 @@ namespace LorraVia
                 if (!m_visitedFolderIds.Add(folder.id))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Save tasks of THIS folder into parentFolderPath.
                 // If the folder itself has a displayName, create a sub-directory.
@@ -270,7 +269,7 @@ namespace LorraVia
                     return;
                 }
 
-                // 7. Date Filtering Fallback
+                // Date Filtering Fallback
                 if (taskItems != null && taskItems.Count > 0 && !string.IsNullOrWhiteSpace(Startdate) && !string.IsNullOrWhiteSpace(Enddate))
                 {
                     try
@@ -315,10 +314,10 @@ namespace LorraVia
                     }
                 }
 
-                // 8. Write .eml immediately to disk
+                // Write .eml immediately to disk
                 if (fullTasks.Count > 0)
                 {
-                    await SaveTasksToMsgFiles(fullTasks, targetFolderPath, user, logger);
+                    await SaveTasksToEmlFiles(fullTasks, targetFolderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -326,12 +325,12 @@ namespace LorraVia
                 logger?.WriteLog("[Direct Folder Items Error] " + folder.displayName + ": " + ex.Message, 345);
             }
         }
-        private async Task SaveTasksToMsgFiles(List<GraphTaskItem> tasks, string outputFolder,string user, LogGenerator logger)
+        private async Task SaveTasksToEmlFiles(List<GraphTaskItem> tasks, string outputFolder,string user, LogGenerator logger)
         {
             int processedCount = 0;
             // FileSize holds the task count of the current folder, not a byte size. UploadedBytes
             // below holds the running count within that folder.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -352,38 +351,38 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     // With demo on, at most 100 tasks per folder are written. processedCount is
                     // incremented before this check, so the 101st task triggers the break and is
                     // not saved. The count is kept per call, so the cap applies to each folder
                     // separately, not to the whole user.
                     if (m_demo && processedCount > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = processedCount.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = processedCount.ToString();
                     }
                     catch { }
 
-                    // 9. Set properties on MapiTask object: Subject (task.title), Body (body.content), StartDate/DueDate (start/dueDateTime)
-                    MapiTask task2 = new MapiTask();
-                    task2.MessageClass = ("IPM.Task");
-                    task2.Subject = (task.title ?? "");
-                    task2.Body = (task.body?.Content ?? "");
+                    // Set properties on MapiTask object: Subject (task.title), Body (body.content), StartDate/DueDate (start/dueDateTime)
+                    MapiTask mapiTask = new MapiTask();
+                    mapiTask.MessageClass = ("IPM.Task");
+                    mapiTask.Subject = (task.title ?? "");
+                    mapiTask.Body = (task.body?.Content ?? "");
                     if (!string.IsNullOrEmpty(task.importance))
                     {
                         if (task.importance.Equals("high", StringComparison.OrdinalIgnoreCase))
-                            task2.AcceptanceState = MapiTaskAcceptanceState.Accepted;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.Accepted;
                         else if (task.importance.Equals("low", StringComparison.OrdinalIgnoreCase))
-                            task2.AcceptanceState = MapiTaskAcceptanceState.Declined;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.Declined;
                         else
-                            task2.AcceptanceState = MapiTaskAcceptanceState.NotAssigned;
+                            mapiTask.AcceptanceState = MapiTaskAcceptanceState.NotAssigned;
                     }
 
                     // Map Task Status and Percent Complete
@@ -391,58 +390,58 @@ namespace LorraVia
                     {
                         if (task.status.Equals("completed", StringComparison.OrdinalIgnoreCase))
                         {
-                            task2.PercentComplete = 100;
-                            task2.Status = MapiTaskStatus.Complete;
+                            mapiTask.PercentComplete = 100;
+                            mapiTask.Status = MapiTaskStatus.Complete;
                             if (task.completedDateTime != null)
                             {
                                 DateTime parsedTime = task.completedDateTime.DateTime;
                                 // Unspecified kind keeps the wall-clock value as the service gave
                                 // it, with no local or UTC conversion applied when saving. The
                                 // same applies to the start and due dates.
-                                task2.DateCompleted = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                                mapiTask.DateCompleted = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                             }
                         }
                         else if (task.status.Equals("inProgress", StringComparison.OrdinalIgnoreCase))
                         {
                             // The service reports only a status and no percentage, so in progress
                             // is recorded as a fixed 50.
-                            task2.PercentComplete = 50;
-                            task2.Status = MapiTaskStatus.InProgress;
+                            mapiTask.PercentComplete = 50;
+                            mapiTask.Status = MapiTaskStatus.InProgress;
                         }
                         else
                         {
-                            task2.PercentComplete = 0;
-                            task2.Status = MapiTaskStatus.NotStarted;
+                            mapiTask.PercentComplete = 0;
+                            mapiTask.Status = MapiTaskStatus.NotStarted;
                         }
                     }
 
                     if (task.startDateTime != null)
                     {
                         DateTime parsedTime = task.startDateTime.DateTime;
-                        task2.StartDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                        mapiTask.StartDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                     }
 
                     if (task.dueDateTime != null)
                     {
                         DateTime parsedTime = task.dueDateTime.DateTime;
-                        task2.DueDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
+                        mapiTask.DueDate = DateTime.SpecifyKind(parsedTime, DateTimeKind.Unspecified);
                     }
 
-                    // 10. Disable the reminder and give it a valid time
-                    task2.ReminderSet = false;
+                    // Disable the reminder and give it a valid time
+                    mapiTask.ReminderSet = false;
                     // StartDate stays at MinValue when the task has no start. In that case the
                     // reminder time falls back to the current time, so it is never left at
                     // MinValue even though the reminder is off.
-                    if (task2.StartDate != DateTime.MinValue)
+                    if (mapiTask.StartDate != DateTime.MinValue)
                     {
-                        task2.ReminderTime = task2.StartDate;
+                        mapiTask.ReminderTime = mapiTask.StartDate;
                     }
                     else
                     {
-                        task2.ReminderTime = DateTime.Now;
+                        mapiTask.ReminderTime = DateTime.Now;
                     }
 
-                    // 11. Save each task into an individual EML file (prefix: counter + filename)
+                    // Save each task into an individual EML file (prefix: counter + filename)
                     string rawTitle = !string.IsNullOrWhiteSpace(task.title) ? task.title : $"TaskItem_{processedCount}";
                     string safeTitle = SanitizeFileName(rawTitle);
                     // processedCount prefixes each name so that tasks with the same title in one
@@ -460,13 +459,13 @@ namespace LorraVia
                         duplicateIndex++;
                     }
 
-                    // 12. Save MSG into stream and construct .eml file (MIME format)
+                    // Save MSG into stream and construct .eml file (MIME format)
                     using (var msgStream = new System.IO.MemoryStream())
                     {
                         // The task is first written as MSG into memory and then reloaded as a
                         // MailMessage. MapiTask is saved here only in MSG form, and the reload is
                         // what allows the output to be written as EML.
-                        task2.Save(msgStream, TaskSaveFormat.Msg);
+                        mapiTask.Save(msgStream, TaskSaveFormat.Msg);
                         // Rewind the stream, or Load would start reading at the end of the data
                         // just written.
                         msgStream.Position = 0;
@@ -489,8 +488,8 @@ namespace LorraVia
                 {
                     // Progress and history are recorded once per task, including tasks that failed
                     // to save.
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -514,38 +513,38 @@ namespace LorraVia
             return name;
         }
 
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
                 if (!System.IO.Directory.Exists(SaveFolder))
                     System.IO.Directory.CreateDirectory(SaveFolder);
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Only entries that belong to this user, are selected and have a path are used.
                 // Where has already produced a list, so the null check never fails.
                 var filteredList = selectivelist.Where(x => x.Id == user && !string.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
                 if (filteredList != null)
                 {
-                    foreach (var foldersToinclude in filteredList)
+                    foreach (var selectedFolder in filteredList)
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
                         // Every entry's Id is the user id, so entries are told apart by their
                         // folderId. The recursive walk marks that folderId visited, and a "Tasks"
                         // entry is marked below, so a list selected twice is saved once.
-                        if (string.IsNullOrEmpty(foldersToinclude.folderId) || m_visitedFolderIds.Contains(foldersToinclude.folderId))
+                        if (string.IsNullOrEmpty(selectedFolder.folderId) || m_visitedFolderIds.Contains(selectedFolder.folderId))
                             continue;
 
-                        var folder = new GraphTaskFolder { id = foldersToinclude.folderId, displayName = foldersToinclude.Name };
+                        var folder = new GraphTaskFolder { id = selectedFolder.folderId, displayName = selectedFolder.Name };
 
                         string currentPath = SaveFolder;
-                        if (!string.IsNullOrWhiteSpace(foldersToinclude.Name))
+                        if (!string.IsNullOrWhiteSpace(selectedFolder.Name))
                         {
-                            currentPath = System.IO.Path.Combine(SaveFolder, SanitizeFileName(foldersToinclude.Name));
+                            currentPath = System.IO.Path.Combine(SaveFolder, SanitizeFileName(selectedFolder.Name));
                         }
 
                         if (!System.IO.Directory.Exists(currentPath))
@@ -554,9 +553,9 @@ namespace LorraVia
                         // A folder named "Tasks" has its own items saved in its directory, and
                         // each subfolder gets its own subdirectory. Any other name goes through
                         // the recursive walk, which creates the named directory itself.
-                        if (foldersToinclude.Name != null && foldersToinclude.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
+                        if (selectedFolder.Name != null && selectedFolder.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                         {
-                            m_visitedFolderIds.Add(foldersToinclude.folderId);
+                            m_visitedFolderIds.Add(selectedFolder.folderId);
                             // Save tasks items of this folder directly without making sub-folder
                             await ProcessTaskFolderItemsDirect(folder, currentPath, user, logger);
 
@@ -564,7 +563,7 @@ namespace LorraVia
                             string error = "";
                             var taskApi = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler);
 
-                            var subFolders = taskApi.GetTaskFolders(user, foldersToinclude.folderId, ref error);
+                            var subFolders = taskApi.GetTaskFolders(user, selectedFolder.folderId, ref error);
                             if (subFolders != null && subFolders.Count > 0)
                             {
                                 foreach (var sub in subFolders)
@@ -607,8 +606,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 636);
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.User, StatusEnum.Stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -24,12 +24,12 @@ namespace LorraVia
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
 
         private volatile bool m_stop;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
 
         private bool m_demo;
 
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
 
         private bool m_selective;
 
@@ -43,29 +43,29 @@ namespace LorraVia
         private string Startdate = string.Empty;
 
         public TMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave,
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave,
             bool selective, List<Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
 
         public TMSG(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave,
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave,
             bool selective, List<Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -76,15 +76,14 @@ namespace LorraVia
         /// This method is async void, so callers cannot await it or catch its errors; everything it
         /// throws is logged here, and the finally block writes progress at the end.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
-                var statusService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, m_jobid);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string ErrorMessage = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // The stop check runs before the token request so a job that is already stopped
                 // makes no service calls.
@@ -99,15 +98,15 @@ namespace LorraVia
                     return;
                 }
 
-                string extension = UserID.fileExtention;
-                string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                string extension = userInfo.fileExtension;
+                string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE BACKUP LOGIC - Use selectiveMailBoxPst
                 if (m_selective)
                 {
                     // In selective mode only the chosen folders are saved, so the full folder walk
                     // below is skipped.
-                    await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                    await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                     return; // Exit after selective backup only
                 }
 
@@ -150,7 +149,7 @@ namespace LorraVia
             {
                 // Progress is written on every exit path, including an early return on a token
                 // error or a stop.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -169,7 +168,7 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                     // The visited set is cleared here as well as in SaveMessage, so each call to
                     // this method starts with no folders marked as seen.
                     m_visitedFolderIds.Clear();
@@ -194,7 +193,7 @@ namespace LorraVia
                 }
                 finally
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
                 }
             }
             catch (Exception ex)
@@ -218,7 +217,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // If the folder has no name, it acts effectively as root
                 if (string.IsNullOrWhiteSpace(folder.displayName))
@@ -370,7 +369,7 @@ namespace LorraVia
             int itemno = 0;
             // FileSize holds the task count for this folder and UploadedBytes holds the item
             // number, so progress is shown per folder and not in bytes.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -394,22 +393,22 @@ namespace LorraVia
 
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     // itemno counts from 1 inside this call only, so in demo mode each folder
                     // saves at most 100 tasks; the 101st item writes progress, records history and
                     // ends the loop.
                     if (m_demo && itemno > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = itemno.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = itemno.ToString();
                     }
                     catch { }
 
@@ -523,8 +522,8 @@ namespace LorraVia
                 {
                     // Progress and history are recorded after every item, whether or not its save
                     // succeeded.
-                    fileProgressStatusService.Write(m_fileprogresssataus);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -551,30 +550,30 @@ namespace LorraVia
         }
 
         // Selective backup of task folders
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             try
             {
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
 
-                if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Filter selected items of this user
-                var askFolders = selectivelist.Where(db =>
-                    db.Id == UserID.UserId &&
-                    !string.IsNullOrEmpty(db.Paths) &&
-                    db.isSelected).ToList();
+                var selectedFolders = selectivelist.Where(x =>
+                    x.Id == userInfo.UserId &&
+                    !string.IsNullOrEmpty(x.Paths) &&
+                    x.isSelected).ToList();
 
-                if (askFolders == null)
+                if (selectedFolders == null)
                     return;
 
-                foreach (var item in askFolders)
+                foreach (var item in selectedFolders)
                 {
-                    if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                    if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                         return;
 
                     // Every entry's Id is the user id, so the visited set is keyed on the
@@ -603,17 +602,17 @@ namespace LorraVia
                     if (item.Name != null && item.Name.Equals("Tasks", StringComparison.OrdinalIgnoreCase))
                     {
                         m_visitedFolderIds.Add(item.folderId);
-                        await ProcessTaskFolderItemsDirect(targetFolder, targetLocalPath, UserID.UserId, logger);
+                        await ProcessTaskFolderItemsDirect(targetFolder, targetLocalPath, userInfo.UserId, logger);
 
                         // Recursive children handling
                         var children = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler)
-                            .GetTaskFolders(UserID.UserId, item.folderId, ref apiError);
+                            .GetTaskFolders(userInfo.UserId, item.folderId, ref apiError);
 
                         if (children != null && children.Count > 0)
                         {
                             foreach (var child in children)
                             {
-                                if (m_stop || CheckUserStopStatus(UserID.UserId, logger))
+                                if (m_stop || CheckUserStopStatus(userInfo.UserId, logger))
                                     return;
 
                                 if (string.IsNullOrEmpty(child.Id) || m_visitedFolderIds.Contains(child.Id))
@@ -625,13 +624,13 @@ namespace LorraVia
                                     displayName = child.DisplayName
                                 };
 
-                                await ProcessTaskFolderRecursive(childFolder, targetLocalPath, UserID.UserId, logger);
+                                await ProcessTaskFolderRecursive(childFolder, targetLocalPath, userInfo.UserId, logger);
                             }
                         }
                     }
                     else
                     {
-                        await ProcessTaskFolderRecursive(targetFolder, SaveFolder, UserID.UserId, logger);
+                        await ProcessTaskFolderRecursive(targetFolder, SaveFolder, userInfo.UserId, logger);
                     }
                 }
             }
@@ -662,8 +661,8 @@ namespace LorraVia
                     // m_stop is set first and later calls return early.
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.TSK, StatusEnum.UserStopped, "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus);
 
                     return true;
                 }

@@ -21,10 +21,10 @@ namespace LorraVia
         private CExecutionHandlerForBackend m_CExeHandler;
         private CExecutionHandlerForBackend m_objExecutionHandler;
         private volatile bool m_stop;
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private bool m_selective;
         public List<CommonAPI.Items> selectivelist;
 
@@ -38,25 +38,25 @@ namespace LorraVia
         private string Startdate = string.Empty;
 
         // ---------- CONSTRUCTOR & VARIABLES ----------
-        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist)
+        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
-        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<CommonAPI.Items> selectivelist, string startdate, string enddate)
+        public TPDF(TokkenHandler tokenHandler, LogGenerator logger, bool is_Bool, FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<CommonAPI.Items> selectivelist, string startdate, string enddate)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             m_jobid = Jobid;
-            vm_HistorySave = m_HistorySave;
+            m_HistorySave = historySave;
             Enddate = enddate;
             Startdate = startdate;
             m_selective = selective;
@@ -64,7 +64,7 @@ namespace LorraVia
         }
 
         // ---------- MAIN ENTRY POINT ----------
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
@@ -72,27 +72,27 @@ namespace LorraVia
                 // CheckUserStopStatus reads the job status through it.
                 m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
                 string errMsg = "";
-                string Username = UserID.UserId;
+                string user = userInfo.UserId;
 
                 // Check stop before starting
-                if (m_stop || CheckUserStopStatus(Username, logger)) return;
+                if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 // This token is only passed along and is not used. Each TaskOperations call
                 // fetches what it needs through the token handler.
-                string rfsttoken = m_objTokenHandler.GetToken(ref errMsg);
+                string token = m_objTokenHandler.GetToken(ref errMsg);
                 if (!string.IsNullOrEmpty(errMsg))
                 {
                     logger.WriteLog("[Error]: " + errMsg, 80, "SaveMessage");
                     return;
                 }
 
-                string fileExtention = UserID.fileExtention;
-                string SaveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "", "TasksBackup");
+                string fileExtension = userInfo.fileExtension;
+                string SaveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "", "TasksBackup");
 
                 // SELECTIVE MODE
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, SaveFolder, logger);
+                    await selectiveMailBoxPst(userInfo, SaveFolder, logger);
                     return;
                 }
 
@@ -100,7 +100,7 @@ namespace LorraVia
                 m_visitedFolderIds.Clear();
 
                 // Get ALL folders under root
-                List<FolderInfo> rootApiFolders = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler).GetTaskFolders(Username, "", ref errMsg);
+                List<FolderInfo> rootApiFolders = new TaskOperations(logger, m_objTokenHandler, m_CExeHandler).GetTaskFolders(user, "", ref errMsg);
 
                 if (!string.IsNullOrEmpty(errMsg))
                 {
@@ -108,7 +108,7 @@ namespace LorraVia
                     return;
                 }
 
-                if (m_stop || CheckUserStopStatus(Username, logger)) return;
+                if (m_stop || CheckUserStopStatus(user, logger)) return;
 
                 List<GraphTaskFolder> rootFolders = new List<GraphTaskFolder>();
 
@@ -124,7 +124,7 @@ namespace LorraVia
                     }
                 }
 
-                await ProcessTaskDriveItems(rootFolders, rfsttoken, Username, SaveFolder, fileExtention, logger);
+                await ProcessTaskDriveItems(rootFolders, token, user, SaveFolder, fileExtension, logger);
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -148,7 +148,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // The visited set is cleared again here, so a direct call that skips SaveMessage
                 // still starts fresh.
@@ -176,7 +176,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -196,16 +196,16 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                // 1. ROOT FOLDER TASK ITEMS (Directly in parentFolderPath, no nesting creation)
+                // Root folder task items (directly in parentFolderPath, no nesting creation)
                 if (string.IsNullOrWhiteSpace(folder.displayName))
                 {
                     await ProcessTaskFolderItemsDirect(folder, parentFolderPath, user, logger);
                     return; // Root folder handled
                 }
 
-                // 2. SUB FOLDER TASK ITEMS (Separate directory for each sub folder)
+                // Sub folder task items (separate directory for each sub folder)
                 string subFolderName = folder.displayName.Trim();
                 string thisFolderPath = Path.Combine(parentFolderPath, SanitizeFileName(subFolderName));
                 if (!Directory.Exists(thisFolderPath)) Directory.CreateDirectory(thisFolderPath);
@@ -310,7 +310,7 @@ namespace LorraVia
 
                 if (graphTasks.Count > 0)
                 {
-                    await SaveTasksToMsgFiles(graphTasks, targetFolderPath, user, logger);
+                    await SaveTasksToPdfFiles(graphTasks, targetFolderPath, user, logger);
                 }
             }
             catch (Exception ex)
@@ -322,12 +322,12 @@ namespace LorraVia
         // ---------------------------------------------------------------------------------
         // TASK ITEMS SAVER
         // ---------------------------------------------------------------------------------
-        private async Task SaveTasksToMsgFiles(List<GraphTaskItem> tasks, string outputFolder, string user, LogGenerator logger)
+        private async Task SaveTasksToPdfFiles(List<GraphTaskItem> tasks, string outputFolder, string user, LogGenerator logger)
         {
             int count = 0;
             // FileSize holds the number of tasks in this list, and UploadedBytes below holds the
             // current position within it. They are counts, not byte sizes.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
 
             try
             {
@@ -349,22 +349,22 @@ namespace LorraVia
                 count++;
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, true);
+                    fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                     // In demo mode a call stops after 100 tasks. The check runs after the
                     // increment, so the 101st task records a final history entry and then breaks
                     // without being saved. The cap counts per list, not per user.
                     if (m_demo && count > 100)
                     {
-                        fileProgressStatusService.Write(m_fileprogresssataus, false);
-                        vm_HistorySave.Add(m_fileprogresssataus);
+                        fileProgressStatusService.Write(m_fileProgressStatus, false);
+                        m_HistorySave.Add(m_fileProgressStatus);
                         break;
                     }
 
                     try
                     {
-                        m_fileprogresssataus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
-                        m_fileprogresssataus.UploadedBytes = count.ToString();
+                        m_fileProgressStatus.SourcePath = !string.IsNullOrEmpty(task.title) ? task.title : "TaskItem";
+                        m_fileProgressStatus.UploadedBytes = count.ToString();
                     }
                     catch { }
 
@@ -494,8 +494,8 @@ namespace LorraVia
                 // failed. The same progress object is added each time.
                 try
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    m_HistorySave.Add(m_fileProgressStatus);
                 }
                 catch { }
             }
@@ -521,10 +521,10 @@ namespace LorraVia
         // ---------------------------------------------------------------------------------
         // SELECTIVE MIGRATION
         // ---------------------------------------------------------------------------------
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
             string errMsg = "";
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
 
             try
             {
@@ -535,7 +535,7 @@ namespace LorraVia
 
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // Only entries for this user that have a path and are marked selected are
                 // processed. The list is copied with ToList before the loop, so changes to the
@@ -629,8 +629,8 @@ namespace LorraVia
                     // The stop is recorded against this user's mapping and progress only once,
                     // because later calls return early on m_stop.
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.tasks, StatusEnum.stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
                     return true;
                 }
             }

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
-using Applystock = Aspose.Email.Mapi;
 using FolderInfo = Aspose.Email.Storage.Pst.FolderInfo;
 using CommonAPI;
 using LocalOprations;
@@ -29,10 +28,10 @@ namespace LorraVia
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
         private volatile bool m_stop;
         private XmlFileProgressService fileProgressStatusService = new XmlFileProgressService();
-        private FileProgressStatus m_fileprogresssataus;
+        private FileProgressStatus m_fileProgressStatus;
         private bool m_demo;
         public string m_jobid;
-        private MigrationHistoryService vm_HistorySave;
+        private MigrationHistoryService m_HistorySave;
         private XmlExecutionStatusService xmlService = new XmlExecutionStatusService();
 
         private HashSet<string> m_visitedFolderIds =
@@ -44,15 +43,15 @@ namespace LorraVia
         public TPST(
             TokkenHandler tokenHandler,
             LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid,MigrationHistoryService m_HistorySave,bool selective,List<Items>selectivelist
+            FileProgressStatus initialStatus, string Jobid,MigrationHistoryService historySave,bool selective,List<Items>selectivelist
         )
         {
             m_objTokenHandler = tokenHandler;
             m_demo = is_Bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            this.vm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             m_selective = selective;
             this.selectivelist = selectivelist;
         }
@@ -63,15 +62,15 @@ namespace LorraVia
         public TPST(
             TokkenHandler tokenHandler,
             LogGenerator logger, bool is_Bool,
-            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> selectivelist, string startdate, string enddate
+            FileProgressStatus initialStatus, string Jobid, MigrationHistoryService historySave, bool selective, List<Items> selectivelist, string startdate, string enddate
         )
         {
             this.m_objTokenHandler = tokenHandler;
             this.m_demo = is_Bool;
-            this.m_fileprogresssataus = initialStatus;
+            this.m_fileProgressStatus = initialStatus;
             this.m_objLogger = logger;
             this.m_jobid = Jobid;
-            this.vm_HistorySave = m_HistorySave;
+            this.m_HistorySave = historySave;
             this.Enddate = enddate;
             this.Startdate = startdate;
             m_selective = selective;
@@ -91,19 +90,18 @@ namespace LorraVia
         /// async void: callers cannot await this method or observe its exceptions. Everything is
         /// therefore caught and logged here, and progress is written in finally.
         /// </summary>
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             try
             {
-                // ✅ Create execution handler for Backend job
-                XmlExecutionStatusService xmlExecutionService = new XmlExecutionStatusService();
+                // Create execution handler for Backend job
                 m_objExecutionHandler =
-                    new CExecutionHandlerForBackend(xmlExecutionService, m_jobid);
+                    new CExecutionHandlerForBackend(new XmlExecutionStatusService(), m_jobid);
 
                 string errorStr = "";
-                string user = UserID.UserId;
+                string user = userInfo.UserId;
 
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
@@ -116,23 +114,23 @@ namespace LorraVia
                     return;
                 }
 
-                string fileEx = UserID.fileExtention;
+                string fileEx = userInfo.fileExtension;
                 string saveFolderBase = System.IO.Path.Combine(
-                    UserID.Onedesinationpath,
-                    UserID.UserName ?? ""
+                    userInfo.DestinationPath,
+                    userInfo.UserName ?? ""
                 );
 
 
-                // ✅ Selective → PST with selected Task folders
+                // Selective → PST with selected Task folders
                 if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, saveFolderBase, logger);
+                    await selectiveMailBoxPst(userInfo, saveFolderBase, logger);
                     return;
                 }
 
-                // 🔥 Clear folder cache for this user run (prevents cache leaks across iterations)
+                // Clear folder cache for this user run (prevents cache leaks across iterations)
                 m_visitedFolderIds.Clear();
-                // ✅ Get Task Folder list from Graph
+                // Get Task Folder list from Graph
                 string folderErrorStr = "";
 
                 List<MOCommunicator.FolderInfo> rootFoldersRaw =
@@ -146,7 +144,7 @@ namespace LorraVia
                     return;
                 }
 
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
@@ -164,7 +162,7 @@ namespace LorraVia
                     }
                 }
 
-                // 🔥 Save Tasks into SINGLE PST (TaskBackup.pst) – PST root contains the Task folders
+                // Save Tasks into single PST (TaskBackup.pst) – PST root contains the Task folders
                 await ProcessTaskDriveItems(
                     rootFolders,
                     token,
@@ -184,7 +182,7 @@ namespace LorraVia
             {
                 // Progress is written on every exit, including the early returns and the selective
                 // path.
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -203,13 +201,13 @@ namespace LorraVia
             if (!System.IO.Directory.Exists(SaveFolder))
                 System.IO.Directory.CreateDirectory(SaveFolder);
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string pstFilePath = System.IO.Path.Combine(
                     SaveFolder,
@@ -243,7 +241,7 @@ namespace LorraVia
                         logger?.WriteLog("[PST Display Name Error]: " + ex.Message, 168, "ProcessTaskDriveItems");
                     }
 
-                    // 🔥 Clear folder visited cache once per user run
+                    // Clear folder visited cache once per user run
                     m_visitedFolderIds.Clear();
 
                     // Top Task folders are created DIRECTLY under PST root
@@ -276,7 +274,7 @@ namespace LorraVia
             }
             finally
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
             }
         }
 
@@ -301,7 +299,7 @@ namespace LorraVia
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // A blank display name falls back to a fixed name. All unnamed folders at this
                 // level then share, and merge into, that one PST folder.
@@ -371,17 +369,17 @@ namespace LorraVia
             if (folder == null || string.IsNullOrEmpty(folder.id) || pstParentFolder == null)
                 return;
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
-            // 🔥 DUPLICATE PROTECTION
+            // Duplicate protection
             if (!m_visitedFolderIds.Add(folder.id))
                 return;
 
             try
             {
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 string folderName = string.IsNullOrWhiteSpace(folder.displayName)
                     ? "SubTaskFolder"
@@ -389,7 +387,7 @@ namespace LorraVia
 
                 FolderInfo pstFolder = null;
 
-                // 🔥 CHECK IF ALREADY EXISTS
+                // Check if already exists
                 foreach (var f in pstParentFolder.GetSubFolders())
                 {
                     if (f.DisplayName.Equals(folderName, StringComparison.OrdinalIgnoreCase))
@@ -417,18 +415,18 @@ namespace LorraVia
                     }
                 }
 
-                // ✅ Save items into this folder
+                // Save items into this folder
                 await ProcessTaskFolderItemsDirect(
                     folder,
                     pstFolder,
                     user,
                     logger);
 
-                // 🔥 STOP CHECK BEFORE CHILD FOLDERS
+                // Stop check before child folders
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
-                // ✅ GET CHILD FOLDERS
+                // Get child folders
                 string childError = "";
 
                 // A child-folder fetch error is silently ignored. The current folder's own items
@@ -443,7 +441,7 @@ namespace LorraVia
                 if (childFoldersRaw == null || childFoldersRaw.Count == 0)
                     return;
 
-                // 🔥 RECURSIVE PROCESSING
+                // Recursive processing
                 foreach (var child in childFoldersRaw)
                 {
                     if (m_stop || CheckUserStopStatus(user, logger))
@@ -452,7 +450,7 @@ namespace LorraVia
                     if (child == null || string.IsNullOrEmpty(child.Id))
                         continue;
 
-                    // 🔥 SKIP SAME FOLDER / ALREADY VISITED
+                    // Skip same folder / already visited
                     if (child.Id.Equals(folder.id, StringComparison.OrdinalIgnoreCase) ||
                         m_visitedFolderIds.Contains(child.Id))
                         continue;
@@ -491,7 +489,7 @@ namespace LorraVia
             if (folder == null || string.IsNullOrEmpty(folder.id) || targetPstFolder == null)
                 return;
 
-            // 🔥 STOP CHECK
+            // Stop check
             if (m_stop || CheckUserStopStatus(user, logger))
                 return;
 
@@ -573,7 +571,7 @@ namespace LorraVia
 
                 foreach (var task in tasks)
                 {
-                    // 🔥 STOP CHECK DURING DETAIL FETCH
+                    // Stop check during detail fetch
                     if (m_stop || CheckUserStopStatus(user, logger))
                         return;
 
@@ -625,7 +623,7 @@ namespace LorraVia
 
             // FileSize holds the number of tasks in the current folder, not a byte count. It is
             // overwritten for each folder saved.
-            m_fileprogresssataus.FileSize = tasks.Count.ToString();
+            m_fileProgressStatus.FileSize = tasks.Count.ToString();
             if (targetPstFolder != null && targetPstFolder.ContainerClass != "IPF.Task")
             {
                 try { targetPstFolder.ChangeContainerClass("IPF.Task"); }
@@ -634,19 +632,19 @@ namespace LorraVia
 
             foreach (var task in tasks)
             {
-                // 🔥 STOP CHECK
+                // Stop check
                 if (m_stop || CheckUserStopStatus(user, logger))
                     break;
 
                 tasksProcessed++;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 // ✅ DEMO LIMIT
                 if (m_demo && tasksProcessed > 100)
                 {
-                    fileProgressStatusService.Write(m_fileprogresssataus, false);
-                    vm_HistorySave.Add(m_fileprogresssataus);
+                    fileProgressStatusService.Write(m_fileProgressStatus, false);
+                    m_HistorySave.Add(m_fileProgressStatus);
                     break;
                 }
 
@@ -654,20 +652,20 @@ namespace LorraVia
                 {
                     try
                     {
-                        m_fileprogresssataus.SourcePath =
+                        m_fileProgressStatus.SourcePath =
                             !string.IsNullOrEmpty(task.title)
                             ? task.title
                             : "TaskItem";
 
                         // UploadedBytes holds the running task count within this folder, as text.
-                        m_fileprogresssataus.UploadedBytes =
+                        m_fileProgressStatus.UploadedBytes =
                             tasksProcessed.ToString();
                     }
                     catch { }
 
                     // Create Task Item
-                    Applystock.MapiTask item =
-                        new Applystock.MapiTask();
+                    MapiTask item =
+                        new MapiTask();
 
                     // VERY IMPORTANT
                     item.MessageClass = "IPM.Task";
@@ -820,11 +818,11 @@ namespace LorraVia
                     // save failed. Errors here are ignored so that one bad write does not stop the
                     // loop.
                     fileProgressStatusService.Write(
-                        m_fileprogresssataus,
+                        m_fileProgressStatus,
                         false);
 
-                    vm_HistorySave.Add(
-                        m_fileprogresssataus);
+                    m_HistorySave.Add(
+                        m_fileProgressStatus);
                 }
                 catch (Exception)
                 {
@@ -835,9 +833,9 @@ namespace LorraVia
         /// Selective backup – creates a PST only for the selected Task folders,
         /// placed under a "Tasks" folder in the PST root.
         /// </summary>
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             string errorStr = "";
 
             try
@@ -848,7 +846,7 @@ namespace LorraVia
                 if (m_stop || CheckUserStopStatus(user, logger))
                     return;
 
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
                 string pstFilePath = Path.Combine(SaveFolder, "TaskBackup.pst");
 
                 using (PersonalStorage pst = PersonalStorage.Create(pstFilePath, FileFormatVersion.Unicode))
@@ -981,10 +979,10 @@ namespace LorraVia
                         StatusEnum.UserStopped,
                         "stopped by user");
 
-                    m_fileprogresssataus.Status = "User Stopped";
+                    m_fileProgressStatus.Status = "User Stopped";
 
                     fileProgressStatusService.Write(
-                        m_fileprogresssataus,
+                        m_fileProgressStatus,
                         false);
 
                     return true;

@@ -37,17 +37,17 @@ namespace LorraVia
         private MOCommunicator.TokkenHandler m_objTokenHandler;
         private LogGenerator m_objLogger;
         private CExecutionHandlerForBackend m_CExeHandler;
-        private MigrationHistoryService _HistorySave;
+        private MigrationHistoryService m_HistorySave;
 
-        private CommonAPI.FileProgressStatus m_fileprogresssataus;
+        private CommonAPI.FileProgressStatus m_fileProgressStatus;
 
         private bool m_demo;
         private volatile bool m_stop;
         public string m_jobid;
 
         public List<Items> selectivelist;
-        private bool m_seletive;
-        bool inrecemental = false;
+        private bool m_selective;
+        bool m_incremental = false;
         string startDate = string.Empty;
         string enddate = string.Empty;
 
@@ -60,33 +60,33 @@ namespace LorraVia
             bool m_bool,
             FileProgressStatus initialStatus,
             string Jobid,
-            MigrationHistoryService m_HistorySave,
+            MigrationHistoryService historySave,
             bool selective,
             List<Items> fullbackup)
         {
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
         }
 
         public mailPDF(TokkenHandler tokenHandler, LogGenerator logger, bool m_bool, FileProgressStatus initialStatus,
-            string Jobid, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
+            string Jobid, MigrationHistoryService historySave, bool selective, List<Items> fullbackup, string startDate, string endDate, bool incremental)
         {
-            inrecemental = incremental;
+            m_incremental = incremental;
             m_objTokenHandler = tokenHandler;
             m_demo = m_bool;
-            m_fileprogresssataus = initialStatus;
+            m_fileProgressStatus = initialStatus;
             m_objLogger = logger;
             m_jobid = Jobid;
-            _HistorySave = m_HistorySave;
-            m_seletive = selective;
+            m_HistorySave = historySave;
+            m_selective = selective;
             selectivelist = fullbackup;
 
             m_objExecutionHandler = new CExecutionHandlerForBackend(xmlService, m_jobid);
@@ -96,12 +96,12 @@ namespace LorraVia
         // =========================================================================
         // Entry Points
         // =========================================================================
-        public async void SaveMessage(User UserID, LogGenerator logger)
+        public async void SaveMessage(User userInfo, LogGenerator logger)
         {
             string error = "";
             try
             {
-                string userId = UserID.UserId;
+                string userId = userInfo.UserId;
 
                 if (!string.IsNullOrEmpty(error))
                 {
@@ -110,13 +110,13 @@ namespace LorraVia
                 }
 
                 // Backups go to <destination>/<user name>/Mailbackup, created on first use.
-                string EmailSavePath = Path.Combine(UserID.Onedesinationpath, UserID.UserName, "Mailbackup");
+                string EmailSavePath = Path.Combine(userInfo.DestinationPath, userInfo.UserName, "Mailbackup");
                 if (!Directory.Exists(EmailSavePath))
                     Directory.CreateDirectory(EmailSavePath);
 
-                if (m_seletive)
+                if (m_selective)
                 {
-                    await selectiveMailBoxPst(UserID, EmailSavePath, logger);
+                    await selectiveMailBoxPst(userInfo, EmailSavePath, logger);
                 }
                 else
                 {
@@ -128,14 +128,14 @@ namespace LorraVia
                         logger.WriteLog($"[API Error]: {error}", 121, "SaveMessage");
                         return;
                     }
-                    await ProcessFoldersToEml(folders, EmailSavePath, userId, logger);
+                    await ProcessFoldersToPdf(folders, EmailSavePath, userId, logger);
                 }
             }
             catch (Exception ex) { logger.WriteLog($"[SaveMessageAsEml Exception]: {ex.Message}", 130, "SaveMessage"); }
         }
-        public async Task selectiveMailBoxPst(User UserID, string SaveFolder, LogGenerator logger)
+        public async Task selectiveMailBoxPst(User userInfo, string SaveFolder, LogGenerator logger)
         {
-            string user = UserID.UserId;
+            string user = userInfo.UserId;
             // Only selected entries for this user with a non-empty path are processed; an empty
             // list means nothing is saved.
             var itemsToSave = selectivelist.Where(x => x.Id == user && !String.IsNullOrEmpty(x.Paths) && x.isSelected).ToList();
@@ -147,9 +147,9 @@ namespace LorraVia
                 // before each message, so a stop request takes effect without waiting for a whole
                 // folder.
                 if (m_stop || CheckUserStopStatus(user, logger)) break;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
-                m_fileprogresssataus.FileId = item.Name;
-                fileProgressStatusService.Write(m_fileprogresssataus);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
+                m_fileProgressStatus.FileId = item.Name;
+                fileProgressStatusService.Write(m_fileProgressStatus);
 
                 var mails_operations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
 
@@ -208,10 +208,9 @@ namespace LorraVia
                             // In incremental mode a message whose id is already recorded for this
                             // user is skipped before it is counted, so skipped items do not use up
                             // the demo allowance.
-                            if (inrecemental)
+                            if (m_incremental)
                             {
-                                bool check = isEmailAlreayExitst(user, msg.MessageId);
-                                if (check) continue;
+                                if (isEmailAlreadyExists(user, msg.MessageId)) continue;
 
 
                             }
@@ -222,13 +221,13 @@ namespace LorraVia
                             // are still processed.
                             if (m_demo && count > 100)
                             {
-                                m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                fileProgressStatusService.Write(m_fileprogresssataus);
+                                m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                fileProgressStatusService.Write(m_fileProgressStatus);
                                 break;
                             }
 
-                            m_fileprogresssataus.UploadedBytes = count.ToString();
-                            fileProgressStatusService.Write(m_fileprogresssataus);
+                            m_fileProgressStatus.UploadedBytes = count.ToString();
+                            fileProgressStatusService.Write(m_fileProgressStatus);
 
                             var mimeResult = mails_operations.GetMimeContent(user, msg.MessageId, ref error);
                             if (mimeResult?.IsSuccess == true && mimeResult.MimeBytes is not null)
@@ -277,46 +276,46 @@ namespace LorraVia
                     }
                 }
 
-                m_fileprogresssataus.UploadedBytes = count.ToString();
-                fileProgressStatusService.Write(m_fileprogresssataus);
+                m_fileProgressStatus.UploadedBytes = count.ToString();
+                fileProgressStatusService.Write(m_fileProgressStatus);
 
                 var destinationHistory = new CommonAPI.FileProgressStatus
                 {
-                    SourcePath = m_fileprogresssataus.SourcePath,
-                    DestinationPath = m_fileprogresssataus.DestinationPath,
+                    SourcePath = m_fileProgressStatus.SourcePath,
+                    DestinationPath = m_fileProgressStatus.DestinationPath,
                     FileId = item.Name,
-                    FileSize = m_fileprogresssataus.FileSize,
-                    UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                    FileSize = m_fileProgressStatus.FileSize,
+                    UploadedBytes = m_fileProgressStatus.UploadedBytes,
                     Remark = ""
                 };
                 // One history entry is recorded per folder, holding the number of messages counted
                 // there as UploadedBytes.
-                _HistorySave.Add(destinationHistory);
+                m_HistorySave.Add(destinationHistory);
 
                 var childFolders = mails_operations.GetMailFolders(ref error, user, item.folderId);
                 // Child folders are handled by the full-tree routine, so every subfolder under a
                 // selected item is backed up regardless of selection.
                 if (childFolders?.Count > 0)
-                    await ProcessFoldersToEml(childFolders, folderPath, user, logger);
+                    await ProcessFoldersToPdf(childFolders, folderPath, user, logger);
             }
         }
 
-        public async Task ProcessFoldersToEml(List<GraphMailFolder> folders, string parentPath, string user, LogGenerator logger)
+        public async Task ProcessFoldersToPdf(List<GraphMailFolder> folders, string parentPath, string user, LogGenerator logger)
         {
             try
             {
                 if (m_stop || CheckUserStopStatus(user, logger)) return;
-                fileProgressStatusService.Write(m_fileprogresssataus, true);
+                fileProgressStatusService.Write(m_fileProgressStatus, true);
 
                 foreach (var folder in folders)
                 {
                     try
                     {
                         if (m_stop || CheckUserStopStatus(user, logger)) break;
-                        fileProgressStatusService.Write(m_fileprogresssataus, true);
-                        m_fileprogresssataus.FileId = folder.displayName;
-                        m_fileprogresssataus.FileSize = folder.totalItemCount.ToString();
-                        m_fileprogresssataus.UploadedBytes = "0";
+                        fileProgressStatusService.Write(m_fileProgressStatus, true);
+                        m_fileProgressStatus.FileId = folder.displayName;
+                        m_fileProgressStatus.FileSize = folder.totalItemCount.ToString();
+                        m_fileProgressStatus.UploadedBytes = "0";
 
                         string error = "";
                         var mails_operations = new MailOperations(m_objTokenHandler, logger, m_CExeHandler);
@@ -326,8 +325,8 @@ namespace LorraVia
 
 
 
-                        string s = "";
-                        this.SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref s);
+                        string dbError = "";
+                        this.SaveFolderToDatabase(user, folder.displayName, folder.id, folder.displayName, logger, ref dbError);
                         var result = mails_operations.GetMessages(user, folder.id, ref error);
 
 
@@ -384,10 +383,9 @@ namespace LorraVia
                                     // Already recorded messages are skipped before counting, so
                                     // the demo cap and the progress count cover only newly saved
                                     // messages.
-                                    if (inrecemental)
+                                    if (m_incremental)
                                     {
-                                        bool check = isEmailAlreayExitst(user, msg.MessageId);
-                                        if (check) continue;
+                                        if (isEmailAlreadyExists(user, msg.MessageId)) continue;
 
 
                                     }
@@ -397,13 +395,13 @@ namespace LorraVia
                                     // folder, including each child folder.
                                     if (m_demo && count > 100)
                                     {
-                                        m_fileprogresssataus.Remark = "Demo only 100 email par folder";
-                                        fileProgressStatusService.Write(m_fileprogresssataus);
+                                        m_fileProgressStatus.Remark = "Demo only 100 email par folder";
+                                        fileProgressStatusService.Write(m_fileProgressStatus);
                                         break;
                                     }
 
-                                    m_fileprogresssataus.UploadedBytes = count.ToString();
-                                    fileProgressStatusService.Write(m_fileprogresssataus);
+                                    m_fileProgressStatus.UploadedBytes = count.ToString();
+                                    fileProgressStatusService.Write(m_fileProgressStatus);
 
                                     var mimeResult = mails_operations.GetMimeContent(user, msg.MessageId, ref error);
 
@@ -447,7 +445,7 @@ namespace LorraVia
                                             }
 
                                             logger.WriteLog($"Saved Email PDF: {outputPath}", 409, "ProcessFoldersToEml");
-                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mailMessage.Subject, logger, ref s);
+                                            MailPST.SaveEmailItemToDatabase(user, folder.id, msg.MessageId, mailMessage.Subject, logger, ref dbError);
                                         }
                                     }
                                 }
@@ -455,22 +453,22 @@ namespace LorraVia
                             }
                         }
 
-                        m_fileprogresssataus.UploadedBytes = count.ToString();
-                        fileProgressStatusService.Write(m_fileprogresssataus);
+                        m_fileProgressStatus.UploadedBytes = count.ToString();
+                        fileProgressStatusService.Write(m_fileProgressStatus);
 
 
 
 
                         var destinationHistory = new CommonAPI.FileProgressStatus
                         {
-                            SourcePath = m_fileprogresssataus.SourcePath,
-                            DestinationPath = m_fileprogresssataus.DestinationPath,
+                            SourcePath = m_fileProgressStatus.SourcePath,
+                            DestinationPath = m_fileProgressStatus.DestinationPath,
                             FileId = folder.displayName,
-                            FileSize = m_fileprogresssataus.FileSize,
-                            UploadedBytes = m_fileprogresssataus.UploadedBytes,
+                            FileSize = m_fileProgressStatus.FileSize,
+                            UploadedBytes = m_fileProgressStatus.UploadedBytes,
                             Remark = ""
                         };
-                        _HistorySave.Add(destinationHistory);
+                        m_HistorySave.Add(destinationHistory);
 
 
 
@@ -479,7 +477,7 @@ namespace LorraVia
 
                         if (childFolders?.Count > 0)
                         {
-                            await ProcessFoldersToEml(childFolders, currentPath, user, logger);
+                            await ProcessFoldersToPdf(childFolders, currentPath, user, logger);
                         }
                     }
                     catch (Exception fex) { logger.WriteLog($"Folder Error ({folder.displayName}): {fex.Message}", 445, "ProcessFoldersToEml"); }
@@ -530,7 +528,7 @@ namespace LorraVia
         /// run saves everything. Exceptions from opening or querying are not caught here; callers
         /// catch them per message.
         /// </summary>
-        public static bool isEmailAlreayExitst(string userid, string messageID)
+        public static bool isEmailAlreadyExists(string userid, string messageID)
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string dbPath = Path.Combine(baseDir, $"BackupMetadata_{userid}.db");
@@ -579,8 +577,8 @@ namespace LorraVia
                     m_stop = true;
                     logger.WriteLog("Stopped by user", 530, "CheckUserStopStatus");
                     objMappingService.UpdateStatus(m_jobid, user, TypeEnum.Mail, StatusEnum.Stopped, "stopped by user");
-                    m_fileprogresssataus.Status = "User Stopped";
-                    fileProgressStatusService.Write(m_fileprogresssataus, isCompleted: false);
+                    m_fileProgressStatus.Status = "User Stopped";
+                    fileProgressStatusService.Write(m_fileProgressStatus, isCompleted: false);
                     return true;
                 }
             }

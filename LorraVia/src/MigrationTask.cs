@@ -20,11 +20,11 @@ namespace LorraVia
     public class User
     {
         public string UserId { get; set; }
-        public string Onedesinationpath { get; set; }
+        public string DestinationPath { get; set; }
         public string paths { get; set; }
         public string folderID { get; set; }
         public string UserName { get; set; }
-        public string fileExtention { get; set; }
+        public string fileExtension { get; set; }
     }
     /// <summary>
     /// Runs a To Do tasks backup job user by user and hands each user to the writer for the chosen
@@ -41,7 +41,7 @@ namespace LorraVia
         private readonly Semaphore m_SemaphoreForUsersControl = new(3, 3);
         private readonly bool m_demo;
         private bool Selective;
-        CommonAPI.Credential m_sred = new CommonAPI.Credential();
+        CommonAPI.Credential m_SrcCred = new CommonAPI.Credential();
         string JobId = string.Empty;
         string startDate = string.Empty;
         string enddate = string.Empty;
@@ -63,7 +63,7 @@ namespace LorraVia
 
 
             JobId = objJob.Id;
-            m_sred = new CommonAPI.Credential
+            m_SrcCred = new CommonAPI.Credential
             {
                 TenantId = objJob.SourceCredential.TenantId,
                 ClientId = objJob.SourceCredential.ClientId,
@@ -73,20 +73,20 @@ namespace LorraVia
             if (string.IsNullOrEmpty(JobId))
                return;
 
-            if (m_sred == null)
+            if (m_SrcCred == null)
                return;
 
-            var dateq = objJob.dateFilterMail;
+            var dateFilter = objJob.dateFilterMail;
             startDate = string.Empty;
             enddate = string.Empty;
 
 
-            if (!string.IsNullOrEmpty(dateq) && dateq.Contains("to"))
+            if (!string.IsNullOrEmpty(dateFilter) && dateFilter.Contains("to"))
             {
                 // The split is on "to " with a trailing space, so "A to B" gives "A " and "B", and
                 // the start keeps its trailing space. Any other piece count leaves both dates
                 // empty, so no date filter is applied.
-                string[] dates = dateq.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
+                string[] dates = dateFilter.Split(new[] { "to " }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (dates.Length == 2)
                 {
@@ -104,11 +104,11 @@ namespace LorraVia
             // folders and runs on the same day share one.
             string foldername = $"Office365_backup_{DateTime.Now:yyyy-MM-dd}";
             string baseFolder = Path.Combine(objJob.DestinationPath, foldername);
-            string distinationNewFolder = Path.Combine(baseFolder, "mailbox");
+            string destinationNewFolder = Path.Combine(baseFolder, "mailbox");
 
-            if (!Directory.Exists(distinationNewFolder))
+            if (!Directory.Exists(destinationNewFolder))
             {
-                Directory.CreateDirectory(distinationNewFolder);
+                Directory.CreateDirectory(destinationNewFolder);
             }
 
             // Only selections of the mail and calendar type are passed on to the writers as the
@@ -128,8 +128,7 @@ namespace LorraVia
             {
                 var user = objJob.MailBoxUsersList[n];
                 objMappingService.UpdateStatus(JobId, user.Id, TypeEnum.Mailbox, StatusEnum.WatingForJob);
-                XmlExecutionStatusService statusService = new XmlExecutionStatusService();
-                m_objExecutionHandler = new CExecutionHandlerForBackend(statusService, JobId);
+                m_objExecutionHandler = new CExecutionHandlerForBackend(new XmlExecutionStatusService(), JobId);
                 // The stop request is checked before each user, so stopping ends the loop before
                 // any further users are started.
                 if (m_objExecutionHandler.GetCurrentJobStatus() == StatusEnum.Stopped)
@@ -147,7 +146,7 @@ namespace LorraVia
                     FileId = "",
                     FileName = "",
                     SourcePath = "Tasks: " + user.Id,
-                    DestinationPath = distinationNewFolder,
+                    DestinationPath = destinationNewFolder,
                     Status = "Running",
                     LastUpdated = DateTime.UtcNow,
                     Type = "M - Tasks"
@@ -191,9 +190,9 @@ namespace LorraVia
                         User mapping = new()
                         {
                             UserId = user.Id,
-                            Onedesinationpath = distinationNewFolder,
+                            DestinationPath = destinationNewFolder,
                             UserName = user.Name,
-                            fileExtention = fileEx
+                            fileExtension = fileEx
 
 
                         };
@@ -247,70 +246,70 @@ namespace LorraVia
         /// Chooses the writer for the user's file extension. The match is exact and case-sensitive
         /// and includes the leading dot, so any other value writes nothing.
         /// </summary>
-        public async Task UserDrive(User UserID, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
+        public async Task UserDrive(User userInfo, LogGenerator logger, FileProgressStatus initialStatus, MigrationHistoryService m_HistorySave, bool selective, List<Items> fullMailboxList)
         {
-            if (UserID.fileExtention == ".pst")
+            if (userInfo.fileExtension == ".pst")
             {
                 // The end date is only set together with the start date, so an empty start date
                 // means no date range is used.
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    IFileExtention writer = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
 
-                    fileExtention.SaveMessage(UserID, logger);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPST(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    IFileExtention writer = new TPST(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
 
-                    fileExtention.SaveMessage(UserID, logger);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
             }
-            if (UserID.fileExtention == ".msg")
+            if (userInfo.fileExtension == ".msg")
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TMSG(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TMSG(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
             }
 
-            if (UserID.fileExtention == ".eml")
+            if (userInfo.fileExtension == ".eml")
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TEML(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TEML(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
                 }
             }
 
-            if (UserID.fileExtention == ".pdf")
+            if (userInfo.fileExtension == ".pdf")
             {
                 if (startDate == string.Empty)
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList);
+                    writer.SaveMessage(userInfo, logger);
 
                 }
                 else
                 {
-                    IFileExtention fileExtention = new TPDF(new TokkenHandler(m_sred.TenantId, m_sred.ClientId, m_sred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
-                    fileExtention.SaveMessage(UserID, logger);
+                    IFileExtention writer = new TPDF(new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger), logger, m_demo, initialStatus, JobId, m_HistorySave, selective, fullMailboxList, startDate, enddate);
+                    writer.SaveMessage(userInfo, logger);
                 }
             }
         }
