@@ -44,7 +44,7 @@ namespace Tests
         {
             var token = new TokkenHandler(GraphStandInFixture.TenantId, GraphStandInFixture.ClientId, GraphStandInFixture.ClientSecret);
 
-            Assert.ThrowsAny<Exception>(() => new calendraOpBrameToAPI(token, null, null).GetEventsByCalendarId(GraphStandInFixture.Anna, "no-such-calendar"));
+            Assert.ThrowsAny<Exception>(() => new CalendarOperations(token, null, null).GetEventsByCalendarId(GraphStandInFixture.Anna, "no-such-calendar"));
         }
 
         [Fact]

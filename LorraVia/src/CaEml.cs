@@ -86,8 +86,8 @@ namespace LorraVia
                 // under the destination path.
                 string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
-                calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
-                List<calendraOpBrameToAPI.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
+                CalendarOperations calendarAPI = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                List<CalendarOperations.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);
@@ -117,7 +117,7 @@ namespace LorraVia
         /// Exports every calendar in the list to its own folder, with one numbered .eml file per
         /// event. Errors in one calendar or one event are logged and the loop carries on.
         /// </summary>
-        public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
+        public async Task ProcessDriveItems(List<CalendarOperations.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
             fileProgressStatusService.Write(m_fileprogresssataus, true);
             // If a stop has already been requested, the method leaves before any folder is
@@ -133,7 +133,7 @@ namespace LorraVia
                 if (!Directory.Exists(SaveFolder))
                     Directory.CreateDirectory(SaveFolder);
 
-                calendraOpBrameToAPI calendarProcessor = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations calendarProcessor = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 long calendarSizeInByte = 0;
 
@@ -482,7 +482,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
 
 
-                calendraOpBrameToAPI calendraOp = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations calendraOp = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
                 // Only entries for this user that are selected and have a non-empty path are

@@ -3,8 +3,8 @@ using CommonAPI.Generic;
 using LicenseApi;
 using LocalOprations;
 using MOCommunicator;
-using static MOCommunicator.calendraOpBrameToAPI;
-using FolderInfo = MOCommunicator.calendraOpBrameToAPI.FolderInfo;
+using static MOCommunicator.CalendarOperations;
+using FolderInfo = MOCommunicator.CalendarOperations.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -90,7 +90,7 @@ namespace LorraVia
 
                     string accessToken = m_objTokenHandler.GetToken(ref token);
                     string user = UserID.UserId;
-                    var calendera = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                    var calendera = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
                     // A missing user name gives an empty segment, so the backup goes straight
@@ -140,7 +140,7 @@ namespace LorraVia
 
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
-                var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                var api = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 foreach (var d in calendars)
                 {
@@ -423,7 +423,7 @@ namespace LorraVia
                 Console.WriteLine("In Calender Process mailbox");
                 fileProgressStatusService.Write(m_fileprogresssataus, true);
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
-                var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                var api = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Only entries for this user that are selected and have a non-empty path are
                 // processed. The calendar is looked up by folderId, not by Id.

@@ -107,7 +107,7 @@ namespace LorraVia
                 }
                 else
                 {
-                    var calendars = new calendraOpBrameToAPI(m_objTokenHandler, objlogger, m_CExeHandler)
+                    var calendars = new CalendarOperations(m_objTokenHandler, objlogger, m_CExeHandler)
                         .getCalenderFolder(user, objlogger, ref Error);
 
                     // Any error text from the calendar lookup ends this user's backup before a PST
@@ -157,7 +157,7 @@ namespace LorraVia
                 {
                     _pst.Store.ChangeDisplayName("CalenderBackup");
 
-                    var _calendarApi = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                    var _calendarApi = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                     // A calendar is taken only if it belongs to this user, has a non-empty Paths,
                     // and is marked selected.
@@ -474,7 +474,7 @@ namespace LorraVia
         /// Backs up every calendar in the list into Calendarbackup.pst. The default calendar goes
         /// into the root calendar folder, and each other calendar gets its own subfolder.
         /// </summary>
-        public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
+        public async Task ProcessDriveItems(List<CalendarOperations.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
             try
             {
@@ -490,7 +490,7 @@ namespace LorraVia
                 {
                     _pst.Store.ChangeDisplayName("CalendarBackup");
 
-                    var _calendarApi = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                    var _calendarApi = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                     // Find default calendar
                     var defaultCalendar = calendars.FirstOrDefault(c => c.isDefaultCalendar);

@@ -72,13 +72,13 @@ namespace LorraVia
 
                 string token = m_objTokenHandler.GetToken(ref response);
                 string user = UserID.UserId;
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {
 
-                    List<calendraOpBrameToAPI.FolderInfo> calendars =
+                    List<CalendarOperations.FolderInfo> calendars =
                     objcalendra.getCalenderFolder(user, logger, ref response);
 
                     if (m_selective)
@@ -110,7 +110,7 @@ namespace LorraVia
         }
 
 
-        public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
+        public async Task ProcessDriveItems(List<CalendarOperations.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace LorraVia
                 {
                     Directory.CreateDirectory(SaveFolder);
                 }
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 int processedVideoCount = 0;
                 foreach (var calendar in calendars)
                 {
@@ -473,7 +473,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
                 }
 
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Only entries that belong to this user, carry a path and are marked selected are
                 // exported. The folderId of each entry identifies the calendar to read.

@@ -1,8 +1,8 @@
 using CommonAPI;
 using LocalOprations;
 using MOCommunicator;
-using static MOCommunicator.calendraOpBrameToAPI;
-using FolderInfo = MOCommunicator.calendraOpBrameToAPI.FolderInfo;
+using static MOCommunicator.CalendarOperations;
+using FolderInfo = MOCommunicator.CalendarOperations.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -339,7 +339,7 @@ public class MigrationCalenderJob
 
             
 
-            calendraOpBrameToAPI calendarAPI = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+            CalendarOperations calendarAPI = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
             foreach (var cal in calendars)

@@ -10,7 +10,7 @@ using RestSharp;
 
 namespace MOCommunicator
 {
-    public class calendraOpBrameToAPI
+    public class CalendarOperations
     {
         private TokkenHandler m_objTokenHandler = null;
 
@@ -18,7 +18,7 @@ namespace MOCommunicator
 
         private LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
 
-        public calendraOpBrameToAPI(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, CExecutionHandlerForBackend cExecutionHandler)
+        public CalendarOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, CExecutionHandlerForBackend cExecutionHandler)
         {
             m_objTokenHandler = objTokenHandler;
             m_objLogger = objLogger;
