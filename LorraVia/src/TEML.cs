@@ -286,9 +286,9 @@ namespace LorraVia
                         endDate = endDate.AddDays(1).AddTicks(-1);
 
                         // Tasks with no creation time are dropped whenever the filter runs.
-                        taskItems = taskItems.Where(x => x.creaetedtime != null &&
-                                                         ((DateTime)x.creaetedtime).Date >= startDate.Date &&
-                                                         ((DateTime)x.creaetedtime).Date <= endDate.Date).ToList();
+                        taskItems = taskItems.Where(x => x.createdTime != null &&
+                                                         ((DateTime)x.createdTime).Date >= startDate.Date &&
+                                                         ((DateTime)x.createdTime).Date <= endDate.Date).ToList();
                     }
                     catch (Exception dateEx)
                     {

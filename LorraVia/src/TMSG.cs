@@ -320,9 +320,9 @@ namespace LorraVia
                         // Tasks with no creation time are dropped whenever a range is set, even if
                         // the range would cover all dates.
                         taskItemsList = taskItemsList
-                            .Where(x => x.creaetedtime.HasValue &&
-                                  x.creaetedtime.Value >= startDate &&
-                                  x.creaetedtime.Value <= endDate)
+                            .Where(x => x.createdTime.HasValue &&
+                                  x.createdTime.Value >= startDate &&
+                                  x.createdTime.Value <= endDate)
                             .ToList();
                     }
                     catch (Exception ex)

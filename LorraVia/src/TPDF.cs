@@ -283,7 +283,7 @@ namespace LorraVia
                         endDate = endDate.AddDays(1).AddTicks(-1); // End of day
 
                         taskInfos = taskInfos
-                            .Where(x => x.creaetedtime.HasValue && x.creaetedtime.Value >= startDate && x.creaetedtime.Value <= endDate)
+                            .Where(x => x.createdTime.HasValue && x.createdTime.Value >= startDate && x.createdTime.Value <= endDate)
                             .ToList();
                     }
                     catch (Exception dateEx)

@@ -520,7 +520,7 @@ namespace LorraVia
 
                 // =====================================
                 // APPLY DATE FILTER
-                // Uses only: creaetedtime
+                // Uses only: createdTime
                 // =====================================
                 if (tasks != null
                     && tasks.Count > 0
@@ -550,9 +550,9 @@ namespace LorraVia
                         // Tasks with no creation time are dropped whenever the filter is active.
                         tasks = tasks
                             .Where(x =>
-                                x.creaetedtime.HasValue &&
-                                x.creaetedtime.Value >= startDate &&
-                                x.creaetedtime.Value <= endDate
+                                x.createdTime.HasValue &&
+                                x.createdTime.Value >= startDate &&
+                                x.createdTime.Value <= endDate
                             )
                             .ToList();
                     }

@@ -284,7 +284,7 @@ namespace MOCommunicator
                                     {
                                         Id = task.id,
                                         Subject = task.title,
-                                        creaetedtime = createtime 
+                                        createdTime = createtime 
                                     });
                                 }
                             }
@@ -322,7 +322,7 @@ namespace MOCommunicator
     {
         public string Id { get; set; }
         public string Subject { get; set; }
-        public DateTime? creaetedtime { get; set; }
+        public DateTime? createdTime { get; set; }
     }
 
     /// <summary>
