@@ -1362,7 +1362,7 @@ namespace MOCommunicator
             public bool IsFolder { get; set; }
             public long Size { get; set; }
             public DateTime? LastdateTime { get; set; }
-            public string Verision { get; set; }
+            public string Version { get; set; }
         }
 
         /// <summary>
