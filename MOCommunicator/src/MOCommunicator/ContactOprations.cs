@@ -81,7 +81,7 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog(
                         $"[DEBUG] Processing folder page {pageNumber}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     RestResponse response =
                             RetryHelper.ExecuteWithRetry(() =>
@@ -89,11 +89,11 @@ namespace MOCommunicator
                                 // The token is fetched inside the retried delegate so every
                                 // attempt, including retries, gets a fresh token rather than
                                 // reusing one that may have expired.
-                                var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                                if (!string.IsNullOrEmpty(lamdaError))
+                                var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                                if (!string.IsNullOrEmpty(lambdaError))
                                 {
                                     m_objLogger?.WriteLog(
-                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
+                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
                                     // A token failure is turned into a synthetic 401 response
                                     // instead of an exception, so the retry helper and the
                                     // IsSuccessful check below treat it like any other failed HTTP
@@ -101,7 +101,7 @@ namespace MOCommunicator
                                     return new RestResponse
                                     {
                                         StatusCode = HttpStatusCode.Unauthorized,
-                                        Content = lamdaError
+                                        Content = lambdaError
                                     };
                                 }
                                 // A new client is built per attempt from the full URL, because the
@@ -233,20 +233,20 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog(
                         $"[DEBUG] Processing contact page {pageNumber}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     RestResponse response =
                             RetryHelper.ExecuteWithRetry(() =>
                             {
-                                var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                                if (!string.IsNullOrEmpty(lamdaError))
+                                var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                                if (!string.IsNullOrEmpty(lambdaError))
                                 {
                                     m_objLogger?.WriteLog(
-                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
+                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
                                     return new RestResponse
                                     {
                                         StatusCode = HttpStatusCode.Unauthorized,
-                                        Content = lamdaError
+                                        Content = lambdaError
                                     };
                                 }
                                 var client = new RestSharp.RestClient(url);
@@ -363,20 +363,20 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog(
                         $"[DEBUG] Processing contact page {pageNumber}. URL={url}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     RestResponse response =
                             RetryHelper.ExecuteWithRetry(() =>
                             {
-                                var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                                if (!string.IsNullOrEmpty(lamdaError))
+                                var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                                if (!string.IsNullOrEmpty(lambdaError))
                                 {
                                     m_objLogger?.WriteLog(
-                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
+                                        "[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
                                     return new RestResponse
                                     {
                                         StatusCode = HttpStatusCode.Unauthorized,
-                                        Content = lamdaError
+                                        Content = lambdaError
                                     };
                                 }
                                 var client = new RestSharp.RestClient(url);
@@ -600,22 +600,22 @@ namespace MOCommunicator
 
                     // This holds only the token error from inside the delegate; failures of the
                     // call itself reach the caller through error.
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     RestResponse response =
                         RetryHelper.ExecuteWithRetry(() =>
                         {
-                            var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
+                            var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
 
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger?.WriteLog(
-                                    "[ERROR] Token generation failed. userId=" + userId + ", Error=" + lamdaError);
+                                    "[ERROR] Token generation failed. userId=" + userId + ", Error=" + lambdaError);
 
                                 return new RestResponse
                                 {
                                     StatusCode = HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 
@@ -807,20 +807,20 @@ namespace MOCommunicator
                 {
                     displayName = displayName
                 });
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 RestResponse response =
                         RetryHelper.ExecuteWithRetry(() =>
                         {
-                            var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger?.WriteLog(
-                                    "[ERROR] Token generation failed. userId=" + userId + ", Error=" + lamdaError);
+                                    "[ERROR] Token generation failed. userId=" + userId + ", Error=" + lambdaError);
                                 return new RestResponse
                                 {
                                     StatusCode = HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 

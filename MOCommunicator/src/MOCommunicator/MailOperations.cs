@@ -202,22 +202,22 @@ namespace MOCommunicator
             {
                 var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
                 var client = new RestClient(Restclient);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
-                // The token error is captured in lamdaError by the closure. Inside the lambda it
+                // The token error is captured in lambdaError by the closure. Inside the lambda it
                 // is turned into a synthetic 401 response, so the retry helper sees it as an
                 // ordinary failed response.
                 var restResponse = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var request = new RestRequest("", Method.Post);
-                    var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                         return new RestResponse
                         {
                             StatusCode = HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -232,10 +232,10 @@ namespace MOCommunicator
 
                 // The token error from the last lambda run overwrites Error. The response check
                 // below still decides what is returned.
-                if (!string.IsNullOrEmpty(lamdaError))
+                if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    Error = lamdaError;
-                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}");
+                    Error = lambdaError;
+                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}");
                 }
 
                 if (restResponse != null && restResponse.IsSuccessful)
@@ -279,18 +279,18 @@ namespace MOCommunicator
 
                 string endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/messages/{MessageId}/$value";
                 var client = new RestClient(endpoint);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                         return new RestResponse
                         {
                             StatusCode = HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -304,10 +304,10 @@ namespace MOCommunicator
 
                     return client.Execute(request);
                 }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                if (!string.IsNullOrEmpty(lamdaError))
+                if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    error = lamdaError;
-                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}");
+                    error = lambdaError;
+                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}");
                 }
 
                 // A null response would throw here and be reported through the catch below.
@@ -606,17 +606,17 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing mail folder page {pageCount}. URL={nextUrl}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
+                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -629,10 +629,10 @@ namespace MOCommunicator
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
                     // The token error from the last lambda run replaces any error set by the retry
                     // helper.
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -700,18 +700,18 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -722,10 +722,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -823,18 +823,18 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -847,10 +847,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -939,17 +939,17 @@ namespace MOCommunicator
                 {
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing mail page {pageCount}. URL={nextUrl}");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + userId + ", Error=" + lamdaError);
+                            m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + userId + ", Error=" + lambdaError);
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -961,10 +961,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for mail fetch.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)

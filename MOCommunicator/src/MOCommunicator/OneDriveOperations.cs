@@ -545,10 +545,10 @@ namespace MOCommunicator
                 RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = "";
-                    string Token = m_objTokenHandler.GetToken(ref lamdaError);
+                    string lambdaError = "";
+                    string Token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
                         m_objLogger.WriteLog(" Error not able to get access token", 489, "GetBytesFromFile");
 
@@ -557,7 +557,7 @@ namespace MOCommunicator
                         return new RestResponse
                         {
                             StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -622,18 +622,18 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        string lamdaError = "";
+                        string lambdaError = "";
                         var response = RetryHelper.ExecuteWithRetry(() =>
                         {
-                            string accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            string accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger.WriteLog(" Error not able to get access token", 556, "GetItems");
 
                                 return new RestResponse
                                 {
                                     StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 
@@ -740,18 +740,18 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        string lamdaError = "";
+                        string lambdaError = "";
                         var response = RetryHelper.ExecuteWithRetry(() =>
                         {
-                            string accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            string accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger.WriteLog("Error: Not able to get access token", 671, "GetItems");
 
                                 return new RestResponse
                                 {
                                     StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 
@@ -860,14 +860,14 @@ namespace MOCommunicator
             {
                 string url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{fileId}/permissions";
                 var client = new RestClient(url);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    string token = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    string token = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        lamdaError = "Failed to get access token: " + lamdaError;
+                        lambdaError = "Failed to get access token: " + lambdaError;
                     }
 
                     var request = new RestRequest("", Method.Get);
@@ -876,7 +876,7 @@ namespace MOCommunicator
                 }, ref error, m_objLogger);
                 // The token failure text built inside the lambda is overwritten here, so only the
                 // helper's error reaches the caller.
-                lamdaError = error;
+                lambdaError = error;
                 var content = response.Content;
                 var permissions = new List<CommonAPI.PermissionModel>();
                 // A failed call with a non-JSON or empty body throws here, and the outer catch
