@@ -17,8 +17,8 @@ namespace MOCommunicator
     {
         private LogGenerator m_objLogger;
         private string m_StrTenantID = "";
-        private string m_StrÇlientID = "";
-        private string m_StrSecretID = "";
+        private string m_StrClientID = "";
+        private string m_StrClientSecret = "";
         /// <summary>
         /// This starts at the current time, but an empty m_Token forces the first fetch anyway.
         /// </summary>
@@ -30,8 +30,8 @@ namespace MOCommunicator
         public TokkenHandler(string TenantId, string ClientID, string Secret, LogGenerator logger = null)
         {
             m_StrTenantID = TenantId;
-            m_StrÇlientID = ClientID;
-            m_StrSecretID = Secret;
+            m_StrClientID = ClientID;
+            m_StrClientSecret = Secret;
             m_objLogger = logger;
         }
 
@@ -72,8 +72,8 @@ namespace MOCommunicator
                 RestClient client = new RestClient(tokenEndpoint);
                 RestRequest request = new RestRequest("", Method.Post);
                 request.AddHeader("Content-Type", "application/x-www-form-urlencoded");
-                request.AddParameter("client_id", m_StrÇlientID, ParameterType.GetOrPost);
-                request.AddParameter("client_secret", m_StrSecretID, ParameterType.GetOrPost);
+                request.AddParameter("client_id", m_StrClientID, ParameterType.GetOrPost);
+                request.AddParameter("client_secret", m_StrClientSecret, ParameterType.GetOrPost);
                 // Use Office 365 scope for EWS (ApplicationImpersonation)
                 request.AddParameter("scope", "https://outlook.office365.com/.default", ParameterType.GetOrPost);
                 request.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);
@@ -141,8 +141,8 @@ namespace MOCommunicator
                 RestRequest oRequest = new RestRequest("", Method.Post);
                 oRequest.AddHeader("Content-Type", "application/x-www-form-urlencoded");
                 oRequest.AddParameter("grant_type", "client_credentials", ParameterType.GetOrPost);
-                oRequest.AddParameter("client_id", m_StrÇlientID, ParameterType.GetOrPost);
-                oRequest.AddParameter("client_secret", m_StrSecretID, ParameterType.GetOrPost);
+                oRequest.AddParameter("client_id", m_StrClientID, ParameterType.GetOrPost);
+                oRequest.AddParameter("client_secret", m_StrClientSecret, ParameterType.GetOrPost);
                 oRequest.AddParameter("scope", WebAPIScope, ParameterType.GetOrPost);
 
                 RestResponse oResponse = oClient.Execute(oRequest);
@@ -157,8 +157,8 @@ namespace MOCommunicator
 
                     // 3599 s from the server gives renewal at 2999 s. Values of 600 or less are
                     // used unchanged.
-                    int expiresIn = 600; // 10 minutes safety buffer
-                    int expiresInTime = (expiresInResponse > expiresIn) ? (expiresInResponse - expiresIn) : expiresInResponse;
+                    int safetyBufferInSeconds = 600; // 10 minutes safety buffer
+                    int expiresInTime = (expiresInResponse > safetyBufferInSeconds) ? (expiresInResponse - safetyBufferInSeconds) : expiresInResponse;
 
                     TokenRenewalDateTime = DateTime.Now.AddSeconds(expiresInTime);
                 }
