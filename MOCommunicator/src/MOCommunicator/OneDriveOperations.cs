@@ -25,11 +25,11 @@ namespace MOCommunicator
         CommonAPI.LogGenerator m_objLogger = null;
         private LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
 
-        public OneDriveOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, LocalOprations.CExecutionHandlerForBackend exutionHandler)
+        public OneDriveOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, LocalOprations.CExecutionHandlerForBackend executionHandler)
         {
             this.m_objTokenHandler = objTokenHandler;
             this.m_objLogger = objLogger;
-            this.m_CExeHandler = exutionHandler;
+            this.m_CExeHandler = executionHandler;
         }
 
         /// <summary>
@@ -306,21 +306,21 @@ namespace MOCommunicator
             string uploadUrl = "";
             try
             {
-                string googleURL = "";
+                string graphURL = "";
                 string encodedFileName = Uri.EscapeDataString(FileName);
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
                 }
                 else
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
                 }
 
 
                 // One client serves every attempt; a fresh request and a fresh token are created
                 // on each pass.
-                var client = new RestClient(googleURL);
+                var client = new RestClient(graphURL);
 
                 FileName = Uri.EscapeDataString(FileName);
 
@@ -425,14 +425,14 @@ namespace MOCommunicator
             string FolderId = "";
             try
             {
-                string googleURL = "";
+                string graphURL = "";
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = GraphEndpoints.Graph + "/v1.0/users/" + UserId + "/drive/root/children";
+                    graphURL = GraphEndpoints.Graph + "/v1.0/users/" + UserId + "/drive/root/children";
                 }
                 else
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
                 }
 
 
@@ -456,14 +456,14 @@ namespace MOCommunicator
                             return FolderId;
                         }
                         Thread.Sleep(attempt * 10000);
-                        var client = new RestClient(googleURL);
+                        var client = new RestClient(graphURL);
 
                         string accessToken = m_objTokenHandler.GetToken(ref Error);
                         if (!string.IsNullOrEmpty(Error))
                         {
                             m_objLogger.WriteLog(" Error not able to get access token", 416, "CreateFolder");
                         }
-                        var request = new RestRequest(googleURL, Method.Post);
+                        var request = new RestRequest(graphURL, Method.Post);
 
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddJsonBody(folderBody);
@@ -671,7 +671,7 @@ namespace MOCommunicator
                                     driveId = di.GetString();
                                 }
 
-                                var obj = new ItemDetails
+                                var itemDetails = new ItemDetails
                                 {
                                     Id = item.GetProperty("id").GetString(),
                                     Name = item.GetProperty("name").GetString(),
@@ -681,7 +681,7 @@ namespace MOCommunicator
                                     Lastupdatetime = item.TryGetProperty("lastModifiedDateTime", out var ly) ? ly.GetDateTime() as DateTime? : null
                                 };
 
-                                objList.Add(obj);
+                                objList.Add(itemDetails);
                             }
                             catch (Exception e)
                             {
@@ -833,7 +833,7 @@ namespace MOCommunicator
 
                 if (string.IsNullOrEmpty(itemId)) return; // Skip invalid items
 
-                var obj = new ItemDetails
+                var itemDetails = new ItemDetails
                 {
                     Id = itemId,
                     Name = itemName,
@@ -842,7 +842,7 @@ namespace MOCommunicator
                     DriveId = driveId
                 };
 
-                objList.Add(obj);
+                objList.Add(itemDetails);
             }
             catch (Exception ex)
             {
