@@ -194,7 +194,7 @@ namespace MOCommunicator
             // a successful run.
             error = string.Empty;
 
-            var allMapiContacts = new List<Contact>();
+            var allContacts = new List<Contact>();
 
             // Page size and property selection
             const string selectProps = "$top=100&$select=*";
@@ -266,7 +266,7 @@ namespace MOCommunicator
                             $"Status={response.StatusCode}, " +
                             $"Error={response.Content}");
 
-                        return allMapiContacts;
+                        return allContacts;
                     }
 
                     var pageResult =
@@ -278,7 +278,7 @@ namespace MOCommunicator
                         {
                             try
                             {
-                                allMapiContacts.Add(pageResult.Value[i]);
+                                allContacts.Add(pageResult.Value[i]);
                             }
                             catch (Exception)
                             {
@@ -298,9 +298,9 @@ namespace MOCommunicator
 
                 m_objLogger?.WriteLog(
                     $"[SUCCESS] GetContactItemsList completed. " +
-                    $"Total contacts={allMapiContacts.Count}, userId={userId}");
+                    $"Total contacts={allContacts.Count}, userId={userId}");
 
-                return allMapiContacts;
+                return allContacts;
             }
             catch (Exception ex)
             {
@@ -309,7 +309,7 @@ namespace MOCommunicator
                 m_objLogger?.WriteLog(
                     $"[EXCEPTION] GetContactItemsList failed. userId={userId}, Error={ex}");
 
-                return allMapiContacts;
+                return allContacts;
             }
         }
 
@@ -324,7 +324,7 @@ namespace MOCommunicator
         {
             error = string.Empty;
 
-            var allMapiContacts = new List<Contact>();
+            var allContacts = new List<Contact>();
 
             // Page size and property selection
             const string selectProps = "$top=100&$select=*";
@@ -396,7 +396,7 @@ namespace MOCommunicator
                             $"Status={response.StatusCode}, " +
                             $"Error={response.Content}");
 
-                        return allMapiContacts;
+                        return allContacts;
                     }
 
                     var pageResult =
@@ -404,9 +404,9 @@ namespace MOCommunicator
 
                     if (pageResult?.Value != null && pageResult.Value.Count > 0)
                     {
-                        allMapiContacts.AddRange(pageResult.Value);
+                        allContacts.AddRange(pageResult.Value);
                         m_objLogger?.WriteLog(
-                                $"[INFO] Fetched {pageResult.Value.Count} contacts. Total={allMapiContacts.Count}");
+                                $"[INFO] Fetched {pageResult.Value.Count} contacts. Total={allContacts.Count}");
 
                     }
                     else
@@ -430,9 +430,9 @@ namespace MOCommunicator
 
                 m_objLogger?.WriteLog(
                     $"[SUCCESS] GetContactItemsList completed. " +
-                    $"Total contacts={allMapiContacts.Count}, userId={userId}");
+                    $"Total contacts={allContacts.Count}, userId={userId}");
 
-                return allMapiContacts;
+                return allContacts;
             }
             catch (Exception ex)
             {
@@ -441,7 +441,7 @@ namespace MOCommunicator
                 m_objLogger?.WriteLog(
                     $"[EXCEPTION] GetContactItemsList failed. userId={userId}, Error={ex}");
 
-                return allMapiContacts;
+                return allContacts;
             }
         }
 

@@ -200,8 +200,8 @@ namespace MOCommunicator
         {
             try
             {
-                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
-                var client = new RestClient(Restclient);
+                var endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
+                var client = new RestClient(endpoint);
                 string lambdaError = string.Empty;
 
                 // The token error is captured in lambdaError by the closure. Inside the lambda it
@@ -348,8 +348,8 @@ namespace MOCommunicator
 
             try
             {
-                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
-                Restclient = HttpUtility.UrlPathEncode(Restclient);
+                var endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
+                endpoint = HttpUtility.UrlPathEncode(endpoint);
                 int attempt = 0;
 
                 while (attempt < 3)
@@ -361,7 +361,7 @@ namespace MOCommunicator
                         // s before the second, 20 s before the third. A throttling sleep from the
                         // previous attempt comes on top of this.
                         Thread.Sleep(attempt * 10000);
-                        var client = new RestClient(Restclient);
+                        var client = new RestClient(endpoint);
                         // The token call shares Error with the rest of the method, so the last
                         // attempt's failure is cleared first and only a token failure is left in it.
                         Error = "";
@@ -373,7 +373,7 @@ namespace MOCommunicator
                             continue;
                         }
 
-                        var request = new RestRequest(Restclient, Method.Post);
+                        var request = new RestRequest(endpoint, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddStringBody(ConvertMapiMsgToJson(mapi, ref Error), ContentType.Json);
 

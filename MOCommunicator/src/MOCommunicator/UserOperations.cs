@@ -58,8 +58,8 @@ namespace MOCommunicator
                     throw new Exception(response.Content);
                 }
 
-                var json1 = JObject.Parse(response.Content);
-                return json1["id"]?.ToString();
+                var responseJson = JObject.Parse(response.Content);
+                return responseJson["id"]?.ToString();
             }
             catch (Exception ex)
             {
