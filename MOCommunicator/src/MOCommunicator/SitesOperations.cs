@@ -127,15 +127,15 @@ namespace MOCommunicator
 
                                         groupReq.AddHeader("Authorization", "Bearer " + token);
                                         groupReq.AddHeader("Accept", "application/json");
-                                        String error1 = "";
+                                        String groupError = "";
                                         var groupRes = client.Execute(groupReq);
 
                                         if (groupRes != null &&
                                             groupRes.IsSuccessful &&
                                             !string.IsNullOrEmpty(groupRes.Content))
                                         {
-                                            var g = JObject.Parse(groupRes.Content);
-                                            visibility = g["visibility"]?.ToString() ?? "Unknown";
+                                            var groupJson = JObject.Parse(groupRes.Content);
+                                            visibility = groupJson["visibility"]?.ToString() ?? "Unknown";
                                         }
                                         else if (groupRes != null &&
                                                  groupRes.StatusCode == HttpStatusCode.BadRequest)
@@ -148,7 +148,7 @@ namespace MOCommunicator
                                             if (logger != null)
                                                 logger.WriteLog(
                                                     $"Group lookup failed for site '{siteName}'. " +
-                                                    $"Status: {groupRes?.StatusCode}, Error: {error1}", 140);
+                                                    $"Status: {groupRes?.StatusCode}, Error: {groupError}", 140);
                                         }
                                     }
                                     catch (Exception ex)
@@ -293,11 +293,11 @@ namespace MOCommunicator
             resultList.Add($"SiteId: {siteid}");
 
             string sharepointPath = siteName + "_backup";
-            string DateFormat = DateTime.Now.ToString("yyyyMMdd");
+            string dateStamp = DateTime.Now.ToString("yyyyMMdd");
             // For example, site "HR" on a run dated 2024-03-05 gives "HR_backup_20240305". A
             // second run on the same day writes into the same folder.
-            string SharepointDE = sharepointPath + "_" + DateFormat;
-            string baseFolder = @"C:\new\" + SharepointDE;
+            string backupFolderName = sharepointPath + "_" + dateStamp;
+            string baseFolder = @"C:\new\" + backupFolderName;
 
             // Fetch drives
             var driveRequest = new RestRequest($"/v1.0/sites/{siteid}/drives");
@@ -536,8 +536,8 @@ namespace MOCommunicator
 
                 // The token passed in is replaced straight away by one obtained with this
                 // instance's tenant and client credentials.
-                TokkenHandler srcToken = new TokkenHandler(_TenantId, _clientId, _ClientSecret);
-                token = srcToken.GetToken(ref error);
+                TokkenHandler srcTokenHandler = new TokkenHandler(_TenantId, _clientId, _ClientSecret);
+                token = srcTokenHandler.GetToken(ref error);
 
                 RetryHelper retryHelper = new();
                 string err = "";
@@ -572,7 +572,7 @@ namespace MOCommunicator
                                     return;
                                 }
                             
-                            token = srcToken.GetToken(ref error);
+                            token = srcTokenHandler.GetToken(ref error);
                         }
                         catch (Exception er)
                         {
@@ -608,7 +608,7 @@ namespace MOCommunicator
                                         return;
                                     }
 
-                                    token = srcToken.GetToken(ref error);
+                                    token = srcTokenHandler.GetToken(ref error);
                                 
                             }
                             
@@ -732,7 +732,7 @@ namespace MOCommunicator
         /// RetryHelper (3 tries, 10 s apart). Null is returned with error filled in when the range
         /// cannot be read; nothing is thrown.
         /// </summary>
-        private byte[] GetBytesFromFile(string acctoken, string driveId, string fileId, long startOffset, long endOffset, ref string error)
+        private byte[] GetBytesFromFile(string accessToken, string driveId, string fileId, long startOffset, long endOffset, ref string error)
         {
             try
             {
@@ -747,7 +747,7 @@ namespace MOCommunicator
                             // is relative and has no leading slash.
                             var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
                             var request = new RestRequest($"drives/{driveId}/items/{fileId}/content");
-                            request.AddHeader("Authorization", "Bearer " + acctoken);
+                            request.AddHeader("Authorization", "Bearer " + accessToken);
                             request.AddHeader("Range", $"bytes={startOffset}-{endOffset}");
                             response = client.Execute(request);
                             return response;
@@ -832,7 +832,7 @@ namespace MOCommunicator
         /// Like the other GetBytesFromFile, but it can address a stored version. Any message left
         /// by RetryHelper counts as failure even when a response exists.
         /// </summary>
-        private byte[] GetBytesFromFile(string acctoken, string driveId, string fileId, string versionId, long startOffset, long endOffset, ref string error)
+        private byte[] GetBytesFromFile(string accessToken, string driveId, string fileId, string versionId, long startOffset, long endOffset, ref string error)
         {
             try
             {
@@ -851,7 +851,7 @@ namespace MOCommunicator
                     path = $"drives/{driveId}/items/{fileId}/content";
                 }
                 var request = new RestRequest(path);
-                request.AddHeader("Authorization", "Bearer " + acctoken);
+                request.AddHeader("Authorization", "Bearer " + accessToken);
                 request.AddHeader("Range", $"bytes={startOffset}-{endOffset}");
                 string retryerror = "";
 
@@ -899,13 +899,13 @@ namespace MOCommunicator
         /// <summary>
         /// Lists the items in one folder. "root" selects the drive root; any other folderId is
         /// treated as an item id. The site's "Documents" drive must exist or nothing is returned.
-        /// The children request is built from driverId. Every failure is logged and yields an empty
+        /// The children request is built from driveId. Every failure is logged and yields an empty
         /// list.
         /// </summary>
         public async Task<List<ItemDetails>> GetSharePointItemsAsync(
         string token,
         string siteId,
-        string driverId,
+        string driveId,
         string folderId, LogGenerator logger = null)
         {
             var result = new List<ItemDetails>();
@@ -940,7 +940,7 @@ namespace MOCommunicator
                 var driveJson = JObject.Parse(driveResponse.Content);
 
                 // 🔹 Find "Documents" Drive ID
-                string driveId1 = "";
+                string documentsDriveId = "";
                 if (driveJson["value"] == null)
                 {
                     logger?.WriteLog($"[API Warning] Drive JSON 'value' is null for site: {siteId}", 1229, "GetSharePointItemsAsync");
@@ -953,12 +953,12 @@ namespace MOCommunicator
                     // GetFilesFromSiteAsync, which keeps the last match.
                     if (drive["name"]?.ToString().Contains("Documents") == true)
                     {
-                        driveId1 = drive["id"]?.ToString();
+                        documentsDriveId = drive["id"]?.ToString();
                         break;
                     }
                 }
 
-                if (string.IsNullOrEmpty(driveId1))
+                if (string.IsNullOrEmpty(documentsDriveId))
                 {
                     logger?.WriteLog($"[API Warning] 'Documents' drive not found for site: {siteId}", 1244, "GetSharePointItemsAsync");
                     return result;
@@ -966,8 +966,8 @@ namespace MOCommunicator
 
                 // 🔹 STEP 2: Construct the URL for Items Inside Folder
                 string url = (folderId == "root")
-                    ? $"/v1.0/sites/{siteId}/drives/{driverId}/root/children"
-                    : $"/v1.0/sites/{siteId}/drives/{driverId}/items/{folderId}/children";
+                    ? $"/v1.0/sites/{siteId}/drives/{driveId}/root/children"
+                    : $"/v1.0/sites/{siteId}/drives/{driveId}/items/{folderId}/children";
 
                 // 🔹 STEP 3: Fetch Items with Retry Logic
                 string itemError = "";
@@ -1033,7 +1033,7 @@ namespace MOCommunicator
         /// folderId, where "root" means the drive root.
         /// </summary>
         public async Task<List<ItemDetails>> GetSharePointItemsAsync(
-        string token, string siteId, string driverId, string folderId, string fileId = null)
+        string token, string siteId, string driveId, string folderId, string fileId = null)
         {
             var result = new List<ItemDetails>();
 
@@ -1063,7 +1063,7 @@ namespace MOCommunicator
                 }
 
                 var driveJson = JObject.Parse(driveResponse.Content);
-                string driveId = "";
+                string documentsDriveId = "";
                 if (driveJson["value"] == null)
                 {
                     return result;
@@ -1072,24 +1072,24 @@ namespace MOCommunicator
                 {
                     if (drive["name"]?.ToString().Contains("Documents") == true)
                     {
-                        driveId = drive["id"]?.ToString();
+                        documentsDriveId = drive["id"]?.ToString();
                         break;
                     }
                 }
 
                 // 🔹 STEP 2: Construct the URL for Items Inside Folder
-                if (string.IsNullOrEmpty(driveId))
+                if (string.IsNullOrEmpty(documentsDriveId))
                 {
                     return result;
                 }
                 string url;
                 // fileId takes precedence over folderId when both are given.
                 if (!string.IsNullOrEmpty(fileId))
-                    url = $"/v1.0/sites/{siteId}/drives/{driveId}/items/{fileId}";
+                    url = $"/v1.0/sites/{siteId}/drives/{documentsDriveId}/items/{fileId}";
                 else if (folderId == "root")
-                    url = $"/v1.0/sites/{siteId}/drives/{driveId}/root/children";
+                    url = $"/v1.0/sites/{siteId}/drives/{documentsDriveId}/root/children";
                 else
-                    url = $"/v1.0/sites/{siteId}/drives/{driveId}/items/{folderId}/children";
+                    url = $"/v1.0/sites/{siteId}/drives/{documentsDriveId}/items/{folderId}/children";
 
                 // 🔹 STEP 3: Fetch Items
                 string itemError = "";
