@@ -85,9 +85,9 @@ public partial class OneDriveEnurum
         }
 
         //Destination creds
-        string desitnationPath = objJob.DestinationPath;
+        string destinationPath = objJob.DestinationPath;
 
-        if(desitnationPath == null)
+        if(destinationPath == null)
         {
             return;
         }
@@ -97,7 +97,7 @@ public partial class OneDriveEnurum
         for (int i=0; i < objJob.OneDriveUsersList.Count; i++)
         {
 
-            Items userID = objJob.OneDriveUsersList[i];
+            Items userItem = objJob.OneDriveUsersList[i];
 
 
             CommonAPI.StatusEnum CurrentJobStatus = m_CExeHandler.GetCurrentJobStatus();
@@ -105,7 +105,7 @@ public partial class OneDriveEnurum
             if (CurrentJobStatus == CommonAPI.StatusEnum.Stopping)
             {
                 objLogger.WriteLog("Process Stopped by User", 79, nameof(startBackup));
-                m_objMappingService.UpdateStatus(m_JobId, userID.Id, TypeEnum.OneDrive, StatusEnum.Stopped, "Stopped By User");
+                m_objMappingService.UpdateStatus(m_JobId, userItem.Id, TypeEnum.OneDrive, StatusEnum.Stopped, "Stopped By User");
                 continue;
             }
             m_SemaphoreForUsersControl.WaitOne();
@@ -116,16 +116,16 @@ public partial class OneDriveEnurum
                 {
                     User mapping = new User
                     {
-                        UserId = userID.Id,
-                        Name = userID.Name,
-                        destination = desitnationPath
+                        UserId = userItem.Id,
+                        Name = userItem.Name,
+                        destination = destinationPath
                     };
 
 
                     // In a selective job a user with picked folders gets only those; a user without
                     // any is backed up whole.
                     List<Items> picks = objJob.OneDriveBackupBool && objJob.OneDriveSelect != null
-                        ? objJob.OneDriveSelect.Where(x => x.Id == userID.Id && x.isSelected && x.Paths != null && x.Paths != "//").ToList()
+                        ? objJob.OneDriveSelect.Where(x => x.Id == userItem.Id && x.isSelected && x.Paths != null && x.Paths != "//").ToList()
                         : new List<Items>();
                     await UserDrive(mapping, objLogger, picks);
 
@@ -147,18 +147,18 @@ public partial class OneDriveEnurum
     }
 
 
-    public async Task UserDrive(User UserID, LogGenerator logger, List<Items> picks = null)
+    public async Task UserDrive(User objUser, LogGenerator logger, List<Items> picks = null)
     {
         string error = "";
-        string user = UserID.UserId;
+        string user = objUser.UserId;
         m_ItemError = null;
         try
         {
 
             // 1. Initial Authentication (Admin/App Token)
-            TokkenHandler srcToken = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
-            m_objTokenHandler = srcToken;
-            string token = srcToken.GetToken(ref error);
+            TokkenHandler srcTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
+            m_objTokenHandler = srcTokenHandler;
+            string token = srcTokenHandler.GetToken(ref error);
 
             if (!string.IsNullOrEmpty(error))
             {
@@ -168,7 +168,7 @@ public partial class OneDriveEnurum
             }
 
             // 2. Prepare Local Path
-            string basePath = Path.Combine(UserID.destination, UserID.Name);
+            string basePath = Path.Combine(objUser.destination, objUser.Name);
             // An incremental job writes into the same dateless folder on every run, as the mail job does.
             string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + (m_Incremental ? "" : DateTime.Now.ToString("yyyyMMdd_HHmmss")));
 
@@ -302,14 +302,14 @@ public partial class OneDriveEnurum
             // ✅ FileStream with Async IO support
             using (FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
             {
-                OneDriveOperations getObj = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
+                OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
                 while (start < fileSize)
                 {
                     long end = Math.Min(start + chunkSize - 1, fileSize - 1);
                     progress.UploadedBytes = start.ToString();
                     m_objProgressService.Write(progress, false);
 
-                    byte[] data = getObj.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
+                    byte[] data = objMo.GetBytesFromFile(userId, fileId, fileSize, start, end, ref error);
 
                     if (data == null || data.Length == 0)
                         throw new Exception("Download failed: " + error);
