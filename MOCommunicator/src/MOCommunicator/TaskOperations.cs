@@ -173,8 +173,8 @@ namespace MOCommunicator
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                     string url;
-                    bool parentFolder = string.IsNullOrEmpty(parentFolderId);
-                    if (parentFolder)
+                    bool isRootLevel = string.IsNullOrEmpty(parentFolderId);
+                    if (isRootLevel)
                     {
                         // Root-level folders
                         url = GraphEndpoints.Graph + "/v1.0/users/" + userId + "/todo/lists";
@@ -190,7 +190,7 @@ namespace MOCommunicator
 
                     if (response.IsSuccessStatusCode)
                     {
-                        if (parentFolder)
+                        if (isRootLevel)
                         {
                             var folderResponse = JsonConvert.DeserializeObject<GraphTaskFolderResponse>(responseContent);
                             if (folderResponse?.value != null)
