@@ -155,7 +155,7 @@ public partial class OneDriveEnurum
         try
         {
 
-            // 1. Initial Authentication (Admin/App Token)
+            // Initial Authentication (Admin/App Token)
             TokkenHandler srcTokenHandler = new TokkenHandler(m_SrcCred.TenantId, m_SrcCred.ClientId, m_SrcCred.ClientSecret, logger);
             m_objTokenHandler = srcTokenHandler;
             string token = srcTokenHandler.GetToken(ref error);
@@ -167,12 +167,12 @@ public partial class OneDriveEnurum
                 return;
             }
 
-            // 2. Prepare Local Path
+            // Prepare Local Path
             string basePath = Path.Combine(objUser.destination, objUser.Name);
             // An incremental job writes into the same dateless folder on every run, as the mail job does.
             string SaveFolder = Path.Combine(basePath, "OneDrive_Backup" + (m_Incremental ? "" : DateTime.Now.ToString("yyyyMMdd_HHmmss")));
 
-            // 3. Start Recursive Fetching
+            // Start Recursive Fetching
             OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, logger, m_CExeHandler);
 
             picks ??= new List<Items>();
@@ -245,7 +245,7 @@ public partial class OneDriveEnurum
 
                         logger.WriteLog($" File: {item.Size}", 226, nameof(ProcessDriveItems));
 
-                        // ✅ Use Size and chunked download
+                        // Use Size and chunked download
                         long size= item.Size;
                         if (IsInDateRange(m_DateFilter, item.Lastupdatetime))
                             await DownloadLargeFileInChunks(token, user, item.Id, filePath, size);
@@ -299,7 +299,7 @@ public partial class OneDriveEnurum
 
         try
         {
-            // ✅ FileStream with Async IO support
+            // FileStream with Async IO support
             using (FileStream fs = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
             {
                 OneDriveOperations objMo = new OneDriveOperations(m_objTokenHandler, m_objLogger, m_CExeHandler);
@@ -324,7 +324,7 @@ public partial class OneDriveEnurum
         }
         finally
         {
-            // ✅ Always return the buffer to the pool
+            // Always return the buffer to the pool
             ArrayPool<byte>.Shared.Return(buffer);
             m_objProgressService.Write(progress, true);
         }

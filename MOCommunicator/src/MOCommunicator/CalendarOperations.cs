@@ -29,7 +29,7 @@ namespace MOCommunicator
             var result = new List<FolderInfo>();
             try
             {
-                // 1. Get Access Token
+                // Get Access Token
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
@@ -80,7 +80,7 @@ namespace MOCommunicator
             var result = new List<FolderInfo>();
             try
             {
-                // 1. Get Access Token
+                // Get Access Token
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
@@ -127,7 +127,7 @@ namespace MOCommunicator
         }
 
 
-        // ✅ Fetch events directly by specific Calendar ID (works for distinct sub-folders)
+        // Fetch events directly by specific Calendar ID (works for distinct sub-folders)
         public List<GraphEvent> GetEventsByCalendarId(string userId, string calendarId)
         {
             var events = new List<GraphEvent>();

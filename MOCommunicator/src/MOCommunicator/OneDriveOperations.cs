@@ -777,7 +777,7 @@ namespace MOCommunicator
 
                         using var doc = JsonDocument.Parse(response.Content);
 
-                        // 1. Check if it's a list of children (folder/drive root)
+                        // Check if it's a list of children (folder/drive root)
                         if (doc.RootElement.TryGetProperty("value", out var valueArray) && valueArray.ValueKind == JsonValueKind.Array)
                         {
                             foreach (var item in valueArray.EnumerateArray())
@@ -787,7 +787,7 @@ namespace MOCommunicator
                         }
                         else
                         {
-                            // 2. It's a SINGLE ITEM, process the root element directly
+                            // It's a single item, process the root element directly
                             ProcessSingleJsonElement(doc.RootElement, objList);
                         }
 

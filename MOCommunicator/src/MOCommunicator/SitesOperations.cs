@@ -542,7 +542,7 @@ namespace MOCommunicator
                 RetryHelper retryHelper = new();
                 string err = "";
 
-                // ✅ Ensure destination folder exists
+                // Ensure destination folder exists
                 string dir = Path.GetDirectoryName(savePath);
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
@@ -663,7 +663,7 @@ namespace MOCommunicator
                     }
                     fi.UploadedBytes = fileSize.ToString();
                     fileProgressStatusService.Write(fi, false);
-                    // ✅ Verify file size for migration safety
+                    // Verify file size for migration safety
                     if (fs.Length != fileSize)
                     {
                         throw new Exception($"Incomplete download! Expected: {fileSize}, Got: {fs.Length}");
@@ -795,7 +795,7 @@ namespace MOCommunicator
             long start = 0;
             string error = "";
 
-            // ✅ Ensure destination folder exists
+            // Ensure destination folder exists
             string dir = Path.GetDirectoryName(savePath);
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
@@ -914,7 +914,7 @@ namespace MOCommunicator
 
             try
             {
-                // 🔹 STEP 1: Fetch Site Drives with Retry Logic
+                // Fetch Site Drives with Retry Logic
                 string driveError = "";
                 var driveRequest = new RestRequest($"/v1.0/sites/{siteId}/drives");
                 driveRequest.AddHeader("Authorization", "Bearer " + token);
@@ -939,7 +939,7 @@ namespace MOCommunicator
 
                 var driveJson = JObject.Parse(driveResponse.Content);
 
-                // 🔹 Find "Documents" Drive ID
+                // Find "Documents" Drive ID
                 string documentsDriveId = "";
                 if (driveJson["value"] == null)
                 {
@@ -964,12 +964,12 @@ namespace MOCommunicator
                     return result;
                 }
 
-                // 🔹 STEP 2: Construct the URL for Items Inside Folder
+                // Construct the URL for Items Inside Folder
                 string url = (folderId == "root")
                     ? $"/v1.0/sites/{siteId}/drives/{driveId}/root/children"
                     : $"/v1.0/sites/{siteId}/drives/{driveId}/items/{folderId}/children";
 
-                // 🔹 STEP 3: Fetch Items with Retry Logic
+                // Fetch Items with Retry Logic
                 string itemError = "";
                 var request = new RestRequest(url);
                 request.AddHeader("Authorization", "Bearer " + token);
@@ -1041,7 +1041,7 @@ namespace MOCommunicator
             try
             {
                 logger = new LogGenerator("d", "2323");
-                // 🔹 STEP 1: Fetch Site Drives
+                // Fetch Site Drives
                 string driveError = "";
                 var driveRequest = new RestRequest($"/v1.0/sites/" + siteId + "/drives");
                 driveRequest.AddHeader("Authorization", "Bearer " + token);
@@ -1077,7 +1077,7 @@ namespace MOCommunicator
                     }
                 }
 
-                // 🔹 STEP 2: Construct the URL for Items Inside Folder
+                // Construct the URL for Items Inside Folder
                 if (string.IsNullOrEmpty(documentsDriveId))
                 {
                     return result;
@@ -1091,7 +1091,7 @@ namespace MOCommunicator
                 else
                     url = $"/v1.0/sites/{siteId}/drives/{documentsDriveId}/items/{folderId}/children";
 
-                // 🔹 STEP 3: Fetch Items
+                // Fetch Items
                 string itemError = "";
                 var request = new RestRequest(url);
                 request.AddHeader("Authorization", "Bearer " + token);
@@ -1172,7 +1172,7 @@ namespace MOCommunicator
             logger = new LogGenerator("d", "2323");
             try
             {
-                // 🔹 STEP 1: Fetch Site Drives
+                // Fetch Site Drives
                 string error = "";
                 var driveRequest = new RestRequest($"/v1.0/sites/" + paths);
                 driveRequest.AddHeader("Authorization", "Bearer " + token);
@@ -1247,7 +1247,7 @@ namespace MOCommunicator
                 var client = new RestClient(GraphEndpoints.Graph);
 
                 // ---------------------------------------------------
-                // 1️⃣ Get Site ID
+                // Get Site ID
                 // ---------------------------------------------------
                 string siteError = null;
 
@@ -1291,7 +1291,7 @@ namespace MOCommunicator
                 }
 
                 // ---------------------------------------------------
-                // 2️⃣ Get Drives
+                // Get Drives
                 // ---------------------------------------------------
                 string driveError = null;
 
