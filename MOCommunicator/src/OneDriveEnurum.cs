@@ -246,9 +246,8 @@ public partial class OneDriveEnurum
                         logger.WriteLog($" File: {item.Size}", 226, nameof(ProcessDriveItems));
 
                         // Use Size and chunked download
-                        long size= item.Size;
                         if (IsInDateRange(m_DateFilter, item.Lastupdatetime))
-                            await DownloadLargeFileInChunks(token, user, item.Id, filePath, size);
+                            await DownloadLargeFileInChunks(token, user, item.Id, filePath, item.Size);
 
                     }
                 }

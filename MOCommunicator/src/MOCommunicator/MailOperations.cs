@@ -54,8 +54,7 @@ namespace MOCommunicator
                 {
                     // The format is detected from the stream content.
                     var message = MailMessage.Load(stream);
-                    var mapi = MapiMessage.FromMailMessage(message);
-                    return mapi;
+                    return MapiMessage.FromMailMessage(message);
                 }
             }
             catch (Exception ex)
@@ -225,9 +224,7 @@ namespace MOCommunicator
                     request.AddHeader("Accept", "application/json");
                     request.AddStringBody(jsonObj, ContentType.Json);
                     m_objLogger?.WriteLog($"[DEBUG] Sending mail create request. userId={UserId}, PayloadSize={jsonObj?.Length}");
-                    var response = client.Execute(request);
-
-                    return response;
+                    return client.Execute(request);
                 }, ref Error, m_objLogger, m_CExeHandler, 3, 10000);
 
                 // The token error from the last lambda run overwrites Error. The response check
