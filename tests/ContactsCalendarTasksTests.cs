@@ -282,7 +282,7 @@ namespace Tests
                 {
                     Id = GraphStandInFixture.Anna, Name = name, Type = TypeEnum.Mail.ToString(), Paths = name, folderId = folderId, ExchangeType = kind, isSelected = true,
                 };
-                var calendar = new MOCommunicator.CalendarOperations(tokens, null, null).getCalenderFolder(GraphStandInFixture.Anna, null, ref error).Single(c => c.DisplayName == "Calendar");
+                var calendar = new MOCommunicator.CalendarOperations(tokens, null, null).getCalendarFolder(GraphStandInFixture.Anna, null, ref error).Single(c => c.DisplayName == "Calendar");
                 var picks = new MOCommunicator.TaskOperations(null, tokens, null).GetTaskFolders(GraphStandInFixture.Anna, "", ref error)
                     .Select(list => Pick(list.DisplayName, list.Id, CommonAPI.Type.MailCalanders)).ToList();
                 picks.Add(Pick(calendar.DisplayName, calendar.Id, CommonAPI.Type.SharedMailBoxes));
@@ -403,7 +403,7 @@ namespace Tests
             var calendarJob = new LorraVia.MigrationCalenderJob(false);
             calendarJob.OneDriveEnurum(tokens, logger, null);
             string error = "";
-            var calendars = new MOCommunicator.CalendarOperations(tokens, null, null).getCalenderFolder(GraphStandInFixture.Anna, null, ref error);
+            var calendars = new MOCommunicator.CalendarOperations(tokens, null, null).getCalendarFolder(GraphStandInFixture.Anna, null, ref error);
             string folder = GraphStandInFixture.NewDestination();
 
             calendarJob.ProcessDriveItems(calendars, "", GraphStandInFixture.Anna, folder, logger).Wait();

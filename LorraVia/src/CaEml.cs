@@ -87,7 +87,7 @@ namespace LorraVia
                 string saveFolder = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 CalendarOperations calendarAPI = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
-                List<CalendarOperations.FolderInfo> calendars = calendarAPI.getCalenderFolder(user, logger, ref lastAgrumentForTokenGenrator);
+                List<CalendarOperations.FolderInfo> calendars = calendarAPI.getCalendarFolder(user, logger, ref lastAgrumentForTokenGenrator);
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(UserID, saveFolder, m_objLogger);

@@ -97,7 +97,7 @@ namespace LorraVia
                     // under the destination path.
                     string folderPath = Path.Combine(UserID.Onedesinationpath, UserID.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
-                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref token);
+                    var calenderfolders = calendera.getCalendarFolder(user, logger, ref token);
 
                     if (m_selective)
                     {

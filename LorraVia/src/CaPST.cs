@@ -108,7 +108,7 @@ namespace LorraVia
                 else
                 {
                     var calendars = new CalendarOperations(m_objTokenHandler, objlogger, m_CExeHandler)
-                        .getCalenderFolder(user, objlogger, ref Error);
+                        .getCalendarFolder(user, objlogger, ref Error);
 
                     // Any error text from the calendar lookup ends this user's backup before a PST
                     // is created.

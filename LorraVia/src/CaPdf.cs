@@ -79,7 +79,7 @@ namespace LorraVia
                 {
 
                     List<CalendarOperations.FolderInfo> calendars =
-                    objcalendra.getCalenderFolder(user, logger, ref response);
+                    objcalendra.getCalendarFolder(user, logger, ref response);
 
                     if (m_selective)
                     {

@@ -24,7 +24,7 @@ namespace MOCommunicator
             m_objLogger = objLogger;
             m_CExeHandler = cExecutionHandler;
         }
-        public List<FolderInfo> getCalenderFolder(string userId, CommonAPI.LogGenerator loger, ref string error)
+        public List<FolderInfo> getCalendarFolder(string userId, CommonAPI.LogGenerator loger, ref string error)
         {
             var result = new List<FolderInfo>();
             try
