@@ -24,7 +24,7 @@ namespace MOCommunicator
             m_objLogger = objLogger;
             m_CExeHandler = cExecutionHandler;
         }
-        public List<FolderInfo> getCalendarFolder(string userId, CommonAPI.LogGenerator loger, ref string error)
+        public List<FolderInfo> getCalendarFolder(string userId, CommonAPI.LogGenerator logger, ref string error)
         {
             var result = new List<FolderInfo>();
             try
@@ -33,7 +33,7 @@ namespace MOCommunicator
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog($"getCalenderFolder: Access token is null. Error: {error}", 52, "getCalenderFolder");
+                    logger?.WriteLog($"getCalenderFolder: Access token is null. Error: {error}", 52, "getCalenderFolder");
                     return result;
                 }
 
@@ -46,7 +46,7 @@ namespace MOCommunicator
 
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", 65, "getCalenderFolder");
+                    logger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", 65, "getCalenderFolder");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return result;
                 }
@@ -68,14 +68,14 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getCalenderFolder Exception: {ex}", 89, "getCalenderFolder");
+                logger?.WriteLog($"getCalenderFolder Exception: {ex}", 89, "getCalenderFolder");
                 return result;
             }
             return result;
         }
 
 
-        public List<FolderInfo> getSubFolders(string userId, string folderId, CommonAPI.LogGenerator loger, ref string error)
+        public List<FolderInfo> getSubFolders(string userId, string folderId, CommonAPI.LogGenerator logger, ref string error)
         {
             var result = new List<FolderInfo>();
             try
@@ -84,7 +84,7 @@ namespace MOCommunicator
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog($"getSubFolders: Access token is null. Error: {error}", 105, "getSubFolders");
+                    logger?.WriteLog($"getSubFolders: Access token is null. Error: {error}", 105, "getSubFolders");
                     return result;
                 }
                 var client = new RestClient(GraphEndpoints.Graph + $"/v1.0");
@@ -98,7 +98,7 @@ namespace MOCommunicator
 
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", 120, "getSubFolders");
+                    logger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", 120, "getSubFolders");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return result;
                 }
@@ -120,7 +120,7 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getSubFolders Exception: {ex}", 146, "getSubFolders");
+                logger?.WriteLog($"getSubFolders Exception: {ex}", 146, "getSubFolders");
                 return result;
             }
             return result;
