@@ -3,8 +3,8 @@ using CommonAPI.Generic;
 using LicenseApi;
 using LocalOprations;
 using MOCommunicator;
-using static MOCommunicator.calendraOpBrameToAPI;
-using FolderInfo = MOCommunicator.calendraOpBrameToAPI.FolderInfo;
+using static MOCommunicator.CalendarOperations;
+using FolderInfo = MOCommunicator.CalendarOperations.FolderInfo;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,14 +89,14 @@ namespace LorraVia
 
                     string accessToken = m_objTokenHandler.GetToken(ref apiError);
                     string user = userInfo.UserId;
-                    var calendera = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                    var calendera = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
                     // A missing user name gives an empty segment, so the backup goes straight
                     // under the destination path.
                     string folderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
-                    var calenderfolders = calendera.getCalenderFolder(user, logger, ref apiError);
+                    var calenderfolders = calendera.getCalendarFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -139,7 +139,7 @@ namespace LorraVia
 
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
 
-                var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                var api = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 foreach (var cal in calendars)
                 {
@@ -422,7 +422,7 @@ namespace LorraVia
                 Console.WriteLine("In Calender Process mailbox");
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
                 if (!Directory.Exists(SaveFolder)) Directory.CreateDirectory(SaveFolder);
-                var api = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                var api = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Only entries for this user that are selected and have a non-empty path are
                 // processed. The calendar is looked up by folderId, not by Id.

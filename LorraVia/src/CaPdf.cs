@@ -72,14 +72,14 @@ namespace LorraVia
 
                 string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {
 
-                    List<calendraOpBrameToAPI.FolderInfo> calendars =
-                    objcalendra.getCalenderFolder(user, logger, ref apiError);
+                    List<CalendarOperations.FolderInfo> calendars =
+                    objcalendra.getCalendarFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -110,7 +110,7 @@ namespace LorraVia
         }
 
 
-        public async Task ProcessDriveItems(List<calendraOpBrameToAPI.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
+        public async Task ProcessDriveItems(List<CalendarOperations.FolderInfo> calendars, string token, string user, string SaveFolder, LogGenerator logger)
         {
             try
             {
@@ -125,7 +125,7 @@ namespace LorraVia
                 {
                     Directory.CreateDirectory(SaveFolder);
                 }
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 int processedEventCount = 0;
                 foreach (var calendar in calendars)
                 {
@@ -473,7 +473,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
                 }
 
-                calendraOpBrameToAPI objcalendra = new calendraOpBrameToAPI(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Only entries that belong to this user, carry a path and are marked selected are
                 // exported. The folderId of each entry identifies the calendar to read.

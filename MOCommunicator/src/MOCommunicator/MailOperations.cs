@@ -54,8 +54,7 @@ namespace MOCommunicator
                 {
                     // The format is detected from the stream content.
                     var message = MailMessage.Load(stream);
-                    var mapi = MapiMessage.FromMailMessage(message);
-                    return mapi;
+                    return MapiMessage.FromMailMessage(message);
                 }
             }
             catch (Exception ex)
@@ -200,24 +199,24 @@ namespace MOCommunicator
         {
             try
             {
-                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
-                var client = new RestClient(Restclient);
-                string lamdaError = string.Empty;
+                var endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailFolders/{ParentFolderId}/messages";
+                var client = new RestClient(endpoint);
+                string lambdaError = string.Empty;
 
-                // The token error is captured in lamdaError by the closure. Inside the lambda it
+                // The token error is captured in lambdaError by the closure. Inside the lambda it
                 // is turned into a synthetic 401 response, so the retry helper sees it as an
                 // ordinary failed response.
                 var restResponse = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var request = new RestRequest("", Method.Post);
-                    var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                         return new RestResponse
                         {
                             StatusCode = HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -225,17 +224,15 @@ namespace MOCommunicator
                     request.AddHeader("Accept", "application/json");
                     request.AddStringBody(jsonObj, ContentType.Json);
                     m_objLogger?.WriteLog($"[DEBUG] Sending mail create request. userId={UserId}, PayloadSize={jsonObj?.Length}");
-                    var response = client.Execute(request);
-
-                    return response;
+                    return client.Execute(request);
                 }, ref Error, m_objLogger, m_CExeHandler, 3, 10000);
 
                 // The token error from the last lambda run overwrites Error. The response check
                 // below still decides what is returned.
-                if (!string.IsNullOrEmpty(lamdaError))
+                if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    Error = lamdaError;
-                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}");
+                    Error = lambdaError;
+                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}");
                 }
 
                 if (restResponse != null && restResponse.IsSuccessful)
@@ -279,18 +276,18 @@ namespace MOCommunicator
 
                 string endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/messages/{MessageId}/$value";
                 var client = new RestClient(endpoint);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                        m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                         return new RestResponse
                         {
                             StatusCode = HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -304,10 +301,10 @@ namespace MOCommunicator
 
                     return client.Execute(request);
                 }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                if (!string.IsNullOrEmpty(lamdaError))
+                if (!string.IsNullOrEmpty(lambdaError))
                 {
-                    error = lamdaError;
-                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lamdaError}");
+                    error = lambdaError;
+                    m_objLogger?.WriteLog($"[ERROR] Token error after retry. userId={UserId}, Error={lambdaError}");
                 }
 
                 // A null response would throw here and be reported through the catch below.
@@ -348,8 +345,8 @@ namespace MOCommunicator
 
             try
             {
-                var Restclient = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
-                Restclient = HttpUtility.UrlPathEncode(Restclient);
+                var endpoint = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/mailfolders/{ParentFolderId}/messages";
+                endpoint = HttpUtility.UrlPathEncode(endpoint);
                 int attempt = 0;
 
                 while (attempt < 3)
@@ -361,7 +358,7 @@ namespace MOCommunicator
                         // s before the second, 20 s before the third. A throttling sleep from the
                         // previous attempt comes on top of this.
                         Thread.Sleep(attempt * 10000);
-                        var client = new RestClient(Restclient);
+                        var client = new RestClient(endpoint);
                         // The token call shares Error with the rest of the method, so the last
                         // attempt's failure is cleared first and only a token failure is left in it.
                         Error = "";
@@ -373,7 +370,7 @@ namespace MOCommunicator
                             continue;
                         }
 
-                        var request = new RestRequest(Restclient, Method.Post);
+                        var request = new RestRequest(endpoint, Method.Post);
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddStringBody(ConvertMapiMsgToJson(mapi, ref Error), ContentType.Json);
 
@@ -606,17 +603,17 @@ namespace MOCommunicator
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing mail folder page {pageCount}. URL={nextUrl}");
 
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lamdaError);
+                            m_objLogger?.WriteLog("[ERROR] Token error. userId=" + userId + ", Error=" + lambdaError);
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -629,10 +626,10 @@ namespace MOCommunicator
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
                     // The token error from the last lambda run replaces any error set by the retry
                     // helper.
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -700,18 +697,18 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -722,10 +719,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -823,18 +820,18 @@ namespace MOCommunicator
                     m_objLogger?.WriteLog($"[DEBUG] Processing message page {pageCount}. URL={nextUrl}");
 
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
 
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lamdaError}");
+                            m_objLogger?.WriteLog($"[ERROR] Token generation failed. userId={UserId}, Error={lambdaError}");
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -847,10 +844,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for messages.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + UserId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)
@@ -939,17 +936,17 @@ namespace MOCommunicator
                 {
                     pageCount++;
                     m_objLogger?.WriteLog($"[DEBUG] Processing mail page {pageCount}. URL={nextUrl}");
-                    string lamdaError = string.Empty;
+                    string lambdaError = string.Empty;
                     var response = RetryHelper.ExecuteWithRetry(() =>
                     {
-                        var accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                        if (!string.IsNullOrEmpty(lamdaError))
+                        var accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                        if (!string.IsNullOrEmpty(lambdaError))
                         {
-                            m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + userId + ", Error=" + lamdaError);
+                            m_objLogger?.WriteLog("[ERROR] Token generation failed. userId=" + userId + ", Error=" + lambdaError);
                             return new RestResponse
                             {
                                 StatusCode = HttpStatusCode.Unauthorized,
-                                Content = lamdaError
+                                Content = lambdaError
                             };
                         }
 
@@ -961,10 +958,10 @@ namespace MOCommunicator
                         m_objLogger?.WriteLog("[INFO] Sending request to Graph API for mail fetch.");
                         return client.Execute(request);
                     }, ref error, m_objLogger, m_CExeHandler, 3, 10000);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        error = lamdaError;
-                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lamdaError);
+                        error = lambdaError;
+                        m_objLogger?.WriteLog("[ERROR] Token error after retry. userId=" + userId + ", Error=" + lambdaError);
                     }
 
                     if (!response.IsSuccessful)

@@ -25,11 +25,11 @@ namespace MOCommunicator
         CommonAPI.LogGenerator m_objLogger = null;
         private LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
 
-        public OneDriveOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, LocalOprations.CExecutionHandlerForBackend exutionHandler)
+        public OneDriveOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, LocalOprations.CExecutionHandlerForBackend executionHandler)
         {
             this.m_objTokenHandler = objTokenHandler;
             this.m_objLogger = objLogger;
-            this.m_CExeHandler = exutionHandler;
+            this.m_CExeHandler = executionHandler;
         }
 
         /// <summary>
@@ -306,21 +306,21 @@ namespace MOCommunicator
             string uploadUrl = "";
             try
             {
-                string googleURL = "";
+                string graphURL = "";
                 string encodedFileName = Uri.EscapeDataString(FileName);
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/root:/{encodedFileName}:/createUploadSession";
                 }
                 else
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}:/{encodedFileName}:/createUploadSession";
                 }
 
 
                 // One client serves every attempt; a fresh request and a fresh token are created
                 // on each pass.
-                var client = new RestClient(googleURL);
+                var client = new RestClient(graphURL);
 
                 FileName = Uri.EscapeDataString(FileName);
 
@@ -425,14 +425,14 @@ namespace MOCommunicator
             string FolderId = "";
             try
             {
-                string googleURL = "";
+                string graphURL = "";
                 if (string.IsNullOrEmpty(ParentFolderId))
                 {
-                    googleURL = GraphEndpoints.Graph + "/v1.0/users/" + UserId + "/drive/root/children";
+                    graphURL = GraphEndpoints.Graph + "/v1.0/users/" + UserId + "/drive/root/children";
                 }
                 else
                 {
-                    googleURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
+                    graphURL = GraphEndpoints.Graph + $"/v1.0/users/{UserId}/drive/items/{ParentFolderId}/children";
                 }
 
 
@@ -456,14 +456,14 @@ namespace MOCommunicator
                             return FolderId;
                         }
                         Thread.Sleep(attempt * 10000);
-                        var client = new RestClient(googleURL);
+                        var client = new RestClient(graphURL);
 
                         string accessToken = m_objTokenHandler.GetToken(ref Error);
                         if (!string.IsNullOrEmpty(Error))
                         {
                             m_objLogger.WriteLog(" Error not able to get access token", 416, "CreateFolder");
                         }
-                        var request = new RestRequest(googleURL, Method.Post);
+                        var request = new RestRequest(graphURL, Method.Post);
 
                         request.AddHeader("Authorization", "Bearer " + accessToken);
                         request.AddJsonBody(folderBody);
@@ -545,10 +545,10 @@ namespace MOCommunicator
                 RestResponse response = RetryHelper.ExecuteWithRetry(() =>
                 {
                     var client = new RestClient(GraphEndpoints.Graph + "/v1.0");
-                    string lamdaError = "";
-                    string Token = m_objTokenHandler.GetToken(ref lamdaError);
+                    string lambdaError = "";
+                    string Token = m_objTokenHandler.GetToken(ref lambdaError);
 
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
                         m_objLogger.WriteLog(" Error not able to get access token", 489, "GetBytesFromFile");
 
@@ -557,7 +557,7 @@ namespace MOCommunicator
                         return new RestResponse
                         {
                             StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                            Content = lamdaError
+                            Content = lambdaError
                         };
                     }
 
@@ -622,18 +622,18 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        string lamdaError = "";
+                        string lambdaError = "";
                         var response = RetryHelper.ExecuteWithRetry(() =>
                         {
-                            string accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            string accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger.WriteLog(" Error not able to get access token", 556, "GetItems");
 
                                 return new RestResponse
                                 {
                                     StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 
@@ -671,7 +671,7 @@ namespace MOCommunicator
                                     driveId = di.GetString();
                                 }
 
-                                var obj = new ItemDetails
+                                var itemDetails = new ItemDetails
                                 {
                                     Id = item.GetProperty("id").GetString(),
                                     Name = item.GetProperty("name").GetString(),
@@ -681,7 +681,7 @@ namespace MOCommunicator
                                     Lastupdatetime = item.TryGetProperty("lastModifiedDateTime", out var ly) ? ly.GetDateTime() as DateTime? : null
                                 };
 
-                                objList.Add(obj);
+                                objList.Add(itemDetails);
                             }
                             catch (Exception e)
                             {
@@ -740,18 +740,18 @@ namespace MOCommunicator
                 {
                     try
                     {
-                        string lamdaError = "";
+                        string lambdaError = "";
                         var response = RetryHelper.ExecuteWithRetry(() =>
                         {
-                            string accessToken = m_objTokenHandler.GetToken(ref lamdaError);
-                            if (!string.IsNullOrEmpty(lamdaError))
+                            string accessToken = m_objTokenHandler.GetToken(ref lambdaError);
+                            if (!string.IsNullOrEmpty(lambdaError))
                             {
                                 m_objLogger.WriteLog("Error: Not able to get access token", 671, "GetItems");
 
                                 return new RestResponse
                                 {
                                     StatusCode = System.Net.HttpStatusCode.Unauthorized,
-                                    Content = lamdaError
+                                    Content = lambdaError
                                 };
                             }
 
@@ -777,7 +777,7 @@ namespace MOCommunicator
 
                         using var doc = JsonDocument.Parse(response.Content);
 
-                        // 1. Check if it's a list of children (folder/drive root)
+                        // Check if it's a list of children (folder/drive root)
                         if (doc.RootElement.TryGetProperty("value", out var valueArray) && valueArray.ValueKind == JsonValueKind.Array)
                         {
                             foreach (var item in valueArray.EnumerateArray())
@@ -787,7 +787,7 @@ namespace MOCommunicator
                         }
                         else
                         {
-                            // 2. It's a SINGLE ITEM, process the root element directly
+                            // It's a single item, process the root element directly
                             ProcessSingleJsonElement(doc.RootElement, objList);
                         }
 
@@ -833,7 +833,7 @@ namespace MOCommunicator
 
                 if (string.IsNullOrEmpty(itemId)) return; // Skip invalid items
 
-                var obj = new ItemDetails
+                var itemDetails = new ItemDetails
                 {
                     Id = itemId,
                     Name = itemName,
@@ -842,7 +842,7 @@ namespace MOCommunicator
                     DriveId = driveId
                 };
 
-                objList.Add(obj);
+                objList.Add(itemDetails);
             }
             catch (Exception ex)
             {
@@ -860,14 +860,14 @@ namespace MOCommunicator
             {
                 string url = GraphEndpoints.Graph + $"/v1.0/drives/{driveId}/items/{fileId}/permissions";
                 var client = new RestClient(url);
-                string lamdaError = string.Empty;
+                string lambdaError = string.Empty;
 
                 var response = RetryHelper.ExecuteWithRetry(() =>
                 {
-                    string token = m_objTokenHandler.GetToken(ref lamdaError);
-                    if (!string.IsNullOrEmpty(lamdaError))
+                    string token = m_objTokenHandler.GetToken(ref lambdaError);
+                    if (!string.IsNullOrEmpty(lambdaError))
                     {
-                        lamdaError = "Failed to get access token: " + lamdaError;
+                        lambdaError = "Failed to get access token: " + lambdaError;
                     }
 
                     var request = new RestRequest("", Method.Get);
@@ -876,7 +876,7 @@ namespace MOCommunicator
                 }, ref error, m_objLogger);
                 // The token failure text built inside the lambda is overwritten here, so only the
                 // helper's error reaches the caller.
-                lamdaError = error;
+                lambdaError = error;
                 var content = response.Content;
                 var permissions = new List<CommonAPI.PermissionModel>();
                 // A failed call with a non-JSON or empty body throws here, and the outer catch

@@ -10,7 +10,7 @@ using RestSharp;
 
 namespace MOCommunicator
 {
-    public class calendraOpBrameToAPI
+    public class CalendarOperations
     {
         private TokkenHandler m_objTokenHandler = null;
 
@@ -18,22 +18,22 @@ namespace MOCommunicator
 
         private LocalOprations.CExecutionHandlerForBackend m_CExeHandler = null;
 
-        public calendraOpBrameToAPI(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, CExecutionHandlerForBackend cExecutionHandler)
+        public CalendarOperations(TokkenHandler objTokenHandler, CommonAPI.LogGenerator objLogger, CExecutionHandlerForBackend cExecutionHandler)
         {
             m_objTokenHandler = objTokenHandler;
             m_objLogger = objLogger;
             m_CExeHandler = cExecutionHandler;
         }
-        public List<FolderInfo> getCalenderFolder(string userId, CommonAPI.LogGenerator loger, ref string error)
+        public List<FolderInfo> getCalendarFolder(string userId, CommonAPI.LogGenerator logger, ref string error)
         {
             var result = new List<FolderInfo>();
             try
             {
-                // 1. Get Access Token
+                // Get Access Token
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog($"getCalenderFolder: Access token is null. Error: {error}", 52, "getCalenderFolder");
+                    logger?.WriteLog($"getCalenderFolder: Access token is null. Error: {error}", 52, "getCalenderFolder");
                     return result;
                 }
 
@@ -46,7 +46,7 @@ namespace MOCommunicator
 
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", 65, "getCalenderFolder");
+                    logger?.WriteLog($"getCalenderFolder failed: {response.StatusCode} {response.Content}", 65, "getCalenderFolder");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return result;
                 }
@@ -68,23 +68,23 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getCalenderFolder Exception: {ex}", 89, "getCalenderFolder");
+                logger?.WriteLog($"getCalenderFolder Exception: {ex}", 89, "getCalenderFolder");
                 return result;
             }
             return result;
         }
 
 
-        public List<FolderInfo> getSubFolders(string userId, string folderId, CommonAPI.LogGenerator loger, ref string error)
+        public List<FolderInfo> getSubFolders(string userId, string folderId, CommonAPI.LogGenerator logger, ref string error)
         {
             var result = new List<FolderInfo>();
             try
             {
-                // 1. Get Access Token
+                // Get Access Token
                 string token = m_objTokenHandler.GetToken(ref error);
                 if (string.IsNullOrEmpty(token))
                 {
-                    loger?.WriteLog($"getSubFolders: Access token is null. Error: {error}", 105, "getSubFolders");
+                    logger?.WriteLog($"getSubFolders: Access token is null. Error: {error}", 105, "getSubFolders");
                     return result;
                 }
                 var client = new RestClient(GraphEndpoints.Graph + $"/v1.0");
@@ -98,7 +98,7 @@ namespace MOCommunicator
 
                 if (!response.IsSuccessful)
                 {
-                    loger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", 120, "getSubFolders");
+                    logger?.WriteLog($"getSubFolders failed: {response.StatusCode} {response.Content}", 120, "getSubFolders");
                     error = $"Graph API call failed: {response.StatusCode}";
                     return result;
                 }
@@ -120,14 +120,14 @@ namespace MOCommunicator
             catch (Exception ex)
             {
                 error = ex.Message;
-                loger?.WriteLog($"getSubFolders Exception: {ex}", 146, "getSubFolders");
+                logger?.WriteLog($"getSubFolders Exception: {ex}", 146, "getSubFolders");
                 return result;
             }
             return result;
         }
 
 
-        // ✅ Fetch events directly by specific Calendar ID (works for distinct sub-folders)
+        // Fetch events directly by specific Calendar ID (works for distinct sub-folders)
         public List<GraphEvent> GetEventsByCalendarId(string userId, string calendarId)
         {
             var events = new List<GraphEvent>();
