@@ -76,7 +76,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
 
-        // ✅ Button ka text change karne ke liye
+        // Button ka text change karne ke liye
         public string PauseButtonText => IsPaused ? "Resume" : "Pause";
 
         public bool IsJobRunning

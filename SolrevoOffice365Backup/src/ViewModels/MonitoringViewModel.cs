@@ -105,7 +105,7 @@ namespace Solrevo.Office365Backup.ViewModels
             foreach (var m in mapping)
             {
                 JobName = m.Name;
-                // 🔹 TaskScheduler se status padho
+                // TaskScheduler se status padho
                 using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
                 {
                     var taski = ts.FindTask(m.Id, true);
@@ -159,7 +159,7 @@ namespace Solrevo.Office365Backup.ViewModels
             foreach (var m in mapping)
             {
                 JobName = m.Name;
-                // 🔹 TaskScheduler se status padho
+                // TaskScheduler se status padho
                 using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
                 {
                     var taski = ts.FindTask(m.Id, true);
