@@ -24,7 +24,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
     private bool _isLoading;
 
     public ICommand UserHistoryListCommand { get; set; }
-    public ICommand SelectSessionCommand { get; set; } // New command for selection
+    public ICommand SelectSessionCommand { get; set; } // Command for selection
     public ICommand UserActionCommand { get; set; }
     private static readonly SolidColorBrush Blue = Brush("#1F66D1");
     private static readonly SolidColorBrush Green = Brush("#16813A");
@@ -55,16 +55,16 @@ public sealed class ReportsLogsViewModel : ViewModelBase
         // tagged with the session id.
         if (selectedSession == null || selecetedJob == null) return;
 
-        // 1. Update UI Selection State
+        // Update UI Selection State
         foreach (var session in Sessions)
         {
             session.IsSelected = (session == selectedSession);
         }
 
-        // 2. Update Current Session ID for Background Refreshes
+        // Update Current Session ID for Background Refreshes
         _currentSessionId = selectedSession.sessionId;
 
-        // 3. Load History Items (Right Bottom Panel)
+        // Load History Items (Right Bottom Panel)
         ShowJobHistory(selecetedJob.jobid, selectedSession.sessionId);
     }
     private void OpenSessionPopup(SessionItem selectedSession)
@@ -74,13 +74,13 @@ public sealed class ReportsLogsViewModel : ViewModelBase
         string jobId = selecetedJob.jobid;
         string sessionId = selectedSession.sessionId;
 
-        // 1. Update the Right Bottom Panel (ViewModel) 
+        // Update the Right Bottom Panel (ViewModel) 
         // This shows the list of users for this specific run
         _currentSessionId = sessionId;
         ShowJobHistory(jobId, sessionId);
 
 
-        // 2. Open the Popup (Summary view)
+        // Open the Popup (Summary view)
         var mapping = new XmlUserMappingService();
         var userMapping = mapping.Read(jobId);
 
@@ -198,7 +198,6 @@ public sealed class ReportsLogsViewModel : ViewModelBase
         {
             IsLoading = true;
 
-            // IMPORTANT:
             // Give the popup time to open.
             await System.Threading.Tasks.Task.Delay(100);
 
@@ -235,7 +234,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
     {
         var jobStorageService = new XmlJobStorageService();
 
-        // 1. Fetch current XML state
+        // Fetch current XML state
         var currentJobs = jobStorageService.GetJobs();
         // A null job list leaves the current list untouched; an empty list removes every job.
         if (currentJobs == null)
@@ -243,10 +242,10 @@ public sealed class ReportsLogsViewModel : ViewModelBase
 
         var jobIdsInXml = currentJobs.Select(j => j.Id).ToList();
 
-        // 2. Switch to the UI thread to update the ObservableCollection
+        // Switch to the UI thread to update the ObservableCollection
         Application.Current.Dispatcher.Invoke(() =>
         {
-            // 3. REMOVE deleted jobs
+            // Remove deleted jobs
             // We loop backwards when removing items from a collection
             for (int i = HistoryJob.Count - 1; i >= 0; i--)
             {
@@ -258,7 +257,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
                 }
             }
 
-            // 4. ADD or UPDATE jobs
+            // Add or update jobs
             foreach (var job in currentJobs)
             {
                 // Find existing job
@@ -325,11 +324,11 @@ public sealed class ReportsLogsViewModel : ViewModelBase
         if (job == null)
             return;
 
-        // 1. Initialize Session Service with the specific Job ID
+        // Initialize Session Service with the specific Job ID
         var sessionService = new XmlSessionService(job.jobid);
         var allSessions = sessionService.GetAllSessions();
 
-        // 2. Clear current session list
+        // Clear current session list
         Sessions.Clear();
 
         // With no sessions the user panel and remembered session are also cleared, so no stale
@@ -341,7 +340,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
             return;
         }
 
-        // 3. Get Scheduler Status
+        // Get Scheduler Status
         string schedulerStatus = string.Empty;
         try
         {
@@ -367,12 +366,11 @@ public sealed class ReportsLogsViewModel : ViewModelBase
 
         SessionItem sessiontobeselected = null;
 
-        // 4. Iterate through ALL sessions
+        // Iterate through all sessions
         foreach (var s in allSessions)
         {
             string status;
 
-            // LOGIC COMPARISON:
             // Compare XML session status with the actual Windows Scheduler status
             if (schedulerStatus == s.Status)
             {
@@ -433,8 +431,8 @@ public sealed class ReportsLogsViewModel : ViewModelBase
             sessiontobeselected.IsSelected = true;
             _currentSessionId = sessiontobeselected.sessionId;
         }
-        // 5. Refresh the User Logs (Right Bottom Panel) 
-        // ONLY if we already have a session selected. 
+        // Refresh the User Logs (Right Bottom Panel) 
+        // Only if we already have a session selected. 
         // This allows background updates to refresh the data without changing the UI selection.
         if (!string.IsNullOrEmpty(_currentSessionId))
         {
