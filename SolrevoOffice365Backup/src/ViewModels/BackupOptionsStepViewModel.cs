@@ -428,7 +428,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
 
-        public void triger()
+        public void trigger()
         {
             SaveBackupJob();
             
@@ -807,7 +807,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
                 
 
-                    CreateJobTaskInTaskSchedular(jobTrigger, maxTime);
+                    CreateJobTaskInTaskScheduler(jobTrigger, maxTime);
                 }
 
 
@@ -823,7 +823,7 @@ namespace Solrevo.Office365Backup.ViewModels
         /// Registers the backend exe with the job Id as its argument and Highest run level so it
         /// runs elevated.
         /// </summary>
-        private void CreateJobTaskInTaskSchedular(Microsoft.Win32.TaskScheduler.Trigger jobTrigger, TimeSpan? maxTime)
+        private void CreateJobTaskInTaskScheduler(Microsoft.Win32.TaskScheduler.Trigger jobTrigger, TimeSpan? maxTime)
         {
             try
             {

@@ -401,7 +401,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     CreateJob();
                     if (!isJobCreated)
                         return;
-                    BackupOptions.triger();
+                    BackupOptions.trigger();
                     // The flag is cleared right after saving, so each Create press on step 5
                     // goes through the validation check again.
                     isJobCreated = false;
@@ -412,7 +412,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     CJobConfig.jobDetails.DestinationPath = null;
                     Destination.Reset();
                     Microsoft365DataSelection.GetUsers();
-                    Microsoft365DataSelection.intilization();
+                    Microsoft365DataSelection.Initialize();
                     reset();
                     SharePointDataSelection.reset();
                     Microsoft365DataSelection.reset();
@@ -475,7 +475,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         await Task.Run(async () =>
                         {
                             await SharePointDataSelection.Initialize();
-                            Microsoft365DataSelection.intilization();
+                            Microsoft365DataSelection.Initialize();
                         });
                         loadingWindow.Close();
                     }
@@ -985,7 +985,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 }
 
                 Draft.SelectedUsersOrSites = (sharePointCount1 + mailBoxCount + oneDriveCount).ToString();
-                Draft.SelectedFolderCount = Microsoft365DataSelection.SelectedFolderCounta;
+                Draft.SelectedFolderCount = Microsoft365DataSelection.SelectedFolderCount;
             }
             catch (Exception)
             {

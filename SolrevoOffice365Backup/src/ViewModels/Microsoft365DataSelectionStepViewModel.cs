@@ -94,13 +94,13 @@ namespace Solrevo.Office365Backup.ViewModels
         public string SelectedDataSummary =>
             IsMailboxSelected && IsOneDriveSelected ? "Onedrive & MailBox" : IsMailboxSelected ? "MailBox" : IsOneDriveSelected ? "OneDrive" : "";
 
-        public string SelectedFolderCounta => "All Complete";
+        public string SelectedFolderCount => "All Complete";
 
         /// <summary>
         /// Reads the tenant's users with the job's account (called on a worker thread when step 1
         /// is left) and starts the job with no user picked.
         /// </summary>
-        public void intilization()
+        public void Initialize()
         {
             string error = "";
             List<GraphUserModel> users = new List<GraphUserModel>();

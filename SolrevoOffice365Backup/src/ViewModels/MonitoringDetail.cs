@@ -254,7 +254,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 // Progress is read before item statuses on each tick. Both swallow their own
                 // exceptions, so a failed read leaves only that list cleared.
-                Prgress(JobId);
+                ReadProgress(JobId);
                 ReadJobdetail(jobId);
 
 
@@ -278,7 +278,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
             return $"{d:F2} {suffix[i]}";
         }
-        public void Prgress(string name)
+        public void ReadProgress(string jobId)
         {
             try
             {

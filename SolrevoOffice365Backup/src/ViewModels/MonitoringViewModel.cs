@@ -25,7 +25,7 @@ namespace Solrevo.Office365Backup.ViewModels
         /// Static, so it is shared by every instance and is reset on each refresh. It counts the
         /// tasks that were in the Running state at the last refresh.
         /// </summary>
-        public static int countRuningg { get; set; }
+        public static int countRunning { get; set; }
         public ICommand StartCommand { get; set; }
         public ICommand StopCommand { get; set; }
         public ICommand RemoveJob { get; set; }
@@ -52,7 +52,7 @@ namespace Solrevo.Office365Backup.ViewModels
             RemoveJob = new RelayCommand<string>(RemoveJobfromlist);
             backJobPage = new RelayCommand(backJob);
             BackupHistoryCommand = new RelayCommand<string>(OpenBackupHistory);
-            Intlization();
+            Initialize();
             SetupTimer();
         }
 
@@ -75,7 +75,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 }
             }
-            Intlization();
+            Initialize();
         }
 
         public void SelectRow(string jobId)
@@ -214,15 +214,15 @@ namespace Solrevo.Office365Backup.ViewModels
             _timer.Interval = TimeSpan.FromSeconds(10);
             _timer.Tick += (s, e) =>
             {
-                Intlization();
+                Initialize();
             };
             _timer.Start();
         }
 
         public TaskState Statusa { get; set; }
-        public void Intlization()
+        public void Initialize()
         {
-            countRuningg = 0;
+            countRunning = 0;
             List<Job> Jobs = new XmlJobStorageService().GetJobs();
             BackupItems.Clear();
 
@@ -251,7 +251,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     }
                     if (Statusa == TaskState.Running)
                     {
-                        countRuningg++;
+                        countRunning++;
                     }
                     // These LastRunTime values count as "never ran" and are shown as "N/A".
                     if (lrd == DateTime.MaxValue ||

@@ -83,7 +83,7 @@ namespace Solrevo.Office365Backup.ViewModels
         public void ShowDashboard()
         {
             JobCount = new XmlJobStorageService().GetJobs().Count;
-            RunningJobCount = MonitoringViewModel.countRuningg;
+            RunningJobCount = MonitoringViewModel.countRunning;
             RecentJobs.Clear();
             foreach (var recent in new RecentJobsOperations().GetJobData())
                 RecentJobs.Add(recent);
@@ -98,7 +98,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
         public void ShowBackupJobs()
         {
-            backupJobs.Intlization();
+            backupJobs.Initialize();
             CurrentView = backupJobs;
         }
 
