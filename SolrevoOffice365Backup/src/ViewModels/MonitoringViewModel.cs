@@ -33,7 +33,7 @@ namespace Solrevo.Office365Backup.ViewModels
         public ICommand backJobPage { get; set; }
 
 
-        public string JobidTask;
+        public string SelectedJobId;
 
         
         private XmlUserMappingService objMappingService = new XmlUserMappingService();
@@ -82,7 +82,7 @@ namespace Solrevo.Office365Backup.ViewModels
         {
             if (!string.IsNullOrEmpty(jobId))
             {
-                JobidTask = jobId; // store selected Job ID
+                SelectedJobId = jobId; // store selected Job ID
             }
         }
 
@@ -91,33 +91,33 @@ namespace Solrevo.Office365Backup.ViewModels
             List<Job> Jobs = new XmlJobStorageService().GetJobs();
             // An id passed with the command wins. Otherwise the row last chosen through SelectRow
             // is used.
-            string finalJobId = !string.IsNullOrEmpty(jobId) ? jobId : JobidTask;
+            string finalJobId = !string.IsNullOrEmpty(jobId) ? jobId : SelectedJobId;
             if (string.IsNullOrEmpty(finalJobId))
             {
                 System.Windows.MessageBox.Show("Please Select Job First");
                 return;
             }
-            var mapping = Jobs.Where(x => x.Id == finalJobId);
+            var matchingJobs = Jobs.Where(x => x.Id == finalJobId);
 
             string JobName = string.Empty;
-            string StatusSchedular = null;
+            string schedulerStatus = null;
 
-            foreach (var m in mapping)
+            foreach (var job in matchingJobs)
             {
-                JobName = m.Name;
+                JobName = job.Name;
                 // TaskScheduler se status padho
                 using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
                 {
-                    var taski = ts.FindTask(m.Id, true);
-                    if (taski != null)
+                    var task = ts.FindTask(job.Id, true);
+                    if (task != null)
                     {
-                        StatusSchedular = taski.State.ToString();
+                        schedulerStatus = task.State.ToString();
                     }
                 }
             }
             // The state is read as the TaskState name. If the id has no stored job or no task, the
             // status stays null and the run prompt still shows.
-            if (StatusSchedular == "Running")
+            if (schedulerStatus == "Running")
             {
                 System.Windows.MessageBox.Show("You Cannot Run this " + JobName + " ",
                      "Solrevo Office 365 Backup ",
@@ -144,34 +144,34 @@ namespace Solrevo.Office365Backup.ViewModels
 
         public void stop(string jobId)
         {
-            string finalJobId = !string.IsNullOrEmpty(jobId) ? jobId : JobidTask;
+            string finalJobId = !string.IsNullOrEmpty(jobId) ? jobId : SelectedJobId;
             List<Job> Jobs = new XmlJobStorageService().GetJobs();
             if (string.IsNullOrEmpty(finalJobId))
             {
                 System.Windows.MessageBox.Show("Please Select Job First");
                 return;
             }
-            var mapping = Jobs.Where(x => x.Id == finalJobId);
+            var matchingJobs = Jobs.Where(x => x.Id == finalJobId);
 
             string JobName = string.Empty;
-            string StatusSchedular = null;
+            string schedulerStatus = null;
 
-            foreach (var m in mapping)
+            foreach (var job in matchingJobs)
             {
-                JobName = m.Name;
+                JobName = job.Name;
                 // TaskScheduler se status padho
                 using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
                 {
-                    var taski = ts.FindTask(m.Id, true);
-                    if (taski != null)
+                    var task = ts.FindTask(job.Id, true);
+                    if (task != null)
                     {
-                        StatusSchedular = taski.State.ToString();
+                        schedulerStatus = task.State.ToString();
                     }
                 }
             }
             // Stopping is refused only when the task state is Ready. The task itself is stopped
             // only if it is Running when the user confirms.
-            if (StatusSchedular == "Ready")
+            if (schedulerStatus == "Ready")
             {
                 System.Windows.MessageBox.Show("Your Cannot Stop this " + JobName + " ",
                      "Solrevo Office 365 Backup ",
@@ -202,8 +202,8 @@ namespace Solrevo.Office365Backup.ViewModels
                 return;
 
             string error = "";
-            JobidTask = jobId;
-            _shell.ShowMonitoringDetail(JobidTask, error);
+            SelectedJobId = jobId;
+            _shell.ShowMonitoringDetail(SelectedJobId, error);
         }
         private System.Windows.Threading.DispatcherTimer _timer;
         void SetupTimer()
@@ -219,7 +219,7 @@ namespace Solrevo.Office365Backup.ViewModels
             _timer.Start();
         }
 
-        public TaskState Statusa { get; set; }
+        public TaskState State { get; set; }
         public void Initialize()
         {
             countRunning = 0;
@@ -233,10 +233,10 @@ namespace Solrevo.Office365Backup.ViewModels
             {
                 try
                 {
-                    var users = job.isSitesSelected;
-                    DateTime? cd = null;
-                    DateTime? lrd = null;
-                    Statusa = TaskState.Unknown;
+                    var isSitesSelected = job.isSitesSelected;
+                    DateTime? registrationDate = null;
+                    DateTime? lastRunTime = null;
+                    State = TaskState.Unknown;
                     // With no matching task, the status stays Unknown and both dates stay null,
                     // shown as "N/A".
                     using (TaskService ts = new TaskService())
@@ -244,21 +244,21 @@ namespace Solrevo.Office365Backup.ViewModels
                         var task = ts.FindTask(job.Id, true);
                         if (task != null)
                         {
-                            cd = task.Definition.RegistrationInfo.Date;
-                            Statusa = task.State;
-                            lrd = task.LastRunTime;
+                            registrationDate = task.Definition.RegistrationInfo.Date;
+                            State = task.State;
+                            lastRunTime = task.LastRunTime;
                         }
                     }
-                    if (Statusa == TaskState.Running)
+                    if (State == TaskState.Running)
                     {
                         countRunning++;
                     }
                     // These LastRunTime values count as "never ran" and are shown as "N/A".
-                    if (lrd == DateTime.MaxValue ||
-        lrd == new DateTime(1999, 12, 31) ||
-        lrd == new DateTime(1999, 11, 30))
+                    if (lastRunTime == DateTime.MaxValue ||
+        lastRunTime == new DateTime(1999, 12, 31) ||
+        lastRunTime == new DateTime(1999, 11, 30))
                     {
-                        lrd = null;
+                        lastRunTime = null;
                     }
                     // The columns are reused: BackupPath holds the task's registration date and
                     // BackupType holds the last run time, both in the short "g" format.
@@ -266,10 +266,10 @@ namespace Solrevo.Office365Backup.ViewModels
                     {
                         backid = job.Id,
                         BackupName = job.Name,
-                        BackupPath = cd?.ToString("g") ?? "N/A",
-                        BackupType = lrd?.ToString("g") ?? "N/A",
+                        BackupPath = registrationDate?.ToString("g") ?? "N/A",
+                        BackupType = lastRunTime?.ToString("g") ?? "N/A",
                         OnlyGet = "Ready",
-                        Status = job.ScheduleStatus == "Paused" ? "Paused" : Statusa.ToString()
+                        Status = job.ScheduleStatus == "Paused" ? "Paused" : State.ToString()
                     });
                 }
                 catch (Exception)
