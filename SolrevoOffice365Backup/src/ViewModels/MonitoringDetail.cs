@@ -282,35 +282,35 @@ namespace Solrevo.Office365Backup.ViewModels
         {
             try
             {
-                var jobs = new XmlFileProgressService().Read(JobId);
+                var files = new XmlFileProgressService().Read(JobId);
                 // The list is cleared before reading, so a null result or an error leaves it
                 // empty.
                 backitem.Clear();
 
 
-                if (jobs == null)
+                if (files == null)
                     return;
 
-                foreach (FileProgressStatus j in jobs)
+                foreach (FileProgressStatus file in files)
                 {
                     // While paused or stopped, every entry is skipped, so the progress list stays
                     // empty.
                     if (IsPaused || IsJobstop)
                         continue;
 
-                    long uploaded = Convert.ToInt64(j.UploadedBytes);
-                    long total = Convert.ToInt64(j.FileSize);
+                    long uploaded = Convert.ToInt64(file.UploadedBytes);
+                    long total = Convert.ToInt64(file.FileSize);
                     // Formateted sizes
                     string displayUploaded = FormatBytes(uploaded);
                     string displayTotal = FormatBytes(total);
                     backitem.Add(new Backups
                     {
-                        BackupName = j.SourcePath,
-                        TotalItems = j.DestinationPath,
-                        FileName = string.IsNullOrEmpty(j.FileName) ? j.FileId : j.FileName,
-                        Status = j.Status,
-                        TotalSize = string.IsNullOrEmpty(j.FileName) ? j.FileSize : displayTotal,
-                        Progress = string.IsNullOrEmpty(j.FileName) ? j.UploadedBytes : displayUploaded
+                        BackupName = file.SourcePath,
+                        TotalItems = file.DestinationPath,
+                        FileName = string.IsNullOrEmpty(file.FileName) ? file.FileId : file.FileName,
+                        Status = file.Status,
+                        TotalSize = string.IsNullOrEmpty(file.FileName) ? file.FileSize : displayTotal,
+                        Progress = string.IsNullOrEmpty(file.FileName) ? file.UploadedBytes : displayUploaded
 
                     });
                 }
@@ -369,7 +369,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 foreach (var items in Mapping)
                 {
-                    string types = items.IsFile ? "Selective" : "Full";
+                    string backType = items.IsFile ? "Selective" : "Full";
                     // When the task is idle (Queued or Ready), every unfinished item is marked
                     // JobStopped. This changes the item objects in memory only, not storage.
                     if (StatusC == TaskState.Queued || StatusC == TaskState.Ready)
@@ -437,7 +437,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     {
                         jobName = items.Name,
                         typoe = items.Type,
-                        BackType = types,
+                        BackType = backType,
                         status = uiStatus,
                         Remarks = items.Remark
                     });
