@@ -189,12 +189,12 @@ namespace Solrevo.Office365Backup.ViewModels
             try
             {
                 var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
-                List<Credential>? is_auth = repo.ReadAll();
+                List<Credential>? active_accounts = repo.ReadAll();
 
                 List<Credential>? old_accounts = repo.ReadAllHistroy();
                 // Active entries come first, then history, with no de-duplication here. ReadAll
                 // must return a list for Concat to run.
-                List<Credential>? credentials = is_auth.Concat(old_accounts).ToList();
+                List<Credential>? credentials = active_accounts.Concat(old_accounts).ToList();
                 if (credentials != null && credentials.Count > 0)
                 {
                     foreach (var credential in credentials)
@@ -689,11 +689,11 @@ namespace Solrevo.Office365Backup.ViewModels
                 Accounts.Remove(accountToRemove);
                 var credConvert = new Credential();
                 credConvert.Domain = accountToRemove.Tenant;
-                List<Credential> credential = repo.ReadAllHistroy();
-                var credentialToRemove = credential.FirstOrDefault(x => x.Domain.Equals(accountToRemove.Tenant, System.StringComparison.OrdinalIgnoreCase));
+                List<Credential> credentials = repo.ReadAllHistroy();
+                var credentialToRemove = credentials.FirstOrDefault(x => x.Domain.Equals(accountToRemove.Tenant, System.StringComparison.OrdinalIgnoreCase));
                 if (credentialToRemove != null)
                 {
-                    credential.Remove(credentialToRemove);
+                    credentials.Remove(credentialToRemove);
                     repo.RemoveHistroy(credentialToRemove);
                 }
             }
@@ -915,21 +915,21 @@ namespace Solrevo.Office365Backup.ViewModels
                     if (SelectedBackupType == "Selective")
                     {
                         Draft.SelectedFolderCount = SharePointCount.ToString();
-                        int sharePointCount = 0;
+                        int wholeSiteCount = 0;
                         if (CJobConfig.jobDetails.SitesList != null)
                         {
                             foreach (var item in CJobConfig.jobDetails.SitesList)
                             {
                                 // An entry with no path, or with the root path "//", counts as a
                                 // whole site rather than a folder selection.
-                                if (item.Paths == null || item.Paths == "//") sharePointCount++;
+                                if (item.Paths == null || item.Paths == "//") wholeSiteCount++;
                             }
-                            Draft.SelectedUsersOrSites = (MailBoxCount + OneDriveCount + sharePointCount).ToString();
+                            Draft.SelectedUsersOrSites = (MailBoxCount + OneDriveCount + wholeSiteCount).ToString();
                             // Folder count is every selected entry minus those counted as whole
                             // sites. For example, 3 sites with one at "//", 1 mailbox and 2
                             // OneDrive users give 1 + 2 + 1 = 4 users or sites and 3 + 1 + 2 - 1 =
                             // 5 folders.
-                            Draft.SelectedFolderCount = (SharePointCount + MailBoxCount + OneDriveCount - sharePointCount).ToString();
+                            Draft.SelectedFolderCount = (SharePointCount + MailBoxCount + OneDriveCount - wholeSiteCount).ToString();
                         }
                     }
                     else
@@ -945,7 +945,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 }
 
                 Draft.SelectedDataSummary = Microsoft365DataSelection.SelectedDataSummary;
-                int sharePointCount1 = CJobConfig.jobDetails.SitesList?.Count() ?? 0;
+                int sharePointCount = CJobConfig.jobDetails.SitesList?.Count() ?? 0;
                 int mailBoxCount = CJobConfig.jobDetails.MailBoxUsersList?.Count() ?? 0;
                 int oneDriveCount = CJobConfig.jobDetails.OneDriveUsersList?.Count() ?? 0;
 
@@ -958,33 +958,33 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
                     // This is a provisional total; it is replaced below once the whole-user
                     // entries are subtracted.
-                    Draft.SelectedFolderCount = (sharePointCount1 + mailBoxCount + oneDriveCount).ToString();
-                    int mailBoxCount1 = 0;
+                    Draft.SelectedFolderCount = (sharePointCount + mailBoxCount + oneDriveCount).ToString();
+                    int wholeMailBoxCount = 0;
                     if (CJobConfig.jobDetails.MailBoxUsersList != null)
                     {
                         foreach (var item in CJobConfig.jobDetails.MailBoxUsersList)
                         {
-                            if (item.Paths == null || item.Paths == "//") mailBoxCount1++;
+                            if (item.Paths == null || item.Paths == "//") wholeMailBoxCount++;
                         }
                     }
-                    int OneDriveCount = 0;
+                    int wholeOneDriveCount = 0;
                     if (CJobConfig.jobDetails.OneDriveUsersList != null)
                     {
                         foreach (var item in CJobConfig.jobDetails.OneDriveUsersList)
                         {
-                            if (item.Paths == null || item.Paths == "//") OneDriveCount++;
+                            if (item.Paths == null || item.Paths == "//") wholeOneDriveCount++;
                         }
                     }
-                    Draft.SelectedUsersOrSites = (sharePointCount1 + OneDriveCount + mailBoxCount1).ToString();
+                    Draft.SelectedUsersOrSites = (sharePointCount + wholeOneDriveCount + wholeMailBoxCount).ToString();
                     // Entries with no path or "//" count as whole users, and the rest count as
                     // folder selections. For example, 0 sites, 4 mailboxes with 3 whole and 2
                     // OneDrive users with 1 whole give 0 + 1 + 3 = 4 users and 0 + 4 + 2 - 1 - 3 =
                     // 2 folders.
-                    Draft.SelectedFolderCount = (sharePointCount1 + mailBoxCount + oneDriveCount - OneDriveCount - mailBoxCount1).ToString();
+                    Draft.SelectedFolderCount = (sharePointCount + mailBoxCount + oneDriveCount - wholeOneDriveCount - wholeMailBoxCount).ToString();
                     return;
                 }
 
-                Draft.SelectedUsersOrSites = (sharePointCount1 + mailBoxCount + oneDriveCount).ToString();
+                Draft.SelectedUsersOrSites = (sharePointCount + mailBoxCount + oneDriveCount).ToString();
                 Draft.SelectedFolderCount = Microsoft365DataSelection.SelectedFolderCount;
             }
             catch (Exception)
