@@ -474,11 +474,11 @@ namespace Solrevo.Office365Backup.ViewModels
                 filestoreCredentials.SaveCredentials(m_objMainJob.Id, CJobConfig.jobDetails.SourceCredential, null);
 
 
-                // oft gets whole items for the general mapping; eft gets selective mailbox items;
-                // oneDrivePst gets selective OneDrive and SharePoint items.
-                List<Items> oft = new List<Items>();
-                List<Items> eft = new List<Items>();
-                List<Items> oneDrivePst = new List<Items>();
+                // wholeItems gets whole items for the general mapping; selectiveMailItems gets selective mailbox items;
+                // selectiveDriveItems gets selective OneDrive and SharePoint items.
+                List<Items> wholeItems = new List<Items>();
+                List<Items> selectiveMailItems = new List<Items>();
+                List<Items> selectiveDriveItems = new List<Items>();
                 List<Items> siteFile = new List<Items>();
 
 
@@ -502,7 +502,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                 try
                                 {
                                     oneDriveUsers[i].Type = TypeEnum.OneDrive_Online.ToString();
-                                    oft.Add(oneDriveUsers[i]);
+                                    wholeItems.Add(oneDriveUsers[i]);
 
                                 }
                                 catch (Exception ex1)
@@ -530,14 +530,14 @@ namespace Solrevo.Office365Backup.ViewModels
                                 {
                                     oneDriveUsers[i].Type = TypeEnum.OneDrive_Online.ToString();
                                     oneDriveUsers[i].IsFile = true;
-                                    oft.Add(oneDriveUsers[i]);
+                                    wholeItems.Add(oneDriveUsers[i]);
                                 }
                                 else
                                 {
                                     try
                                     {
                                         oneDriveUsers[i].Type = TypeEnum.OneDrive_Online.ToString();
-                                        oneDrivePst.Add(oneDriveUsers[i]);
+                                        selectiveDriveItems.Add(oneDriveUsers[i]);
                                     }
                                     catch (Exception ex1)
                                     {
@@ -578,7 +578,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                 try
                                 {
                                     users[i].Type = TypeEnum.MailBox_Online.ToString();
-                                    oft.Add(users[i]);
+                                    wholeItems.Add(users[i]);
 
                                 }
                                 catch (Exception ex1)
@@ -605,7 +605,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                 {
                                     users[i].Type = TypeEnum.MailBox_Online.ToString();
                                     users[i].IsFile = true;
-                                    oft.Add(users[i]);
+                                    wholeItems.Add(users[i]);
 
                                 }
                                 else
@@ -613,7 +613,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                     try
                                     {
                                         users[i].Type = TypeEnum.MailBox_Online.ToString();
-                                        eft.Add(users[i]);
+                                        selectiveMailItems.Add(users[i]);
                                     }
                                     catch (Exception ex1)
                                     {
@@ -652,7 +652,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                 try
                                 {
                                     sites[i].Type = TypeEnum.SharePoint_Online.ToString();
-                                    oft.Add(sites[i]);
+                                    wholeItems.Add(sites[i]);
 
                                 }
                                 catch (Exception ex1)
@@ -681,7 +681,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                     {
                                         sites[i].Type = TypeEnum.SharePoint_Online.ToString();
                                         sites[i].IsFile = true;
-                                        oft.Add(sites[i]);
+                                        wholeItems.Add(sites[i]);
                                     }
                                     else
                                     {
@@ -690,7 +690,7 @@ namespace Solrevo.Office365Backup.ViewModels
                                             sites[i].Type = TypeEnum.SharePoint_Online.ToString();
                                             // Selective site items share the OneDrive selective
                                             // list and are written together with it.
-                                            oneDrivePst.Add(sites[i]);
+                                            selectiveDriveItems.Add(sites[i]);
                                         }
                                         catch (Exception ex1)
                                         {
@@ -716,12 +716,12 @@ namespace Solrevo.Office365Backup.ViewModels
 
 
 
-                // The general mapping for oft is written in both branches here and again below, so
-                // the last write is the one kept; eft is written only in selective mail mode.
+                // The general mapping for wholeItems is written in both branches here and again below, so
+                // the last write is the one kept; selectiveMailItems is written only in selective mail mode.
                 if (CJobConfig.jobDetails.MailselectiveBackup == false)
                 {
                     XmlUserMappingService  objXmlUserMappingService = new XmlUserMappingService();
-                    objXmlUserMappingService.Write(m_objMainJob.Id, oft);
+                    objXmlUserMappingService.Write(m_objMainJob.Id, wholeItems);
 
 
                 }
@@ -729,9 +729,9 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
 
                     XmlUserMappingService objXmlUserMappingService = new XmlUserMappingService();
-                    objXmlUserMappingService.Write(m_objMainJob.Id, oft);
+                    objXmlUserMappingService.Write(m_objMainJob.Id, wholeItems);
                     XmlUserSelectiveMapping objXmlUserSelectiveMapping = new XmlUserSelectiveMapping();
-                    objXmlUserSelectiveMapping.Write(m_objMainJob.Id, eft);
+                    objXmlUserSelectiveMapping.Write(m_objMainJob.Id, selectiveMailItems);
 
                 }
 
@@ -740,7 +740,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 if (CJobConfig.jobDetails.OneDriveBackupBool == false)
                 {
                     XmlUserMappingService objXmlUserMappingService = new XmlUserMappingService();
-                    objXmlUserMappingService.Write(m_objMainJob.Id, oft);
+                    objXmlUserMappingService.Write(m_objMainJob.Id, wholeItems);
 
 
                 }
@@ -748,9 +748,9 @@ namespace Solrevo.Office365Backup.ViewModels
                 {
 
                     XmlUserMappingService objXmlUserMappingService = new XmlUserMappingService();
-                    objXmlUserMappingService.Write(m_objMainJob.Id, oft);
+                    objXmlUserMappingService.Write(m_objMainJob.Id, wholeItems);
                     XmlUserSelectiveforOneDrive objXmlUserSelectiveMapping = new XmlUserSelectiveforOneDrive();
-                    objXmlUserSelectiveMapping.Write(m_objMainJob.Id, oneDrivePst);
+                    objXmlUserSelectiveMapping.Write(m_objMainJob.Id, selectiveDriveItems);
 
                 }
 
