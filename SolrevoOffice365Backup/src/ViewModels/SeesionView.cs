@@ -13,7 +13,7 @@ public class SeesionView : ViewModelBase
     private readonly Action _navigateToMonitoring;
     public string JobId { get; set; }
     ShellViewModel _shell;
-    public SeesionView(string jobId, string seesion, string error, Action navigateToMonitoring)
+    public SeesionView(string jobId, string session, string error, Action navigateToMonitoring)
     {
         JobId = jobId;
         _navigateToMonitoring = navigateToMonitoring;

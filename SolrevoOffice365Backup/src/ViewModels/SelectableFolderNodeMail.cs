@@ -92,16 +92,16 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 // The flag blocks re-entry while the cascade runs. Children are set through the
                 // field, not this setter, so they never start their own cascade or refresh.
-                if (!_isUpdatingTemplate)
+                if (!_isUpdating)
                 {
-                    _isUpdatingTemplate = true;
+                    _isUpdating = true;
                     try
                     {
                         CheckAllChildren(this, _isChecked);
                     }
                     finally
                     {
-                        _isUpdatingTemplate = false;
+                        _isUpdating = false;
                     }
 
                     // Only the node the user clicked triggers the path recalculation, once, after
@@ -138,7 +138,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
 
-        private bool _isUpdatingTemplate = false;
+        private bool _isUpdating = false;
 
         void TriggerCorePathRecalculation()
         {

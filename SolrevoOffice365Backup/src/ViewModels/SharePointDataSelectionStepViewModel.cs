@@ -532,12 +532,12 @@ namespace Solrevo.Office365Backup.ViewModels
         /// </summary>
         private bool HasCheckedAncestor(SelectableFolderNode node)
         {
-            var p = node.Parent;
-            while (p != null)
+            var ancestor = node.Parent;
+            while (ancestor != null)
             {
-                if (!p.HideCheckbox && p.IsChecked && p.Title != "Loading...")
+                if (!ancestor.HideCheckbox && ancestor.IsChecked && ancestor.Title != "Loading...")
                     return true;
-                p = p.Parent;
+                ancestor = ancestor.Parent;
             }
             return false;
         }
