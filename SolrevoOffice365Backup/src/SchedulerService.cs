@@ -46,13 +46,12 @@ public class SchedulerService
                 break;
 
             case ScheduleType.Monthly:
-                var monthlyTrigger = new MonthlyTrigger(1, MonthsOfTheYear.AllMonths)
+                trigger = new MonthlyTrigger(1, MonthsOfTheYear.AllMonths)
                 {
                     
                     StartBoundary = start,
                     DaysOfMonth = new int[] { schedule.MonthlyDay }
                 };
-                trigger = monthlyTrigger;
                 break;
 
             default:

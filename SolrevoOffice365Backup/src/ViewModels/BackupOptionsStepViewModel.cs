@@ -205,8 +205,7 @@ namespace Solrevo.Office365Backup.ViewModels
         {
             get
             {
-                var dt = DateTime.Today.Add(startTime);
-                return dt.ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture);
+                return DateTime.Today.Add(startTime).ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture);
             }
             set
             {
@@ -440,8 +439,7 @@ namespace Solrevo.Office365Backup.ViewModels
         /// </summary>
         public void SaveBackupJob()
         {
-            var schedule = BuildScheduleData();
-            var jobTrigger = _schedulerService.CreateTrigger(schedule);
+            var jobTrigger = _schedulerService.CreateTrigger(BuildScheduleData());
 
 
 
@@ -465,13 +463,11 @@ namespace Solrevo.Office365Backup.ViewModels
             try
             {
 
-                XmlJobStorageService filestore = new XmlJobStorageService();
-                filestore.SaveJob(m_objMainJob);
+                new XmlJobStorageService().SaveJob(m_objMainJob);
 
 
 
-                XmlJobCredentialStorageService filestoreCredentials = new XmlJobCredentialStorageService();
-                filestoreCredentials.SaveCredentials(m_objMainJob.Id, CJobConfig.jobDetails.SourceCredential, null);
+                new XmlJobCredentialStorageService().SaveCredentials(m_objMainJob.Id, CJobConfig.jobDetails.SourceCredential, null);
 
 
                 // wholeItems gets whole items for the general mapping; selectiveMailItems gets selective mailbox items;

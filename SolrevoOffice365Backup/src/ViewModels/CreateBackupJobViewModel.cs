@@ -589,8 +589,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     ClientSecret = ClientSecret
                 };
 
-                OtherOpearations otherOpearations = new OtherOpearations();
-                string Domain = otherOpearations.GetDomainName(verifiedToken, ref errorCode);
+                string Domain = new OtherOpearations().GetDomainName(verifiedToken, ref errorCode);
 
                 if (!string.IsNullOrEmpty(errorCode))
                 {
@@ -824,9 +823,7 @@ namespace Solrevo.Office365Backup.ViewModels
             {
                 Draft.JobName = JobName;
                 CJobConfig.jobDetails.Name = jobName;
-                Guid guid = Guid.NewGuid();
-
-                CJobConfig.jobDetails.Id = guid.ToString();
+                CJobConfig.jobDetails.Id = Guid.NewGuid().ToString();
                 Draft.AccountName = CJobConfig.jobDetails.SourceCredential.Domain;
                 // Only the first space-separated token of the start date is kept, which under the
                 // current culture's DateTime format is the date part.

@@ -132,8 +132,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         Status = StatusEnum.Resuming
                     };
 
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
                     task.Run();
 
                     IsJobstop = false;
@@ -171,8 +170,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         JobId = JobId,
                         Status = StatusEnum.Resuming
                     };
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
                     IsPaused = false;
                     IsJobRunning = true;
                     IsJobstop = false;
@@ -195,8 +193,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         JobId = JobId,
                         Status = StatusEnum.Paused
                     };
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
 
                     IsPaused = true;
                     IsJobRunning = false;
@@ -228,8 +225,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     Status = StatusEnum.Stopped
                 };
 
-                XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                reading.Update(JobId, executionStatus);
+                new XmlExecutionStatusService().Update(JobId, executionStatus);
 
                 IsJobstop = true;
                 IsJobRunning = false;

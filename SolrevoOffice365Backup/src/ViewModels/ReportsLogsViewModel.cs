@@ -81,8 +81,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
 
 
         // Open the Popup (Summary view)
-        var mapping = new XmlUserMappingService();
-        var userMapping = mapping.Read(jobId);
+        var userMapping = new XmlUserMappingService().Read(jobId);
 
         // With no user mapping stored for the job, no popup opens, but the panel below has already
         // been refreshed.
@@ -106,8 +105,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
         string sessionId = string.IsNullOrEmpty(selectedUser.jobid) ? _currentSessionId : selectedUser.jobid;
         string userId = selectedUser.userId;
 
-        var mapping = new XmlUserMappingService();
-        var userMapping = mapping.Read(jobId);
+        var userMapping = new XmlUserMappingService().Read(jobId);
 
         if (userMapping == null || userMapping.Count == 0) return;
 
@@ -292,8 +290,7 @@ public sealed class ReportsLogsViewModel : ViewModelBase
 
         History.Clear(); // Reset the panel
 
-        var mapping = new XmlUserMappingService();
-        var UserMapping = mapping.Read(jobid);
+        var UserMapping = new XmlUserMappingService().Read(jobid);
 
         if (UserMapping == null)
             return;
