@@ -76,7 +76,7 @@ namespace Solrevo.Office365Backup.ViewModels
             }
         }
 
-        // ✅ Button ka text change karne ke liye
+        // Button ka text change karne ke liye
         public string PauseButtonText => IsPaused ? "Resume" : "Pause";
 
         public bool IsJobRunning
@@ -132,8 +132,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         Status = StatusEnum.Resuming
                     };
 
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
                     task.Run();
 
                     IsJobstop = false;
@@ -171,8 +170,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         JobId = JobId,
                         Status = StatusEnum.Resuming
                     };
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
                     IsPaused = false;
                     IsJobRunning = true;
                     IsJobstop = false;
@@ -195,8 +193,7 @@ namespace Solrevo.Office365Backup.ViewModels
                         JobId = JobId,
                         Status = StatusEnum.Paused
                     };
-                    XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                    reading.Update(JobId, executionStatus);
+                    new XmlExecutionStatusService().Update(JobId, executionStatus);
 
                     IsPaused = true;
                     IsJobRunning = false;
@@ -228,8 +225,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     Status = StatusEnum.Stopped
                 };
 
-                XmlExecutionStatusService reading = new XmlExecutionStatusService();
-                reading.Update(JobId, executionStatus);
+                new XmlExecutionStatusService().Update(JobId, executionStatus);
 
                 IsJobstop = true;
                 IsJobRunning = false;
@@ -254,7 +250,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 // Progress is read before item statuses on each tick. Both swallow their own
                 // exceptions, so a failed read leaves only that list cleared.
-                Prgress(JobId);
+                ReadProgress(JobId);
                 ReadJobdetail(jobId);
 
 
@@ -278,39 +274,39 @@ namespace Solrevo.Office365Backup.ViewModels
 
             return $"{d:F2} {suffix[i]}";
         }
-        public void Prgress(string name)
+        public void ReadProgress(string jobId)
         {
             try
             {
-                var jobs = new XmlFileProgressService().Read(JobId);
+                var files = new XmlFileProgressService().Read(JobId);
                 // The list is cleared before reading, so a null result or an error leaves it
                 // empty.
                 backitem.Clear();
 
 
-                if (jobs == null)
+                if (files == null)
                     return;
 
-                foreach (FileProgressStatus j in jobs)
+                foreach (FileProgressStatus file in files)
                 {
                     // While paused or stopped, every entry is skipped, so the progress list stays
                     // empty.
                     if (IsPaused || IsJobstop)
                         continue;
 
-                    long uploaded = Convert.ToInt64(j.UploadedBytes);
-                    long total = Convert.ToInt64(j.FileSize);
+                    long uploaded = Convert.ToInt64(file.UploadedBytes);
+                    long total = Convert.ToInt64(file.FileSize);
                     // Formateted sizes
                     string displayUploaded = FormatBytes(uploaded);
                     string displayTotal = FormatBytes(total);
                     backitem.Add(new Backups
                     {
-                        BackupName = j.SourcePath,
-                        TotalItems = j.DestinationPath,
-                        FileName = string.IsNullOrEmpty(j.FileName) ? j.FileId : j.FileName,
-                        Status = j.Status,
-                        TotalSize = string.IsNullOrEmpty(j.FileName) ? j.FileSize : displayTotal,
-                        Progress = string.IsNullOrEmpty(j.FileName) ? j.UploadedBytes : displayUploaded
+                        BackupName = file.SourcePath,
+                        TotalItems = file.DestinationPath,
+                        FileName = string.IsNullOrEmpty(file.FileName) ? file.FileId : file.FileName,
+                        Status = file.Status,
+                        TotalSize = string.IsNullOrEmpty(file.FileName) ? file.FileSize : displayTotal,
+                        Progress = string.IsNullOrEmpty(file.FileName) ? file.UploadedBytes : displayUploaded
 
                     });
                 }
@@ -369,7 +365,7 @@ namespace Solrevo.Office365Backup.ViewModels
 
                 foreach (var items in Mapping)
                 {
-                    string types = items.IsFile ? "Selective" : "Full";
+                    string backType = items.IsFile ? "Selective" : "Full";
                     // When the task is idle (Queued or Ready), every unfinished item is marked
                     // JobStopped. This changes the item objects in memory only, not storage.
                     if (StatusC == TaskState.Queued || StatusC == TaskState.Ready)
@@ -437,7 +433,7 @@ namespace Solrevo.Office365Backup.ViewModels
                     {
                         jobName = items.Name,
                         typoe = items.Type,
-                        BackType = types,
+                        BackType = backType,
                         status = uiStatus,
                         Remarks = items.Remark
                     });
