@@ -60,8 +60,8 @@ namespace Backend
                 var data = objReadUserMapping.Read(m_JobObj.Id);
 
 
-                List<Items> OneDriveUsersListObj = new List<Items>();
                 List<Items> MailBoxUsersListObj = new List<Items>();
+                List<Items> OneDriveUsersListObj = new List<Items>();
                 List<Items> SitesListObj = new List<Items>();
 
                 // Items whose Type matches none of the three kind names are left out of every
@@ -73,9 +73,9 @@ namespace Backend
                         if (data[i].Type == TypeEnum.SharePoint.ToString())
                             SitesListObj.Add(data[i]);
                         else if (data[i].Type == TypeEnum.OneDrive.ToString())
-                            MailBoxUsersListObj.Add(data[i]);
-                        else if (data[i].Type == TypeEnum.Mail.ToString())
                             OneDriveUsersListObj.Add(data[i]);
+                        else if (data[i].Type == TypeEnum.Mail.ToString())
+                            MailBoxUsersListObj.Add(data[i]);
                     }
                     catch (Exception) { }
                 }
@@ -83,9 +83,9 @@ namespace Backend
                 XmlUserSelectiveMapping objSelectiveUserMapping = new XmlUserSelectiveMapping();
                 var dataSelective = objSelectiveUserMapping.Read(m_JobObj.Id);
 
-                List<Items> siteListSelect = new List<Items>();
-                List<Items> onedriveSelect = new List<Items>();
                 List<Items> mailBoxSelect = new List<Items>();
+                List<Items> onedriveSelect = new List<Items>();
+                List<Items> siteListSelect = new List<Items>();
 
                 // This pass reads data again, not dataSelective, so the selective lists here come
                 // from the full mapping.
@@ -94,11 +94,11 @@ namespace Backend
                     try
                     {
                         if (data[i].Type == TypeEnum.SharePoint.ToString())
-                            mailBoxSelect.Add(data[i]);
+                            siteListSelect.Add(data[i]);
                         else if (data[i].Type == TypeEnum.OneDrive.ToString())
                             onedriveSelect.Add(data[i]);
                         else if (data[i].Type == TypeEnum.Mail.ToString())
-                            siteListSelect.Add(data[i]);
+                            mailBoxSelect.Add(data[i]);
                     }
                     catch (Exception) { }
                 }
@@ -108,7 +108,7 @@ namespace Backend
                 // Every sorted item is marked Failed before any backup runs. A reason is set only
                 // when the item is null, but item.Id is read first, so a null item throws before
                 // that check.
-                foreach (var item in OneDriveUsersListObj)
+                foreach (var item in MailBoxUsersListObj)
                 {
                     var id = item.Id;
                     var reason = "";
@@ -120,7 +120,7 @@ namespace Backend
                     // mapping file.
                     objMappingService.UpdateStatus(m_JobObj.Id, id, TypeEnum.Mail, StatusEnum.Failed, reason);
                 }
-                foreach (var item in MailBoxUsersListObj)
+                foreach (var item in OneDriveUsersListObj)
                 {
                     var id = item.Id;
                     var reason = "";

@@ -34,8 +34,8 @@ namespace Backend
             XmlUserMappingService objMappingService = new XmlUserMappingService();
             var data = userMappingServiceObj.Read(JobId);
 
-            List<Items> OneDriveUsersListObj = new List<Items>();
             List<Items> MailBoxUsersListObj = new List<Items>();
+            List<Items> OneDriveUsersListObj = new List<Items>();
             List<Items> SitesListObj = new List<Items>();
 
             // The sorting here matches the sorting in Migration.StartMigration, so both sides keep
@@ -47,18 +47,18 @@ namespace Backend
                     if (data[i].Type == TypeEnum.SharePoint.ToString())
                         SitesListObj.Add(data[i]);
                     else if (data[i].Type == TypeEnum.OneDrive.ToString())
-                        MailBoxUsersListObj.Add(data[i]);
-                    else if (data[i].Type == TypeEnum.Mail.ToString())
                         OneDriveUsersListObj.Add(data[i]);
+                    else if (data[i].Type == TypeEnum.Mail.ToString())
+                        MailBoxUsersListObj.Add(data[i]);
                 }
                 catch (Exception) { }
             }
             XmlUserSelectiveMapping objSelectiveUserMapping = new XmlUserSelectiveMapping();
             var dataSelective = objSelectiveUserMapping.Read(JobId);
 
-            List<Items> siteListSelect = new List<Items>();
-            List<Items> onedriveSelect = new List<Items>();
             List<Items> mailBoxSelect = new List<Items>();
+            List<Items> onedriveSelect = new List<Items>();
+            List<Items> siteListSelect = new List<Items>();
 
             // Selective items come from two sources, this file and the drive file below, and both
             // are added to the same three lists.
@@ -67,11 +67,11 @@ namespace Backend
                 try
                 {
                     if (dataSelective[i].Type == TypeEnum.SharePoint.ToString())
-                        mailBoxSelect.Add(dataSelective[i]);
+                        siteListSelect.Add(dataSelective[i]);
                     else if (dataSelective[i].Type == TypeEnum.OneDrive.ToString())
                         onedriveSelect.Add(dataSelective[i]);
                     else if (dataSelective[i].Type == TypeEnum.Mail.ToString())
-                        siteListSelect.Add(dataSelective[i]);
+                        mailBoxSelect.Add(dataSelective[i]);
                 }
                 catch (Exception) { }
             }
@@ -84,23 +84,23 @@ namespace Backend
                 try
                 {
                     if (dataOnedrive[i].Type == TypeEnum.SharePoint.ToString())
-                        mailBoxSelect.Add(dataOnedrive[i]);
+                        siteListSelect.Add(dataOnedrive[i]);
                     else if (dataOnedrive[i].Type == TypeEnum.OneDrive.ToString())
                         onedriveSelect.Add(dataOnedrive[i]);
                     else if (dataOnedrive[i].Type == TypeEnum.Mail.ToString())
-                        siteListSelect.Add(dataOnedrive[i]);
+                        mailBoxSelect.Add(dataOnedrive[i]);
                 }
                 catch (Exception) { }
             }
 
             // Every mapped item is marked Failed at start-up. StartMigration marks the same items
             // again, with a reason added.
-            foreach (var item in OneDriveUsersListObj)
+            foreach (var item in MailBoxUsersListObj)
             {
                 var id = item.Id;
                 objMappingService.UpdateStatus(JobId, id, TypeEnum.Mail, StatusEnum.Failed);
             }
-            foreach (var item in MailBoxUsersListObj)
+            foreach (var item in OneDriveUsersListObj)
             {
                 var id = item.Id;
                 objMappingService.UpdateStatus(JobId, id, TypeEnum.OneDrive, StatusEnum.Failed);
@@ -132,15 +132,15 @@ namespace Backend
             // Each list goes into the job property that the backup classes read, so keep both
             // sides in step if you rename a list.
             job1.SitesList = SitesListObj;
-            job1.MailBoxUsersList = OneDriveUsersListObj;
-            job1.OneDriveUsersList = MailBoxUsersListObj;
+            job1.MailBoxUsersList = MailBoxUsersListObj;
+            job1.OneDriveUsersList = OneDriveUsersListObj;
             job1.SharePointBool = job.SharePointBool;
             job1.MailselectiveBackup = job.MailselectiveBackup;
             job1.OneDriveBackupBool = job.OneDriveBackupBool;
             job1.DestinationPath = job.DestinationPath;
             job1.OneDriveSelect = onedriveSelect;
-            job1.SiteListSelect = mailBoxSelect;
-            job1.MailBoxSelect = siteListSelect;
+            job1.SiteListSelect = siteListSelect;
+            job1.MailBoxSelect = mailBoxSelect;
             job1.Hir = job.Hir;
             job1.incrementalSharePoint = job.incrementalSharePoint;
             job1.incrementalOndrive = job.incrementalOndrive;
