@@ -123,46 +123,46 @@ namespace Backend
 
             // A new job object is built from the stored job so it can also carry the credentials
             // and the item lists sorted above.
-            Job job1 = new Job();
-            job1.Id = JobId;
-            job1.Name = job.Name;
-            job1.SourceCredential = sourceCred;
+            Job backupJob = new Job();
+            backupJob.Id = JobId;
+            backupJob.Name = job.Name;
+            backupJob.SourceCredential = sourceCred;
             
 
             // Each list goes into the job property that the backup classes read, so keep both
             // sides in step if you rename a list.
-            job1.SitesList = SitesListObj;
-            job1.MailBoxUsersList = MailBoxUsersListObj;
-            job1.OneDriveUsersList = OneDriveUsersListObj;
-            job1.SharePointBool = job.SharePointBool;
-            job1.MailselectiveBackup = job.MailselectiveBackup;
-            job1.OneDriveBackupBool = job.OneDriveBackupBool;
-            job1.DestinationPath = job.DestinationPath;
-            job1.OneDriveSelect = onedriveSelect;
-            job1.SiteListSelect = siteListSelect;
-            job1.MailBoxSelect = mailBoxSelect;
-            job1.Hir = job.Hir;
-            job1.incrementalSharePoint = job.incrementalSharePoint;
-            job1.incrementalOndrive = job.incrementalOndrive;
-            job1.incrementalMigration = job.incrementalMigration;
-            job1.isDriveSelected = job.isDriveSelected;
-            job1.isSitesSelected = job.isSitesSelected;
-            job1.isMailBoxSelected = job.isMailBoxSelected;
-            job1.isEmailSelected = job.isEmailSelected;
-            job1.dateFilterMail = job.dateFilterMail;
-            job1.dateFilterOneDrive = job.dateFilterOneDrive;
-            job1.dateFilterSharepoint = job.dateFilterSharepoint;
-            job1.isContactsSelected = job.isContactsSelected;
-            job1.isCalendarSelected = job.isCalendarSelected;
-            job1.isTasksSelected = job.isTasksSelected;
-            job1.BackupFormat = job.BackupFormat;
+            backupJob.SitesList = SitesListObj;
+            backupJob.MailBoxUsersList = MailBoxUsersListObj;
+            backupJob.OneDriveUsersList = OneDriveUsersListObj;
+            backupJob.SharePointBool = job.SharePointBool;
+            backupJob.MailselectiveBackup = job.MailselectiveBackup;
+            backupJob.OneDriveBackupBool = job.OneDriveBackupBool;
+            backupJob.DestinationPath = job.DestinationPath;
+            backupJob.OneDriveSelect = onedriveSelect;
+            backupJob.SiteListSelect = siteListSelect;
+            backupJob.MailBoxSelect = mailBoxSelect;
+            backupJob.Hir = job.Hir;
+            backupJob.incrementalSharePoint = job.incrementalSharePoint;
+            backupJob.incrementalOndrive = job.incrementalOndrive;
+            backupJob.incrementalMigration = job.incrementalMigration;
+            backupJob.isDriveSelected = job.isDriveSelected;
+            backupJob.isSitesSelected = job.isSitesSelected;
+            backupJob.isMailBoxSelected = job.isMailBoxSelected;
+            backupJob.isEmailSelected = job.isEmailSelected;
+            backupJob.dateFilterMail = job.dateFilterMail;
+            backupJob.dateFilterOneDrive = job.dateFilterOneDrive;
+            backupJob.dateFilterSharepoint = job.dateFilterSharepoint;
+            backupJob.isContactsSelected = job.isContactsSelected;
+            backupJob.isCalendarSelected = job.isCalendarSelected;
+            backupJob.isTasksSelected = job.isTasksSelected;
+            backupJob.BackupFormat = job.BackupFormat;
 
             // The logger is created last and handed to every backup, so all of them write to the
             // same log.
             LogGenerator objLogger = new LogGenerator(logDestinationPath, JobId);
 
 
-            Migration migration = new Migration(job1);
+            Migration migration = new Migration(backupJob);
             // The returned task is not awaited. This works only because StartMigration finishes
             // its work before it returns.
             migration.StartMigration(objLogger);
