@@ -97,18 +97,15 @@ namespace Backend
             // again, with a reason added.
             foreach (var item in MailBoxUsersListObj)
             {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.Mail, StatusEnum.Failed);
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.Mail, StatusEnum.Failed);
             }
             foreach (var item in OneDriveUsersListObj)
             {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.OneDrive, StatusEnum.Failed);
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.OneDrive, StatusEnum.Failed);
             }
             foreach (var item in SitesListObj)
             {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.SharePoint, StatusEnum.Failed);
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.SharePoint, StatusEnum.Failed);
             }
 
             Console.WriteLine("JobId received: " + JobId);
