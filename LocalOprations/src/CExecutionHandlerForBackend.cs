@@ -25,22 +25,22 @@ namespace LocalOprations
         /// </summary>
         public CommonAPI.StatusEnum GetCurrentJobStatus() {
 
-            CommonAPI.StatusEnum ObjSatus = CommonAPI.StatusEnum.Error;
+            CommonAPI.StatusEnum ObjStatus = CommonAPI.StatusEnum.Error;
 
             try
             {
-                ObjSatus = m_ExeServiceobj.Read(m_JobId).Status;
+                ObjStatus = m_ExeServiceobj.Read(m_JobId).Status;
 
                 // Handle Pause
-                if (ObjSatus == CommonAPI.StatusEnum.Paused)
+                if (ObjStatus == CommonAPI.StatusEnum.Paused)
                 {
                     HandlePause();
-                    ObjSatus = m_ExeServiceobj.Read(m_JobId).Status;
+                    ObjStatus = m_ExeServiceobj.Read(m_JobId).Status;
                 }
             }
             catch (Exception) {
             }
-            return ObjSatus;
+            return ObjStatus;
         }
 
         /// <summary>
