@@ -385,8 +385,8 @@ namespace LocalOprations
         /// Used for writing the user mapping to XML file.
         /// </summary>
         /// <param name="jobid"></param>
-        /// <param name="collectio"></param>
-        public void Save(string jobid, MappingCollection collectio)
+        /// <param name="collection"></param>
+        public void Save(string jobid, MappingCollection collection)
         {
             try
             {
@@ -394,7 +394,7 @@ namespace LocalOprations
                 using (StreamWriter writer =
                     new StreamWriter(GetFilePath(jobid)))
                 {
-                    serializer.Serialize(writer, collectio);
+                    serializer.Serialize(writer, collection);
                 }
             }
             catch (Exception ex)
@@ -541,8 +541,8 @@ namespace LocalOprations
         /// It is used for writing the seclected user mapping into XML file.
         /// </summary>
         /// <param name="jobid"></param>
-        /// <param name="collectio"></param>
-        public void Save(string jobid, MappingCollection collectio)
+        /// <param name="collection"></param>
+        public void Save(string jobid, MappingCollection collection)
         {
             try
             {
@@ -550,7 +550,7 @@ namespace LocalOprations
                 using (StreamWriter writer =
                     new StreamWriter(GetFilePath(jobid)))
                 {
-                    serializer.Serialize(writer, collectio);
+                    serializer.Serialize(writer, collection);
                 }
             }
             catch (Exception ex)
