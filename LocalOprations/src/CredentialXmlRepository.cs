@@ -14,10 +14,10 @@ namespace LocalOprations
     /// </summary>
     public class CredentialXmlRepository
     {
-        CommonAPI.EnumDomainRole m_Enum;
+        CommonAPI.EnumDomainRole m_DomainRole;
         public CredentialXmlRepository(CommonAPI.EnumDomainRole enumDomainRole)
         {
-            m_Enum = enumDomainRole;
+            m_DomainRole = enumDomainRole;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace LocalOprations
             List<Credential> decryptedCredentials = new List<Credential>();
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
 
                 if (!File.Exists(storagePath))
                     return new List<Credential>();
@@ -101,7 +101,7 @@ namespace LocalOprations
             List<Credential> decryptedCredentials = new List<Credential>();
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole);
 
                 if (!File.Exists(storagePath))
                     return new List<Credential>();
@@ -140,7 +140,7 @@ namespace LocalOprations
             try
             {
 
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 // The list is read back decrypted so the duplicate check can compare plain values.
                 List<Credential> existing = ReadAll();
                 List<Credential> encryptedExisting = new List<Credential>();
@@ -186,7 +186,7 @@ namespace LocalOprations
         {
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 List<Credential> encryptedExisting = new List<Credential>();
 
                 try
@@ -214,7 +214,7 @@ namespace LocalOprations
         {
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole);
                 List<Credential> existing = ReadAllHistroy();
                 List<Credential> EncryptedExisting = new List<Credential>();
 
@@ -265,7 +265,7 @@ namespace LocalOprations
                     return false;
                 objCredList.Remove(existingCred);
 
-                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum));
+                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole));
                 return true;
             }
             catch(Exception Ex) { return false; }
@@ -284,7 +284,7 @@ namespace LocalOprations
                     return false;
                 objCredList.Remove(existingCred);
 
-                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum));
+                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole));
                 return true;
             }
             catch (Exception Ex) { return false; }
