@@ -95,7 +95,7 @@ namespace LocalOprations
         /// <summary>
         /// Same as ReadAll, but for the history file.
         /// </summary>
-        public List<Credential> ReadAllHistroy()
+        public List<Credential> ReadAllHistory()
         {
             List<Credential> credentials = new List<Credential>();
             List<Credential> decryptedCredentials = new List<Credential>();
@@ -215,7 +215,7 @@ namespace LocalOprations
             try
             {
                 string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole);
-                List<Credential> existing = ReadAllHistroy();
+                List<Credential> existing = ReadAllHistory();
                 List<Credential> EncryptedExisting = new List<Credential>();
 
                 // Throws if a stored TenantId is null. The outer catch then leaves the file
@@ -274,11 +274,11 @@ namespace LocalOprations
         /// <summary>
         /// Matches on TenantId, ignoring case, and removes only the first match.
         /// </summary>
-        public bool RemoveHistroy(Credential objCred)
+        public bool RemoveHistory(Credential objCred)
         {
             try
             {
-                List<Credential> objCredList = ReadAllHistroy();
+                List<Credential> objCredList = ReadAllHistory();
                 var existingCred = objCredList.FirstOrDefault(c => c.TenantId.Equals(objCred.TenantId, StringComparison.OrdinalIgnoreCase));
                 if (existingCred == null)
                     return false;
@@ -292,7 +292,7 @@ namespace LocalOprations
 
         /// <summary>
         /// Encrypts and overwrites the given file. Entries that fail to encrypt are skipped; a
-        /// failure to write is passed on, so Remove and RemoveHistroy return false.
+        /// failure to write is passed on, so Remove and RemoveHistory return false.
         /// </summary>
         private void SaveAll(List<Credential> credentials, string storagePath)
         {

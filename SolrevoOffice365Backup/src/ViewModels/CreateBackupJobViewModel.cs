@@ -114,7 +114,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 try
                 {
                     var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
-                    List<Credential>? credentials = repo.ReadAllHistroy();
+                    List<Credential>? credentials = repo.ReadAllHistory();
                     if (credentials != null && credentials.Count > 0)
                     {
                         foreach (var credential in credentials)
@@ -191,7 +191,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
                 List<Credential>? is_auth = repo.ReadAll();
 
-                List<Credential>? old_accounts = repo.ReadAllHistroy();
+                List<Credential>? old_accounts = repo.ReadAllHistory();
                 // Active entries come first, then history, with no de-duplication here. ReadAll
                 // must return a list for Concat to run.
                 List<Credential>? credentials = is_auth.Concat(old_accounts).ToList();
@@ -658,7 +658,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
                 // List entries carry the domain in Tenant, so the lookup matches on either domain
                 // or tenant id.
-                var selectedCredential = repo.ReadAllHistroy()
+                var selectedCredential = repo.ReadAllHistory()
                     .FirstOrDefault(x => x.Domain.Equals(selectedAccount.Tenant, System.StringComparison.OrdinalIgnoreCase) ||
                                           x.TenantId.Equals(selectedAccount.Tenant, System.StringComparison.OrdinalIgnoreCase));
 
@@ -689,12 +689,12 @@ namespace Solrevo.Office365Backup.ViewModels
                 Accounts.Remove(accountToRemove);
                 var credConvert = new Credential();
                 credConvert.Domain = accountToRemove.Tenant;
-                List<Credential> credential = repo.ReadAllHistroy();
+                List<Credential> credential = repo.ReadAllHistory();
                 var credentialToRemove = credential.FirstOrDefault(x => x.Domain.Equals(accountToRemove.Tenant, System.StringComparison.OrdinalIgnoreCase));
                 if (credentialToRemove != null)
                 {
                     credential.Remove(credentialToRemove);
-                    repo.RemoveHistroy(credentialToRemove);
+                    repo.RemoveHistory(credentialToRemove);
                 }
             }
             catch (Exception ex)
