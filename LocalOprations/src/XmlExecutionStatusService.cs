@@ -231,8 +231,7 @@ namespace LocalOprations
                 var serializer = new XmlSerializer(typeof(CommonAPI.ExecutionStatus));
                 using (var reader = new StreamReader(filePath))
                 {
-                    var obj = (CommonAPI.ExecutionStatus)serializer.Deserialize(reader);
-                    return obj;
+                    return (CommonAPI.ExecutionStatus)serializer.Deserialize(reader);
                 }
             }
             catch
