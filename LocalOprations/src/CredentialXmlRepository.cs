@@ -14,10 +14,10 @@ namespace LocalOprations
     /// </summary>
     public class CredentialXmlRepository
     {
-        CommonAPI.EnumDomainRole m_Enum;
+        CommonAPI.EnumDomainRole m_DomainRole;
         public CredentialXmlRepository(CommonAPI.EnumDomainRole enumDomainRole)
         {
-            m_Enum = enumDomainRole;
+            m_DomainRole = enumDomainRole;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace LocalOprations
             List<Credential> decryptedCredentials = new List<Credential>();
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
 
                 if (!File.Exists(storagePath))
                     return new List<Credential>();
@@ -95,13 +95,13 @@ namespace LocalOprations
         /// <summary>
         /// Same as ReadAll, but for the history file.
         /// </summary>
-        public List<Credential> ReadAllHistroy()
+        public List<Credential> ReadAllHistory()
         {
             List<Credential> credentials = new List<Credential>();
             List<Credential> decryptedCredentials = new List<Credential>();
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole);
 
                 if (!File.Exists(storagePath))
                     return new List<Credential>();
@@ -140,7 +140,7 @@ namespace LocalOprations
             try
             {
 
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 // The list is read back decrypted so the duplicate check can compare plain values.
                 List<Credential> existing = ReadAll();
                 List<Credential> encryptedExisting = new List<Credential>();
@@ -186,7 +186,7 @@ namespace LocalOprations
         {
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum);
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole);
                 List<Credential> encryptedExisting = new List<Credential>();
 
                 try
@@ -214,8 +214,8 @@ namespace LocalOprations
         {
             try
             {
-                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum);
-                List<Credential> existing = ReadAllHistroy();
+                string storagePath = CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole);
+                List<Credential> existing = ReadAllHistory();
                 List<Credential> EncryptedExisting = new List<Credential>();
 
                 // Throws if a stored TenantId is null. The outer catch then leaves the file
@@ -265,7 +265,7 @@ namespace LocalOprations
                     return false;
                 objCredList.Remove(existingCred);
 
-                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPath(m_Enum));
+                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPath(m_DomainRole));
                 return true;
             }
             catch(Exception Ex) { return false; }
@@ -274,17 +274,17 @@ namespace LocalOprations
         /// <summary>
         /// Matches on TenantId, ignoring case, and removes only the first match.
         /// </summary>
-        public bool RemoveHistroy(Credential objCred)
+        public bool RemoveHistory(Credential objCred)
         {
             try
             {
-                List<Credential> objCredList = ReadAllHistroy();
+                List<Credential> objCredList = ReadAllHistory();
                 var existingCred = objCredList.FirstOrDefault(c => c.TenantId.Equals(objCred.TenantId, StringComparison.OrdinalIgnoreCase));
                 if (existingCred == null)
                     return false;
                 objCredList.Remove(existingCred);
 
-                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_Enum));
+                this.SaveAll(objCredList, CommonAPI.PathHelper.GetO365CredFactoryPathHistory(m_DomainRole));
                 return true;
             }
             catch (Exception Ex) { return false; }
@@ -292,7 +292,7 @@ namespace LocalOprations
 
         /// <summary>
         /// Encrypts and overwrites the given file. Entries that fail to encrypt are skipped; a
-        /// failure to write is passed on, so Remove and RemoveHistroy return false.
+        /// failure to write is passed on, so Remove and RemoveHistory return false.
         /// </summary>
         private void SaveAll(List<Credential> credentials, string storagePath)
         {

@@ -34,8 +34,8 @@ namespace Backend
             XmlUserMappingService objMappingService = new XmlUserMappingService();
             var data = userMappingServiceObj.Read(JobId);
 
-            List<Items> OneDriveUsersListObj = new List<Items>();
             List<Items> MailBoxUsersListObj = new List<Items>();
+            List<Items> OneDriveUsersListObj = new List<Items>();
             List<Items> SitesListObj = new List<Items>();
 
             // The sorting here matches the sorting in Migration.StartMigration, so both sides keep
@@ -47,18 +47,18 @@ namespace Backend
                     if (data[i].Type == TypeEnum.SharePoint.ToString())
                         SitesListObj.Add(data[i]);
                     else if (data[i].Type == TypeEnum.OneDrive.ToString())
-                        MailBoxUsersListObj.Add(data[i]);
-                    else if (data[i].Type == TypeEnum.Mail.ToString())
                         OneDriveUsersListObj.Add(data[i]);
+                    else if (data[i].Type == TypeEnum.Mail.ToString())
+                        MailBoxUsersListObj.Add(data[i]);
                 }
                 catch (Exception) { }
             }
             XmlUserSelectiveMapping objSelectiveUserMapping = new XmlUserSelectiveMapping();
             var dataSelective = objSelectiveUserMapping.Read(JobId);
 
-            List<Items> siteListSelect = new List<Items>();
-            List<Items> onedriveSelect = new List<Items>();
             List<Items> mailBoxSelect = new List<Items>();
+            List<Items> onedriveSelect = new List<Items>();
+            List<Items> siteListSelect = new List<Items>();
 
             // Selective items come from two sources, this file and the drive file below, and both
             // are added to the same three lists.
@@ -67,11 +67,11 @@ namespace Backend
                 try
                 {
                     if (dataSelective[i].Type == TypeEnum.SharePoint.ToString())
-                        mailBoxSelect.Add(dataSelective[i]);
+                        siteListSelect.Add(dataSelective[i]);
                     else if (dataSelective[i].Type == TypeEnum.OneDrive.ToString())
                         onedriveSelect.Add(dataSelective[i]);
                     else if (dataSelective[i].Type == TypeEnum.Mail.ToString())
-                        siteListSelect.Add(dataSelective[i]);
+                        mailBoxSelect.Add(dataSelective[i]);
                 }
                 catch (Exception) { }
             }
@@ -84,31 +84,28 @@ namespace Backend
                 try
                 {
                     if (dataOnedrive[i].Type == TypeEnum.SharePoint.ToString())
-                        mailBoxSelect.Add(dataOnedrive[i]);
+                        siteListSelect.Add(dataOnedrive[i]);
                     else if (dataOnedrive[i].Type == TypeEnum.OneDrive.ToString())
                         onedriveSelect.Add(dataOnedrive[i]);
                     else if (dataOnedrive[i].Type == TypeEnum.Mail.ToString())
-                        siteListSelect.Add(dataOnedrive[i]);
+                        mailBoxSelect.Add(dataOnedrive[i]);
                 }
                 catch (Exception) { }
             }
 
             // Every mapped item is marked Failed at start-up. StartMigration marks the same items
             // again, with a reason added.
-            foreach (var item in OneDriveUsersListObj)
-            {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.Mail, StatusEnum.Failed);
-            }
             foreach (var item in MailBoxUsersListObj)
             {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.OneDrive, StatusEnum.Failed);
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.Mail, StatusEnum.Failed);
+            }
+            foreach (var item in OneDriveUsersListObj)
+            {
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.OneDrive, StatusEnum.Failed);
             }
             foreach (var item in SitesListObj)
             {
-                var id = item.Id;
-                objMappingService.UpdateStatus(JobId, id, TypeEnum.SharePoint, StatusEnum.Failed);
+                objMappingService.UpdateStatus(JobId, item.Id, TypeEnum.SharePoint, StatusEnum.Failed);
             }
 
             Console.WriteLine("JobId received: " + JobId);
@@ -123,46 +120,46 @@ namespace Backend
 
             // A new job object is built from the stored job so it can also carry the credentials
             // and the item lists sorted above.
-            Job job1 = new Job();
-            job1.Id = JobId;
-            job1.Name = job.Name;
-            job1.SourceCredential = sourceCred;
+            Job backupJob = new Job();
+            backupJob.Id = JobId;
+            backupJob.Name = job.Name;
+            backupJob.SourceCredential = sourceCred;
             
 
             // Each list goes into the job property that the backup classes read, so keep both
             // sides in step if you rename a list.
-            job1.SitesList = SitesListObj;
-            job1.MailBoxUsersList = OneDriveUsersListObj;
-            job1.OneDriveUsersList = MailBoxUsersListObj;
-            job1.SharePointBool = job.SharePointBool;
-            job1.MailselectiveBackup = job.MailselectiveBackup;
-            job1.OneDriveBackupBool = job.OneDriveBackupBool;
-            job1.DestinationPath = job.DestinationPath;
-            job1.OneDriveSelect = onedriveSelect;
-            job1.SiteListSelect = mailBoxSelect;
-            job1.MailBoxSelect = siteListSelect;
-            job1.Hir = job.Hir;
-            job1.incrementalSharePoint = job.incrementalSharePoint;
-            job1.incrementalOndrive = job.incrementalOndrive;
-            job1.incrementalMigration = job.incrementalMigration;
-            job1.isDriveSelected = job.isDriveSelected;
-            job1.isSitesSelected = job.isSitesSelected;
-            job1.isMailBoxSelected = job.isMailBoxSelected;
-            job1.isEmailSelected = job.isEmailSelected;
-            job1.dateFilterMail = job.dateFilterMail;
-            job1.dateFilterOneDrive = job.dateFilterOneDrive;
-            job1.dateFilterSharepoint = job.dateFilterSharepoint;
-            job1.isContactsSelected = job.isContactsSelected;
-            job1.isCalendarSelected = job.isCalendarSelected;
-            job1.isTasksSelected = job.isTasksSelected;
-            job1.BackupFormat = job.BackupFormat;
+            backupJob.SitesList = SitesListObj;
+            backupJob.MailBoxUsersList = MailBoxUsersListObj;
+            backupJob.OneDriveUsersList = OneDriveUsersListObj;
+            backupJob.SharePointBool = job.SharePointBool;
+            backupJob.MailselectiveBackup = job.MailselectiveBackup;
+            backupJob.OneDriveBackupBool = job.OneDriveBackupBool;
+            backupJob.DestinationPath = job.DestinationPath;
+            backupJob.OneDriveSelect = onedriveSelect;
+            backupJob.SiteListSelect = siteListSelect;
+            backupJob.MailBoxSelect = mailBoxSelect;
+            backupJob.Hir = job.Hir;
+            backupJob.incrementalSharePoint = job.incrementalSharePoint;
+            backupJob.incrementalOndrive = job.incrementalOndrive;
+            backupJob.incrementalMigration = job.incrementalMigration;
+            backupJob.isDriveSelected = job.isDriveSelected;
+            backupJob.isSitesSelected = job.isSitesSelected;
+            backupJob.isMailBoxSelected = job.isMailBoxSelected;
+            backupJob.isEmailSelected = job.isEmailSelected;
+            backupJob.dateFilterMail = job.dateFilterMail;
+            backupJob.dateFilterOneDrive = job.dateFilterOneDrive;
+            backupJob.dateFilterSharepoint = job.dateFilterSharepoint;
+            backupJob.isContactsSelected = job.isContactsSelected;
+            backupJob.isCalendarSelected = job.isCalendarSelected;
+            backupJob.isTasksSelected = job.isTasksSelected;
+            backupJob.BackupFormat = job.BackupFormat;
 
             // The logger is created last and handed to every backup, so all of them write to the
             // same log.
             LogGenerator objLogger = new LogGenerator(logDestinationPath, JobId);
 
 
-            Migration migration = new Migration(job1);
+            Migration migration = new Migration(backupJob);
             // The returned task is not awaited. This works only because StartMigration finishes
             // its work before it returns.
             migration.StartMigration(objLogger);

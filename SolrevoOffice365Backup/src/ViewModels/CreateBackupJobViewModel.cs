@@ -114,7 +114,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 try
                 {
                     var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
-                    List<Credential>? credentials = repo.ReadAllHistroy();
+                    List<Credential>? credentials = repo.ReadAllHistory();
                     if (credentials != null && credentials.Count > 0)
                     {
                         foreach (var credential in credentials)
@@ -191,7 +191,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
                 List<Credential>? active_accounts = repo.ReadAll();
 
-                List<Credential>? old_accounts = repo.ReadAllHistroy();
+                List<Credential>? old_accounts = repo.ReadAllHistory();
                 // Active entries come first, then history, with no de-duplication here. ReadAll
                 // must return a list for Concat to run.
                 List<Credential>? credentials = active_accounts.Concat(old_accounts).ToList();
@@ -657,7 +657,7 @@ namespace Solrevo.Office365Backup.ViewModels
                 var repo = new CredentialXmlRepository(EnumDomainRole.Undefined);
                 // List entries carry the domain in Tenant, so the lookup matches on either domain
                 // or tenant id.
-                var selectedCredential = repo.ReadAllHistroy()
+                var selectedCredential = repo.ReadAllHistory()
                     .FirstOrDefault(x => x.Domain.Equals(selectedAccount.Tenant, System.StringComparison.OrdinalIgnoreCase) ||
                                           x.TenantId.Equals(selectedAccount.Tenant, System.StringComparison.OrdinalIgnoreCase));
 
@@ -688,12 +688,12 @@ namespace Solrevo.Office365Backup.ViewModels
                 Accounts.Remove(accountToRemove);
                 var credConvert = new Credential();
                 credConvert.Domain = accountToRemove.Tenant;
-                List<Credential> credentials = repo.ReadAllHistroy();
+                List<Credential> credentials = repo.ReadAllHistory();
                 var credentialToRemove = credentials.FirstOrDefault(x => x.Domain.Equals(accountToRemove.Tenant, System.StringComparison.OrdinalIgnoreCase));
                 if (credentialToRemove != null)
                 {
                     credentials.Remove(credentialToRemove);
-                    repo.RemoveHistroy(credentialToRemove);
+                    repo.RemoveHistory(credentialToRemove);
                 }
             }
             catch (Exception ex)
