@@ -160,20 +160,20 @@ namespace LorraVia
                 // --- Date Filtering Logic ---
                 if (contacts != null && contacts.Count > 0 && !string.IsNullOrEmpty(StartDate) && !string.IsNullOrEmpty(enddate))
                 {
-                    String startdate = StartDate.Trim();
-                    String enddatee = enddate.Trim();
-                    if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddatee))
+                    String startDateString = StartDate.Trim();
+                    String endDateString = enddate.Trim();
+                    if (!string.IsNullOrEmpty(startDateString) && !string.IsNullOrEmpty(endDateString))
                     {
                         try
                         {
                             // Parse the input dates (e.g., "dd-MM-yyyy")
-                            DateTime startdatea = DateTime.ParseExact(
-                                 startdate,
+                            DateTime startDate = DateTime.ParseExact(
+                                 startDateString,
                                  "dd-MM-yyyy",
                                  CultureInfo.InvariantCulture);
 
                             DateTime endDate = DateTime.ParseExact(
-                                enddatee,
+                                endDateString,
                                 "dd-MM-yyyy",
                                 CultureInfo.InvariantCulture);
 
@@ -184,7 +184,7 @@ namespace LorraVia
 
                             contacts = contacts
                                 .Where(x =>
-                                    x.createdDateTime >= startdatea &&
+                                    x.createdDateTime >= startDate &&
                                     x.createdDateTime <= endDate
                                 ).ToList();
                         }

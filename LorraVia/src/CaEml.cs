@@ -78,15 +78,15 @@ namespace LorraVia
 
 
 
-                string lastAgrumentForTokenGenrator = "";
-                string token = m_objTokenHandler.GetToken(ref lastAgrumentForTokenGenrator);
+                string apiError = "";
+                string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
                 // A null user name gives an empty path part, so the backup then sits directly
                 // under the destination path.
                 string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 CalendarOperations calendarAPI = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
-                List<CalendarOperations.FolderInfo> calendars = calendarAPI.getCalendarFolder(user, logger, ref lastAgrumentForTokenGenrator);
+                List<CalendarOperations.FolderInfo> calendars = calendarAPI.getCalendarFolder(user, logger, ref apiError);
                 if (m_selective)
                 {
                     await selectiveMailBoxPst(userInfo, saveFolder, m_objLogger);
@@ -95,9 +95,9 @@ namespace LorraVia
                 {
                     // Any text returned by the token or folder call counts as an API error, so
                     // nothing is exported. The selective branch above does not check this.
-                    if (!string.IsNullOrEmpty(lastAgrumentForTokenGenrator))
+                    if (!string.IsNullOrEmpty(apiError))
                     {
-                        m_objLogger.WriteLog("[API Error]: " + lastAgrumentForTokenGenrator, 105, "SaveMessage");
+                        m_objLogger.WriteLog("[API Error]: " + apiError, 105, "SaveMessage");
                         return;
                     }
 
@@ -481,7 +481,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
 
 
-                CalendarOperations calendraOp = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations calendarOperations = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
                 // Only entries for this user that are selected and have a non-empty path are
@@ -504,7 +504,7 @@ namespace LorraVia
                         // slow, so a cancel between folders is seen sooner.
                         if (m_stop || CheckUserStopStatus(user, logger))
                             return;
-                        List<GraphEvent> eventsList = calendraOp.GetEventsByCalendarId(user, it.folderId);
+                        List<GraphEvent> eventsList = calendarOperations.GetEventsByCalendarId(user, it.folderId);
 
                         if (eventsList == null || eventsList.Count == 0)
                             continue;

@@ -89,14 +89,14 @@ namespace LorraVia
 
                     string accessToken = m_objTokenHandler.GetToken(ref apiError);
                     string user = userInfo.UserId;
-                    var calendera = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                    var calendarOperations = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
 
                     // A missing user name gives an empty segment, so the backup goes straight
                     // under the destination path.
                     string folderPath = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                     string SaveFolder = Path.Combine(folderPath, "CalendarBackup");
-                    var calenderfolders = calendera.getCalendarFolder(user, logger, ref apiError);
+                    var calendarFolders = calendarOperations.getCalendarFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -113,7 +113,7 @@ namespace LorraVia
                             return;
                         }
 
-                        await ProcessDriveItems( calenderfolders,  accessToken,  user,  SaveFolder,  m_objLogger);
+                        await ProcessDriveItems( calendarFolders,  accessToken,  user,  SaveFolder,  m_objLogger);
                     }
                 }
             }

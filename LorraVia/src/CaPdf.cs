@@ -72,14 +72,14 @@ namespace LorraVia
 
                 string token = m_objTokenHandler.GetToken(ref apiError);
                 string user = userInfo.UserId;
-                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objCalendarOperations = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 string saveFolder = Path.Combine(userInfo.DestinationPath, userInfo.UserName ?? "");
                 saveFolder = Path.Combine(saveFolder, "CalendarBackup");
                 try
                 {
 
                     List<CalendarOperations.FolderInfo> calendars =
-                    objcalendra.getCalendarFolder(user, logger, ref apiError);
+                    objCalendarOperations.getCalendarFolder(user, logger, ref apiError);
 
                     if (m_selective)
                     {
@@ -125,7 +125,7 @@ namespace LorraVia
                 {
                     Directory.CreateDirectory(SaveFolder);
                 }
-                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objCalendarOperations = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
                 int processedEventCount = 0;
                 foreach (var calendar in calendars)
                 {
@@ -145,7 +145,7 @@ namespace LorraVia
                         {
                             Directory.CreateDirectory(calendarFolderPath);
                         }
-                        var events = objcalendra.GetEventsByCalendarId(user, calendar.Id);
+                        var events = objCalendarOperations.GetEventsByCalendarId(user, calendar.Id);
                         m_fileProgressStatus.FileSize = events.Count.ToString();
                         m_fileProgressStatus.UploadedBytes = processedEventCount.ToString();
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
@@ -473,7 +473,7 @@ namespace LorraVia
                     Directory.CreateDirectory(SaveFolder);
                 }
 
-                CalendarOperations objcalendra = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
+                CalendarOperations objCalendarOperations = new CalendarOperations(m_objTokenHandler, logger, m_CExeHandler);
 
                 // Only entries that belong to this user, carry a path and are marked selected are
                 // exported. The folderId of each entry identifies the calendar to read.
@@ -488,7 +488,7 @@ namespace LorraVia
                         m_fileProgressStatus.FileId = calendar.Name;
                         fileProgressStatusService.Write(m_fileProgressStatus, false);
                         if (m_stop || CheckUserStopStatus(user, logger)) return;
-                        var events = objcalendra.GetEventsByCalendarId(user, calendar.folderId);
+                        var events = objCalendarOperations.GetEventsByCalendarId(user, calendar.folderId);
                         if (events == null || events.Count == 0) continue;
                         if (!string.IsNullOrEmpty(startdate) && !string.IsNullOrEmpty(enddate))
                         {
