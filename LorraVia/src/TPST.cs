@@ -640,7 +640,7 @@ namespace LorraVia
 
                 fileProgressStatusService.Write(m_fileProgressStatus, true);
 
-                // ✅ DEMO LIMIT
+                // Demo limit
                 if (m_demo && tasksProcessed > 100)
                 {
                     fileProgressStatusService.Write(m_fileProgressStatus, false);
